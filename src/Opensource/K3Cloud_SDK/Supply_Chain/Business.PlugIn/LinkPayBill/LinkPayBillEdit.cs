@@ -674,7 +674,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                 return ret;
             }
 
-            AbstractARAPPlugIn.SettleTypeAndAccount recUnit = new AbstractARAPPlugIn.SettleTypeAndAccount(rectUnitType, recUnitData);
+            K3.FIN.Business.PlugIn.AbstractARAPPlugIn.SettleTypeAndAccount recUnit = new K3.FIN.Business.PlugIn.AbstractARAPPlugIn.SettleTypeAndAccount(rectUnitType, recUnitData);
             ret = recUnit.GetSettleTypeAndAccountByBizType(ref settleTypeId, ref fbankinfoList);
 
             return ret;
