@@ -274,9 +274,10 @@ namespace Kingdee.BOS.Core.DynamicForm
         // ---- lifecycle, in the platform's order ----
 
         /// <summary>PreOpenForm: a plug-in may cancel the opening (or the licence check throws).</summary>
-        public PreOpenFormEventArgs PreOpenForm()
+        public PreOpenFormEventArgs PreOpenForm() => PreOpenForm(new PreOpenFormEventArgs(Context, OpenParameter));
+
+        public PreOpenFormEventArgs PreOpenForm(PreOpenFormEventArgs e)
         {
-            var e = new PreOpenFormEventArgs(Context, OpenParameter);
             foreach (var p in plugIns)
             {
                 p.PreOpenForm(e);
