@@ -165,14 +165,27 @@ namespace Kingdee.K3.FIN.ServiceHelper
             return value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>The latest cashier closing of each org (CN_CloseAcct: FORGID, FCLOSEDATE).</summary>
-        public static DynamicObjectCollection GetCNLatestCloseAcctDate(Context ctx, List<long> orgIds) =>
-            QueryServiceHelper.GetDynamicObjectCollection(ctx, new QueryBuilderParemeter
+        /// <summary>The latest cashier closing of each org that closed a period (CN_CloseAcct: FORGID, FCLOSEDATE),
+        /// as rows of FPAYORGID and FCLOSEDATE.</summary>
+        public static DynamicObjectCollection GetCNLatestCloseAcctDate(Context ctx, List<long> orgIds)
+        {
+            var rows = QueryServiceHelper.GetDynamicObjectCollection(ctx, new QueryBuilderParemeter
             {
                 FormId = "CN_CloseAcct",
-                SelectItems = SelectorItemInfo.CreateItems("FORGID,MAX(FCLOSEDATE)"),
-                FilterClauseWihtKey = orgIds.Count == 0 ? "1 = 2" : string.Format("FORGID IN ({0}) GROUP BY FORGID", string.Join(",", orgIds))
+                SelectItems = SelectorItemInfo.CreateItems("FORGID,FCLOSEDATE"),
+                FilterClauseWihtKey = orgIds.Count == 0 ? "1 = 2" : string.Format("FORGID IN ({0})", string.Join(",", orgIds)),
+                OrderByClauseWihtKey = "FORGID, FCLOSEDATE DESC"
             });
+            var latest = new DynamicObjectCollection();
+            foreach (var row in rows.GroupBy(r => Convert.ToInt64(r["FORGID"])).Select(g => g.First()))
+            {
+                var item = new DynamicObject();
+                item["FPAYORGID"] = row["FORGID"];
+                item["FCLOSEDATE"] = row["FCLOSEDATE"];
+                latest.Add(item);
+            }
+            return latest;
+        }
 
         /// <summary>The orgs where the user holds a permission item on a form (BOS_Permission: FUSERID,
         /// FFORMID, FPERMITEM, FORGID).</summary>

@@ -51,6 +51,8 @@ namespace Kingdee.BOS.Core.Metadata
             form.PlugIns = json["PlugIns"]?.ToObject<List<string>>() ?? new List<string>();
             form.ListPlugIns = json["ListPlugIns"]?.ToObject<List<string>>() ?? new List<string>();
             form.BarItems = json["BarItems"]?.ToObject<List<string>>() ?? new List<string>();
+            form.Columns = json["Columns"]?.ToObject<List<Kingdee.BOS.Core.CommonFilter.ColumnField>>() ?? new List<Kingdee.BOS.Core.CommonFilter.ColumnField>();
+            form.Summaries = json["Summaries"]?.ToObject<List<string>>() ?? new List<string>();
             var head = new HeadEntity { Key = "FBillHead", EntryName = form.Id, TableName = form.Id, PkFieldName = form.PkFieldName };
             info.Entrys.Add(head);
             foreach (JObject e in (json["Entities"] as JArray) ?? new JArray())
@@ -184,6 +186,9 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
         public List<string> PlugIns { get; set; } = new List<string>();
         public List<string> ListPlugIns { get; set; } = new List<string>();
         public List<string> BarItems { get; set; } = new List<string>();
+        /// <summary>A report filter's columns and summary fields.</summary>
+        public List<Kingdee.BOS.Core.CommonFilter.ColumnField> Columns { get; set; } = new List<Kingdee.BOS.Core.CommonFilter.ColumnField>();
+        public List<string> Summaries { get; set; } = new List<string>();
     }
 }
 

@@ -206,23 +206,9 @@ namespace Kingdee.BOS.ServiceHelper
         private static bool MendMissing(Context ctx, string message, string sql)
         {
             var m = Regex.Match(message, @"no such table: (?:main\.)?(\w+)");
-            if (m.Success)
-            {
-                EnsureTable(ctx, m.Groups[1].Value, new[] { "FID" });
-                return true;
-            }
-            m = Regex.Match(message, @"no such column: (?:(\w+)\.)?(\w+)");
             if (!m.Success) return false;
-            string table = m.Groups[1].Success ? AliasTable(sql, m.Groups[1].Value) : Regex.Match(KSql.Translate(sql), @"\bFROM\s+""?(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
-            if (string.IsNullOrEmpty(table) || Columns(ctx, table).Count == 0) return false;
-            EnsureTable(ctx, table, new[] { m.Groups[2].Value });
+            EnsureTable(ctx, m.Groups[1].Value, new[] { "FID" });
             return true;
-        }
-
-        private static string AliasTable(string sql, string alias)
-        {
-            var m = Regex.Match(sql, @"(?:FROM|JOIN)\s+""?(\w+)""?\s+(?:AS\s+)?" + alias + @"\b", RegexOptions.IgnoreCase);
-            return m.Success ? m.Groups[1].Value : alias;
         }
 
         public static long NextId(Context ctx, string table, string pk)
@@ -411,6 +397,7 @@ namespace Kingdee.BOS.ServiceHelper
                 var refMeta = FormMetadata.Read(field.LookUpObject.FormId);
                 if (refMeta != null) EnsureForm(ctx, refMeta.BusinessInfo);
                 string refPk = refMeta?.BusinessInfo.Form.PkFieldName ?? "FID";
+                EnsureTable(ctx, field.LookUpObject.FormId, new[] { refPk, m.Groups[2].Value });
                 return string.Format("(SELECT r.\"{0}\" FROM \"{1}\" r WHERE r.\"{2}\" = t.\"{3}\" LIMIT 1)", m.Groups[2].Value, field.LookUpObject.FormId, refPk, m.Groups[1].Value);
             });
             string select = string.Join(", ", items.Select(i => i.Key == "*" ? "t.*" : subs(i.Key) + " AS \"" + i.Key.Replace('.', '_') + "\""));
@@ -428,17 +415,20 @@ namespace Kingdee.BOS.ServiceHelper
     {
         public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
         {
-            string sql = Store.BuildQuery(ctx, para);
-            try
+            string table = FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId;
+            Store.EnsureTable(ctx, table, new[] { Store.PkOf(para.FormId) });
+            for (int attempt = 0; ; attempt++)
             {
-                return Store.Read(ctx, sql, paramList?.ToArray());
-            }
-            catch (SqliteException ex) when (ex.Message.Contains("no such column"))
-            {
-                // a column the text names that no row holds yet: add it to the form's table and ask again
-                var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
-                Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                try
+                {
+                    return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                }
+                catch (SqliteException ex) when (attempt < 20 && ex.Message.Contains("no such column"))
+                {
+                    // a column the text names that no row holds yet: add it to the form's table and ask again
+                    var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
+                    Store.EnsureTable(ctx, table, new[] { m.Groups[1].Value });
+                }
             }
         }
     }

@@ -401,6 +401,11 @@ namespace Kingdee.BOS.Core.DynamicForm
                 foreach (var p in plugIns) p.ButtonClick(e);
                 if (e.Cancel) return false;
                 Raise(p => p.AfterButtonClick(new AfterButtonClickEventArgs(key)));
+                // a report filter's OK parses its settings for the report
+                if (StringUtils.EqualsIgnoreCase(key, "FBTNOK"))
+                {
+                    foreach (var p in plugIns.OfType<Kingdee.BOS.Core.CommonFilter.PlugIn.AbstractCommonFilterPlugIn>()) p.OnParseSetting(new Kingdee.BOS.Core.CommonFilter.PlugIn.Args.OnParseSettingEventArgs());
+                }
                 return true;
             });
         }
@@ -638,13 +643,22 @@ namespace Kingdee.BOS.Core.DynamicForm
     }
 
     /// <summary>The data model of a view.</summary>
-    public class DataModel : IDataModel, IBillModel
+    public class DataModel : IDataModel, IBillModel, Kingdee.BOS.Core.CommonFilter.ICommonFilterModelService
     {
         private readonly DynamicFormView view;
         private int initiDepth;
         private readonly Dictionary<string, int> currentRows = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-        public DataModel(DynamicFormView view) { this.view = view; }
+        public DataModel(DynamicFormView view)
+        {
+            this.view = view;
+            ColumnObject.Fields.AddRange(view.BusinessInfo.Form.Columns.Select(c => new Kingdee.BOS.Core.CommonFilter.ColumnField { Key = c.Key, ColWidth = c.ColWidth, DefaultColWidth = c.ColWidth }));
+            SummaryObject.SummaryFieldList.AddRange(view.BusinessInfo.Form.Summaries);
+        }
+
+        /// <summary>A report filter's column and summary settings (from the form's metadata).</summary>
+        public Kingdee.BOS.Core.CommonFilter.ColumnObject ColumnObject { get; } = new Kingdee.BOS.Core.CommonFilter.ColumnObject();
+        public Kingdee.BOS.Core.CommonFilter.SummaryObject SummaryObject { get; } = new Kingdee.BOS.Core.CommonFilter.SummaryObject();
 
         public DynamicObject DataObject { get; set; }
         public BusinessInfo BusinessInfo => view.BusinessInfo;
