@@ -435,10 +435,11 @@ namespace Kingdee.BOS.ServiceHelper
             }
             catch (SqliteException ex) when (ex.Message.Contains("no such column"))
             {
-                // a column the text names that no row holds yet: add it to the form's table and ask again
+                // a column the text names that no row holds yet: add it to the form's table and ask again (each missing one)
                 var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
                 Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                if (Store.BuildQuery(ctx, para) == sql) throw;
+                return GetDynamicObjectCollection(ctx, para, paramList);
             }
         }
     }
