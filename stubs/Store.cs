@@ -377,6 +377,7 @@ namespace Kingdee.BOS.ServiceHelper
             if (info != null) EnsureForm(ctx, info);
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
+            if (info == null && Columns(ctx, headTable).Count == 0) EnsureTable(ctx, headTable, new[] { pk });
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
             string text = string.Join(" ", items.Select(i => i.Key)) + " " + p.FilterClauseWihtKey + " " + p.OrderByClauseWihtKey;
 
@@ -428,18 +429,31 @@ namespace Kingdee.BOS.ServiceHelper
     {
         public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
         {
-            string sql = Store.BuildQuery(ctx, para);
-            try
+            for (int attempt = 0; ; attempt++)
             {
-                return Store.Read(ctx, sql, paramList?.ToArray());
+                try
+                {
+                    return Typed(para, Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray()));
+                }
+                catch (SqliteException ex) when (attempt < 20 && ex.Message.Contains("no such column"))
+                {
+                    // a column the text names that no row holds yet: add it to the form's table and ask again
+                    var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
+                    Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
+                }
             }
-            catch (SqliteException ex) when (ex.Message.Contains("no such column"))
+        }
+
+        /// <summary>A date field of the form comes back as a DateTime, as the platform's query returns it.</summary>
+        private static DynamicObjectCollection Typed(QueryBuilderParemeter para, DynamicObjectCollection rows)
+        {
+            var dates = FormMetadata.Read(para.FormId)?.BusinessInfo.Fields.OfType<DateTimeField>().ToList();
+            if (dates == null || dates.Count == 0) return rows;
+            foreach (var row in rows)
             {
-                // a column the text names that no row holds yet: add it to the form's table and ask again
-                var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
-                Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                foreach (var f in dates.Where(f => row.Contains(f.Key) && row[f.Key] is string)) row[f.Key] = f.Convert(row[f.Key]);
             }
+            return rows;
         }
     }
 

@@ -791,9 +791,13 @@ namespace Kingdee.BOS.Core.DynamicForm
             var rows = GetEntityDataObject(entity);
             if (row < 0) row = GetEntryCurrentRowIndex(entryKey);
             var src = rows[row];
-            CreateNewEntryRow(entryKey);
+            var copy = NewRow(entity);
+            foreach (var f in entity.Fields) Store.SetFieldValue(Context, copy, f, src[f.PropertyName]);
+            rows.Add(copy);
             int newRow = rows.Count - 1;
-            foreach (var f in entity.Fields) Store.SetFieldValue(Context, rows[newRow], f, src[f.PropertyName]);
+            SetEntryCurrentRowIndex(entryKey, newRow);
+            // the copied row is new: AfterCreateNewEntryRow sees it with the copied values, then AfterCopyRow
+            view.Raise(p => p.AfterCreateNewEntryRow(new CreateNewEntryEventArgs(entity, newRow)));
             view.Raise(p => p.AfterCopyRow(new AfterCopyRowEventArgs(entryKey, row, newRow)));
         }
 

@@ -298,6 +298,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
 
         public override void AfterCreateNewEntryRow(CreateNewEntryEventArgs e)
         {
+            base.AfterCreateNewEntryRow(e);
             if (StringUtils.EqualsIgnoreCase(e.Entity.Key, "FFUNDSUPENTRY") && !this.isCopyEntryRow)
             {
                 this.Model.BeginIniti();
