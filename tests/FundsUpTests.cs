@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
 using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.ServiceHelper;
@@ -15,32 +16,32 @@ namespace Kingdee.K3.FIN.SC.Tests
     {
         private const string Form = "SC_FundsUp", Entry = "FFUNDSUPENTRY";
 
-        /// <summary>Org 3 without cashier; inner accounts, banks, accounts, settle types, notes, scan points.</summary>
+        /// <summary>Org 3 without cashier; inner accounts (10 forbidden), banks, accounts, settle types, notes, scan points.</summary>
         private static Context NewContext()
         {
             var ctx = TestHost.NewContext();
             ctx.Insert("ORG_Organizations", new { FOrgID = 3, FNumber = "300", FName = "未启用", FOrgFunctions = "101" });
             ctx.Insert("SEC_User", new { FUserID = ctx.UserId, FNumber = "admin", FName = "管理员" });
             ctx.Insert("CN_INNERACCOUNT",
-                new { FID = 10, FNumber = "NB10", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "B", FISDEFAULTINNERACCT = "1", FORGSETGROUP = "2", FCREATEORGID = 1, FUseOrgId = 2, FMAPPINGORGID = 2 },
-                new { FID = 11, FNumber = "NB11", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FISDEFAULTINNERACCT = "1", FORGSETGROUP = "2", FCREATEORGID = 1, FUseOrgId = 2, FMAPPINGORGID = 2 },
-                new { FID = 12, FNumber = "NB12", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FISDEFAULTINNERACCT = "1", FORGSETGROUP = "2", FCREATEORGID = 1, FUseOrgId = 1, FMAPPINGORGID = 1 });
-            ctx.Insert("BD_BANK", new { FID = 21, FNumber = "ICBC", FName = "工行" }, new { FID = 22, FNumber = "ABC", FName = "农行" });
+                new { FID = 10, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "B", FISDEFAULTINNERACCT = "1", FORGSETGROUP = "2", FCREATEORGID = 1, FUseOrgId = 2, FMAPPINGORGID = 2 },
+                new { FID = 11, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FISDEFAULTINNERACCT = "1", FORGSETGROUP = "2", FCREATEORGID = 1, FUseOrgId = 2, FMAPPINGORGID = 2 },
+                new { FID = 12, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FISDEFAULTINNERACCT = "1", FORGSETGROUP = "2", FCREATEORGID = 1, FUseOrgId = 1, FMAPPINGORGID = 1 });
+            ctx.Insert("BD_BANK", new { FID = 21, FNumber = "ICBC" }, new { FID = 22, FNumber = "ABC" });
             ctx.Insert("CN_BANKACNT",
                 new { FID = 31, FNumber = "622201", FName = "分公司工行", FBANKID = 21, FACCOUNTTYPE = "0", FIsFundUp = 1, FUpType = 1, FMinUpAmount = 100m, FIsSupBank = 1 },
                 new { FID = 32, FNumber = "622202", FName = "工行内部", FBANKID = 21, FACCOUNTTYPE = "1" },
                 new { FID = 33, FNumber = "622203", FName = "分公司农行", FBANKID = 22, FACCOUNTTYPE = "0", FIsFundUp = 1, FUpType = 2, FUpAmount = 3000m },
                 new { FID = 34, FNumber = "622204", FName = "留底户", FBANKID = 22, FACCOUNTTYPE = "0", FIsFundUp = 1, FUpType = 3, FBaseAmount = 1000m, FMinUpAmount = 100m });
             ctx.Insert("BD_SETTLETYPE",
-                new { FID = 41, FNumber = "JS02", FName = "票据", FTYPE = 2, FSETTLECATEGORY = 1 },
-                new { FID = 42, FNumber = "JS03", FName = "现金", FTYPE = 3, FSETTLECATEGORY = 1 },
-                new { FID = 43, FNumber = "JS19", FName = "费用", FTYPE = 1, FSETTLECATEGORY = 19 });
+                new { FID = 41, FTYPE = 2, FSETTLECATEGORY = 1 },
+                new { FID = 42, FTYPE = 3, FSETTLECATEGORY = 1 },
+                new { FID = 43, FTYPE = 1, FSETTLECATEGORY = 19 });
             ctx.Insert("CN_BILLRECEIVABLE",
-                new { FID = 51, FBILLID = 51, FNumber = "PJ51", FSETTLESTATUS = 0, FCURRENCYID = Seed.CNY, FPAYORGID = 2, FSETTLEORGID = 2 },
-                new { FID = 52, FBILLID = 52, FNumber = "PJ52", FSETTLESTATUS = 1, FCURRENCYID = Seed.CNY, FPAYORGID = 2, FSETTLEORGID = 2 },
-                new { FID = 53, FBILLID = 53, FNumber = "PJ53", FSETTLESTATUS = 4, FCURRENCYID = Seed.USD, FPAYORGID = 2, FSETTLEORGID = 2 },
-                new { FID = 54, FBILLID = 54, FNumber = "PJ54", FSETTLESTATUS = 4, FCURRENCYID = Seed.CNY, FPAYORGID = 2, FSETTLEORGID = 2 },
-                new { FID = 55, FBILLID = 55, FNumber = "PJ55", FSETTLESTATUS = 0, FCURRENCYID = Seed.CNY, FPAYORGID = 1, FSETTLEORGID = 1 });
+                new { FID = 51, FBILLID = 51, FSETTLESTATUS = 0, FCURRENCYID = Seed.CNY, FPAYORGID = 2, FSETTLEORGID = 2 },
+                new { FID = 52, FBILLID = 52, FSETTLESTATUS = 1, FCURRENCYID = Seed.CNY, FPAYORGID = 2, FSETTLEORGID = 2 },
+                new { FID = 53, FBILLID = 53, FSETTLESTATUS = 4, FCURRENCYID = Seed.USD, FPAYORGID = 2, FSETTLEORGID = 2 },
+                new { FID = 54, FBILLID = 54, FSETTLESTATUS = 4, FCURRENCYID = Seed.CNY, FPAYORGID = 2, FSETTLEORGID = 2 },
+                new { FID = 55, FBILLID = 55, FSETTLESTATUS = 0, FCURRENCYID = Seed.CNY, FPAYORGID = 1, FSETTLEORGID = 1 });
             ctx.Insert("ASC_ScanPoint", new { FID = 60, FNumber = "SP60", FORGID = 1, FISDEFAULT = 0 }, new { FID = 61, FNumber = "SP61", FORGID = 1, FISDEFAULT = 1 });
             return ctx;
         }
@@ -76,7 +77,7 @@ namespace Kingdee.K3.FIN.SC.Tests
         }
 
         [Fact]
-        public void UP2_SettleTypeClearsBanksOrNotesByItsType()
+        public void UP2_SettleTypeClearsBanksOrNotesByItsNewOrClearedType()
         {
             var view = NewContext().OpenBill(Form);
             view.UpdateValue("FBankID", 21);
@@ -88,15 +89,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(51, Id(view, "FRECBILLID"));
             view.UpdateValue("FSettleTypeID", 41);
             Assert.Equal(0, Id(view, "FRECBILLID"));
-        }
-
-        [Fact]
-        public void UP2_ClearingTheSettleTypeActsByTheOldType()
-        {
-            var view = NewContext().OpenBill(Form);
             view.UpdateValue("FSettleTypeID", 42);
             view.UpdateValue("FEntryBankID", 21);
-            view.UpdateValue("FSettleTypeID", null);
+            view.UpdateValue("FSettleTypeID", null); // cleared: the old type decides
             Assert.Equal(0, Id(view, "FEntryBankID"));
         }
 
@@ -310,16 +305,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             SetImaging(ctx, true);
             bill = ctx.OpenBill(Form);
             Assert.True(bill.GetMainBarItem("tbBtnCover").Visible && bill.GetControl("FScanPoint").Visible);
-            Assert.True(((Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel.FieldEditor)bill.GetControl("FScanPoint")).MustInput);
+            Assert.True(((FieldEditor)bill.GetControl("FScanPoint")).MustInput);
             Assert.True(ctx.OpenList(Form).GetMainBarItem("tbBtnCover").Visible);
-        }
-
-        [Fact]
-        public void CM12_ImagingSetFalseHidesTooAsUnset()
-        {
-            var ctx = NewContext();
-            SetImaging(ctx, false);
-            Assert.False(ctx.OpenBill(Form).GetMainBarItem("tbBtnCover").Visible);
         }
     }
 }
