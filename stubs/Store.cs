@@ -421,7 +421,7 @@ namespace Kingdee.BOS.ServiceHelper
             {
                 try
                 {
-                    return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                    return Typed(para, Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray()));
                 }
                 catch (SqliteException ex) when (attempt < 20 && ex.Message.Contains("no such column"))
                 {
@@ -430,6 +430,18 @@ namespace Kingdee.BOS.ServiceHelper
                     Store.EnsureTable(ctx, table, new[] { m.Groups[1].Value });
                 }
             }
+        }
+
+        /// <summary>A date field of the form comes back as a DateTime, as the platform's query returns it.</summary>
+        private static DynamicObjectCollection Typed(QueryBuilderParemeter para, DynamicObjectCollection rows)
+        {
+            var dates = FormMetadata.Read(para.FormId)?.BusinessInfo.Fields.OfType<DateTimeField>().ToList();
+            if (dates == null || dates.Count == 0) return rows;
+            foreach (var row in rows)
+            {
+                foreach (var f in dates.Where(f => row.Contains(f.Key) && row[f.Key] is string)) row[f.Key] = f.Convert(row[f.Key]);
+            }
+            return rows;
         }
     }
 
