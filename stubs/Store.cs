@@ -323,6 +323,7 @@ namespace Kingdee.BOS.ServiceHelper
                 {
                     obj[f.PropertyName] = f.Convert(rows[0][f.Key]);
                 }
+                foreach (var f in meta.BusinessInfo.Entrys[0].Fields.OfType<BaseDataField>().Where(f => rows[0].Contains(f.Key))) obj[f.PropertyName + "_Id"] = rows[0][f.Key];
             }
             return obj;
         }
@@ -377,6 +378,7 @@ namespace Kingdee.BOS.ServiceHelper
             if (info != null) EnsureForm(ctx, info);
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
+            if (info == null) EnsureTable(ctx, headTable, new[] { pk });
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
             string text = string.Join(" ", items.Select(i => i.Key)) + " " + p.FilterClauseWihtKey + " " + p.OrderByClauseWihtKey;
 
@@ -431,15 +433,26 @@ namespace Kingdee.BOS.ServiceHelper
             string sql = Store.BuildQuery(ctx, para);
             try
             {
-                return Store.Read(ctx, sql, paramList?.ToArray());
+                return WithDates(para, Store.Read(ctx, sql, paramList?.ToArray()));
             }
             catch (SqliteException ex) when (ex.Message.Contains("no such column"))
             {
                 // a column the text names that no row holds yet: add it to the form's table and ask again
                 var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
                 Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                if (Store.BuildQuery(ctx, para) == sql) throw;
+                return GetDynamicObjectCollection(ctx, para, paramList);
             }
+        }
+
+        /// <summary>The form's date fields come back as dates, as the platform's query gives them.</summary>
+        private static DynamicObjectCollection WithDates(QueryBuilderParemeter para, DynamicObjectCollection rows)
+        {
+            foreach (var f in FormMetadata.Read(para.FormId)?.BusinessInfo.Fields.OfType<DateTimeField>() ?? Enumerable.Empty<DateTimeField>())
+            {
+                foreach (var row in rows.Where(r => r[f.Key] is string)) row[f.Key] = f.Convert(row[f.Key]);
+            }
+            return rows;
         }
     }
 
