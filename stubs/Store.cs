@@ -309,6 +309,7 @@ namespace Kingdee.BOS.ServiceHelper
                 {
                     obj[f.PropertyName] = f.Convert(rows[0][f.Key]);
                 }
+                foreach (var f in meta.BusinessInfo.Entrys[0].Fields.OfType<BaseDataField>().Where(f => rows[0].Contains(f.Key))) obj[f.PropertyName + "_Id"] = rows[0][f.Key];
             }
             return obj;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Core.DynamicForm;
@@ -56,7 +57,7 @@ namespace Kingdee.K3.FIN.SC.Tests
 
         private static long[] Ids(DynamicObjectCollection rows, string pk = "FID") => rows.Select(r => Convert.ToInt64(r[pk])).ToArray();
 
-        private static DynamicObjectCollection ScanRequests(Context ctx) => Store.Read(ctx, "SELECT * FROM ASC_ScanRequest ORDER BY FOBJECTKEYVALUE");
+        private static List<DynamicObject> ScanRequests(Context ctx) => Store.Read(ctx, "SELECT * FROM ASC_ScanRequest").OrderBy(r => Convert.ToString(r["FOBJECTKEYVALUE"])).ToList();
 
         private static string[] Sent(DynamicObject r) =>
             new[] { "FOBJECTTYPEID", "FOBJECTKEYVALUE", "FBILLNO", "FSCAN", "FUSER", "FDATE", "FAMOUNT" }.Select(c => Convert.ToString(r[c])).ToArray();
