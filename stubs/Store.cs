@@ -323,6 +323,7 @@ namespace Kingdee.BOS.ServiceHelper
                 {
                     obj[f.PropertyName] = f.Convert(rows[0][f.Key]);
                 }
+                foreach (var f in meta.BusinessInfo.Entrys[0].Fields.OfType<BaseDataField>().Where(f => rows[0].Contains(f.Key))) obj[f.PropertyName + "_Id"] = rows[0][f.Key];
             }
             return obj;
         }
@@ -374,7 +375,7 @@ namespace Kingdee.BOS.ServiceHelper
         {
             var meta = FormMetadata.Read(p.FormId);
             var info = meta?.BusinessInfo;
-            if (info != null) EnsureForm(ctx, info);
+            if (info != null) EnsureForm(ctx, info); else EnsureTable(ctx, p.FormId, new[] { "FID" });
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
@@ -438,7 +439,8 @@ namespace Kingdee.BOS.ServiceHelper
                 // a column the text names that no row holds yet: add it to the form's table and ask again
                 var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
                 Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                if (Store.BuildQuery(ctx, para) == sql) throw;
+                return GetDynamicObjectCollection(ctx, para, paramList);
             }
         }
     }

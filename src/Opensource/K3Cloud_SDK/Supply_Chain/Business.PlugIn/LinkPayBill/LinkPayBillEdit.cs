@@ -343,7 +343,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                 }
 
                 long settleCategory = Convert.ToInt64(fsettletype["TYPE"]);
-                long frecbankacctid = this.Model.GetBaseDataID("FENTRYBANKACTID", e.Row);
+                long frecbankacctid = this.Model.GetBaseDataID("FACCOUNTID", e.Row);
                 if (frecbankacctid <= 0 && (settleCategory == 2))
                 {
                     long accountCategory = Convert.ToInt64(fsettletype["SETTLECATEGORY"]) == 19
