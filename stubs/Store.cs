@@ -301,8 +301,8 @@ namespace Kingdee.BOS.ServiceHelper
             var rows = Read(ctx, "SELECT * FROM \"" + formId + "\" WHERE \"" + pk + "\" = $id", new SqlParam("$id", KDDbType.String, id));
             if (rows.Count == 0) return null;
             var obj = new DynamicObject(new DynamicObjectType(formId) { FormId = formId });
-            foreach (var col in rows[0].PropertyNames) obj[col] = rows[0][col];
             obj["Id"] = rows[0][pk];
+            foreach (var col in rows[0].PropertyNames) obj[col] = rows[0][col];
             if (meta != null)
             {
                 foreach (var f in meta.BusinessInfo.Entrys[0].Fields.Where(f => !(f is BaseDataField) && rows[0].Contains(f.Key)))
