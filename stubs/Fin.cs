@@ -291,7 +291,7 @@ namespace Kingdee.K3.FIN.Business.PlugIn
 namespace Kingdee.K3.FIN.Business.PlugIn.AbstractARAPPlugIn
 {
     /// <summary>The default settle type and default bank row of a supplier, customer or employee: the
-    /// unit's FSETTLETYPEID and the row of its bank entry marked FISDEFAULT (else the first row).</summary>
+    /// unit's FSETTLETYPEID and the row of its bank entry (the entry named *BANK*) marked FISDEFAULT (else the first row).</summary>
     public class SettleTypeAndAccount
     {
         private readonly string unitType;
@@ -310,7 +310,7 @@ namespace Kingdee.K3.FIN.Business.PlugIn.AbstractARAPPlugIn
             if (settleType is DynamicObject d) settleType = d["Id"];
             long id;
             if (long.TryParse(Convert.ToString(settleType), out id)) settleTypeId = id;
-            var banks = unit.PropertyNames.Select(n => unit[n]).OfType<DynamicObjectCollection>().FirstOrDefault(c => c.Count > 0);
+            var banks = unit.PropertyNames.Where(n => n.IndexOf("BANK", StringComparison.OrdinalIgnoreCase) >= 0).Select(n => unit[n]).OfType<DynamicObjectCollection>().FirstOrDefault(c => c.Count > 0);
             bankInfo = banks?.FirstOrDefault(r => Convert.ToString(r["FISDEFAULT"]) == "1" || Equals(r["FISDEFAULT"], true)) ?? banks?.FirstOrDefault();
             return settleTypeId > 0 || bankInfo != null;
         }

@@ -73,6 +73,7 @@ namespace Kingdee.BOS.Core.Metadata
                     case "org": field = new OrgField(); break;
                     case "basedata": field = new BaseDataField(); break;
                     case "mulbasedata": field = new MulBaseDataField(); break;
+                    case "itemclass": field = new ItemClassField(); break;
                     case "billtype": field = new BillTypeField(); break;
                     case "combo": field = new ComboField(); break;
                     case "decimal": field = new DecimalField(); break;
@@ -90,6 +91,7 @@ namespace Kingdee.BOS.Core.Metadata
                 if (field is BaseDataField bd)
                 {
                     bd.LookUpObject = new LookUpObject { FormId = (string)f["LookUp"] };
+                    bd.ControlFieldKey = (string)f["TypeField"];
                     if (field is OrgField of)
                     {
                         of.IsMainOrg = (int?)f["IsMainOrg"] ?? 0;
@@ -278,6 +280,16 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public DynamicObjectType RefFormDynamicObjectType => FormMetadata.Read(LookUpObject?.FormId)?.BusinessInfo.GetDynamicObjectType() ?? new DynamicObjectType(LookUpObject?.FormId) { FormId = LookUpObject?.FormId };
 
         public object GetFieldValue(DynamicObject dataObject) => dataObject?[PropertyName];
+
+        /// <summary>The form the field looks up for a data object (its row).</summary>
+        public virtual string LookUpFormId(DynamicObject dataObject) => LookUpObject?.FormId;
+    }
+
+    /// <summary>A base-data field whose look-up form is the value of a type field (ControlFieldKey) of its row.</summary>
+    public class ItemClassField : BaseDataField
+    {
+        public override string LookUpFormId(DynamicObject dataObject) =>
+            dataObject?[Entity?.Fields.FirstOrDefault(f => string.Equals(f.Key, ControlFieldKey, StringComparison.OrdinalIgnoreCase))?.PropertyName ?? ControlFieldKey] as string;
     }
 
     public class OrgField : BaseDataField

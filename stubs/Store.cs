@@ -276,12 +276,14 @@ namespace Kingdee.BOS.ServiceHelper
         private static void Fill(Context ctx, DynamicObject obj, Entity entity, DynamicObject row)
         {
             obj["Id"] = row[entity.PkFieldName];
-            foreach (var col in row.PropertyNames.ToList())
+            // item-class fields last: their look-up form is the value of their type field
+            foreach (var col in row.PropertyNames.OrderBy(c => entity.Fields.Any(f => f is ItemClassField && string.Equals(f.Key, c, StringComparison.OrdinalIgnoreCase))).ToList())
             {
                 var field = entity.Fields.FirstOrDefault(f => string.Equals(f.Key, col, StringComparison.OrdinalIgnoreCase));
                 if (field == null)
                 {
-                    if (!string.Equals(col, entity.PkFieldName, StringComparison.OrdinalIgnoreCase)) obj[col] = row[col];
+                    // an entry's FID (its bill's id) would land on the entry's own "Id" (F-prefix rule)
+                    if (!string.Equals(col, entity.PkFieldName, StringComparison.OrdinalIgnoreCase) && !string.Equals(col, "FID", StringComparison.OrdinalIgnoreCase)) obj[col] = row[col];
                     continue;
                 }
                 SetFieldValue(ctx, obj, field, row[col]);
@@ -296,7 +298,7 @@ namespace Kingdee.BOS.ServiceHelper
                 DynamicObject refObj = value as DynamicObject;
                 if (refObj == null && !Kingdee.BOS.Util.ObjectUtils.IsEmptyPrimaryKey(value))
                 {
-                    refObj = LoadReference(ctx, bd.LookUpObject?.FormId, value);
+                    refObj = LoadReference(ctx, bd.LookUpFormId(obj), value);
                 }
                 obj[field.PropertyName] = refObj;
                 obj[field.PropertyName + "_Id"] = refObj == null ? (bd.LookUpObject?.FormId == "BOS_BillType" ? (object)"" : 0L) : refObj["Id"];
@@ -322,6 +324,7 @@ namespace Kingdee.BOS.ServiceHelper
                 foreach (var f in meta.BusinessInfo.Entrys[0].Fields.Where(f => !(f is BaseDataField) && rows[0].Contains(f.Key)))
                 {
                     obj[f.PropertyName] = f.Convert(rows[0][f.Key]);
+                    obj.DynamicObjectType.Properties.Add(new DynamicProperty { Name = f.PropertyName });
                 }
             }
             return obj;
@@ -376,6 +379,7 @@ namespace Kingdee.BOS.ServiceHelper
             var info = meta?.BusinessInfo;
             if (info != null) EnsureForm(ctx, info);
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
+            if (info == null && Columns(ctx, headTable).Count == 0) EnsureTable(ctx, headTable, new[] { "FID" });
             string pk = info?.Form.PkFieldName ?? "FID";
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
             string text = string.Join(" ", items.Select(i => i.Key)) + " " + p.FilterClauseWihtKey + " " + p.OrderByClauseWihtKey;
@@ -428,17 +432,18 @@ namespace Kingdee.BOS.ServiceHelper
     {
         public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
         {
-            string sql = Store.BuildQuery(ctx, para);
-            try
+            for (int attempt = 0; ; attempt++)
             {
-                return Store.Read(ctx, sql, paramList?.ToArray());
-            }
-            catch (SqliteException ex) when (ex.Message.Contains("no such column"))
-            {
-                // a column the text names that no row holds yet: add it to the form's table and ask again
-                var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
-                Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                try
+                {
+                    return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                }
+                catch (SqliteException ex) when (attempt < 20 && ex.Message.Contains("no such column"))
+                {
+                    // a column the text names that no row holds yet: add it to the form's table and ask again
+                    var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
+                    Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
+                }
             }
         }
     }

@@ -447,12 +447,14 @@ namespace Kingdee.BOS.Core.DynamicForm
         {
             return UserAction(() =>
             {
-                var field = (BaseDataField)BusinessInfo.GetField(key);
+                var field = BusinessInfo.GetField(key);
                 var e = new BeforeF7SelectEventArgs(field, row);
-                e.DynamicFormShowParameter.FormId = field.LookUpObject.FormId;
+                e.DynamicFormShowParameter.FormId = e.BaseDataField?.LookUpFormId(Model.GetEntityDataObject(field.Entity, row));
                 foreach (var p in plugIns) p.BeforeF7Select(e);
                 if (e.Cancel) return null;
-                return QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = field.LookUpObject.FormId, FilterClauseWihtKey = e.ListFilterParameter.Filter });
+                // a text field with an F7 button has no look-up form: its plug-ins do the picking
+                if (e.DynamicFormShowParameter.FormId == null) return new DynamicObjectCollection();
+                return QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = e.DynamicFormShowParameter.FormId, FilterClauseWihtKey = e.ListFilterParameter.Filter });
             });
         }
 
@@ -461,7 +463,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         {
             var rows = F7(key, row);
             if (rows == null) return false;
-            string pk = Store.PkOf(((BaseDataField)BusinessInfo.GetField(key)).LookUpObject.FormId);
+            var field = (BaseDataField)BusinessInfo.GetField(key);
+            string pk = Store.PkOf(field.LookUpFormId(Model.GetEntityDataObject(field.Entity, row)));
             if (!rows.Any(r => Convert.ToString(r[pk]) == Convert.ToString(id))) return false;
             return UpdateValue(key, id, row);
         }

@@ -639,7 +639,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             {
                 fStrBuilder.AppendFormat(" AND FPAYORGID  = {0}  ", fOrgId); // 应收 付款方OrgId = 付款结算单单据 资金使用OrgId
             }
-            return ObjectUtils.IsNullOrEmptyOrWhiteSpace(srcFilter) ? fStrBuilder.ToString() : srcFilter + "AND " + fStrBuilder.ToString(); ;
+            return ObjectUtils.IsNullOrEmptyOrWhiteSpace(srcFilter) ? fStrBuilder.ToString() : srcFilter + " AND " + fStrBuilder.ToString(); ;
         }
 
         /// <summary>
