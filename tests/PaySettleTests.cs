@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS;
@@ -13,46 +14,37 @@ namespace Kingdee.K3.FIN.SC.Tests
     {
         const string Bill = "SC_PAYSETTLEBILL", Pay = "FPAYSETTLEBILLENTRY", Settle = "FPAYSETTLEENTRY";
 
-        /// <summary>Settle types (1 cash, 4 bank cat.19, 5 bank cat.20, 6 note, 9 receivable note), default bank
-        /// accounts of org 1, the user's cash account, a supplier and a customer with their banks.</summary>
+        /// <summary>Settle types (1 cash, 4/5 bank of category 19/20, 6/9 notes), org 1's default bank accounts,
+        /// the user's cash account, a supplier and customers with banks.</summary>
         private static Context NewContext()
         {
             var ctx = TestHost.NewContext();
-            ctx.Insert("BD_SETTLETYPE",
-                new { FID = 1, FNumber = "JSFS01", FName = "现金", FTYPE = 1, FSETTLECATEGORY = 0, FISDEFAULT = "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 4, FNumber = "JSFS04", FName = "电汇", FTYPE = 2, FSETTLECATEGORY = 19, FISDEFAULT = "1", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 5, FNumber = "JSFS05", FName = "网银", FTYPE = 2, FSETTLECATEGORY = 20, FISDEFAULT = "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 6, FNumber = "JSFS06", FName = "商业承兑汇票", FTYPE = 3, FSETTLECATEGORY = 0, FISDEFAULT = "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 9, FNumber = "JSFS09", FName = "应收票据背书", FTYPE = 3, FSETTLECATEGORY = 0, FISDEFAULT = "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 20604, FNumber = "JSFS20604", FName = "结算", FTYPE = 2, FSETTLECATEGORY = 0, FISDEFAULT = "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" });
-            ctx.Insert("CN_BANKACNT",
-                new { FID = 11, FBANKACNTID = 11, FNumber = "6222011", FName = "基本户", FUSEORGID = 1, FACCOUNTTYPE = 1, FISDEFAULTBANK = "1", FInOrOut = "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FIsSupBank = 0 },
-                new { FID = 12, FBANKACNTID = 12, FNumber = "6222012", FName = "网银户", FUSEORGID = 1, FACCOUNTTYPE = 2, FISDEFAULTBANK = "1", FInOrOut = "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FIsSupBank = 1 });
-            ctx.Insert("CN_CASHACCOUNT", new { FID = 21, FNumber = "XJ01", FUSEORGID = 1, FDEFCREATORID = 100001 });
-            ctx.Insert("WB_BankDetail", new { FID = 41, FNumber = "102100000001", FName = "工行中关村支行", FCountry = "中国", FProvince = "北京", FCity = "北京市", FDistrict = "海淀区", FDistrictCode = "110108" });
-            ctx.Insert("WB_BankType", new { FID = 51, FNumber = "ICBC", FName = "工商银行" });
-            ctx.Insert("BD_Supplier", new { FSupplierId = 31, FNumber = "S001", FName = "华东供应商", FSETTLETYPEID = 5 });
+            foreach (var (id, type, cat) in new[] { (1, 1, 0), (4, 2, 19), (5, 2, 20), (6, 3, 0), (9, 3, 0), (20604, 2, 0) })
+                ctx.Insert("BD_SETTLETYPE", new { FID = id, FNumber = "JSFS" + id, FTYPE = type, FSETTLECATEGORY = cat, FISDEFAULT = id == 4 ? "1" : "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" });
+            foreach (var (id, type) in new[] { (11, 1), (12, 2) })
+                ctx.Insert("CN_BANKACNT", new { FID = id, FBANKACNTID = id, FNumber = "62220" + id, FUSEORGID = 1, FACCOUNTTYPE = type, FISDEFAULTBANK = "1", FInOrOut = "0", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FIsSupBank = type - 1 });
+            ctx.Insert("CN_CASHACCOUNT", new { FID = 21, FUSEORGID = 1, FDEFCREATORID = 100001 });
+            ctx.Insert("WB_BankDetail", new { FID = 41, FProvince = "北京", FCity = "北京市", FDistrict = "海淀区" });
+            ctx.Insert("WB_BankType", new { FID = 51 });
+            ctx.Insert("BD_Supplier", new { FSupplierId = 31, FSETTLETYPEID = 5 });
             ctx.Insert("T_BD_SUPPLIERBANK",
-                new { FEntryID = 1, FSupplierId = 31, FSeq = 1, FBankCode = "9001", FBankHolder = "旧户", FOpenBankName = "建行", FISDEFAULT = 0 },
-                new { FEntryID = 2, FSupplierId = 31, FSeq = 2, FBankCode = "9002", FBankHolder = "华东供应商", FOpenBankName = "工行中关村支行", FSWIFTCODE = "ICBKCNBJ", FBankTypeRec = 51, FCNAPS = "102100000001", FOpenAddressRec = "北京海淀", FBankDetail = 41, FISDEFAULT = 1 });
+                new { FEntryID = 1, FSupplierId = 31, FSeq = 1, FBankCode = "9001", FISDEFAULT = 0 },
+                new { FEntryID = 2, FSupplierId = 31, FSeq = 2, FBankCode = "9002", FBankHolder = "华东", FOpenBankName = "工行", FSWIFTCODE = "ICBK", FBankTypeRec = 51, FCNAPS = "1021", FBankDetail = 41, FISDEFAULT = 1 });
             ctx.Insert("T_BD_SUPPLIERFINANCE", new { FEntryID = 1, FSupplierId = 31, FSeq = 1, FPayCurrencyId = Seed.USD });
-            ctx.Insert("BD_Customer", new { FCUSTID = 61, FNumber = "C001", FName = "华北客户", FSETTLETYPEID = 4, FTRADINGCURRID = Seed.CNY, FFREEZELIMIT = "" },
-                new { FCUSTID = 62, FNumber = "C002", FName = "冻结客户", FFREEZELIMIT = "ReturnMoney" });
-            ctx.Insert("T_BD_CUSTBANK", new { FEntryID = 1, FCUSTID = 61, FSeq = 1, FBANKCODE = "8001", FACCOUNTNAME = "华北客户", FOPENBANKNAME = "农行" });
+            ctx.Insert("BD_Customer", new { FCUSTID = 61, FSETTLETYPEID = 4, FTRADINGCURRID = Seed.CNY, FFREEZELIMIT = "" },
+                new { FCUSTID = 62, FFREEZELIMIT = "ReturnMoney" });
+            ctx.Insert("T_BD_CUSTBANK", new { FEntryID = 1, FCUSTID = 61, FSeq = 1, FBANKCODE = "8001", FACCOUNTNAME = "华北", FOPENBANKNAME = "农行" });
             return ctx;
         }
 
-        /// <summary>Saved bill 1001 of org 1: payment line 2001 (bank account 11, note 71, reconciled) and
-        /// settlement lines 3001 (pushed, 100) and 3002.</summary>
+        /// <summary>Saved bill 1001: payment line 2001 (note 71, reconciled), settlement lines 3001 (pushed) and 3002.</summary>
         private static Context WithSavedBill(bool blend = true, bool note = true)
         {
             var ctx = NewContext();
-            ctx.Insert(Bill, new { FID = 1001, FBillNo = "FKJS001", FDATE = "2026-03-01", FFundsOrgID = 1, FCURRENCYID = Seed.CNY, FRECTUNITTYPE = "BD_Supplier", FRECTUNIT = 31 });
-            ctx.Insert(Pay, new { FEntryID = 2001, FID = 1001, FSeq = 1, FSETTLETYPEID = 6, FENTRYBANKACTID = 11, FBILLID = note ? 71 : 0, FAMOUNT = 100, FBLEND = blend ? 1 : 0 });
-            ctx.Insert(Settle,
-                new { FEntryID = 3001, FID = 1001, FSeq = 1, FSETTLEORGID = 1, FSETTLERELATAMOUNT = 100 },
-                new { FEntryID = 3002, FID = 1001, FSeq = 2, FSETTLEORGID = 1, FSETTLERELATAMOUNT = 0 });
-            ctx.Insert("CN_BILLPAYABLE", new { FID = 71, FNumber = "PJ001" });
+            ctx.Insert(Bill, new { FID = 1001, FDATE = "2026-03-01", FFundsOrgID = 1, FCURRENCYID = Seed.CNY, FRECTUNITTYPE = "BD_Supplier", FRECTUNIT = 31 });
+            ctx.Insert(Pay, new { FEntryID = 2001, FID = 1001, FSeq = 1, FSETTLETYPEID = 6, FENTRYBANKACTID = 11, FBILLID = note ? 71 : 0, FBLEND = blend ? 1 : 0 });
+            ctx.Insert(Settle, new { FEntryID = 3001, FID = 1001, FSeq = 1, FSETTLERELATAMOUNT = 100 }, new { FEntryID = 3002, FID = 1001, FSeq = 2, FSETTLERELATAMOUNT = 0 });
+            ctx.Insert("CN_BILLPAYABLE", new { FID = 71 });
             return ctx;
         }
 
@@ -61,10 +53,14 @@ namespace Kingdee.K3.FIN.SC.Tests
 
         private static DynamicFormView OpenSaved(Context ctx) => ctx.OpenBill(Bill, 1001, OperationStatus.EDIT);
 
+        private static string Vals(DynamicFormView v, params string[] keys) => string.Join("|", keys.Select(k => v.Model.GetValue(k)));
+
+        private static long[] Ids(IEnumerable<Kingdee.BOS.Orm.DataEntity.DynamicObject> rows, string pk) => rows.Select(r => Convert.ToInt64(r[pk])).ToArray();
+
         private static long Id(DynamicFormView v, string key, int row = 0) => Kingdee.K3.FIN.Core.BillExtension.GetBaseDataID(v.Model, key, row);
 
         [Fact]
-        public void PS1_NewPaymentLinesTakeTheDefaultSettleTypeAndBankAccount()
+        public void PS1_PaymentLinesTakeDefaultSettleTypeAndTheAccountOfItsType()
         {
             var view = NewContext().OpenBill(Bill);
             Assert.Equal(4, Id(view, "FSETTLETYPEID"));
@@ -72,12 +68,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.InvokeOperation("NewEntry", Pay);
             Assert.Equal(4, Id(view, "FSETTLETYPEID", 1));
             Assert.Equal(11, Id(view, "FENTRYBANKACTID", 1));
-        }
-
-        [Fact]
-        public void PS1_SettleTypeChangeSwapsBankAccountOfAnotherTypeAndFillsTheCashAccount()
-        {
-            var view = NewContext().OpenBill(Bill);
             view.UpdateValue("FSETTLETYPEID", 5);
             Assert.Equal(12, Id(view, "FENTRYBANKACTID"));
             view.UpdateValue("FSETTLETYPEID", 1);
@@ -103,13 +93,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(5, Id(view, "FSETTLETYPEID"));
             Assert.Equal(12, Id(view, "FENTRYBANKACTID"));
             Assert.Equal("9002", view.Model.GetValue("FOPPOSITEBANKACCOUNT"));
-            Assert.Equal("华东供应商", view.Model.GetValue("FOPPOSITECCOUNTNAME"));
-            Assert.Equal("工行中关村支行", view.Model.GetValue("FOPPOSITEBANKNAME"));
-            Assert.Equal("ICBKCNBJ", view.Model.GetValue("FSWIFTCODE"));
+            Assert.Equal("华东|工行|ICBK|1021|北京|海淀区", Vals(view, "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME", "FSWIFTCODE", "FCNAPS", "FNProvince", "FNDistrict"));
             Assert.Equal(51, Id(view, "FBankTypeRec"));
-            Assert.Equal("102100000001", view.Model.GetValue("FCNAPS"));
-            Assert.Equal("北京", view.Model.GetValue("FNProvince"));
-            Assert.Equal("海淀区", view.Model.GetValue("FNDistrict"));
             Assert.Equal(41, Id(view, "FBankDetail"));
             Assert.Equal(Seed.USD, Id(view, "FCURRENCYID"));
             Assert.Equal(7.1m, view.Model.GetValue("FEXCHANGERATE"));
@@ -138,9 +123,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FCURRENCYID", Seed.USD);
             view.UpdateValue("FRECTUNITTYPE", "BD_Customer");
             view.UpdateValue("FRECTUNIT", 61);
-            Assert.Equal("8001", view.Model.GetValue("FOPPOSITEBANKACCOUNT"));
-            Assert.Equal("华北客户", view.Model.GetValue("FOPPOSITECCOUNTNAME"));
-            Assert.Equal("农行", view.Model.GetValue("FOPPOSITEBANKNAME"));
+            Assert.Equal("8001|华北|农行", Vals(view, "FOPPOSITEBANKACCOUNT", "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME"));
             Assert.Equal(Seed.CNY, Id(view, "FCURRENCYID"));
             Assert.Equal(1m, view.Model.GetValue("FEXCHANGERATE"));
         }
@@ -155,14 +138,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal("CN_OPPBANKINFO", shown.Parameter.FormId);
             Assert.Equal(31L, shown.Parameter.CustomComplexParams["UNITID"]);
             Assert.Equal("BD_Supplier", shown.Parameter.CustomComplexParams["UNITTYPE"]);
-            shown.View.ReturnToParentWindow(new Dictionary<string, string> { ["FBANKHOLDER"] = "新户", ["FOPENBANKNAME"] = "招行", ["FBANKCODE"] = "7001", ["FBankTypeRec"] = "51", ["FCNAPS"] = "308", ["FSwiftCode"] = "CMBCCNBS", ["FBankDetail"] = "41" });
+            shown.View.ReturnToParentWindow(new Dictionary<string, string> { ["FBANKHOLDER"] = "新户", ["FOPENBANKNAME"] = "招行", ["FBANKCODE"] = "7001", ["FBankTypeRec"] = "51", ["FCNAPS"] = "308", ["FSwiftCode"] = "CMBC", ["FBankDetail"] = "41" });
             shown.View.Close();
-            Assert.Equal("7001", view.Model.GetValue("FOPPOSITEBANKACCOUNT"));
-            Assert.Equal("新户", view.Model.GetValue("FOPPOSITECCOUNTNAME"));
-            Assert.Equal("招行", view.Model.GetValue("FOPPOSITEBANKNAME"));
-            Assert.Equal("CMBCCNBS", view.Model.GetValue("FSWIFTCODE"));
-            Assert.Equal("308", view.Model.GetValue("FCNAPS"));
-            Assert.Equal("北京市", view.Model.GetValue("FNCity"));
+            Assert.Equal("7001|新户|招行|CMBC|308|北京市", Vals(view, "FOPPOSITEBANKACCOUNT", "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME", "FSWIFTCODE", "FCNAPS", "FNCity"));
             Assert.Equal(41, Id(view, "FBankDetail"));
         }
 
@@ -183,36 +161,37 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(1m, view.Model.GetValue("FPAYABLERATE"));
             view.UpdateValue("FPAYABLECUR", Seed.USD, 0);
             Assert.Equal(7.1m, view.Model.GetValue("FPAYABLERATE"));
-            view.UpdateValue("FDATE", new System.DateTime(2025, 6, 1));
+            view.UpdateValue("FDATE", new DateTime(2025, 6, 1));
             Assert.Equal(7.0m, view.Model.GetValue("FPAYABLERATE"));
             Assert.False(view.GetControl("FPAYABLERATE").Enabled);
             Assert.Equal(6, ((DecimalFieldAppearance)view.GetControl("FPAYABLERATE").ControlAppearance).Scale);
         }
 
         [Fact]
-        public void PS6_FundsOrgLookUpListsPermittedCashierStartedOrgs()
+        public void PS6_OrgBankAccountAndPayeeLookUps()
         {
             var ctx = NewContext();
-            ctx.Insert("ORG_Organizations", new { FOrgID = 3, FNumber = "300", FName = "未启用" });
-            var ids = new System.Func<long[]>(() => ctx.OpenBill(Bill).F7("FFundsOrgID").Select(r => System.Convert.ToInt64(r["FOrgID"])).ToArray());
+            ctx.Insert("ORG_Organizations", new { FOrgID = 3 });
+            var ids = new Func<long[]>(() => Ids(ctx.OpenBill(Bill).F7("FFundsOrgID"), "FOrgID"));
             Assert.Equal(new long[] { 1, 2 }, ids());
             Permit(ctx, Bill, 2);
             Assert.Equal(new long[] { 2 }, ids());
+            var view = ctx.OpenBill(Bill);
+            Assert.Equal(new long[] { 11 }, Ids(view.F7("FENTRYBANKACTID"), "FID"));
+            view.UpdateValue("FRECTUNITTYPE", "BD_Customer");
+            Assert.Equal(new long[] { 61 }, Ids(view.F7("FRECTUNIT"), "FCUSTID"));
         }
 
         [Fact]
         public void PS6_NoteLookUpsFollowTheSettleType()
         {
             var ctx = NewContext();
-            ctx.Insert("CN_BILLRECEIVABLE",
-                new { FID = 81, FSETTLESTATUS = 0, FDOCUMENTSTATUS = "C", FISTRUST = "0", FISPLEDGE = "0", FCURRENCYID = Seed.CNY, FPAYORGID = 1 },
-                new { FID = 82, FSETTLESTATUS = 0, FDOCUMENTSTATUS = "C", FISTRUST = "1", FISPLEDGE = "0", FCURRENCYID = Seed.CNY, FPAYORGID = 1 });
-            ctx.Insert("CN_BILLPAYABLE",
-                new { FID = 71, FSETTLESTATUS = 0, FPARLEFTAMOUNTFOR = 50, FCURRENCYID = Seed.CNY, FCONTACTUNITTYPE = "BD_Supplier", FCONTACTUNIT = 31, FPAYORGID = 1, FSETTLEORGID = 1 },
-                new { FID = 72, FSETTLESTATUS = 2, FPARLEFTAMOUNTFOR = 50, FCURRENCYID = Seed.CNY, FCONTACTUNITTYPE = "BD_Supplier", FCONTACTUNIT = 31, FPAYORGID = 1, FSETTLEORGID = 1 },
-                new { FID = 73, FSETTLESTATUS = 0, FPARLEFTAMOUNTFOR = 50, FCURRENCYID = Seed.CNY, FCONTACTUNITTYPE = "BD_Supplier", FCONTACTUNIT = 99, FPAYORGID = 1, FSETTLEORGID = 1 });
+            foreach (var (id, trust) in new[] { (81, "0"), (82, "1") })
+                ctx.Insert("CN_BILLRECEIVABLE", new { FID = id, FSETTLESTATUS = 0, FDOCUMENTSTATUS = "C", FISTRUST = trust, FISPLEDGE = "0", FCURRENCYID = Seed.CNY, FPAYORGID = 1 });
+            foreach (var (id, status, unit) in new[] { (71, 0, 31), (72, 2, 31), (73, 0, 99) })
+                ctx.Insert("CN_BILLPAYABLE", new { FID = id, FSETTLESTATUS = status, FPARLEFTAMOUNTFOR = 50, FCURRENCYID = Seed.CNY, FCONTACTUNITTYPE = "BD_Supplier", FCONTACTUNIT = unit, FPAYORGID = 1, FSETTLEORGID = 1 });
             var view = ctx.OpenBill(Bill);
-            System.Func<string, long[]> ids = key => view.F7(key).Select(r => System.Convert.ToInt64(r["FID"])).ToArray();
+            Func<string, long[]> ids = key => Ids(view.F7(key), "FID");
             Assert.Equal(3, ids("FBILLID").Length);
             view.UpdateValue("FRECTUNIT", 31);
             view.UpdateValue("FCURRENCYID", Seed.CNY);
@@ -220,15 +199,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(new long[] { 71 }, ids("FBILLID"));
             view.UpdateValue("FSETTLETYPEID", 9);
             Assert.Equal(new long[] { 81 }, ids("FRECEIVEBLEBILLID"));
-        }
-
-        [Fact]
-        public void PS6_PayeeAndBankAccountLookUps()
-        {
-            var view = NewContext().OpenBill(Bill);
-            Assert.Equal(new long[] { 11 }, view.F7("FENTRYBANKACTID").Select(r => System.Convert.ToInt64(r["FID"])).ToArray());
-            view.UpdateValue("FRECTUNITTYPE", "BD_Customer");
-            Assert.Equal(new long[] { 61 }, view.F7("FRECTUNIT").Select(r => System.Convert.ToInt64(r["FCUSTID"])).ToArray());
         }
 
         [Fact]
@@ -259,23 +229,14 @@ namespace Kingdee.K3.FIN.SC.Tests
             ctx.Insert("CN_BankAcntBalance", new { FORGID = 1, FBANKACNTID = 11, FCURRENCYID = Seed.CNY, FAMOUNT = 5000 });
             ctx.Insert("WB_BankBalance", new { FACCNO = "6222012", FCURRENCYCODE = "CNY", FBALANCE = 800 });
             var view = ctx.OpenBill(Bill);
-            view.ClickEntryBarItem(Pay, "tbQueryAcntBalance");
-            Assert.Equal("账户余额： ￥, 5000  ", view.LastMessage());
+            Func<string> balance = () => { view.ClickEntryBarItem(Pay, "tbQueryAcntBalance"); return view.LastMessage(); };
+            Assert.Equal("账户余额： ￥, 5000  ", balance());
             view.UpdateValue("FSETTLETYPEID", 5);
-            view.ClickEntryBarItem(Pay, "tbQueryAcntBalance");
-            Assert.Equal("账户余额： ￥, 800  ", view.LastMessage());
-        }
-
-        [Fact]
-        public void PS9_BalanceNeedsABankAccountAndACurrency()
-        {
-            var view = NewContext().OpenBill(Bill);
+            Assert.Equal("账户余额： ￥, 800  ", balance());
             view.UpdateValue("FCURRENCYID", null);
-            view.ClickEntryBarItem(Pay, "tbQueryAcntBalance");
-            Assert.Equal("请选择币别", view.LastMessage());
+            Assert.Equal("请选择币别", balance());
             view.UpdateValue("FENTRYBANKACTID", null);
-            view.ClickEntryBarItem(Pay, "tbQueryAcntBalance");
-            Assert.Equal("请定位到具体的银行账号分录行，才能查询银行账号余额", view.LastMessage());
+            Assert.Equal("请定位到具体的银行账号分录行，才能查询银行账号余额", balance());
         }
 
         [Fact]
@@ -332,12 +293,12 @@ namespace Kingdee.K3.FIN.SC.Tests
         public void PS13_ListShowsTheGivenEntriesAndLinksOneSelectedRow()
         {
             var ctx = WithSavedBill();
-            ctx.Insert(Bill, new { FID = 1002, FBillNo = "FKJS002", FFundsOrgID = 1 });
+            ctx.Insert(Bill, new { FID = 1002, FFundsOrgID = 1 });
             ctx.Insert(Pay, new { FEntryID = 2002, FID = 1002, FSeq = 1 });
             Permit(ctx, "CN_BILLPAYABLE");
             Permit(ctx, "CN_BLENDDATA");
             var list = ctx.OpenList(Bill, ("BillPrimaryKeys", "2001, x"));
-            Assert.Equal(new long[] { 1001 }, list.ListRows().Select(r => System.Convert.ToInt64(r["FID"])).ToArray());
+            Assert.Equal(new long[] { 1001 }, Ids(list.ListRows(), "FID"));
             list.ClickBarItem("tbQueryBill");
             Assert.Equal("请选择一条分录再进行联查！", list.LastMessage());
             list.SelectRows(1001);
