@@ -262,12 +262,14 @@ namespace Kingdee.BOS.ServiceHelper
         private static void Fill(Context ctx, DynamicObject obj, Entity entity, DynamicObject row)
         {
             obj["Id"] = row[entity.PkFieldName];
-            foreach (var col in row.PropertyNames.ToList())
+            // item-class fields last: their look-up form is the value of their type field
+            foreach (var col in row.PropertyNames.OrderBy(c => entity.Fields.Any(f => f is ItemClassField && string.Equals(f.Key, c, StringComparison.OrdinalIgnoreCase))).ToList())
             {
                 var field = entity.Fields.FirstOrDefault(f => string.Equals(f.Key, col, StringComparison.OrdinalIgnoreCase));
                 if (field == null)
                 {
-                    if (!string.Equals(col, entity.PkFieldName, StringComparison.OrdinalIgnoreCase)) obj[col] = row[col];
+                    // an entry's FID (its bill's id) would land on the entry's own "Id" (F-prefix rule)
+                    if (!string.Equals(col, entity.PkFieldName, StringComparison.OrdinalIgnoreCase) && !string.Equals(col, "FID", StringComparison.OrdinalIgnoreCase)) obj[col] = row[col];
                     continue;
                 }
                 SetFieldValue(ctx, obj, field, row[col]);
@@ -282,7 +284,7 @@ namespace Kingdee.BOS.ServiceHelper
                 DynamicObject refObj = value as DynamicObject;
                 if (refObj == null && !Kingdee.BOS.Util.ObjectUtils.IsEmptyPrimaryKey(value))
                 {
-                    refObj = LoadReference(ctx, bd.LookUpObject?.FormId, value);
+                    refObj = LoadReference(ctx, bd.LookUpFormId(obj), value);
                 }
                 obj[field.PropertyName] = refObj;
                 obj[field.PropertyName + "_Id"] = refObj == null ? (bd.LookUpObject?.FormId == "BOS_BillType" ? (object)"" : 0L) : refObj["Id"];
@@ -308,6 +310,7 @@ namespace Kingdee.BOS.ServiceHelper
                 foreach (var f in meta.BusinessInfo.Entrys[0].Fields.Where(f => !(f is BaseDataField) && rows[0].Contains(f.Key)))
                 {
                     obj[f.PropertyName] = f.Convert(rows[0][f.Key]);
+                    obj.DynamicObjectType.Properties.Add(new DynamicProperty { Name = f.PropertyName });
                 }
                 foreach (var f in meta.BusinessInfo.Entrys[0].Fields.OfType<BaseDataField>().Where(f => rows[0].Contains(f.Key))) obj[f.PropertyName + "_Id"] = rows[0][f.Key];
             }

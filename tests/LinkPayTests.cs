@@ -41,7 +41,7 @@ namespace Kingdee.K3.FIN.SC.Tests
         private static void Suppliers(Context ctx)
         {
             ctx.Insert("BD_Supplier", new { FSupplierId = 41, FNumber = "S41", FName = "甲供应商", FSETTLETYPEID = 12 }, new { FSupplierId = 42, FNumber = "S42", FName = "乙供应商" });
-            ctx.Insert("FBankInfo",
+            ctx.Insert("T_BD_SUPPLIERBANK",
                 new { FEntryID = 1, FSupplierId = 41, FSeq = 1, FBankCode = "A-OLD", FBankHolder = "甲", FOpenBankName = "农行", FISDEFAULT = 0 },
                 new { FEntryID = 2, FSupplierId = 41, FSeq = 2, FBankCode = "A-001", FBankHolder = "甲公司", FOpenBankName = "中行", FSWIFTCODE = "BKCHCNBJ", FCnAps = "104100", FISDEFAULT = 1 },
                 new { FEntryID = 3, FSupplierId = 42, FSeq = 1, FBankCode = "B-001", FBankHolder = "乙公司", FOpenBankName = "招行", FISDEFAULT = 0 });
