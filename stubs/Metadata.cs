@@ -90,6 +90,7 @@ namespace Kingdee.BOS.Core.Metadata
                 if (field is BaseDataField bd)
                 {
                     bd.LookUpObject = new LookUpObject { FormId = (string)f["LookUp"] };
+                    bd.ControlFieldKey = (string)f["ControlField"];
                     if (field is OrgField of)
                     {
                         of.IsMainOrg = (int?)f["IsMainOrg"] ?? 0;

@@ -71,7 +71,8 @@ namespace Kingdee.BOS.Orm.DataEntity
             }
             set
             {
-                if (!values.ContainsKey(name) && !values.ContainsKey("F" + name) && name.Length > 1 && (name[0] == 'F' || name[0] == 'f') && values.ContainsKey(name.Substring(1)))
+                // (an entry's parent key FID is not its own Id)
+                if (!values.ContainsKey(name) && !values.ContainsKey("F" + name) && name.Length > 1 && (name[0] == 'F' || name[0] == 'f') && values.ContainsKey(name.Substring(1)) && !string.Equals(name, "FID", StringComparison.OrdinalIgnoreCase))
                 {
                     name = name.Substring(1);
                 }

@@ -296,7 +296,8 @@ namespace Kingdee.BOS.ServiceHelper
                 DynamicObject refObj = value as DynamicObject;
                 if (refObj == null && !Kingdee.BOS.Util.ObjectUtils.IsEmptyPrimaryKey(value))
                 {
-                    refObj = LoadReference(ctx, bd.LookUpObject?.FormId, value);
+                    // a field whose form is named by another field (the unit type of a contact unit) looks up that form
+                    refObj = LoadReference(ctx, bd.ControlFieldKey != null && obj[bd.ControlFieldKey] is string t && t.Length > 0 ? t : bd.LookUpObject?.FormId, value);
                 }
                 obj[field.PropertyName] = refObj;
                 obj[field.PropertyName + "_Id"] = refObj == null ? (bd.LookUpObject?.FormId == "BOS_BillType" ? (object)"" : 0L) : refObj["Id"];
@@ -323,6 +324,10 @@ namespace Kingdee.BOS.ServiceHelper
                 {
                     obj[f.PropertyName] = f.Convert(rows[0][f.Key]);
                 }
+            }
+            foreach (var name in obj.PropertyNames.Concat(meta?.BusinessInfo.Entrys[0].Fields.Select(f => f.PropertyName) ?? Enumerable.Empty<string>()).ToList())
+            {
+                obj.DynamicObjectType.Properties.Add(new DynamicProperty { Name = name });
             }
             return obj;
         }
@@ -375,6 +380,7 @@ namespace Kingdee.BOS.ServiceHelper
             var meta = FormMetadata.Read(p.FormId);
             var info = meta?.BusinessInfo;
             if (info != null) EnsureForm(ctx, info);
+            else EnsureTable(ctx, p.FormId, new[] { "FID" });
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
@@ -428,17 +434,18 @@ namespace Kingdee.BOS.ServiceHelper
     {
         public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
         {
-            string sql = Store.BuildQuery(ctx, para);
-            try
+            for (int attempt = 0; ; attempt++)
             {
-                return Store.Read(ctx, sql, paramList?.ToArray());
-            }
-            catch (SqliteException ex) when (ex.Message.Contains("no such column"))
-            {
-                // a column the text names that no row holds yet: add it to the form's table and ask again
-                var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
-                Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                try
+                {
+                    return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                }
+                catch (SqliteException ex) when (attempt < 20 && ex.Message.Contains("no such column"))
+                {
+                    // a column the text names that no row holds yet: add it to the form's table and ask again
+                    var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
+                    Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
+                }
             }
         }
     }

@@ -442,16 +442,17 @@ namespace Kingdee.BOS.Core.DynamicForm
             }
         }
 
-        /// <summary>A look-up (F7): BeforeF7Select, then the look-up form's rows that pass the filter.</summary>
+        /// <summary>A look-up (F7): BeforeF7Select, then the look-up form's rows that pass the filter (none for the
+        /// button of a text field, whose plug-ins show their own form).</summary>
         public DynamicObjectCollection F7(string key, int row = 0)
         {
             return UserAction(() =>
             {
-                var field = (BaseDataField)BusinessInfo.GetField(key);
-                var e = new BeforeF7SelectEventArgs(field, row);
-                e.DynamicFormShowParameter.FormId = field.LookUpObject.FormId;
+                var field = BusinessInfo.GetField(key) as BaseDataField;
+                var e = new BeforeF7SelectEventArgs(field, row, key);
+                e.DynamicFormShowParameter.FormId = field?.LookUpObject.FormId;
                 foreach (var p in plugIns) p.BeforeF7Select(e);
-                if (e.Cancel) return null;
+                if (e.Cancel || field == null) return null;
                 return QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = field.LookUpObject.FormId, FilterClauseWihtKey = e.ListFilterParameter.Filter });
             });
         }
@@ -481,6 +482,15 @@ namespace Kingdee.BOS.Core.DynamicForm
                 if (rows.Count == 0) return false;
                 return UpdateValue(key, rows[0][Store.PkOf(formId)], row);
             });
+        }
+
+        /// <summary>A convert operation (push, draw, immediate receipt ...): OnShowConvertOpForm, then the target bills
+        /// offered, in the order the plug-ins leave them.</summary>
+        public List<Kingdee.BOS.Core.Metadata.ConvertElement.ConvertBillElement> ShowConvertOpForm(FormOperationEnum operation, List<Kingdee.BOS.Core.Metadata.ConvertElement.ConvertBillElement> bills)
+        {
+            var e = new ShowConvertOpFormEventArgs(operation, bills);
+            Raise(p => p.OnShowConvertOpForm(e));
+            return e.Bills;
         }
 
         /// <summary>Answers the last message that waits for an answer (Yes/No ...).</summary>

@@ -794,7 +794,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
             }
             else
             {
-                return srcFilter + "AND " + strBill.ToString();
+                return srcFilter + " AND " + strBill.ToString();
             }
         }
 
