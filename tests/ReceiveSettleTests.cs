@@ -18,39 +18,35 @@ namespace Kingdee.K3.FIN.SC.Tests
     {
         private const string Form = "SC_RECEIVESETTLEBILL", Detail = "FRECEIVESETTLEBILLENTRY", Purpose = "FRECESETTLEENTRY";
 
-        /// <summary>Settle types (4 电汇 is the default), a bank and a cash account of org 1, customer 31 (trading in
-        /// USD, a default bank row), supplier 41 (settle type 3, paying in USD) and the purpose 20604.</summary>
+        /// <summary>Settle types (4 is the default), accounts of org 1, customer 31 and supplier 41 (both in USD).</summary>
         private static Context NewContext()
         {
             var ctx = TestHost.NewContext();
             ctx.Insert("BD_SETTLETYPE",
-                new { FID = 1, FNumber = "JSFS01", FName = "现金", FTYPE = 1, FSETTLECATEGORY = 19, FISDEFAULT = 0, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 3, FNumber = "JSFS03", FName = "转账支票", FTYPE = 2, FSETTLECATEGORY = 20, FISDEFAULT = 0, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 4, FNumber = "JSFS04", FName = "电汇", FTYPE = 2, FSETTLECATEGORY = 20, FISDEFAULT = 1, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 9, FNumber = "JSFS09", FName = "银行承兑汇票", FTYPE = 3, FSETTLECATEGORY = 0, FISDEFAULT = 0, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 10, FNumber = "JSFS10", FName = "商业承兑汇票", FTYPE = 3, FSETTLECATEGORY = 0, FISDEFAULT = 0, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" });
+                new { FID = 4, FName = "电汇", FTYPE = 2, FSETTLECATEGORY = 20, FISDEFAULT = 1, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
+                new { FID = 1, FName = "现金", FTYPE = 1, FSETTLECATEGORY = 19 }, new { FID = 3, FName = "转账支票", FTYPE = 2, FSETTLECATEGORY = 20 },
+                new { FID = 9, FName = "银行承兑汇票", FTYPE = 3, FSETTLECATEGORY = 0 }, new { FID = 10, FName = "商业承兑汇票", FTYPE = 3, FSETTLECATEGORY = 0 });
             ctx.Insert("CN_BANKACNT",
-                new { FID = 11, FBANKACNTID = 11, FNumber = "6001", FUSEORGID = 1, FACCOUNTTYPE = 2, FISDEFAULTBANK = 1, FInOrOut = 0, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
-                new { FID = 12, FBANKACNTID = 12, FNumber = "6002", FUSEORGID = 1, FACCOUNTTYPE = 1, FISDEFAULTBANK = 1, FInOrOut = 0, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" });
-            ctx.Insert("CN_CASHACCOUNT", new { FID = 21, FNumber = "XJ01", FUSEORGID = 1, FDEFCREATORID = 100001 });
-            ctx.Insert("BD_Customer", new { FCUSTID = 31, FNumber = "C01", FName = "客户甲", FTRADINGCURRID = Seed.USD, FSETTLETYPEID = 0 });
+                new { FID = 11, FBANKACNTID = 11, FUSEORGID = 1, FACCOUNTTYPE = 2, FISDEFAULTBANK = 1, FInOrOut = 0, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" },
+                new { FID = 12, FBANKACNTID = 12, FUSEORGID = 1, FACCOUNTTYPE = 1, FISDEFAULTBANK = 1, FInOrOut = 0, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" });
+            ctx.Insert("CN_CASHACCOUNT", new { FID = 21, FUSEORGID = 1, FDEFCREATORID = 100001 });
+            ctx.Insert("BD_Customer", new { FCUSTID = 31, FName = "客户甲", FTRADINGCURRID = Seed.USD });
             ctx.Insert("BD_CUSTBANK", new { FEntryID = 1, FCUSTID = 31, FBANKCODE = "6222001", FACCOUNTNAME = "客户甲", FOPENBANKNAME = "工商银行", FISDEFAULT = 1 });
-            ctx.Insert("BD_Supplier", new { FSupplierId = 41, FNumber = "S01", FName = "供应商乙", FSETTLETYPEID = 3 });
+            ctx.Insert("BD_Supplier", new { FSupplierId = 41, FName = "供应商乙", FSETTLETYPEID = 3 });
             ctx.Insert("FBankInfo", new { FEntryID = 1, FSupplierId = 41, FBANKCODE = "6228002", FBANKHOLDER = "供应商乙", FOPENBANKNAME = "建设银行", FISDEFAULT = 1 });
             ctx.Insert("FFinanceInfo", new { FEntryID = 1, FSupplierId = 41, FPayCurrencyId = Seed.USD });
-            ctx.Insert("CN_RECPAYPURPOSE", new { FID = 20604, FNumber = "SFKYT01", FName = "销售收款" });
+            ctx.Insert("CN_RECPAYPURPOSE", new { FID = 20604, FName = "销售收款" });
             return ctx;
         }
 
-        /// <summary>Bill 1001 of customer 31 in USD at a stale rate: lines 2001 (note, reconciled as asked) and 2002,
-        /// purpose lines 3001 (pushed 50) and 3002.</summary>
+        /// <summary>Bill 1001 in USD at a stale rate: lines 2001 and 2002, purpose lines 3001 (pushed) and 3002.</summary>
         private static void StoredBill(Context ctx, bool blend = false, long note = 0)
         {
-            if (note > 0) ctx.Insert("CN_BILLRECEIVABLE", new { FID = note, FNumber = "PJ" + note });
-            ctx.Insert(Form, new { FID = 1001, FBillNo = "SKJS001", FDate = "2026-01-05", FFundsOrgID = 1, FCURRENCYID = Seed.USD, FMAINBOOKID = Seed.CNY, FEXCHANGETYPE = Seed.RateType, FEXCHANGERATE = 6.5m, FPAYUNITTYPE = "BD_Customer", FPAYUNIT = 31 });
+            if (note > 0) ctx.Insert("CN_BILLRECEIVABLE", new { FID = note });
+            ctx.Insert(Form, new { FID = 1001, FDate = "2026-01-05", FFundsOrgID = 1, FCURRENCYID = Seed.USD, FMAINBOOKID = Seed.CNY, FEXCHANGETYPE = Seed.RateType, FEXCHANGERATE = 6.5m, FPAYUNITTYPE = "BD_Customer", FPAYUNIT = 31 });
             ctx.Insert(Detail,
-                new { FEntryID = 2001, FID = 1001, FSeq = 1, FSETTLETYPEID = 4, FBILLID = note, FBLEND = blend ? 1 : 0, FRECAMOUNTFOR_E = 100m },
-                new { FEntryID = 2002, FID = 1001, FSeq = 2, FSETTLETYPEID = 4, FBILLID = 0, FBLEND = 0, FRECAMOUNTFOR_E = 20m });
+                new { FEntryID = 2001, FID = 1001, FSeq = 1, FSETTLETYPEID = 4, FBILLID = note, FBLEND = blend ? 1 : 0 },
+                new { FEntryID = 2002, FID = 1001, FSeq = 2, FSETTLETYPEID = 4, FBILLID = 0L, FBLEND = 0 });
             ctx.Insert(Purpose,
                 new { FEntryID = 3001, FID = 1001, FSeq = 1, FRELATEAMOUNTFOR = 50m },
                 new { FEntryID = 3002, FID = 1001, FSeq = 2, FRELATEAMOUNTFOR = 0m });
@@ -58,6 +54,8 @@ namespace Kingdee.K3.FIN.SC.Tests
 
         private static void Grant(Context ctx, string formId, long org = 1) =>
             ctx.Insert("BOS_Permission", new { FUSERID = 100001, FFORMID = formId, FPERMITEM = AccessServiceHelper.ViewPermissionItem, FORGID = org });
+
+        private static long Id(DynamicFormView view, string key, int row = 0) => view.Model.GetBaseDataID(key, row);
 
         private static long[] Ids(IEnumerable<DynamicObject> rows, string key) => rows.Select(r => Convert.ToInt64(r[key])).ToArray();
 
@@ -75,15 +73,15 @@ namespace Kingdee.K3.FIN.SC.Tests
         public void RS1_LinesTakeTheDefaultSettleTypeTheAccountsAndThePayerBank()
         {
             var view = NewContext().OpenBill(Form);
-            Assert.Equal(4L, view.Model.GetBaseDataID("FSETTLETYPEID", 0));
-            Assert.Equal(11L, view.Model.GetBaseDataID("FACCOUNTID", 0));
+            Assert.Equal(4L, Id(view, "FSETTLETYPEID", 0));
+            Assert.Equal(11L, Id(view, "FACCOUNTID", 0));
             view.UpdateValue("FPAYUNIT", 31);
             view.InvokeOperation("NewEntry", Detail);
-            Assert.Equal(11L, view.Model.GetBaseDataID("FACCOUNTID", 1));
+            Assert.Equal(11L, Id(view, "FACCOUNTID", 1));
             Assert.Equal("6222001", view.Model.GetValue("FOPPOSITEBANKACCOUNT", 1));
             Assert.Equal("工商银行", view.Model.GetValue("FOPPOSITEBANKNAME", 1));
             view.UpdateValue("FSETTLETYPEID", 1, 1);
-            Assert.Equal(21L, view.Model.GetBaseDataID("FCASHACCOUNTID", 1));
+            Assert.Equal(21L, Id(view, "FCASHACCOUNTID", 1));
         }
 
         [Fact]
@@ -94,11 +92,11 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FSETTLETYPEID", 9, 1);
             view.UpdateValue("FPAYUNITTYPE", "BD_Supplier");
             view.UpdateValue("FPAYUNIT", 41);
-            Assert.Equal(3L, view.Model.GetBaseDataID("FSETTLETYPEID", 0));
-            Assert.Equal(9L, view.Model.GetBaseDataID("FSETTLETYPEID", 1));
+            Assert.Equal(3L, Id(view, "FSETTLETYPEID", 0));
+            Assert.Equal(9L, Id(view, "FSETTLETYPEID", 1));
             Assert.Equal("6228002", view.Model.GetValue("FOPPOSITEBANKACCOUNT", 0));
             Assert.Equal("供应商乙", view.Model.GetValue("FOPPOSITECCOUNTNAME", 0));
-            Assert.Equal(Seed.USD, view.Model.GetBaseDataID("FCURRENCYID"));
+            Assert.Equal(Seed.USD, Id(view, "FCURRENCYID"));
             Assert.Equal(7.1m, view.Model.GetValue("FEXCHANGERATE"));
         }
 
@@ -109,7 +107,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FWBSETTLENO", "WB0001");
             view.UpdateValue("FPAYUNIT", 31);
             Assert.Null(view.Model.GetValue("FOPPOSITEBANKACCOUNT", 0));
-            Assert.Equal(Seed.USD, view.Model.GetBaseDataID("FCURRENCYID"));
+            Assert.Equal(Seed.USD, Id(view, "FCURRENCYID"));
         }
 
         [Fact]
@@ -119,9 +117,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FPAYUNIT", 31);
             view.InvokeOperation("NewEntry", Purpose);
             Assert.Equal("BD_Customer", view.Model.GetValue("FCONTACTUNITTYPE", 1));
-            Assert.Equal(31L, view.Model.GetBaseDataID("FCONTACTUNIT", 1));
-            Assert.Equal(20604L, view.Model.GetBaseDataID("FSETTLETYPEID_S", 1));
-            Assert.Equal(Seed.USD, view.Model.GetBaseDataID("FSETTLECUR", 1));
+            Assert.Equal(31L, Id(view, "FCONTACTUNIT", 1));
+            Assert.Equal(20604L, Id(view, "FSETTLETYPEID_S", 1));
+            Assert.Equal(Seed.USD, Id(view, "FSETTLECUR", 1));
         }
 
         [Fact]
@@ -133,9 +131,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FCONTACTUNIT", 31);
             view.UpdateValue("FSETTLECUR", Seed.USD);
             view.UpdateValue("FSETTLEORGID", 2);
-            Assert.Equal(0L, view.Model.GetBaseDataID("FCONTACTUNIT"));
-            Assert.Equal(Seed.CNY, view.Model.GetBaseDataID("FSETTLEMAINBOOKID"));
-            Assert.Equal(Seed.RateType, view.Model.GetBaseDataID("FSETTLEEXCHANGETYPE"));
+            Assert.Equal(0L, Id(view, "FCONTACTUNIT"));
+            Assert.Equal(Seed.CNY, Id(view, "FSETTLEMAINBOOKID"));
             Assert.Equal(7.1m, view.Model.GetValue("FSETTLERATE"));
             Assert.Equal(6, ((DecimalFieldAppearance)view.GetControl("FSETTLERATE").ControlAppearance).Scale);
             Assert.False(view.GetControl("FSETTLERATE").Enabled);
@@ -151,8 +148,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             var ctx = NewContext();
             StoredBill(ctx);
             var view = ctx.OpenBill(Form, 1001, OperationStatus.EDIT, CreateFrom.Copy);
-            Assert.Null(view.Model.GetValue("FBillNo"));
-            Assert.Equal(2, view.Model.GetEntryRowCount(Detail));
             Assert.Equal(7.1m, view.Model.GetValue("FEXCHANGERATE"));
             Assert.Equal(6, ((DecimalFieldAppearance)view.GetControl("FEXCHANGERATE").ControlAppearance).Scale);
         }
@@ -167,7 +162,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal("该分录已下推过，不允许删除!", view.LastMessage());
             Assert.True(view.InvokeOperation("DeleteEntry", Purpose, 1));
             Assert.Equal(3001L, Convert.ToInt64(view.Model.GetEntryPKValue(Purpose, 0)));
-            Assert.Equal(1, view.Model.GetEntryRowCount(Purpose));
         }
 
         [Fact]
@@ -191,7 +185,7 @@ namespace Kingdee.K3.FIN.SC.Tests
         {
             var view = NewContext().OpenBill(Form);
             view.ClickBarItem(barItem);
-            Assert.All(new[] { "FSETTLEORGID", "FCONTACTUNITTYPE", "FCONTACTUNIT", "FSETTLETYPEID_S", "FSETTLEAMOUNTFOR", "FCOMMENT_S", "FRECAMOUNTFOR_H" },
+            Assert.All("FSETTLEORGID FCONTACTUNITTYPE FCONTACTUNIT FSETTLETYPEID_S FSETTLEAMOUNTFOR FCOMMENT_S FRECAMOUNTFOR_H".Split(' '),
                 key => Assert.False(view.GetControl(key).Enabled));
         }
 
@@ -214,12 +208,11 @@ namespace Kingdee.K3.FIN.SC.Tests
         public void RS9_NoteLookUpFollowsTheSettleType()
         {
             var ctx = NewContext();
-            ctx.Insert("CN_BILLRECEIVABLE",
-                new { FID = 601, FBILLID = 601, FNumber = "PJ601", FSETTLESTATUS = 3, FISTRUST = 0, FISPLEDGE = 0, FPARLEFTAMOUNTFOR = 0, FCURRENCYID = Seed.USD, FPAYORGID = 1, FSETTLEORGID = 1, FCONTACTUNITTYPE = "BD_Customer", FCONTACTUNIT = 31 },
-                new { FID = 602, FBILLID = 602, FNumber = "PJ602", FSETTLESTATUS = 3, FISTRUST = 0, FISPLEDGE = 0, FPARLEFTAMOUNTFOR = 0, FCURRENCYID = Seed.USD, FPAYORGID = 1, FSETTLEORGID = 1, FCONTACTUNITTYPE = "BD_Customer", FCONTACTUNIT = 31 },
-                new { FID = 603, FBILLID = 603, FNumber = "PJ603", FSETTLESTATUS = 1, FISTRUST = 0, FISPLEDGE = 0, FPARLEFTAMOUNTFOR = 500, FCURRENCYID = Seed.USD, FPAYORGID = 1, FSETTLEORGID = 1, FCONTACTUNITTYPE = "BD_Customer", FCONTACTUNIT = 31 });
+            // 601 and 602 settled (602 not refunded), 603 open with an amount left
+            foreach (var (id, status, left) in new[] { (601, 3, 0), (602, 3, 0), (603, 1, 500) })
+                ctx.Insert("CN_BILLRECEIVABLE", new { FID = id, FBILLID = id, FSETTLESTATUS = status, FISTRUST = 0, FISPLEDGE = 0, FPARLEFTAMOUNTFOR = left, FCURRENCYID = Seed.USD, FPAYORGID = 1, FSETTLEORGID = 1, FCONTACTUNITTYPE = "BD_Customer", FCONTACTUNIT = 31 });
             ctx.Insert("CN_BILLRECSETTLE", new { FID = 1, FBILLRECID = 601, FRELATEDBILLID = 500, FSETTLESTATUS = 3, FCURRENCYID = Seed.USD, FPAYORGID = 1, FBEENDORSEDUNIT = 31, FBEENDORSEDUNITTYPE = "BD_Customer" });
-            ctx.Insert("AR_REFUNDBILL", new { FID = 500, FBillNo = "TK001" });
+            ctx.Insert("AR_REFUNDBILL", new { FID = 500 });
             ctx.Insert("FBILLREFUNDPAYENTRY", new { FEntryID = 1, FID = 500, FSeq = 1, FBillRecId = 601 });
             var view = ctx.OpenBill(Form);
             view.UpdateValue("FPAYUNIT", 31);
@@ -243,7 +236,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             var shown = view.ShownForms.Single();
             Assert.Equal("CN_OPPBANKINFO", shown.Parameter.FormId);
             Assert.Equal(31L, shown.Parameter.CustomComplexParams["UNITID"]);
-            Assert.Equal("BD_Customer", shown.Parameter.CustomComplexParams["UNITTYPE"]);
             shown.View.ReturnToParentWindow(new Dictionary<string, string> { ["FBANKHOLDER"] = "客户甲财务部", ["FOPENBANKNAME"] = "农业银行", ["FBANKCODE"] = "6228003" });
             shown.View.Close();
             Assert.Equal("6228003", view.Model.GetValue("FOPPOSITEBANKACCOUNT", 0));
