@@ -71,7 +71,7 @@ namespace Kingdee.BOS.Orm.DataEntity
             }
             set
             {
-                // (an entry's parent key FID is not its own Id)
+                // (an entry's parent key FID is a column of its own, not the entry's Id)
                 if (!values.ContainsKey(name) && !values.ContainsKey("F" + name) && name.Length > 1 && (name[0] == 'F' || name[0] == 'f') && values.ContainsKey(name.Substring(1)) && !string.Equals(name, "FID", StringComparison.OrdinalIgnoreCase))
                 {
                     name = name.Substring(1);

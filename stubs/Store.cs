@@ -325,6 +325,7 @@ namespace Kingdee.BOS.ServiceHelper
                     obj[f.PropertyName] = f.Convert(rows[0][f.Key]);
                 }
             }
+            // the record's type lists its properties (its columns and the form's property names)
             foreach (var name in obj.PropertyNames.Concat(meta?.BusinessInfo.Entrys[0].Fields.Select(f => f.PropertyName) ?? Enumerable.Empty<string>()).ToList())
             {
                 obj.DynamicObjectType.Properties.Add(new DynamicProperty { Name = name });
