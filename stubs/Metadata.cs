@@ -293,8 +293,11 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     /// <summary>A base-data field whose look-up form is the value of a type field (ControlFieldKey) of its row.</summary>
     public class ItemClassField : BaseDataField
     {
-        public override string LookUpFormId(DynamicObject dataObject) =>
-            dataObject?[Entity?.Fields.FirstOrDefault(f => string.Equals(f.Key, ControlFieldKey, StringComparison.OrdinalIgnoreCase))?.PropertyName ?? ControlFieldKey] as string;
+        public override string LookUpFormId(DynamicObject dataObject)
+        {
+            var formId = dataObject?[Entity?.Fields.FirstOrDefault(f => string.Equals(f.Key, ControlFieldKey, StringComparison.OrdinalIgnoreCase))?.PropertyName ?? ControlFieldKey] as string;
+            return string.IsNullOrEmpty(formId) ? base.LookUpFormId(dataObject) : formId;
+        }
     }
 
     public class OrgField : BaseDataField

@@ -310,9 +310,13 @@ namespace Kingdee.BOS.ServiceHelper
                 foreach (var f in meta.BusinessInfo.Entrys[0].Fields.Where(f => !(f is BaseDataField) && rows[0].Contains(f.Key)))
                 {
                     obj[f.PropertyName] = f.Convert(rows[0][f.Key]);
-                    obj.DynamicObjectType.Properties.Add(new DynamicProperty { Name = f.PropertyName });
                 }
                 foreach (var f in meta.BusinessInfo.Entrys[0].Fields.OfType<BaseDataField>().Where(f => rows[0].Contains(f.Key))) obj[f.PropertyName + "_Id"] = rows[0][f.Key];
+            }
+            // the record's type lists its properties (its columns and the form's property names)
+            foreach (var name in obj.PropertyNames.Concat(meta?.BusinessInfo.Entrys[0].Fields.Select(f => f.PropertyName) ?? Enumerable.Empty<string>()).ToList())
+            {
+                obj.DynamicObjectType.Properties.Add(new DynamicProperty { Name = name });
             }
             return obj;
         }
@@ -365,6 +369,7 @@ namespace Kingdee.BOS.ServiceHelper
             var meta = FormMetadata.Read(p.FormId);
             var info = meta?.BusinessInfo;
             if (info != null) EnsureForm(ctx, info);
+            else EnsureTable(ctx, p.FormId, new[] { "FID" });
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;

@@ -447,7 +447,8 @@ namespace Kingdee.BOS.Core.DynamicForm
             }
         }
 
-        /// <summary>A look-up (F7): BeforeF7Select, then the look-up form's rows that pass the filter.</summary>
+        /// <summary>A look-up (F7): BeforeF7Select, then the look-up form's rows that pass the filter (none for the
+        /// button of a text field, whose plug-ins show their own form).</summary>
         public DynamicObjectCollection F7(string key, int row = 0)
         {
             return UserAction(() =>
@@ -489,6 +490,15 @@ namespace Kingdee.BOS.Core.DynamicForm
                 if (rows.Count == 0) return false;
                 return UpdateValue(key, rows[0][Store.PkOf(formId)], row);
             });
+        }
+
+        /// <summary>A convert operation (push, draw, immediate receipt ...): OnShowConvertOpForm, then the target bills
+        /// offered, in the order the plug-ins leave them.</summary>
+        public List<Kingdee.BOS.Core.Metadata.ConvertElement.ConvertBillElement> ShowConvertOpForm(FormOperationEnum operation, List<Kingdee.BOS.Core.Metadata.ConvertElement.ConvertBillElement> bills)
+        {
+            var e = new ShowConvertOpFormEventArgs(operation, bills);
+            Raise(p => p.OnShowConvertOpForm(e));
+            return e.Bills;
         }
 
         /// <summary>Answers the last message that waits for an answer (Yes/No ...).</summary>
