@@ -58,6 +58,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     public class BeforeF7SelectEventArgs : CancelEventArgs
     {
         public BeforeF7SelectEventArgs(BaseDataField field, int row) { BaseDataField = field; FieldKey = field.Key; Row = row; }
+        public BeforeF7SelectEventArgs(string fieldKey, int row) { FieldKey = fieldKey; Row = row; }
         public BaseDataField BaseDataField { get; private set; }
         public string FieldKey { get; private set; }
         public bool EnableUICache { get; set; } = true;

@@ -101,9 +101,10 @@ namespace Kingdee.K3.FIN.ServiceHelper
         }
 
         /// <summary>The rate from one currency to another of a rate type on a date (BD_Rate: FCYFORID, FCYTOID,
-        /// FRATETYPEID, FBEGDATE, FENDDATE, FEXCHANGERATE); 0 when none holds.</summary>
+        /// FRATETYPEID, FBEGDATE, FENDDATE, FEXCHANGERATE); 1 within a currency, 0 when none holds.</summary>
         public static decimal GetExchangeBusRate(Context ctx, long fromCurrency, long toCurrency, long rateType, DateTime date)
         {
+            if (fromCurrency == toCurrency) return 1m;
             string day = date.ToString("yyyy-MM-dd HH:mm:ss");
             var rows = QueryServiceHelper.GetDynamicObjectCollection(ctx, new QueryBuilderParemeter
             {

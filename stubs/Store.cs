@@ -351,6 +351,8 @@ namespace Kingdee.BOS.ServiceHelper
                 if (string.Equals(name, "Seq", StringComparison.OrdinalIgnoreCase)) { row["FSeq"] = value; continue; }
                 row[name] = value;
             }
+            // a base-data value given by its id only (X_Id), as the ORM stores it
+            foreach (var f in entity.Fields.OfType<BaseDataField>().Where(f => (!row.ContainsKey(f.Key) || row[f.Key] == null) && !Kingdee.BOS.Util.ObjectUtils.IsEmptyPrimaryKey(obj[f.PropertyName + "_Id"]))) row[f.Key] = obj[f.PropertyName + "_Id"];
             Execute(ctx, "DELETE FROM \"" + entity.TableName + "\" WHERE \"" + pk + "\" = $id", new SqlParam("$id", KDDbType.Int64, obj["Id"]));
             Insert(ctx, entity.TableName, row);
             foreach (var kv in collections)
@@ -377,6 +379,7 @@ namespace Kingdee.BOS.ServiceHelper
             if (info != null) EnsureForm(ctx, info);
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
+            if (Columns(ctx, headTable).Count == 0) EnsureTable(ctx, headTable, new[] { pk });
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
             string text = string.Join(" ", items.Select(i => i.Key)) + " " + p.FilterClauseWihtKey + " " + p.OrderByClauseWihtKey;
 
@@ -431,15 +434,31 @@ namespace Kingdee.BOS.ServiceHelper
             string sql = Store.BuildQuery(ctx, para);
             try
             {
-                return Store.Read(ctx, sql, paramList?.ToArray());
+                return Typed(para, Store.Read(ctx, sql, paramList?.ToArray()));
             }
             catch (SqliteException ex) when (ex.Message.Contains("no such column"))
             {
                 // a column the text names that no row holds yet: add it to the form's table and ask again
                 var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
                 Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                if (Store.BuildQuery(ctx, para) == sql) throw;
+                return GetDynamicObjectCollection(ctx, para, paramList);
             }
+        }
+
+        /// <summary>Date and decimal fields come back typed, as the platform's query returns them.</summary>
+        private static DynamicObjectCollection Typed(QueryBuilderParemeter para, DynamicObjectCollection rows)
+        {
+            var info = FormMetadata.Read(para.FormId)?.BusinessInfo;
+            foreach (var row in info == null ? new DynamicObjectCollection() : rows)
+            {
+                foreach (var name in row.PropertyNames.ToList())
+                {
+                    var field = info.GetField(name);
+                    if ((field is DateTimeField || field is DecimalField) && row[name] != null) row[name] = field.Convert(row[name]);
+                }
+            }
+            return rows;
         }
     }
 

@@ -447,11 +447,11 @@ namespace Kingdee.BOS.Core.DynamicForm
         {
             return UserAction(() =>
             {
-                var field = (BaseDataField)BusinessInfo.GetField(key);
-                var e = new BeforeF7SelectEventArgs(field, row);
-                e.DynamicFormShowParameter.FormId = field.LookUpObject.FormId;
+                var field = BusinessInfo.GetField(key) as BaseDataField;
+                var e = field == null ? new BeforeF7SelectEventArgs(key, row) : new BeforeF7SelectEventArgs(field, row);
+                e.DynamicFormShowParameter.FormId = field?.LookUpObject.FormId;
                 foreach (var p in plugIns) p.BeforeF7Select(e);
-                if (e.Cancel) return null;
+                if (e.Cancel || field == null) return null;
                 return QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = field.LookUpObject.FormId, FilterClauseWihtKey = e.ListFilterParameter.Filter });
             });
         }
@@ -508,7 +508,14 @@ namespace Kingdee.BOS.Core.DynamicForm
             return c;
         }
 
-        public T GetControl<T>(string key) where T : Control => GetControl(key) as T;
+        /// <summary>A control that is no field is made of the type the plug-in asks for (a button, a progress bar).</summary>
+        public T GetControl<T>(string key) where T : Control
+        {
+            if (!controls.ContainsKey(key) && BusinessInfo.GetField(key) == null && typeof(T) != typeof(Control)) controls[key] = (Control)Activator.CreateInstance(typeof(T));
+            var c = GetControl(key);
+            c.Key = key;
+            return c as T;
+        }
 
         public FieldEditor GetFieldEditor(string key, int row) => GetControl(key) as FieldEditor ?? new FieldEditor { Key = key };
 
@@ -629,11 +636,30 @@ namespace Kingdee.BOS.Core.DynamicForm
             return QueryServiceHelper.GetDynamicObjectCollection(Context, para);
         }
 
-        /// <summary>Selects list rows by the bill's id (and entry id where the list shows entries).</summary>
+        /// <summary>Selects list rows by the bill's id (and entry id where the list shows entries), with the row's number and name.</summary>
         public void SelectRows(params object[] primaryKeys)
         {
             SelectedRowsInfo.Clear();
-            foreach (var pk in primaryKeys) SelectedRowsInfo.Add(new ListSelectedRow(Convert.ToString(pk), null, 0, OpenParameter.FormId));
+            foreach (var pk in primaryKeys)
+            {
+                var record = Store.LoadReference(Context, OpenParameter.FormId, pk);
+                SelectedRowsInfo.Add(new ListSelectedRow(Convert.ToString(pk), null, 0, OpenParameter.FormId) { Number = Convert.ToString(record?["FNumber"]), Name = Convert.ToString(record?["FName"]) });
+            }
+        }
+
+        /// <summary>A look-up list's OK: the selected rows go back to the parent and the list closes.</summary>
+        public void ReturnSelectedRows()
+        {
+            ReturnToParentWindow(SelectedRowsInfo);
+            Close();
+        }
+
+        /// <summary>The platform polling a running task's progress: OnQueryProgressValue.</summary>
+        public QueryProgressValueEventArgs QueryProgress()
+        {
+            var e = new QueryProgressValueEventArgs();
+            Raise(p => p.OnQueryProgressValue(e));
+            return e;
         }
     }
 

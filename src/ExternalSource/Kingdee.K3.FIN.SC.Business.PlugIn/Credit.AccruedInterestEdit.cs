@@ -129,7 +129,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
             this.parameter.EndDate = maxDate;
             BeginAcctHandel beginAccountHandle = new BeginAcctHandel(this.CalInterest);
             AsyncCallback callBack = new AsyncCallback(this.AcctCallBack);
-            beginAccountHandle.BeginInvoke(callBack, beginAccountHandle);
+            System.Threading.Tasks.Task.Factory.StartNew(state => beginAccountHandle(), beginAccountHandle).ContinueWith(t => callBack(t.IsFaulted ? t : null));
             SetProgressBar();
         }
 
