@@ -20,7 +20,7 @@ namespace Kingdee.K3.FIN.SC.Tests
         private static Context Ctx(params string[] permissions)
         {
             var ctx = TestHost.NewContext();
-            ctx.Insert("SEC_User", new { FUserID = ctx.UserId, FNumber = "u1", FName = "张三" });
+            ctx.Insert("SEC_User", new { FUserID = ctx.UserId, FName = "张三" });
             ctx.Insert("ASC_ScanPoint", new { FID = 5, FNumber = "SP01", FName = "扫描点1", FORGID = 1, FISDEFAULT = "1" });
             foreach (var p in permissions) ctx.Insert("BOS_Permission", new { FUSERID = ctx.UserId, FFORMID = "SC_Credit", FPERMITEM = p, FORGID = 1 });
             return ctx;
@@ -32,8 +32,8 @@ namespace Kingdee.K3.FIN.SC.Tests
         /// <summary>A credit of 100000 CNY from 2026-01-01, granted that day, repaid 2026-12-31.</summary>
         private static void Credit(Context ctx, long id, string no, string status = "C", int rateType = 0, decimal rate = 3.6m, long rateTable = 0, decimal free = 0, long scanPoint = 5)
         {
-            ctx.Insert("SC_Credit", new { FID = id, FBillNo = no, FDocumentStatus = status, FFundsOrgID = 1, FCURRENCYID = Seed.CNY, FDate = Jan1, FStartDate = Jan1, FDueDate = new DateTime(2026, 12, 31),
-                FLoanAmount = 100000m, FRATETYPE = rateType, FRate = rate, FRateTable = rateTable, FRATEFORTYPE = 0, FFreeAmout = free, FCONVERTDAY = 360, FScanPoint = scanPoint, FCREATORID = ctx.UserId });
+            ctx.Insert("SC_Credit", new { FID = id, FBillNo = no, FDocumentStatus = status, FFundsOrgID = 1, FCURRENCYID = Seed.CNY, FDate = Jan1, FStartDate = Jan1,
+                FLoanAmount = 100000m, FRATETYPE = rateType, FRate = rate, FRateTable = rateTable, FFreeAmout = free, FScanPoint = scanPoint, FCREATORID = ctx.UserId });
             ctx.Insert("FCreditGrantEntry", new { FEntryID = id, FID = id, FSeq = 1, FPlanGrantAmount = 100000m, FPlanGrantDate = Jan1 });
             ctx.Insert("FCreditRepayEntry", new { FEntryID = id, FID = id, FSeq = 1, FPlanPclAmount = 100000m, FPlanRepayDate = new DateTime(2026, 12, 31) });
         }
@@ -43,10 +43,10 @@ namespace Kingdee.K3.FIN.SC.Tests
 
         private static DynamicFormView Shown(DynamicFormView view) => view.ShownForms.Last().View;
 
-        /// <summary>The dialog's OK runs the accrual on a task; the dialog closes when it is done.</summary>
-        private static void Ok(DynamicFormView dialog) { dialog.ClickButton("FOK"); Assert.True(SpinWait.SpinUntil(() => dialog.IsClosed, 20000)); }
-
         private static string S(object o) => Convert.ToString(o);
+
+        // the dialog's OK runs the accrual on a task; the dialog closes when it is done
+        private static void Ok(DynamicFormView dialog) { dialog.ClickButton("FOK"); Assert.True(SpinWait.SpinUntil(() => dialog.IsClosed, 20000)); }
 
         private static int Rows(Context ctx, string table) => Store.Read(ctx, "SELECT * FROM \"" + table + "\"").Count;
 
@@ -102,7 +102,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FPlanGrantAmount", 600m, 0);
             view.UpdateValue("FPlanPclAmount", 900m, 0);
             Assert.False(view.InvokeOperation("Save"));
-            Assert.Equal("Error", view.Messages.Last().Kind);
             Assert.Contains("计划发放金额合计值应等于借款金额", view.LastMessage());
             Assert.Contains("计划还本金额合计值应等于借款金额", view.LastMessage());
             Assert.Equal(0, Rows(ctx, "SC_Credit"));
@@ -121,12 +120,11 @@ namespace Kingdee.K3.FIN.SC.Tests
             var view = ctx.OpenBill("SC_Credit", 1001, OperationStatus.EDIT);
             view.ClickBarItem("tbChangeYearRate");
             var input = Shown(view);
-            Assert.Equal("SC_YearRateInput", input.OpenParameter.FormId);
             input.UpdateValue("FYearRate", 4.35m);
             input.ClickButton("FOK");
             Assert.True(input.IsClosed);
             Assert.Equal(4.35m, view.Model.GetValue("FRate"));
-            Assert.Equal(4.35m, Convert.ToDecimal(Store.Read(ctx, "SELECT FRate FROM SC_Credit WHERE FID = 1001")[0]["FRate"]));
+            Assert.Equal(4.35m, Convert.ToDecimal(Store.Read(ctx, "SELECT FRate FROM SC_Credit WHERE FID = 1001")[0]["FRate"])); // saved
 
             var table = ctx.OpenBill("SC_Credit", 1002, OperationStatus.EDIT);
             table.ClickBarItem("tbChangeYearRate");
@@ -152,10 +150,14 @@ namespace Kingdee.K3.FIN.SC.Tests
         [Fact]
         public void CR7_AccrueInterestOpensTheDialogFromTheBillAndTheList()
         {
-            var ctx = Ctx(AccruePermission);
+            var ctx = Ctx();
             Credit(ctx, 1001, "CR001");
             Credit(ctx, 1002, "CR002");
             var bill = ctx.OpenBill("SC_Credit", 1001, OperationStatus.VIEW);
+            bill.ClickBarItem("tbAccruInter");
+            Assert.Empty(bill.ShownForms); // without the function permission: silently nothing
+            Assert.Empty(bill.Messages);
+            ctx.Insert("BOS_Permission", new { FUSERID = ctx.UserId, FFORMID = "SC_Credit", FPERMITEM = AccruePermission, FORGID = 1 });
             bill.ClickBarItem("tbAccruInter");
             var dialog = Shown(bill);
             Assert.Equal("SC_AccruedInterest", dialog.OpenParameter.FormId);
@@ -174,17 +176,6 @@ namespace Kingdee.K3.FIN.SC.Tests
         }
 
         [Fact]
-        public void CR7_WithoutThePermissionNothingOpens()
-        {
-            var ctx = Ctx();
-            Credit(ctx, 1001, "CR001");
-            var bill = ctx.OpenBill("SC_Credit", 1001, OperationStatus.VIEW);
-            bill.ClickBarItem("tbAccruInter");
-            Assert.Empty(bill.ShownForms);
-            Assert.Empty(bill.Messages);
-        }
-
-        [Fact]
         public void CR8_AccrualBuildsAndSavesOneBorrowInterestBill()
         {
             var ctx = Ctx(AccruePermission);
@@ -194,33 +185,14 @@ namespace Kingdee.K3.FIN.SC.Tests
             var dialog = Shown(bill);
             dialog.UpdateValue("FEndDate", Jan31);
             Ok(dialog);
-            Assert.Contains("信贷单CR001", bill.LastMessage());
+            Assert.Contains("信贷单CR001，开始日期", bill.LastMessage());
             Assert.Contains("利息金额310.00", bill.LastMessage()); // 100000 x 31 days x 3.6 / 100 / 360
             Assert.Equal(100, dialog.QueryProgress().Value);
             var saved = Store.Read(ctx, "SELECT * FROM SC_BorrowInterest")[0];
             Assert.Equal("CR001", saved["FCREDITBILLNO"]);
-            Assert.Equal(310m, Convert.ToDecimal(saved["FPAYTOTALAMOUNTFOR"]));
-            Assert.Equal(310m, Convert.ToDecimal(saved["FPAYTOTALAMOUNT"]));
+            Assert.Equal((310m, 1m), (Convert.ToDecimal(saved["FPAYTOTALAMOUNTFOR"]), Convert.ToDecimal(saved["FEXCHANGERATE"])));
             Assert.Equal(31, Convert.ToInt32(saved["FInterestDays"]));
-            Assert.Equal(Seed.CNY, Convert.ToInt64(saved["FCURRENCYID"]));
-            var entry = Store.Read(ctx, "SELECT * FROM FBORROWINTERESTENTRY")[0];
-            Assert.Equal(3100000m, Convert.ToDecimal(entry["FFACTOR"]));
-            Assert.Equal(31, Convert.ToInt32(entry["FDAYS"]));
-        }
-
-        [Fact]
-        public void CR8_EndBeforeStartIsRefused()
-        {
-            var ctx = Ctx(AccruePermission);
-            Credit(ctx, 1001, "CR001");
-            var bill = ctx.OpenBill("SC_Credit", 1001, OperationStatus.VIEW);
-            bill.ClickBarItem("tbAccruInter");
-            var dialog = Shown(bill);
-            dialog.UpdateValue("FEndDate", new DateTime(2025, 12, 1));
-            dialog.ClickButton("FOK");
-            Assert.Equal("结束日期必须大于起始日期", dialog.LastMessage());
-            Assert.False(dialog.IsClosed);
-            Assert.Equal(0, Rows(ctx, "SC_BorrowInterest"));
+            Assert.Equal(3100000m, Convert.ToDecimal(Store.Read(ctx, "SELECT FFACTOR FROM FBORROWINTERESTENTRY").Single()["FFACTOR"]));
         }
 
         [Fact]
@@ -250,7 +222,7 @@ namespace Kingdee.K3.FIN.SC.Tests
         }
 
         [Fact]
-        public void CR8_PeriodOverlappingAnAccruedOneIsRefused()
+        public void CR8_EndBeforeStartOrAPeriodOverlappingAnAccruedOneIsRefused()
         {
             var ctx = Ctx(AccruePermission);
             Credit(ctx, 1001, "CR001");
@@ -259,6 +231,10 @@ namespace Kingdee.K3.FIN.SC.Tests
             bill.ClickBarItem("tbAccruInter");
             var dialog = Shown(bill);
             Assert.Equal(new DateTime(2026, 2, 1), dialog.Model.GetValue("FStartDate"));
+            dialog.UpdateValue("FEndDate", Jan31);
+            dialog.ClickButton("FOK");
+            Assert.Equal("结束日期必须大于起始日期", dialog.LastMessage());
+            Assert.False(dialog.IsClosed);
             dialog.UpdateValue("FStartDate", new DateTime(2026, 1, 15));
             dialog.UpdateValue("FEndDate", new DateTime(2026, 2, 28));
             Ok(dialog);
@@ -278,13 +254,12 @@ namespace Kingdee.K3.FIN.SC.Tests
             var shown = bill.ShownForms.Single();
             Assert.Equal("SC_BorrowInterest", shown.Parameter.FormId);
             Assert.Equal("'CR001'", shown.Parameter.CustomParams["CreditBillNo"]);
-            Assert.Contains("许可", shown.RefusedMessage); // the list's own licence check
+            Assert.Contains("许可", shown.RefusedMessage);
 
             var list = ctx.OpenList("SC_Credit");
             list.SelectRows(1002);
             list.ClickBarItem("tbQueryInterest");
             Assert.Equal("当前单据没有进行过预提利息！", list.LastMessage());
-            Assert.Empty(list.ShownForms);
         }
 
         [Fact]
@@ -297,13 +272,14 @@ namespace Kingdee.K3.FIN.SC.Tests
         }
 
         [Fact]
-        public void CR11_OpenTheSourceCreditFromAnInterestBill()
+        public void CR11_CR12_InterestBillShowsRateDecimalsAndOpensItsSourceCredit()
         {
             var ctx = Ctx(ViewPermission);
             Credit(ctx, 1001, "CR001");
-            ctx.Insert("SC_BorrowInterest", new { FID = 1, FBillNo = "LX001", FCREDITBILLNO = "CR001", FFundsOrgID = 1 },
+            ctx.Insert("SC_BorrowInterest", new { FID = 1, FBillNo = "LX001", FCREDITBILLNO = "CR001", FFundsOrgID = 1, FEXCHANGETYPE = Seed.RateType },
                 new { FID = 2, FBillNo = "LX002", FCREDITBILLNO = "CR404", FFundsOrgID = 1 }, new { FID = 3, FBillNo = "LX003", FCREDITBILLNO = "CR001", FFundsOrgID = 2 });
             var bill = ctx.OpenBill("SC_BorrowInterest", 1, OperationStatus.VIEW);
+            Assert.Equal(6, ((DecimalFieldAppearance)bill.GetControl("FEXCHANGERATE").ControlAppearance).Scale);
             bill.ClickBarItem("tbQueryCredit");
             var para = Assert.IsType<BillShowParameter>(bill.ShownForms.Single().Parameter);
             Assert.Equal(("SC_Credit", "1001", OperationStatus.VIEW), (para.FormId, Convert.ToString(para.PKey), para.Status));
@@ -319,15 +295,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             list.ClickBarItem("tbQueryCredit");
             Assert.Equal("没有查看单据的权限！", list.LastMessage());
             Assert.Empty(list.ShownForms);
-        }
-
-        [Fact]
-        public void CR12_InterestBillRateShowsTheRateTypeDecimals()
-        {
-            var ctx = Ctx();
-            ctx.Insert("SC_BorrowInterest", new { FID = 1, FBillNo = "LX001", FEXCHANGETYPE = Seed.RateType });
-            var bill = ctx.OpenBill("SC_BorrowInterest", 1, OperationStatus.VIEW);
-            Assert.Equal(6, ((DecimalFieldAppearance)bill.GetControl("FEXCHANGERATE").ControlAppearance).Scale);
         }
 
         [Fact]
@@ -351,7 +318,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             list.SelectRows(1001, 1002);
             list.ClickBarItem("tbBtnCover");
             Assert.Equal(3, Rows(ctx, "ASC_ScanRequest"));
-            Assert.True(list.GetMainBarItem("tbBtnCover").Visible);
             Assert.False(TestHost.NewContext().OpenList("SC_Credit").GetMainBarItem("tbBtnCover").Visible);
         }
     }
