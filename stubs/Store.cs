@@ -345,6 +345,8 @@ namespace Kingdee.BOS.ServiceHelper
                 if (string.Equals(name, "Seq", StringComparison.OrdinalIgnoreCase)) { row["FSeq"] = value; continue; }
                 row[name] = value;
             }
+            // a base-data value given by its id only (X_Id), as the ORM stores it
+            foreach (var f in entity.Fields.OfType<BaseDataField>().Where(f => (!row.ContainsKey(f.Key) || row[f.Key] == null) && !Kingdee.BOS.Util.ObjectUtils.IsEmptyPrimaryKey(obj[f.PropertyName + "_Id"]))) row[f.Key] = obj[f.PropertyName + "_Id"];
             Execute(ctx, "DELETE FROM \"" + entity.TableName + "\" WHERE \"" + pk + "\" = $id", new SqlParam("$id", KDDbType.Int64, obj["Id"]));
             Insert(ctx, entity.TableName, row);
             foreach (var kv in collections)
@@ -369,7 +371,6 @@ namespace Kingdee.BOS.ServiceHelper
             var meta = FormMetadata.Read(p.FormId);
             var info = meta?.BusinessInfo;
             if (info != null) EnsureForm(ctx, info);
-            else EnsureTable(ctx, p.FormId, new[] { "FID" });
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
@@ -441,14 +442,17 @@ namespace Kingdee.BOS.ServiceHelper
             }
         }
 
-        /// <summary>A date field of the form comes back as a DateTime, as the platform's query returns it.</summary>
+        /// <summary>Date and decimal fields come back typed, as the platform's query returns them.</summary>
         private static DynamicObjectCollection Typed(QueryBuilderParemeter para, DynamicObjectCollection rows)
         {
-            var dates = FormMetadata.Read(para.FormId)?.BusinessInfo.Fields.OfType<DateTimeField>().ToList();
-            if (dates == null || dates.Count == 0) return rows;
-            foreach (var row in rows)
+            var info = FormMetadata.Read(para.FormId)?.BusinessInfo;
+            foreach (var row in info == null ? new DynamicObjectCollection() : rows)
             {
-                foreach (var f in dates.Where(f => row.Contains(f.Key) && row[f.Key] is string)) row[f.Key] = f.Convert(row[f.Key]);
+                foreach (var name in row.PropertyNames.ToList())
+                {
+                    var field = info.GetField(name);
+                    if ((field is DateTimeField || field is DecimalField) && row[name] != null) row[name] = field.Convert(row[name]);
+                }
             }
             return rows;
         }
