@@ -94,6 +94,17 @@ namespace Kingdee.BOS.Core.Metadata
                     {
                         of.IsMainOrg = (int?)f["IsMainOrg"] ?? 0;
                         of.OrgBizRelField = (string)f["OrgBizRelField"];
+                        of.OrgBizRel = (string)f["OrgBizRel"];
+                        of.OrgBizRelWay = (string)f["OrgBizRelWay"];
+                    }
+                    if (field is BillTypeField bt && f["BillTypes"] is JArray billTypes)
+                    {
+                        foreach (JObject b in billTypes)
+                        {
+                            var obj = new DynamicObject();
+                            foreach (var p in b.Properties()) obj[p.Name] = p.Value.ToObject<object>();
+                            bt.BillTypeInfo.Add(obj);
+                        }
                     }
                 }
                 if (f["Items"] is JObject items && field is ComboField cf)

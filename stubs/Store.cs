@@ -374,7 +374,7 @@ namespace Kingdee.BOS.ServiceHelper
         {
             var meta = FormMetadata.Read(p.FormId);
             var info = meta?.BusinessInfo;
-            if (info != null) EnsureForm(ctx, info);
+            if (info != null) EnsureForm(ctx, info); else EnsureTable(ctx, p.FormId, new[] { "FID" });
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
@@ -428,17 +428,18 @@ namespace Kingdee.BOS.ServiceHelper
     {
         public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
         {
-            string sql = Store.BuildQuery(ctx, para);
-            try
+            for (int attempt = 0; ; attempt++)
             {
-                return Store.Read(ctx, sql, paramList?.ToArray());
-            }
-            catch (SqliteException ex) when (ex.Message.Contains("no such column"))
-            {
-                // a column the text names that no row holds yet: add it to the form's table and ask again
-                var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
-                Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
-                return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                try
+                {
+                    return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
+                }
+                catch (SqliteException ex) when (attempt < 20 && ex.Message.Contains("no such column"))
+                {
+                    // a column the text names that no row holds yet: add it to the form's table and ask again
+                    var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
+                    Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
+                }
             }
         }
     }

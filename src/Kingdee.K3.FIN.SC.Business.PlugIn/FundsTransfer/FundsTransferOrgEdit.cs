@@ -324,7 +324,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 		private void ShowCopyErrMessage(DynamicObject mainOrgObj, string Name)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("您不能复制【{1}】，可能原因如下：", "0031140000020826", SubSystemType.BOS, new object[0]), Name));
+			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("您不能复制【{1}】，可能原因如下：", "0031140000020826", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], Name));
 			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("1.　您在【{0}】下无【{1}】的{2}权；", "0031140000020827", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], Name, ResManager.LoadKDString("创建", "0031140000020828", SubSystemType.BOS, new object[0])));
 			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("2.　【{0}】无【{1}】主组织所需的组织职能。", "0031140000020829", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], Name));
 			this.View.ShowWarnningMessage(stringBuilder.ToString(), ResManager.LoadKDString("不允许复制", "0031140000020830", SubSystemType.BOS, new object[0]), MessageBoxOptions.OK, delegate(MessageBoxResult msgResult)

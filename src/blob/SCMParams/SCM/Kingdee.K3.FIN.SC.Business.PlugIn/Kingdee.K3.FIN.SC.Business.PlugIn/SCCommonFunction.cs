@@ -202,6 +202,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                     if (currDate < startDate && nextDate < startDate)
                     {
                         dicSegmentRate[startDate] = baseRateData[i + 1].GetValue<decimal>("FRate");
+                        if (i == distDataCount - 2) // 将结束日期添加至字典
+                        {
+                            dicSegmentRate[endDate] = baseRateData[i + 1].GetValue<decimal>("FRate");
+                        }
                     }
                     else
                     {
@@ -239,10 +243,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 }
 
                 // 只有一条基准利率时特殊处理字典中添加当前一条数据
-                if (distDataCount == 1)
+                if (distDataCount == 1 && baseRateData[0].GetValue<DateTime>("FBeginDate").Date <= endDate)
                 {
-                    dicSegmentRate[baseRateData[0].GetValue<DateTime>("FBeginDate").Date] =
+                    dicSegmentRate[baseRateData[0].GetValue<DateTime>("FBeginDate").Date > startDate ? baseRateData[0].GetValue<DateTime>("FBeginDate").Date : startDate] =
                         baseRateData[0].GetValue<decimal>("FRate");
+                    dicSegmentRate[endDate] = baseRateData[0].GetValue<decimal>("FRate");
                 }
             }
             else
