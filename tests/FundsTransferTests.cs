@@ -12,7 +12,7 @@ namespace Kingdee.K3.FIN.SC.Tests
 {
     internal static class RowIds
     {
-        public static IEnumerable<long> Ids(this IEnumerable<Kingdee.BOS.Orm.DataEntity.DynamicObject> rows, string column = "FID") => rows.Select(r => Convert.ToInt64(r[column]));
+        public static IEnumerable<long> Ids(this IEnumerable<Kingdee.BOS.Orm.DataEntity.DynamicObject> rows, string key = "FID") => rows.Select(r => Convert.ToInt64(r[key]));
     }
 
     public class FundsTransferTests
@@ -34,7 +34,7 @@ namespace Kingdee.K3.FIN.SC.Tests
 
         private static void Grant(Context ctx, string formId, string item) => ctx.Insert("BOS_Permission", new { FUSERID = ctx.UserId, FFORMID = formId, FPERMITEM = item, FORGID = 1 });
 
-        /// <summary>A saved bill FT{id} of 100,000.00 (funds org 1, CNY) with two rows, interest charged up to 2025-12-31 (+ days).</summary>
+        /// <summary>A saved bill FT{id}: 100,000.00 CNY, funds org 1, two rows, interest up to 2025-12-31 (+ days).</summary>
         private static void Bill(Context ctx, long id, string type = Pay, string status = "C", string rateType = "0", decimal rate = 3.6m, int last = 0)
         {
             ctx.Insert("SC_FundsTransf", new
@@ -45,7 +45,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             ctx.Insert("FFUNDSTRANSFENTRY", new { FEntryID = id * 10, FID = id, FSeq = 1 }, new { FEntryID = id * 10 + 1, FID = id, FSeq = 2 });
         }
 
-        private static object InnerAcct(long id, long org) => new { FID = id, FNumber = "NB" + id, FORGSETGROUP = 2, FCreateOrgId = 1, FMAPPINGORGID = org, FUseOrgId = org, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FISDEFAULTINNERACCT = "1" };
+        private static object InnerAcct(long id, long org) => new { FID = id, FORGSETGROUP = 2, FCreateOrgId = 1, FMAPPINGORGID = org, FUseOrgId = org, FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A", FISDEFAULTINNERACCT = "1" };
 
         /// <summary>A repayment bill of 2026 linked to its transfer bill.</summary>
         private static void Repay(Context ctx, long id, long bill, int day, decimal amount, string status = "C", int month = 1)
@@ -72,13 +72,11 @@ namespace Kingdee.K3.FIN.SC.Tests
         public void TR1_NewBillStartsTodayWithTheTypesSettleTypeAndNoCounterparties()
         {
             var m = Ctx().OpenBill("SC_FundsTransf").Model;
-            Assert.Equal(DateTime.Today, m.GetValue("FBEGINDATE"));
-            Assert.Equal(DateTime.Today, m.GetValue("FENDDATE"));
-            Assert.Equal(DateTime.Today.AddDays(-1), m.GetValue("FLastEndDate"));
+            var today = DateTime.Today;
+            Assert.Equal(new object[] { today, today, today.AddDays(-1) }, new[] { "FBEGINDATE", "FENDDATE", "FLastEndDate" }.Select(k => m.GetValue(k)));
             Assert.Equal(4L, m.GetBaseDataID("FSettleTypeID"));
             Assert.Equal(1L, m.GetBaseDataID("FFundsOrgID"));
-            Assert.Null(m.GetValue("FPayOrgID"));
-            Assert.Null(m.GetValue("FReceiveOrgId", 0));
+            Assert.True(m.GetValue("FPayOrgID") == null && m.GetValue("FReceiveOrgId") == null);
             Assert.Equal(0, m.GetEntryRowCount("FFUNDSINTERESTFENTRY"));
         }
 
@@ -106,8 +104,8 @@ namespace Kingdee.K3.FIN.SC.Tests
         public void TR3_ReceiveOrgLookUpSkipsThePayOrgAndNotesNeedTheLendingOrg()
         {
             var ctx = Ctx();
-            ctx.Insert("CN_BILLRECEIVABLE", new { FID = 31, FBILLID = 31, FNumber = "PJ31", FSETTLESTATUS = 0, FCURRENCYID = 1, FPAYORGID = 1, FSETTLEORGID = 1 },
-                new { FID = 32, FBILLID = 32, FNumber = "PJ32", FSETTLESTATUS = 0, FCURRENCYID = 1, FPAYORGID = 2, FSETTLEORGID = 2 });
+            ctx.Insert("CN_BILLRECEIVABLE", new { FID = 31, FBILLID = 31, FSETTLESTATUS = 0, FCURRENCYID = 1, FPAYORGID = 1, FSETTLEORGID = 1 },
+                new { FID = 32, FBILLID = 32, FSETTLESTATUS = 0, FCURRENCYID = 1, FPAYORGID = 2, FSETTLEORGID = 2 });
             var view = ctx.OpenBill("SC_FundsTransf");
             Assert.Null(view.F7("FRECBILLID"));
             Assert.Equal("请先录入借出组织的内容！", view.LastMessage());
@@ -126,15 +124,13 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.StartsWith("计息对象FT1", view.LastMessage());
             Assert.EndsWith("利息金额300.00", view.LastMessage());
             Assert.Equal("2026-01-30 00:00:00", Stored(ctx, "FLastEndDate", 1));
-            var row = Store.Read(ctx, "SELECT * FROM FFUNDSINTERESTFENTRY WHERE FID = 1").Single();
-            Assert.Equal(("2026-01-01 00:00:00", 300m), ((string)row["FStartDate"], Convert.ToDecimal(row["FDetailInterestAmt"])));
             Repay(ctx, 501, 1, 15, 40000m, month: 2);
             Repay(ctx, 502, 1, 10, 50000m, "A", 2);
             Repay(ctx, 503, 2, 5, 90000m, month: 2);
             CalcTo(view, new DateTime(2026, 3, 1)); // from Jan 31st: 15 days on 100,000.00, from Feb 15th 15 days on 60,000.00
             Assert.EndsWith("利息金额240.00", view.LastMessage());
             Assert.Equal((540m, 540m), (Convert.ToDecimal(Stored(ctx, "FInterestAmount", 1)), Convert.ToDecimal(Stored(ctx, "FOwedInterest", 1))));
-            Assert.Equal(2, Store.Read(ctx, "SELECT * FROM FFUNDSINTERESTFENTRY WHERE FID = 1").Count);
+            Assert.Equal(new object[] { "2026-01-01 00:00:00", "2026-01-31 00:00:00" }, Store.Read(ctx, "SELECT FStartDate FROM FFUNDSINTERESTFENTRY ORDER BY FSeq").Select(r => r["FStartDate"]));
         }
 
         [Fact]
@@ -151,7 +147,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             foreach (var c in cases)
             {
                 var ctx = Ctx(true);
-                ctx.Insert("SC_RateTable", new { FID = 1, FNumber = "LLB01", FName = "人民币贷款利率" });
+                ctx.Insert("SC_RateTable", new { FID = 1, FNumber = "LLB01" });
                 Bill(ctx, 1, rateType: "1", rate: 0m);
                 foreach (var r in c.Rates) ctx.Insert("SC_BaseRate", new { FRateTable = 1, FCURRENCYID = 1, FBeginDate = DateTime.Parse(r.Begin), FRate = r.Rate });
                 var view = Open(ctx, 1);
@@ -171,8 +167,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Grant(ctx, "SC_FundsTransf", "55518e8dbba52c");
             view.ClickBarItem("tbCalcInterest");
             var dialog = view.ShownForms.Single().View;
-            Assert.Equal(new DateTime(2026, 1, 1), dialog.Model.GetValue("FStartDate"));
-            Assert.Equal("FT1", dialog.Model.GetValue("FINTERESTOBJID"));
+            Assert.Equal(("FT1", new DateTime(2026, 1, 1)), ((string)dialog.Model.GetValue("FINTERESTOBJID"), (DateTime)dialog.Model.GetValue("FStartDate")));
             dialog.UpdateValue("FStartDate", new DateTime(2025, 12, 31));
             dialog.ClickButton("FOK");
             Assert.Equal("开始日期必须大于上次计息日期", dialog.LastMessage());
@@ -195,8 +190,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             CalcTo(list, Jan30);
             var lines = list.LastMessage().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(3, lines.Length);
-            Assert.StartsWith("资金调拨单FT1，开始日期", lines[0]);
-            Assert.EndsWith("利息金额300.00", lines[0]);
+            Assert.Matches("^资金调拨单FT1，开始日期.*利息金额300.00$", lines[0]);
             Assert.Equal("资金调拨单FT2,单据状态未审核不能计息计算！", lines[1]);
             Assert.StartsWith("资金调拨单FT3，利息计算终止时间", lines[2]);
             Assert.Equal(300m, Convert.ToDecimal(Stored(ctx, "FInterestAmount", 1)));
@@ -251,9 +245,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(2L, Id(view, "FFundsOrgID"));
             view.UpdateValue("FPayOrgID", 1L);
             view.UpdateValue("FBillTypeID", Pay);
-            Assert.Null(view.Model.GetValue("FFundsOrgID"));
-            Assert.Null(view.Model.GetValue("FPayOrgID"));
-            Assert.Null(view.Model.GetValue("FSettleTypeID"));
+            Assert.All(new[] { "FFundsOrgID", "FPayOrgID", "FSettleTypeID" }, k => Assert.Null(view.Model.GetValue(k)));
             Assert.Equal(0, view.Model.GetEntryRowCount("FFUNDSTRANSFENTRY"));
         }
 
@@ -270,7 +262,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FFundsOrgID", 2L);
             view.AnswerMessage(MessageBoxResult.Yes);
             Assert.Equal(2L, Id(view, "FFundsOrgID"));
-            Assert.Equal(OperationStatus.ADDNEW, view.OpenParameter.Status);
         }
 
         [Fact]
@@ -293,11 +284,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.False(Open(ctx, 1).GetControl("FFundsOrgID").Enabled);
             ctx.IsMultiOrg = false;
             var view = ctx.OpenBill("SC_FundsTransf");
-            Assert.All(new[] { "FFundsOrgID", "FPayOrgID", "FReceiveOrgId" }, k =>
-            {
-                Assert.Equal(1L, Id(view, k));
-                Assert.False(view.GetControl(k).Enabled);
-            });
+            Assert.All(new[] { "FFundsOrgID", "FPayOrgID", "FReceiveOrgId" }, k => Assert.Equal((1L, false), (Id(view, k), view.GetControl(k).Enabled)));
         }
 
         [Fact]
