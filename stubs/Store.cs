@@ -374,9 +374,10 @@ namespace Kingdee.BOS.ServiceHelper
         {
             var meta = FormMetadata.Read(p.FormId);
             var info = meta?.BusinessInfo;
-            if (info != null) EnsureForm(ctx, info); else EnsureTable(ctx, p.FormId, new[] { "FID" });
+            if (info != null) EnsureForm(ctx, info);
             string headTable = info?.Entrys[0].TableName ?? p.FormId;
             string pk = info?.Form.PkFieldName ?? "FID";
+            if (Columns(ctx, headTable).Count == 0) EnsureTable(ctx, headTable, new[] { pk });
             var items = (p.SelectItems == null || p.SelectItems.Count == 0) ? new List<SelectorItemInfo> { new SelectorItemInfo("*") } : p.SelectItems;
             string text = string.Join(" ", items.Select(i => i.Key)) + " " + p.FilterClauseWihtKey + " " + p.OrderByClauseWihtKey;
 
@@ -428,19 +429,34 @@ namespace Kingdee.BOS.ServiceHelper
     {
         public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
         {
-            for (int attempt = 0; ; attempt++)
+            string sql = Store.BuildQuery(ctx, para);
+            try
             {
-                try
+                return Typed(para, Store.Read(ctx, sql, paramList?.ToArray()));
+            }
+            catch (SqliteException ex) when (ex.Message.Contains("no such column"))
+            {
+                // a column the text names that no row holds yet: add it to the form's table and ask again
+                var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
+                Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
+                if (Store.BuildQuery(ctx, para) == sql) throw;
+                return GetDynamicObjectCollection(ctx, para, paramList);
+            }
+        }
+
+        /// <summary>Date and decimal fields come back typed, as the platform's query returns them.</summary>
+        private static DynamicObjectCollection Typed(QueryBuilderParemeter para, DynamicObjectCollection rows)
+        {
+            var info = FormMetadata.Read(para.FormId)?.BusinessInfo;
+            foreach (var row in info == null ? new DynamicObjectCollection() : rows)
+            {
+                foreach (var name in row.PropertyNames.ToList())
                 {
-                    return Store.Read(ctx, Store.BuildQuery(ctx, para), paramList?.ToArray());
-                }
-                catch (SqliteException ex) when (attempt < 20 && ex.Message.Contains("no such column"))
-                {
-                    // a column the text names that no row holds yet: add it to the form's table and ask again
-                    var m = Regex.Match(ex.Message, @"no such column: (?:\w+\.)?(\w+)");
-                    Store.EnsureTable(ctx, FormMetadata.Read(para.FormId)?.BusinessInfo.Entrys[0].TableName ?? para.FormId, new[] { m.Groups[1].Value });
+                    var field = info.GetField(name);
+                    if ((field is DateTimeField || field is DecimalField) && row[name] != null) row[name] = field.Convert(row[name]);
                 }
             }
+            return rows;
         }
     }
 
