@@ -206,8 +206,16 @@ namespace Kingdee.BOS.ServiceHelper
         private static bool MendMissing(Context ctx, string message, string sql)
         {
             var m = Regex.Match(message, @"no such table: (?:main\.)?(\w+)");
-            if (!m.Success) return false;
-            EnsureTable(ctx, m.Groups[1].Value, new[] { "FID" });
+            if (m.Success)
+            {
+                EnsureTable(ctx, m.Groups[1].Value, new[] { "FID" });
+                return true;
+            }
+            // a plugin's own SQL on one table: a column no row holds yet is added to that table
+            m = Regex.Match(message, @"no such column: (\w+)(?![.\w])");
+            var tables = Regex.Matches(sql, @"\b(?:FROM|JOIN)\s+""?(\w+)", RegexOptions.IgnoreCase);
+            if (!m.Success || tables.Count != 1) return false;
+            EnsureTable(ctx, tables[0].Groups[1].Value, new[] { m.Groups[1].Value });
             return true;
         }
 
