@@ -273,14 +273,14 @@ namespace Kingdee.K3.FIN.Business.PlugIn
         }
 
         /// <summary>Opens a form's list for the orgs the user may view; none: the message.</summary>
-        public static void OpenBillList(List<long> orgIds, string noPermissionMessage, string formId, Dictionary<string, string> parameters, Context ctx, IDynamicFormView view, bool checkPermission)
+        public static void OpenBillList(List<long> orgIds, string noPermissionMessage, string formId, Dictionary<string, string> parameters, Context ctx, IDynamicFormView view, bool isolationOrg)
         {
-            if (checkPermission && !orgIds.Any(org => AccessServiceHelper.PermissionAuthExView(ctx, view.OpenParameter.SubSystemId, formId, org)))
+            if (!orgIds.Any(org => AccessServiceHelper.PermissionAuthExView(ctx, view.OpenParameter.SubSystemId, formId, org)))
             {
                 view.ShowWarnningMessage(noPermissionMessage);
                 return;
             }
-            var param = new ListShowParameter { FormId = formId, ParentPageId = view.PageId, IsIsolationOrg = false };
+            var param = new ListShowParameter { FormId = formId, ParentPageId = view.PageId, IsIsolationOrg = isolationOrg };
             param.OpenStyle.ShowType = ShowType.MainNewTabPage;
             foreach (var kv in parameters) param.CustomParams[kv.Key] = kv.Value;
             view.ShowForm(param);

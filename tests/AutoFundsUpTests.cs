@@ -20,7 +20,8 @@ namespace Kingdee.K3.FIN.SC.Tests
         {
             var ctx = TestHost.NewContext();
             ctx.Insert("SEC_User", new { FUserID = 100001, FNumber = "admin", FName = "administrator" });
-            ctx.Insert("ORG_BizRelation", new { FBRTYPEID = 111, FORGID = 1, FRELATIONORGID = 2, FISDEFAULT = 1 });
+            ctx.Insert("ORG_BizRelation", new { FBIZRELATIONID = 1, FBRTYPEID = 111 });
+            ctx.Insert("t_org_bizrelationEntry", new { FEntryID = 1, FBIZRELATIONID = 1, FSeq = 1, FORGID = 1, FRELATIONORGID = 2, FISDEFAULT = 1 });
             ctx.Insert("CN_INNERACCOUNT",
                 new { FID = 301, FNumber = "IA301", FName = "分公司内部户", FORGSETGROUP = "2", FMAPPINGORGID = 2, FCREATEORGID = 1 },
                 new { FID = 302, FNumber = "IA302", FName = "总部内部户", FORGSETGROUP = "2", FMAPPINGORGID = 1, FCREATEORGID = 1 });

@@ -251,6 +251,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             InterestEntry(ctx, 1001, "LX001", Jan1, Jan31);
             var bill = ctx.OpenBill("SC_Credit", 1001, OperationStatus.VIEW);
             bill.ClickBarItem("tbQueryInterest");
+            Assert.Equal("没有查看借款利息单的权限", bill.LastMessage());
+            ctx.Insert("BOS_Permission", new { FUSERID = ctx.UserId, FFORMID = "SC_BorrowInterest", FPERMITEM = "6e44119a58cb4a8e86f6c385e14a17ad", FORGID = 1 });
+            bill.ClickBarItem("tbQueryInterest");
             var shown = bill.ShownForms.Single();
             Assert.Equal("SC_BorrowInterest", shown.Parameter.FormId);
             Assert.Equal("'CR001'", shown.Parameter.CustomParams["CreditBillNo"]);
