@@ -876,18 +876,23 @@ namespace Kingdee.BOS.Core.DynamicForm
         /// <summary>A new data object with the fields' defaults and one row in each entry; CreateNewData events raised.</summary>
         public void CreateNewData()
         {
+            NewData();
+            view.Raise(p => p.AfterCreateNewData(EventArgs.Empty));
+        }
+
+        private void NewData()
+        {
             BeginIniti();
             DataObject = (DynamicObject)BusinessInfo.GetDynamicObjectType().CreateInstance();
             foreach (var f in BusinessInfo.Entrys[0].Fields) Store.SetFieldValue(Context, DataObject, f, DefaultOf(f));
             foreach (var entity in BusinessInfo.Entrys.OfType<EntryEntity>()) GetEntityDataObject(entity)?.Add(NewRow(entity));
             EndIniti();
-            view.Raise(p => p.AfterCreateNewData(EventArgs.Empty));
         }
 
-        /// <summary>The data of a copied bill: every value but the ids.</summary>
+        /// <summary>The data of a copied bill: every value but the ids; then AfterCreateNewData, as for a new bill.</summary>
         public void Copy(DynamicObject src)
         {
-            CreateNewData();
+            NewData();
             BeginIniti();
             foreach (var f in BusinessInfo.Entrys[0].Fields.Where(f => !StringUtils.EqualsIgnoreCase(f.Key, "FBillNo"))) Store.SetFieldValue(Context, DataObject, f, src[f.PropertyName]);
             foreach (var entity in BusinessInfo.Entrys.OfType<EntryEntity>())
@@ -902,6 +907,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                 }
             }
             EndIniti();
+            view.Raise(p => p.AfterCreateNewData(EventArgs.Empty));
         }
 
         public void Save() => Store.Save(Context, BusinessInfo, DataObject);
