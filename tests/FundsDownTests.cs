@@ -134,6 +134,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(0, view.Model.GetBaseDataID("FOrgId", 1));
             Assert.Equal(0, view.Model.GetBaseDataID("FOrgInnerActID", 1));
             Assert.Equal(1, view.Model.GetBaseDataID("FSettleTypeID", 1));
+            Assert.Equal(2, view.Model.GetValue("FCount"));
 
             view.InvokeOperation("CopyEntryRow", Entry, 0);
             Assert.Equal(2, view.Model.GetBaseDataID("FOrgId", 2));

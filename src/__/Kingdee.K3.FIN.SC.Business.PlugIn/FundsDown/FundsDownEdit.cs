@@ -330,6 +330,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
         /// <param name="e"></param>
         public override void AfterCreateNewEntryRow(CreateNewEntryEventArgs e)
         {
+            base.AfterCreateNewEntryRow(e);
             if (StringUtils.EqualsIgnoreCase(e.Entity.Key, "FFundsDownEntry") && !isCopyEntryRow)
             {
                 Model.BeginIniti();
