@@ -276,8 +276,7 @@ namespace Kingdee.BOS.ServiceHelper
                 var field = entity.Fields.FirstOrDefault(f => string.Equals(f.Key, col, StringComparison.OrdinalIgnoreCase));
                 if (field == null)
                 {
-                    // an entry's FID (its bill's id) would land on the entry's own "Id" (F-prefix rule)
-                    if (!string.Equals(col, entity.PkFieldName, StringComparison.OrdinalIgnoreCase) && !string.Equals(col, "FID", StringComparison.OrdinalIgnoreCase)) obj[col] = row[col];
+                    if (!string.Equals(col, entity.PkFieldName, StringComparison.OrdinalIgnoreCase)) obj[col] = row[col];
                     continue;
                 }
                 SetFieldValue(ctx, obj, field, row[col]);
