@@ -58,13 +58,7 @@ namespace Kingdee.BOS.Core.Metadata
             foreach (JObject e in (json["Entities"] as JArray) ?? new JArray())
             {
                 string key = (string)e["Key"];
-                Entity entity = (string)e["Type"] == "subhead" ? (Entity)new SubHeadEntity() : (string)e["Type"] == "subentry" ? new SubEntryEntity() : new EntryEntity();
-                entity.Key = key;
-                entity.EntryName = (string)e["Property"] ?? key;
-                entity.TableName = key;
-                entity.PkFieldName = entity is SubHeadEntity ? form.PkFieldName : "FEntryID";
-                entity.ParentKey = (string)e["Parent"];
-                info.Entrys.Add(entity);
+                info.Entrys.Add(new EntryEntity { Key = key, EntryName = (string)e["Property"] ?? key, TableName = key, PkFieldName = "FEntryID" });
             }
             foreach (JObject f in (json["Fields"] as JArray) ?? new JArray())
             {
@@ -151,8 +145,7 @@ namespace Kingdee.BOS.Core.Metadata
             foreach (var e in Entrys)
             {
                 foreach (var f in e.Fields) types[e].Properties.Add(new DynamicProperty { Name = f.PropertyName });
-                var parent = e is EntryEntity && e.ParentKey == null || e is SubHeadEntity ? Entrys[0] : GetEntity(e.ParentKey);
-                if (parent != null && e != Entrys[0]) types[parent].Properties.Add(new DynamicProperty { Name = e.EntryName, CollectionItemType = types[e] });
+                if (e != Entrys[0]) types[Entrys[0]].Properties.Add(new DynamicProperty { Name = e.EntryName, CollectionItemType = types[e] });
             }
             type = types[Entrys[0]];
             return type;
@@ -214,7 +207,6 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
         public string EntryName { get; set; }
         public string TableName { get; set; }
         public string PkFieldName { get; set; }
-        public string ParentKey { get; set; }
         public List<Field> Fields { get; } = new List<Field>();
         public DynamicObjectType DynamicObjectType { get; set; }
         public string EntryPkFieldName => PkFieldName;

@@ -237,32 +237,20 @@ namespace Kingdee.BOS.ServiceHelper
             {
                 var obj = (DynamicObject)info.GetDynamicObjectType().CreateInstance();
                 Fill(ctx, obj, head, row);
-                FillEntries(ctx, info, obj, head, row[head.PkFieldName]);
+                foreach (var entity in info.Entrys.Skip(1))
+                {
+                    var coll = (DynamicObjectCollection)obj[entity.EntryName];
+                    foreach (var entryRow in Read(ctx, "SELECT * FROM \"" + entity.TableName + "\" WHERE \"" + info.Form.PkFieldName + "\" = $id ORDER BY FSeq", new SqlParam("$id", KDDbType.Int64, row[head.PkFieldName])))
+                    {
+                        var item = (DynamicObject)entity.DynamicObjectType.CreateInstance();
+                        Fill(ctx, item, entity, entryRow);
+                        item["Seq"] = entryRow["FSeq"];
+                        coll.Add(item);
+                    }
+                }
                 result.Add(obj);
             }
             return result.ToArray();
-        }
-
-        private static void FillEntries(Context ctx, BusinessInfo info, DynamicObject parentObj, Entity parent, object parentId)
-        {
-            foreach (var entity in info.Entrys.Where(e => e != parent && (e.ParentKey == null ? parent is HeadEntity && !(e is HeadEntity) : string.Equals(e.ParentKey, parent.Key, StringComparison.OrdinalIgnoreCase))))
-            {
-                string fk = parent is HeadEntity ? info.Form.PkFieldName : parent.PkFieldName;
-                if (entity is SubHeadEntity)
-                {
-                    continue;
-                }
-                var coll = parentObj[entity.EntryName] as DynamicObjectCollection;
-                EnsureForm(ctx, info);
-                foreach (var row in Read(ctx, "SELECT * FROM \"" + entity.TableName + "\" WHERE \"" + fk + "\" = $id ORDER BY FSeq", new SqlParam("$id", KDDbType.Int64, parentId)))
-                {
-                    var item = (DynamicObject)entity.DynamicObjectType.CreateInstance();
-                    Fill(ctx, item, entity, row);
-                    item["Seq"] = row["FSeq"];
-                    coll.Add(item);
-                    FillEntries(ctx, info, item, entity, row[entity.PkFieldName]);
-                }
-            }
         }
 
         /// <summary>Sets an object's properties from a row: fields by their property names (base data loaded),
@@ -388,16 +376,14 @@ namespace Kingdee.BOS.ServiceHelper
             foreach (var c in Columns(ctx, headTable)) columns[c] = "h.\"" + c + "\"";
             var joins = new List<string>();
             int n = 0;
-            foreach (var entity in info?.Entrys.Skip(1).Where(e => !(e is SubHeadEntity)) ?? Enumerable.Empty<Entity>())
+            foreach (var entity in info?.Entrys.Skip(1) ?? Enumerable.Empty<Entity>())
             {
                 var entryCols = Columns(ctx, entity.TableName);
                 bool named = Regex.IsMatch(text, @"\b" + entity.Key + "_", RegexOptions.IgnoreCase)
                     || entryCols.Any(c => !columns.ContainsKey(c) && Regex.IsMatch(text, @"(?<![\w.])" + c + @"\b", RegexOptions.IgnoreCase));
                 if (!named) continue;
                 string alias = "e" + (++n);
-                string parentAlias = entity.ParentKey == null ? "h" : "e" + n;
-                string fk = entity.ParentKey == null ? pk : info.GetEntity(entity.ParentKey).PkFieldName;
-                joins.Add(string.Format(" LEFT JOIN \"{0}\" {1} ON {1}.\"{2}\" = {3}.\"{2}\"", entity.TableName, alias, fk, parentAlias));
+                joins.Add(string.Format(" LEFT JOIN \"{0}\" {1} ON {1}.\"{2}\" = h.\"{2}\"", entity.TableName, alias, pk));
                 columns[entity.Key + "_" + entity.PkFieldName] = alias + ".\"" + entity.PkFieldName + "\"";
                 foreach (var c in entryCols.Where(c => !columns.ContainsKey(c))) columns[c] = alias + ".\"" + c + "\"";
             }

@@ -710,7 +710,7 @@ namespace Kingdee.BOS.Core.DynamicForm
 
         private DynamicObject Target(Field field, int row)
         {
-            if (field.Entity == null || field.Entity is HeadEntity || field.Entity is SubHeadEntity) return DataObject;
+            if (field.Entity == null || field.Entity is HeadEntity) return DataObject;
             var rows = GetEntityDataObject(field.Entity);
             if (row < 0) row = GetEntryCurrentRowIndex(field.Entity.Key);
             return row >= 0 && row < rows.Count ? rows[row] : null;
