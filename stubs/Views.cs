@@ -189,7 +189,6 @@ namespace Kingdee.BOS.Core.DynamicForm
         object GetValue(Field field, int row = 0);
         void SetValue(string key, object value, int row = 0);
         void SetItemValueByID(string key, object id, int row);
-        void SetItemValueByNumber(string key, string number, int row);
         int GetEntryRowCount(string entryKey);
         DynamicObjectCollection GetEntityDataObject(Entity entity);
         DynamicObject GetEntityDataObject(Entity entity, int row);
@@ -484,7 +483,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                 var e = new BeforeSetItemValueByNumberArgs(field, number, row);
                 foreach (var p in plugIns) p.BeforeSetItemValueByNumber(e);
                 if (e.Cancel) return false;
-                string formId = field.LookUpObject.FormId;
+                string formId = field.LookUpFormId(Model.GetEntityDataObject(field.Entity, row));
                 string filter = StringUtils.JoinFilterString(string.Format("FNumber = '{0}'", number.Replace("'", "''")), e.Filter);
                 var rows = QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = formId, FilterClauseWihtKey = filter });
                 if (rows.Count == 0) return false;
@@ -775,13 +774,6 @@ namespace Kingdee.BOS.Core.DynamicForm
         }
 
         public void SetItemValueByID(string key, object id, int row) => SetValue(key, id, row);
-
-        public void SetItemValueByNumber(string key, string number, int row)
-        {
-            var field = (BaseDataField)FieldOf(key);
-            var rows = QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = field.LookUpObject.FormId, FilterClauseWihtKey = string.Format("FNumber = '{0}'", number) });
-            SetValue(key, rows.Count == 0 ? null : rows[0][Store.PkOf(field.LookUpObject.FormId)], row);
-        }
 
         public int GetEntryRowCount(string entryKey) => GetEntityDataObject(BusinessInfo.GetEntity(entryKey))?.Count ?? 0;
 
