@@ -16,7 +16,7 @@ namespace Kingdee.BOS
         public List<long> FunctionIds { get; set; } = new List<long>();
     }
 
-    public class Context : IDisposable
+    public class Context
     {
         private static int dbCount;
 
@@ -37,8 +37,6 @@ namespace Kingdee.BOS
 
         /// <summary>The stand-in's data store: one SQLite database in memory.</summary>
         public SqliteConnection Connection { get; private set; }
-
-        public void Dispose() { Connection.Dispose(); }
     }
 
     public class KDException : Exception

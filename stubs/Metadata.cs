@@ -21,7 +21,6 @@ namespace Kingdee.BOS.Core.Metadata
     {
         public string Id => BusinessInfo.GetForm().Id;
         public BusinessInfo BusinessInfo { get; set; }
-        public BusinessInfo GetLayoutInfo() => BusinessInfo;
 
         private static readonly Dictionary<string, FormMetadata> cache = new Dictionary<string, FormMetadata>(StringComparer.OrdinalIgnoreCase);
 
@@ -124,15 +123,11 @@ namespace Kingdee.BOS.Core.Metadata
         public List<Field> Fields { get; } = new List<Field>();
         public OrgField MainOrgField { get; set; }
         public Form GetForm() => Form;
-        public string GetBillNoField() => "FBillNo";
         public List<Field> GetFieldList() => Fields;
 
         public Field GetField(string key) => Fields.FirstOrDefault(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase));
 
         public Entity GetEntity(string key) => Entrys.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
-
-        /// <summary>The field with this key, or with this property name.</summary>
-        public Field GetFieldByPropertyName(string name) => GetField(name) ?? Fields.FirstOrDefault(f => string.Equals(f.PropertyName, name, StringComparison.OrdinalIgnoreCase));
 
         public Entity HeadEntity => Entrys[0];
 

@@ -152,16 +152,7 @@ namespace Kingdee.BOS.Orm
 {
     public class OperateOption
     {
-        private readonly Dictionary<string, object> variables = new Dictionary<string, object>();
         public static OperateOption Create() => new OperateOption();
-        public void SetVariableValue(string key, object value) { variables[key] = value; }
-        public bool TryGetVariableValue<T>(string key, out T value)
-        {
-            object v;
-            if (variables.TryGetValue(key, out v) && v is T t) { value = t; return true; }
-            value = default(T);
-            return false;
-        }
     }
 
     public static class OrmUtils

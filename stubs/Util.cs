@@ -86,7 +86,6 @@ namespace Kingdee.BOS.JSON
             get { object v; return TryGetValue(key, out v) ? v : null; }
             set { base[key] = value; }
         }
-        public void Put(string key, object value) { this[key] = value; }
     }
 
     public class JSONArray : List<object> { }

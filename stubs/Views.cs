@@ -545,7 +545,6 @@ namespace Kingdee.BOS.Core.DynamicForm
             return c;
         }
 
-        public BarItemControl GetBarItem(string entryKey, string key) => GetMainBarItem(entryKey + "." + key);
 
         public void UpdateView(string key = null, int row = -1) { }
 
@@ -968,7 +967,6 @@ namespace Kingdee.BOS.Core.List
     public class ListSelectedRowCollection : List<ListSelectedRow>
     {
         public string[] GetPrimaryKeyValues() => this.Select(r => r.PrimaryKeyValue).Distinct().ToArray();
-        public string[] GetEntryPrimaryKeyValues() => this.Select(r => r.EntryPrimaryKeyValue).ToArray();
     }
 
     public enum ListType { List = 1, BaseData = 2 }
@@ -1054,9 +1052,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
         public Kingdee.BOS.Core.Metadata.ControlElement.ControlAppearance ControlAppearance { get; set; } = new Kingdee.BOS.Core.Metadata.FieldElement.DecimalFieldAppearance();
         public Dictionary<string, object> CustomProperties { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public void SetCustomPropertyValue(string name, object value) { CustomProperties[name] = value; }
-        public void SetEnabled(bool enabled) { Enabled = enabled; }
         public void InvokeControlMethod(string method, params object[] args) { CustomProperties[method] = args.Length == 1 ? args[0] : args; }
-        public void SetVisible(bool visible) { Visible = visible; }
     }
 
     public class Button : Control { }
@@ -1088,8 +1084,6 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
         public StyleManager(DynamicFormView view) { this.view = view; }
 
         public void SetEnabled(string key, string styleKey, bool enabled) { view.GetControl(key).Enabled = enabled; }
-        public void SetEnabled(Control control, object styleKey, bool enabled) { control.Enabled = enabled; }
-        public void SetVisible(string key, string styleKey, bool visible) { view.GetControl(key).Visible = visible; }
 
         /// <summary>The number of decimals a field shows.</summary>
         public void SetScale(Kingdee.BOS.Core.Metadata.FieldElement.DecimalFieldAppearance appearance, short scale) { if (appearance != null) appearance.Scale = scale; }
