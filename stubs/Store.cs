@@ -439,7 +439,8 @@ namespace Kingdee.BOS.ServiceHelper
         private static DynamicObjectCollection Typed(QueryBuilderParemeter para, DynamicObjectCollection rows)
         {
             var info = FormMetadata.Read(para.FormId)?.BusinessInfo;
-            foreach (var row in info == null ? new DynamicObjectCollection() : rows)
+            if (info == null) return rows;
+            foreach (var row in rows)
             {
                 foreach (var name in row.PropertyNames.ToList())
                 {
