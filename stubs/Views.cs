@@ -454,7 +454,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             {
                 var field = BusinessInfo.GetField(key);
                 var e = new BeforeF7SelectEventArgs(field, row);
-                e.DynamicFormShowParameter.FormId = e.BaseDataField?.LookUpFormId(Model.GetEntityDataObject(field.Entity, row));
+                e.DynamicFormShowParameter.FormId = e.BaseDataField == null ? null : LookUpFormOf(e.BaseDataField, row);
                 foreach (var p in plugIns) p.BeforeF7Select(e);
                 if (e.Cancel) return null;
                 // a text field with an F7 button has no look-up form: its plug-ins do the picking
@@ -463,13 +463,16 @@ namespace Kingdee.BOS.Core.DynamicForm
             });
         }
 
+        /// <summary>The form a base-data field of a row looks up (an item-class field: the one its type field names).</summary>
+        private string LookUpFormOf(BaseDataField field, int row) => field.LookUpFormId(Model.GetEntityDataObject(field.Entity, row));
+
         /// <summary>Picks a look-up row: the F7 list, then the chosen row's id goes into the field as a user's edit.</summary>
         public bool PickLookUp(string key, object id, int row = 0)
         {
             var rows = F7(key, row);
             if (rows == null) return false;
             var field = (BaseDataField)BusinessInfo.GetField(key);
-            string pk = Store.PkOf(field.LookUpFormId(Model.GetEntityDataObject(field.Entity, row)));
+            string pk = Store.PkOf(LookUpFormOf(field, row));
             if (!rows.Any(r => Convert.ToString(r[pk]) == Convert.ToString(id))) return false;
             return UpdateValue(key, id, row);
         }
@@ -483,7 +486,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                 var e = new BeforeSetItemValueByNumberArgs(field, number, row);
                 foreach (var p in plugIns) p.BeforeSetItemValueByNumber(e);
                 if (e.Cancel) return false;
-                string formId = field.LookUpFormId(Model.GetEntityDataObject(field.Entity, row));
+                string formId = LookUpFormOf(field, row);
                 string filter = StringUtils.JoinFilterString(string.Format("FNumber = '{0}'", number.Replace("'", "''")), e.Filter);
                 var rows = QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = formId, FilterClauseWihtKey = filter });
                 if (rows.Count == 0) return false;
