@@ -49,7 +49,7 @@ namespace Kingdee.K3.FIN.Core
     public static class BillExtension
     {
         /// <summary>The id of a base-data field's value (0 when empty).</summary>
-        public static long GetBaseDataID(this IDataModel model, string key, int row = 0)
+        public static long GetBaseDataID(this IDataModel model, string key, int row = -1)
         {
             var value = model.GetValue(key, row);
             if (value is DynamicObject d) value = d["Id"];

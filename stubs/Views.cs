@@ -174,7 +174,7 @@ namespace Kingdee.BOS.Core.DynamicForm
 
     public interface IDynamicFormModel
     {
-        object GetValue(string key, int row = 0);
+        object GetValue(string key, int row = -1);
     }
 
     /// <summary>The data model of a form: its data object, values by field key and row, entry rows.</summary>
@@ -185,9 +185,9 @@ namespace Kingdee.BOS.Core.DynamicForm
         BusinessInfo BillBusinessInfo { get; }
         DynamicFormOpenParameter OpenParameter { get; }
         bool DataChanged { get; set; }
-        T GetValue<T>(string key, int row = 0, T defValue = default(T));
-        object GetValue(Field field, int row = 0);
-        void SetValue(string key, object value, int row = 0);
+        T GetValue<T>(string key, int row = -1, T defValue = default(T));
+        object GetValue(Field field, int row = -1);
+        void SetValue(string key, object value, int row = -1);
         void SetItemValueByID(string key, object id, int row);
         int GetEntryRowCount(string entryKey);
         DynamicObjectCollection GetEntityDataObject(Entity entity);
@@ -348,6 +348,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         {
             return UserAction(() =>
             {
+                Focus(key, row);
                 var e = new BeforeUpdateValueEventArgs(key, value, row);
                 foreach (var p in plugIns) p.BeforeUpdateValue(e);
                 if (e.Cancel) return false;
@@ -453,6 +454,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             return UserAction(() =>
             {
                 var field = BusinessInfo.GetField(key);
+                Focus(key, row);
                 var e = new BeforeF7SelectEventArgs(field, row);
                 e.DynamicFormShowParameter.FormId = e.BaseDataField == null ? null : LookUpFormOf(e.BaseDataField, row);
                 foreach (var p in plugIns) p.BeforeF7Select(e);
@@ -461,6 +463,13 @@ namespace Kingdee.BOS.Core.DynamicForm
                 if (e.DynamicFormShowParameter.FormId == null) return new DynamicObjectCollection();
                 return QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = e.DynamicFormShowParameter.FormId, FilterClauseWihtKey = e.ListFilterParameter.Filter });
             });
+        }
+
+        /// <summary>A user's action on an entry field first makes its row the entry's current row.</summary>
+        private void Focus(string key, int row)
+        {
+            var entity = BusinessInfo.GetField(key)?.Entity;
+            if (entity is EntryEntity) DataModel.SetEntryCurrentRowIndex(entity.Key, row);
         }
 
         /// <summary>The form a base-data field of a row looks up (an item-class field: the one its type field names).</summary>
@@ -483,6 +492,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             return UserAction(() =>
             {
                 var field = (BaseDataField)BusinessInfo.GetField(key);
+                Focus(key, row);
                 var e = new BeforeSetItemValueByNumberArgs(field, number, row);
                 foreach (var p in plugIns) p.BeforeSetItemValueByNumber(e);
                 if (e.Cancel) return false;
@@ -717,16 +727,16 @@ namespace Kingdee.BOS.Core.DynamicForm
             return row >= 0 && row < rows.Count ? rows[row] : null;
         }
 
-        public object GetValue(string key, int row = 0)
+        public object GetValue(string key, int row = -1)
         {
             var field = BusinessInfo.GetField(key);
             if (field == null) return DataObject?[key];
             return Target(field, row)?[field.PropertyName];
         }
 
-        public object GetValue(Field field, int row = 0) => GetValue(field.Key, row);
+        public object GetValue(Field field, int row = -1) => GetValue(field.Key, row);
 
-        public T GetValue<T>(string key, int row = 0, T defValue = default(T))
+        public T GetValue<T>(string key, int row = -1, T defValue = default(T))
         {
             var v = GetValue(key, row);
             if (v is DynamicObject d && typeof(T) != typeof(DynamicObject) && typeof(T) != typeof(object)) v = d["Id"];
@@ -738,7 +748,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         /// <summary>The value a DataChanged event names: a base-data field's id, or the value.</summary>
         private static object EventValue(Field field, object value) => field is BaseDataField && !(field is MulBaseDataField) ? (value as DynamicObject)?["Id"] : value;
 
-        public void SetValue(string key, object value, int row = 0)
+        public void SetValue(string key, object value, int row = -1)
         {
             var field = FieldOf(key);
             var target = Target(field, row);
@@ -850,7 +860,12 @@ namespace Kingdee.BOS.Core.DynamicForm
 
         public void DeleteEntryData(string entryKey) => GetEntityDataObject(BusinessInfo.GetEntity(entryKey))?.Clear();
 
-        public void DeleteEntryRow(string entryKey, int row) => GetEntityDataObject(BusinessInfo.GetEntity(entryKey)).RemoveAt(row);
+        public void DeleteEntryRow(string entryKey, int row)
+        {
+            var rows = GetEntityDataObject(BusinessInfo.GetEntity(entryKey));
+            rows.RemoveAt(row);
+            if (GetEntryCurrentRowIndex(entryKey) >= rows.Count) SetEntryCurrentRowIndex(entryKey, rows.Count - 1);
+        }
 
         public bool DeleteEntryRowWithEvents(string entryKey, int row)
         {
@@ -877,6 +892,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         private void NewData()
         {
             BeginIniti();
+            currentRows.Clear();
             DataObject = (DynamicObject)BusinessInfo.GetDynamicObjectType().CreateInstance();
             foreach (var f in BusinessInfo.Entrys[0].Fields) Store.SetFieldValue(Context, DataObject, f, DefaultOf(f));
             foreach (var entity in BusinessInfo.Entrys.OfType<EntryEntity>()) GetEntityDataObject(entity)?.Add(NewRow(entity));

@@ -242,6 +242,13 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FCONTACTUNIT", 41);
             view.UpdateValue("FSETTLEORGID", 3);
             Assert.Null(view.Model.GetValue("FCONTACTUNIT"));
+
+            // line 2 looks up and picks from its own bank, not line 1's
+            view.InvokeOperation("NewEntry", Entry);
+            view.UpdateValue("FBANKID", 5, 1);
+            Assert.Equal(new[] { "21", "22" }, Ids(view, "FACCOUNTID", 1));
+            Assert.True(view.PickLookUp("FACCOUNTID", 22, 1));
+            Assert.Equal(new[] { 5L, 22L }, new[] { view.Model.GetBaseDataID("FBANKID", 1), view.Model.GetBaseDataID("FACCOUNTID", 1) });
         }
 
         [Fact]
