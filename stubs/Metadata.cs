@@ -52,6 +52,7 @@ namespace Kingdee.BOS.Core.Metadata
             form.BarItems = json["BarItems"]?.ToObject<List<string>>() ?? new List<string>();
             form.Columns = json["Columns"]?.ToObject<List<Kingdee.BOS.Core.CommonFilter.ColumnField>>() ?? new List<Kingdee.BOS.Core.CommonFilter.ColumnField>();
             form.Summaries = json["Summaries"]?.ToObject<List<string>>() ?? new List<string>();
+            form.WriteBack = json["WriteBack"]?.ToObject<WriteBackRule>();
             var head = new HeadEntity { Key = "FBillHead", EntryName = form.Id, TableName = form.Id, PkFieldName = form.PkFieldName };
             info.Entrys.Add(head);
             foreach (JObject e in (json["Entities"] as JArray) ?? new JArray())
@@ -83,6 +84,8 @@ namespace Kingdee.BOS.Core.Metadata
                 field.Name = new LocaleValue((string)f["Name"] ?? field.Key);
                 field.Entity = info.GetEntity((string)f["Entity"] ?? "FBillHead");
                 field.DefValue = f["Default"]?.ToObject<object>();
+                field.NoCopy = (bool?)f["NoCopy"] ?? false;
+                field.SumOf = (string)f["Sum"];
                 if (field is BaseDataField bd)
                 {
                     bd.LookUpObject = new LookUpObject { FormId = (string)f["LookUp"] };
@@ -190,6 +193,18 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
         /// <summary>A report filter's columns and summary fields.</summary>
         public List<Kingdee.BOS.Core.CommonFilter.ColumnField> Columns { get; set; } = new List<Kingdee.BOS.Core.CommonFilter.ColumnField>();
         public List<string> Summaries { get; set; } = new List<string>();
+        public WriteBackRule WriteBack { get; set; }
+    }
+
+    /// <summary>A write-back rule: saving a bill writes one row of an entry of the bill it names (Link = LinkTo),
+    /// the target's fields given by expressions on the saved bill (Fields: target key -> expression).</summary>
+    public class WriteBackRule
+    {
+        public string FormId { get; set; }
+        public string Entry { get; set; }
+        public string Link { get; set; }
+        public string LinkTo { get; set; }
+        public Dictionary<string, string> Fields { get; set; }
     }
 }
 
@@ -227,6 +242,10 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public Entity Entity { get; set; }
         public string EntityKey => Entity?.Key;
         public object DefValue { get; set; }
+        /// <summary>A field the platform never copies (push and reconciliation marks).</summary>
+        public bool NoCopy { get; set; }
+        /// <summary>The entry field whose rows' sum the platform keeps in this header field.</summary>
+        public string SumOf { get; set; }
 
         /// <summary>Converts a value given from code or a user into the value the field holds.</summary>
         public virtual object Convert(object value)

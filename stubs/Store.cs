@@ -316,12 +316,40 @@ namespace Kingdee.BOS.ServiceHelper
             return obj;
         }
 
-        /// <summary>Stores a form's objects: header row, entry rows (replaced) and new ids where missing.</summary>
+        /// <summary>Stores a form's objects: header row, entry rows (replaced, blank rows dropped) and new ids where
+        /// missing; a bill without a number gets one (the coding rule: form id and bill id); then its write-back rule.</summary>
         public static void Save(Context ctx, BusinessInfo info, DynamicObject obj)
         {
             EnsureForm(ctx, info);
+            if (Kingdee.BOS.Util.ObjectUtils.IsEmptyPrimaryKey(obj["Id"])) obj["Id"] = NextId(ctx, info.Entrys[0].TableName, info.Form.PkFieldName);
+            var billNo = info.Entrys[0].Fields.FirstOrDefault(f => string.Equals(f.Key, "FBillNo", StringComparison.OrdinalIgnoreCase));
+            if (billNo != null && string.IsNullOrWhiteSpace(Convert.ToString(obj[billNo.PropertyName]))) obj[billNo.PropertyName] = info.Form.Id + "-" + obj["Id"];
             SaveEntity(ctx, info, info.Entrys[0], obj, null);
+            if (info.Form.WriteBack != null) WriteBack(ctx, info, info.Form.WriteBack, obj["Id"]);
         }
+
+        /// <summary>A write-back rule: the saved bill's row in the entry of the bill it names, replaced on each save.</summary>
+        private static void WriteBack(Context ctx, BusinessInfo info, Kingdee.BOS.Core.Metadata.FormElement.WriteBackRule rule, object id)
+        {
+            var keys = rule.Fields.Keys.ToList();
+            var source = QueryServiceHelper.GetDynamicObjectCollection(ctx, new QueryBuilderParemeter { FormId = info.Form.Id, SelectItems = SelectorItemInfo.CreateItems(rule.Link).Concat(rule.Fields.Values.Select(v => new SelectorItemInfo(v))).ToList(), FilterClauseWihtKey = string.Format("{0} = {1}", info.Form.PkFieldName, id) })[0];
+            var target = FormMetadata.Read(rule.FormId).BusinessInfo;
+            var entry = target.GetEntity(rule.Entry);
+            string pk = target.Form.PkFieldName;
+            EnsureForm(ctx, target);
+            foreach (var bill in Read(ctx, "SELECT \"" + pk + "\" AS ID FROM \"" + target.Entrys[0].TableName + "\" WHERE \"" + rule.LinkTo + "\" = $link", new SqlParam("$link", KDDbType.String, source[rule.Link])))
+            {
+                Execute(ctx, "DELETE FROM \"" + entry.TableName + "\" WHERE \"" + pk + "\" = $id AND \"" + keys[0] + "\" = $key", new SqlParam("$id", KDDbType.Int64, bill["ID"]), new SqlParam("$key", KDDbType.String, source[rule.Fields[keys[0]]]));
+                var seq = Read(ctx, "SELECT IFNULL(MAX(FSeq), 0) + 1 AS S FROM \"" + entry.TableName + "\" WHERE \"" + pk + "\" = $id", new SqlParam("$id", KDDbType.Int64, bill["ID"]))[0]["S"];
+                var row = new Dictionary<string, object> { [entry.PkFieldName] = NextId(ctx, entry.TableName, entry.PkFieldName), [pk] = bill["ID"], ["FSeq"] = seq };
+                foreach (var key in keys) row[key] = source[rule.Fields[key]];
+                Insert(ctx, entry.TableName, row);
+            }
+        }
+
+        /// <summary>An entry row whose fields are all empty: the platform does not save it.</summary>
+        private static bool IsBlank(Entity entity, DynamicObject row) =>
+            entity.Fields.All(f => { var v = row[f.PropertyName]; return v == null || v is DynamicObjectCollection c && c.Count == 0 || v is bool b && !b || (decimal.TryParse(Convert.ToString(v), out var n) ? n == 0 : string.IsNullOrWhiteSpace(Convert.ToString(v))); });
 
         private static void SaveEntity(Context ctx, BusinessInfo info, Entity entity, DynamicObject obj, IDictionary<string, object> parentKey)
         {
@@ -351,6 +379,7 @@ namespace Kingdee.BOS.ServiceHelper
                 string fk = entity is HeadEntity ? info.Form.PkFieldName : entity.PkFieldName;
                 Execute(ctx, "DELETE FROM \"" + child.TableName + "\" WHERE \"" + fk + "\" = $id", new SqlParam("$id", KDDbType.Int64, obj["Id"]));
                 int seq = 1;
+                kv.Value.RemoveAll(r => IsBlank(child, r));
                 foreach (var item in kv.Value)
                 {
                     item["Seq"] = seq++;

@@ -762,6 +762,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             {
                 Store.SetFieldValue(Context, target, field, value is DynamicObject d && field is BaseDataField ? d["Id"] : value);
             }
+            if (!(field.Entity is HeadEntity)) UpdateSums();
             var now = EventValue(field, target[field.PropertyName]);
             if (Equals(Convert.ToString(old), Convert.ToString(now)) && !(field is MulBaseDataField)) return;
             DataChanged = true;
@@ -820,6 +821,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             rows.Add(row);
             int index = rows.Count - 1;
             SetEntryCurrentRowIndex(entryKey, index);
+            UpdateSums();
             view.Raise(p => p.AfterCreateNewEntryRow(new CreateNewEntryEventArgs(entity, index)));
         }
 
@@ -853,6 +855,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             rows.Add(copy);
             int newRow = rows.Count - 1;
             SetEntryCurrentRowIndex(entryKey, newRow);
+            UpdateSums();
             // the copied row is new: AfterCreateNewEntryRow sees it with the copied values, then AfterCopyRow
             view.Raise(p => p.AfterCreateNewEntryRow(new CreateNewEntryEventArgs(entity, newRow)));
             view.Raise(p => p.AfterCopyRow(new AfterCopyRowEventArgs(entryKey, row, newRow)));
@@ -865,6 +868,17 @@ namespace Kingdee.BOS.Core.DynamicForm
             var rows = GetEntityDataObject(BusinessInfo.GetEntity(entryKey));
             rows.RemoveAt(row);
             if (GetEntryCurrentRowIndex(entryKey) >= rows.Count) SetEntryCurrentRowIndex(entryKey, rows.Count - 1);
+            UpdateSums();
+        }
+
+        /// <summary>The header fields the metadata keeps as the sum of an entry field (FTOTALAMOUNT of FAmount).</summary>
+        private void UpdateSums()
+        {
+            foreach (var f in BusinessInfo.Entrys[0].Fields.Where(f => f.SumOf != null))
+            {
+                var of = FieldOf(f.SumOf);
+                Store.SetFieldValue(Context, DataObject, f, GetEntityDataObject(of.Entity).Sum(r => Convert.ToDecimal(r[of.PropertyName])));
+            }
         }
 
         public bool DeleteEntryRowWithEvents(string entryKey, int row)
@@ -899,12 +913,15 @@ namespace Kingdee.BOS.Core.DynamicForm
             EndIniti();
         }
 
-        /// <summary>The data of a copied bill: every value but the ids; then AfterCreateNewData, as for a new bill.</summary>
+        /// <summary>A field a copy takes: not the number, the status or a field the platform never copies.</summary>
+        private static bool Copied(Field f) => !f.NoCopy && !StringUtils.EqualsIgnoreCase(f.Key, "FBillNo") && !StringUtils.EqualsIgnoreCase(f.Key, "FDocumentStatus");
+
+        /// <summary>The data of a copied bill, a new draft: every value it takes but the ids; then AfterCreateNewData, as for a new bill.</summary>
         public void Copy(DynamicObject src)
         {
             NewData();
             BeginIniti();
-            foreach (var f in BusinessInfo.Entrys[0].Fields.Where(f => !StringUtils.EqualsIgnoreCase(f.Key, "FBillNo"))) Store.SetFieldValue(Context, DataObject, f, src[f.PropertyName]);
+            foreach (var f in BusinessInfo.Entrys[0].Fields.Where(Copied)) Store.SetFieldValue(Context, DataObject, f, src[f.PropertyName]);
             foreach (var entity in BusinessInfo.Entrys.OfType<EntryEntity>())
             {
                 var rows = GetEntityDataObject(entity);
@@ -912,7 +929,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                 foreach (var s in (DynamicObjectCollection)src[entity.EntryName])
                 {
                     var row = NewRow(entity);
-                    foreach (var f in entity.Fields) Store.SetFieldValue(Context, row, f, s[f.PropertyName]);
+                    foreach (var f in entity.Fields.Where(Copied)) Store.SetFieldValue(Context, row, f, s[f.PropertyName]);
                     rows.Add(row);
                 }
             }

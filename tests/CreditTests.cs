@@ -193,6 +193,10 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal((310m, 1m), (Convert.ToDecimal(saved["FPAYTOTALAMOUNTFOR"]), Convert.ToDecimal(saved["FEXCHANGERATE"])));
             Assert.Equal(31, Convert.ToInt32(saved["FInterestDays"]));
             Assert.Equal(3100000m, Convert.ToDecimal(Store.Read(ctx, "SELECT FFACTOR FROM FBORROWINTERESTENTRY").Single()["FFACTOR"]));
+            // written back to the credit: the next accrual starts the day after
+            Assert.Equal(saved["FBillNo"], Store.Read(ctx, "SELECT FINTERESTNO FROM FCreditInterestEntry").Single()["FINTERESTNO"]);
+            bill.ClickBarItem("tbAccruInter");
+            Assert.Equal(new DateTime(2026, 2, 1), Shown(bill).Model.GetValue("FStartDate"));
         }
 
         [Fact]
@@ -263,6 +267,10 @@ namespace Kingdee.K3.FIN.SC.Tests
             list.SelectRows(1002);
             list.ClickBarItem("tbQueryInterest");
             Assert.Equal("当前单据没有进行过预提利息！", list.LastMessage());
+            var made = ctx.OpenBill("SC_Credit");
+            Assert.True(made.InvokeOperation("Save"));
+            made.ClickBarItem("tbQueryInterest");
+            Assert.Equal("当前单据没有进行过预提利息！", made.LastMessage());
         }
 
         [Fact]

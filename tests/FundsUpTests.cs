@@ -262,6 +262,20 @@ namespace Kingdee.K3.FIN.SC.Tests
         }
 
         [Fact]
+        public void CM10_ABillMadeInTheFormSendsItsNumberAndTotal()
+        {
+            var ctx = NewContext();
+            var view = ctx.OpenBill(Form);
+            view.InvokeOperation("NewEntry", Entry);
+            view.UpdateValue("FAmount", 100m, 0);
+            view.UpdateValue("FAmount", 250.5m, 1);
+            Assert.True(view.InvokeOperation("Save"));
+            view.ClickBarItem("tbBtnCover");
+            var sent = Sent(Assert.Single(ScanRequests(ctx)));
+            Assert.Equal(("SC_FundsUp-100001", "350.5"), (sent[2], sent[6]));
+        }
+
+        [Fact]
         public void CM10_BillWithoutScanPointSendsNothing()
         {
             var ctx = NewContext();

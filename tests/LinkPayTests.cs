@@ -90,10 +90,10 @@ namespace Kingdee.K3.FIN.SC.Tests
         public void LP1_CopiedBillKeepsItsLinesAndTakesTodaysRate()
         {
             var ctx = NewContext();
-            ctx.Insert(Form, new { FID = 900, FBillNo = "LP001", FFundsOrgID = 1, FCURRENCYID = Seed.USD, FMAINBOOKID = Seed.CNY, FEXCHANGETYPE = Seed.RateType, FEXCHANGERATE = 6.9m, FPAYTOTALAMOUNTFOR = 300m, FDate = "2026-03-01 00:00:00" });
+            ctx.Insert(Form, new { FID = 900, FBillNo = "LP001", FDocumentStatus = "C", FFundsOrgID = 1, FCURRENCYID = Seed.USD, FMAINBOOKID = Seed.CNY, FEXCHANGETYPE = Seed.RateType, FEXCHANGERATE = 6.9m, FPAYTOTALAMOUNTFOR = 300m, FDate = "2026-03-01 00:00:00" });
             ctx.Insert(Entry, new { FEntryID = 901, FID = 900, FSeq = 1, FAMOUNTFOR = 100m }, new { FEntryID = 902, FID = 900, FSeq = 2, FAMOUNTFOR = 200m });
             var view = ctx.OpenBill(Form, 900, OperationStatus.ADDNEW, CreateFrom.Copy);
-            Assert.Null(view.Model.GetValue("FBillNo"));
+            Assert.Equal((null, "A"), (view.Model.GetValue("FBillNo"), view.Model.GetValue("FDocumentStatus")));
             Assert.Equal(Seed.USD, view.Model.GetBaseDataID("FCURRENCYID"));
             Assert.Equal(7.1m, view.Model.GetValue("FEXCHANGERATE"));
             Assert.Equal(new[] { 100m, 200m }, new[] { view.Model.GetValue<decimal>("FAMOUNTFOR", 0), view.Model.GetValue<decimal>("FAMOUNTFOR", 1) });

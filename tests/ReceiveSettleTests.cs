@@ -48,8 +48,8 @@ namespace Kingdee.K3.FIN.SC.Tests
                 new { FEntryID = 2001, FID = 1001, FSeq = 1, FSETTLETYPEID = 4, FBILLID = note, FBLEND = blend ? 1 : 0 },
                 new { FEntryID = 2002, FID = 1001, FSeq = 2, FSETTLETYPEID = 4, FBILLID = 0L, FBLEND = 0 });
             ctx.Insert(Purpose,
-                new { FEntryID = 3001, FID = 1001, FSeq = 1, FRELATEAMOUNTFOR = 50m },
-                new { FEntryID = 3002, FID = 1001, FSeq = 2, FRELATEAMOUNTFOR = 0m });
+                new { FEntryID = 3001, FID = 1001, FSeq = 1, FRELATEAMOUNTFOR = 50m, FSETTLEAMOUNTFOR = 50m },
+                new { FEntryID = 3002, FID = 1001, FSeq = 2, FRELATEAMOUNTFOR = 0m, FSETTLEAMOUNTFOR = 20m });
         }
 
         private static void Grant(Context ctx, string formId, long org = 1) =>
@@ -162,6 +162,10 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal("该分录已下推过，不允许删除!", view.LastMessage());
             Assert.True(view.InvokeOperation("DeleteEntry", Purpose, 1));
             Assert.Equal(3001L, Convert.ToInt64(view.Model.GetEntryPKValue(Purpose, 0)));
+            // a saved copy is a new bill whose lines were never pushed
+            var copy = ctx.OpenBill(Form, 1001, OperationStatus.EDIT, CreateFrom.Copy);
+            Assert.True(copy.InvokeOperation("Save"));
+            Assert.True(copy.InvokeOperation("DeleteEntry", Purpose, 0));
         }
 
         [Fact]
