@@ -53,6 +53,7 @@ namespace Kingdee.BOS.Core.Metadata
             form.Columns = json["Columns"]?.ToObject<List<Kingdee.BOS.Core.CommonFilter.ColumnField>>() ?? new List<Kingdee.BOS.Core.CommonFilter.ColumnField>();
             form.Summaries = json["Summaries"]?.ToObject<List<string>>() ?? new List<string>();
             form.WriteBack = json["WriteBack"]?.ToObject<WriteBackRule>();
+            foreach (var p in (json["ConvertOperations"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>()) form.ConvertOperations[p.Name] = p.Value.ToObject<List<string>>();
             var head = new HeadEntity { Key = "FBillHead", EntryName = form.Id, TableName = form.Id, PkFieldName = form.PkFieldName };
             info.Entrys.Add(head);
             foreach (JObject e in (json["Entities"] as JArray) ?? new JArray())
@@ -194,6 +195,8 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
         public List<Kingdee.BOS.Core.CommonFilter.ColumnField> Columns { get; set; } = new List<Kingdee.BOS.Core.CommonFilter.ColumnField>();
         public List<string> Summaries { get; set; } = new List<string>();
         public WriteBackRule WriteBack { get; set; }
+        /// <summary>The convert operations (push, draw ...) and the target bills each offers.</summary>
+        public Dictionary<string, List<string>> ConvertOperations { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>A write-back rule: saving a bill writes one row of an entry of the bill it names (Link = LinkTo),

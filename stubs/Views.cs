@@ -443,6 +443,14 @@ namespace Kingdee.BOS.Core.DynamicForm
                     DataModel.CopyEntryRow(entryKey, row);
                     return true;
                 default:
+                    // a convert operation the metadata lists: its target bills, as the plug-ins leave them
+                    List<string> targets;
+                    if (BusinessInfo.Form.ConvertOperations.TryGetValue(operation, out targets))
+                    {
+                        FormOperationEnum op;
+                        var bills = ShowConvertOpForm(Enum.TryParse(operation, true, out op) ? op : FormOperationEnum.Other, targets.Select(id => new Kingdee.BOS.Core.Metadata.ConvertElement.ConvertBillElement { FormID = id }).ToList());
+                        ShowMessage(string.Join(", ", bills.Select(b => b.FormID)));
+                    }
                     return true;
             }
         }

@@ -251,10 +251,12 @@ namespace Kingdee.K3.FIN.SC.Tests
         public void RS11_ReceiptBillComesFirstAmongTheTargetBills()
         {
             var ctx = NewContext();
-            Func<List<ConvertBillElement>> bills = () => new[] { "AR_OTHERRECABLE", "AR_RECEIVEBILL" }.Select(id => new ConvertBillElement { FormID = id }).ToList();
-            var expected = new[] { "AR_RECEIVEBILL", "AR_OTHERRECABLE" };
-            Assert.Equal(expected, ctx.OpenBill(Form).ShowConvertOpForm(FormOperationEnum.NoBillToBuildBill, bills()).Select(b => b.FormID));
-            Assert.Equal(expected, ctx.OpenList(Form).ShowConvertOpForm(FormOperationEnum.ImmediateReceive, bills()).Select(b => b.FormID));
+            var bill = ctx.OpenBill(Form);
+            bill.InvokeOperation("NoBillToBuildBill");
+            Assert.Equal("AR_RECEIVEBILL, AR_OTHERRECABLE", bill.LastMessage());
+            var list = ctx.OpenList(Form);
+            list.InvokeOperation("ImmediateReceive");
+            Assert.Equal("AR_RECEIVEBILL, AR_OTHERRECABLE", list.LastMessage());
         }
 
         [Fact]
