@@ -51,6 +51,10 @@ namespace Kingdee.BOS.Util
         public static int Long2Int(this object o) => int.TryParse(Convert.ToString(o), out var v) ? v : 0;
 
         public static bool In<T>(this T value, params T[] values) => values.Contains(value);
+
+        /// <summary>A copy of an object, as the platform copies a Context to work in another org; a copied Context keeps the same store.</summary>
+        public static object CreateCopy(object obj) =>
+            typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(obj, null);
     }
 
     public static class DateTimeFormatUtils

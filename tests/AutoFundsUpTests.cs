@@ -15,7 +15,7 @@ namespace Kingdee.K3.FIN.SC.Tests
     public class AutoFundsUpTests
     {
         /// <summary>Org 2 is org 1's allocation org (relation 111); inner accounts of org 1 for org 2 (301) and
-        /// for org 1 (302); org 2's bank accounts 401 (keeps 1000 back, 8000 on it) and 402 (min 5000, 3000 on it).</summary>
+        /// for org 1 (302, org 1's default); org 2's bank accounts 401 (keeps 1000 back, 8000 on it) and 402 (min 5000, 3000 on it).</summary>
         private static Context NewContext()
         {
             var ctx = TestHost.NewContext();
@@ -24,7 +24,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             ctx.Insert("t_org_bizrelationEntry", new { FEntryID = 1, FBIZRELATIONID = 1, FSeq = 1, FORGID = 1, FRELATIONORGID = 2, FISDEFAULT = 1 });
             ctx.Insert("CN_INNERACCOUNT",
                 new { FID = 301, FNumber = "IA301", FName = "分公司内部户", FORGSETGROUP = "2", FMAPPINGORGID = 2, FCREATEORGID = 1 },
-                new { FID = 302, FNumber = "IA302", FName = "总部内部户", FORGSETGROUP = "2", FMAPPINGORGID = 1, FCREATEORGID = 1 });
+                new { FID = 302, FNumber = "IA302", FName = "总部内部户", FORGSETGROUP = "2", FMAPPINGORGID = 1, FCREATEORGID = 1, FUseOrgId = 1, FISDEFAULTINNERACCT = "1", FDOCUMENTSTATUS = "C", FFORBIDSTATUS = "A" });
             ctx.Insert("CN_BANKACNT",
                 new { FID = 401, FNumber = "6222401", FName = "分公司基本户", FISFUNDUP = 1, FUPTYPE = "3", FBASEAMOUNT = 1000m, FMINUPAMOUNT = 100m, FUPAMOUNT = 0m },
                 new { FID = 402, FNumber = "6222402", FName = "分公司一般户", FISFUNDUP = 1, FUPTYPE = "1", FBASEAMOUNT = 0m, FMINUPAMOUNT = 5000m, FUPAMOUNT = 0m });
@@ -52,7 +52,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             QueryServiceHelper.GetDynamicObjectCollection(ctx, new QueryBuilderParemeter
             {
                 FormId = "SC_FundsUp",
-                SelectItems = SelectorItemInfo.CreateItems("FID,FDate,FFundsOrgID,FAUTOFUNDSUPID,FCURRENCYID,FTOTALAMOUNT,FOrgId,FOrgInnerActID,FOrgAccountID,FAmount"),
+                SelectItems = SelectorItemInfo.CreateItems("FID,FDate,FFundsOrgID,FScanPoint,FAUTOFUNDSUPID,FCURRENCYID,FTOTALAMOUNT,FOrgId,FOrgInnerActID,FOrgAccountID,FAmount"),
                 FilterClauseWihtKey = filter
             });
 
@@ -69,6 +69,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(DateTime.Today.AddDays(1), view.Model.GetValue("FNEXTCYCLEDATE"));
             view.InvokeOperation("NewEntry", "FEntity");
             Assert.Equal(2L, view.Model.GetBaseDataID("FORGID", 1));
+            view.UpdateValue("FBankActID", 401L);
+            Assert.True(view.UpdateValue("FFundsOrgID", 2L));
+            Assert.Null(view.Model.GetValue("FBankActID"));
         }
 
         [Fact]
@@ -129,24 +132,40 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(7000m, Convert.ToDecimal(row["FAmount"]));
             Assert.Equal(7000m, Convert.ToDecimal(row["FTOTALAMOUNT"]));
 
-            var next = StoredNextDate(ctx, id);
-            Assert.InRange(next, DateTime.Now, DateTime.Now.AddDays(1));
-            Assert.Equal(TimeSpan.Zero, next.TimeOfDay);
+            Assert.Equal(new DateTime(2020, 1, 1), StoredNextDate(ctx, id)); // a run by hand leaves the setting as it is
         }
 
         [Fact]
-        public void AF3_NoBillWhenEveryRowComesToZeroButTheNextDateMovesOn()
+        public void AF3_RunNowForASettingOfAnotherOrgMakesTheBillThatOrgWould()
+        {
+            var ctx = NewContext();
+            ctx.Insert("ASC_ScanPoint", new { FID = 61, FNumber = "SP61", FORGID = 1, FISDEFAULT = "1" }, new { FID = 62, FNumber = "SP62", FORGID = 2, FISDEFAULT = "1" });
+            ctx.Insert("CN_BankAcntBalance", new { FORGID = 1, FBANKACNTID = 401, FCURRENCYID = Seed.CNY, FAMOUNT = 3000m });
+            var view = ctx.OpenBill("SC_AutoFundsUp");
+            view.UpdateValue("FCreateOrgId", 2L);
+            view.UpdateValue("FORGID", 1L, 0);
+            view.UpdateValue("FORGACCOUNTID", 401L, 0);
+            Assert.True(view.InvokeOperation("Save"));
+
+            Assert.True(view.InvokeOperation("RunByHand"));
+
+            var row = Assert.Single(Bills(ctx, "1 = 1"));
+            Assert.Equal((2L, 62L), (Convert.ToInt64(row["FFundsOrgID"]), Convert.ToInt64(row["FScanPoint"])));
+            Assert.Equal((1L, 0L, 401L), (Convert.ToInt64(row["FOrgId"]), Convert.ToInt64(row["FOrgInnerActID"]), Convert.ToInt64(row["FOrgAccountID"])));
+            Assert.Equal(2000m, Convert.ToDecimal(row["FAmount"]));
+        }
+
+        [Fact]
+        public void AF3_NoBillWhenEveryRowComesToZero()
         {
             var ctx = NewContext();
             ctx.Insert("CN_BANKACNT", new { FID = 403, FNumber = "6222403", FName = "分公司定额户", FISFUNDUP = 1, FUPTYPE = "2", FUPAMOUNT = 9000m });
             ctx.Insert("CN_BankAcntBalance", new { FORGID = 2, FBANKACNTID = 403, FCURRENCYID = Seed.CNY, FAMOUNT = 8999m });
             var view = SavedSetting(ctx, 402, 403);
-            DBServiceHelper.Execute(ctx, "UPDATE SC_AutoFundsUp SET FNEXTCYCLEDATE = '2020-01-01 00:00:00'");
 
             view.InvokeOperation("RunByHand");
 
             Assert.Empty(Bills(ctx, "1 = 1"));
-            Assert.True(StoredNextDate(ctx, view.Model.GetPKValue()) > DateTime.Now);
         }
 
         [Fact]

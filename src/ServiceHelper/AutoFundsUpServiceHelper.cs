@@ -6,7 +6,7 @@ using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
-using Kingdee.K3.FIN.SC.Common.Core;
+using Kingdee.BOS.Util;
 
 namespace Kingdee.K3.FIN.SC.ServiceHelper
 {
@@ -20,31 +20,19 @@ namespace Kingdee.K3.FIN.SC.ServiceHelper
         private const string FundsUpEntryKey = "FFUNDSUPENTRY";
 
         /// <summary>
-        /// 执行自动上划设置：按设置生成并保存资金上划单（金额按账户上划方式取余额计算，金额为0的分录不生成），再推算下次执行时间
+        /// 手工执行自动上划设置：按设置生成并保存资金上划单（金额按账户上划方式取余额计算，金额为0的分录不生成），设置本身不变
         /// </summary>
         /// <param name="ctx">上下文</param>
         /// <param name="autoFundsUpIds">自动上划设置内码</param>
         /// <param name="isByHand">手工执行：不论下次执行时间是否已到都执行</param>
         public static void RunByHand(Context ctx, List<long> autoFundsUpIds, bool isByHand)
         {
-            if (autoFundsUpIds == null || autoFundsUpIds.Count == 0)
-            {
-                return;
-            }
             BusinessInfo info = MetaDataServiceHelper.GetFormMetaData(ctx, AutoFundsUpFormId).BusinessInfo;
             DynamicObject[] settings = BusinessDataServiceHelper.Load(ctx, autoFundsUpIds.Cast<object>().ToArray(), info.GetDynamicObjectType());
             DateTime now = TimeServiceHelper.GetSystemDateTime(ctx);
             foreach (DynamicObject setting in settings)
             {
-                if (!isByHand && setting["FNEXTCYCLEDATE"] != null && Convert.ToDateTime(setting["FNEXTCYCLEDATE"]) > now)
-                {
-                    continue;
-                }
                 CreateFundsUpBill(ctx, setting, now.Date);
-
-                setting["FNEXTCYCLEDATE"] = CommonFunctions.CalculateNextRunTime(ctx, Convert.ToString(setting["FUPUNIT"]),
-                    Convert.ToInt32(setting["FUPDAY"]), Convert.ToDateTime(setting["FUPTIME"]));
-                BusinessDataServiceHelper.Save(ctx, info, new[] { setting });
             }
         }
 
@@ -53,7 +41,10 @@ namespace Kingdee.K3.FIN.SC.ServiceHelper
         /// </summary>
         private static void CreateFundsUpBill(Context ctx, DynamicObject setting, DateTime date)
         {
-            DynamicFormView view = DynamicFormView.Create(ctx, new DynamicFormOpenParameter(FundsUpFormId)).Load();
+            //以归集组织的身份新增上划单，取该组织的缺省值
+            Context orgCtx = ObjectUtils.CreateCopy(ctx) as Context;
+            orgCtx.CurrentOrganizationInfo = new OrganizationInfo { ID = Convert.ToInt64(setting["FCreateOrgId_Id"]) };
+            DynamicFormView view = DynamicFormView.Create(orgCtx, new DynamicFormOpenParameter(FundsUpFormId)).Load();
             IDataModel model = view.Model;
             model.SetValue("FFundsOrgID", setting["FCreateOrgId_Id"]);
             model.SetValue("FDate", date);
