@@ -218,7 +218,24 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Contains("信贷单CR003该段区间未设置基准利率", lines[2]);
             Assert.Contains("信贷单CR004计息本金为0", lines[3]);
             Assert.Contains("利息金额266.94", lines[4]); // from the rate table: 100000 x 31 days x 3.1 / 100 / 360
-            Assert.Equal(1, Rows(ctx, "SC_BorrowInterest"));
+            Assert.Contains("开始日期" + Jan1.ToShortDateString(), lines[4]); // no accrued row yet: from FStartDate
+            var saved = Store.Read(ctx, "SELECT FInterestDays, FStopDays FROM SC_BorrowInterest").Single();
+            Assert.Equal((31, 0), (Convert.ToInt32(saved["FInterestDays"]), Convert.ToInt32(saved["FStopDays"])));
+        }
+
+        [Fact]
+        public void CR8_AFailedAccrualShowsItsOwnError()
+        {
+            var ctx = Ctx(AccruePermission);
+            ctx.Insert("SC_Credit", new { FID = 1001, FBillNo = "CR001", FDocumentStatus = "C", FFundsOrgID = 1 }); // no start date
+            var list = ctx.OpenList("SC_Credit");
+            list.SelectRows(1001);
+            list.ClickBarItem("tbAccruInter");
+            var dialog = Shown(list);
+            dialog.UpdateValue("FEndDate", Jan31);
+            dialog.ClickButton("FOK");
+            Assert.True(SpinWait.SpinUntil(() => dialog.GetControl("FOK").Enabled, 20000));
+            Assert.StartsWith("System.ArgumentOutOfRangeException", dialog.LastMessage());
         }
 
         [Fact]

@@ -173,7 +173,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                 try
                 {
                     BeginAcctHandel act = (BeginAcctHandel)result.AsyncState;
-                    act.EndInvoke(result);
+                    ((System.Threading.Tasks.Task)result).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {

@@ -581,7 +581,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                     }
                     else
                     {
-                        startCalDate = iEndDate;
+                        startCalDate = startDateByCal;
                     }
 
  
