@@ -121,6 +121,7 @@ namespace Kingdee.K3.FIN.SC.Tests
         [InlineData("2", RecPayPurposeBusinessType.AP)]
         [InlineData("5", RecPayPurposeBusinessType.AP)]
         [InlineData("6", RecPayPurposeBusinessType.BankLoanPayables)]
+        [InlineData(null, RecPayPurposeBusinessType.AP)] // a new bill's default: purchase
         public void LP2_PurposesFollowTheBusinessTypeAndArePayments(string businessType, RecPayPurposeBusinessType purposeType)
         {
             var ctx = NewContext();
@@ -129,7 +130,7 @@ namespace Kingdee.K3.FIN.SC.Tests
                 ctx.Insert("CN_RECPAYPURPOSE", new { FID = 50 + t, FNumber = "SFKYT0" + t, FBUSINESSTYPE = t, FRECPAYTYPE = 1 }, new { FID = 60 + t, FNumber = "SKYT0" + t, FBUSINESSTYPE = t, FRECPAYTYPE = 2 });
             }
             var view = ctx.OpenBill(Form);
-            view.UpdateValue("FBUSINESSTYPE", businessType);
+            if (businessType != null) view.UpdateValue("FBUSINESSTYPE", businessType);
             Assert.Equal(new[] { Convert.ToString(50 + (int)purposeType) }, Ids(view, "FPURPOSEID"));
         }
 
@@ -216,6 +217,13 @@ namespace Kingdee.K3.FIN.SC.Tests
             // line 3: a note settle type is kept
             Assert.Equal(13L, view.Model.GetBaseDataID("FSETTLETYPEID", 2));
             Assert.Equal("A-001", view.Model.GetValue("FOPPOSITEBANKACCOUNT", 2));
+
+            // a customer payee: looked up and refilled from the customer's bank
+            ctx.Insert("BD_Customer", new { FCUSTID = 43, FNumber = "C43", FName = "丙客户" });
+            ctx.Insert("T_BD_CUSTBANK", new { FEntryID = 4, FCUSTID = 43, FSeq = 1, FBANKCODE = "C-001", FACCOUNTNAME = "丙公司", FOPENBANKNAME = "交行" });
+            view.UpdateValue("FRECTUNITTYPE", "BD_Customer", 1);
+            Assert.True(view.SetItemValueByNumber("FRECTUNIT", "C43", 1));
+            Assert.Equal(("C-001", "丙公司", "交行"), (view.Model.GetValue("FOPPOSITEBANKACCOUNT", 1), view.Model.GetValue("FOPPOSITECCOUNTNAME", 1), view.Model.GetValue("FOPPOSITEBANKNAME", 1)));
         }
 
         [Fact]
