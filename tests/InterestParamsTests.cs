@@ -63,14 +63,21 @@ namespace Kingdee.K3.FIN.SC.Tests
         {
             var ctx = TestHost.NewContext();
             ctx.Insert("BD_Currency", new { FCURRENCYID = 8, FNumber = "PRE008", FName = "欧元", FDOCUMENTSTATUS = "B", FFORBIDSTATUS = "A", FLocaleid = 2052 });
-            ctx.Insert("SC_InterestObject", new { FID = 5, FNumber = "JX01", FName = "对象1", FPAYORGID = 1 }, new { FID = 6, FNumber = "JX02", FName = "对象2", FPAYORGID = 2 });
+            object made = null; // interest objects of pay orgs 1 and 2, made in their form
+            foreach (var org in new[] { 1L, 2L })
+            {
+                var obj = ctx.OpenBill("SC_InterestObject");
+                obj.UpdateValue("FPAYORGID", org);
+                Assert.True(obj.InvokeOperation("Save"));
+                made = obj.Model.GetPKValue();
+            }
             DBServiceHelper.Execute(ctx, "UPDATE BD_Currency SET FDOCUMENTSTATUS = 'C', FFORBIDSTATUS = 'A', FLocaleid = 2052 WHERE FCURRENCYID IN (1, 7)");
             var view = ctx.OpenBill("SC_InterestRptFilter");
             var combo = (ComboFieldEditor)view.GetControl("FCurrencyID");
             Assert.Equal(new[] { "1", "7" }, combo.Items.Select(i => i.Value).OrderBy(v => v).ToArray());
 
             view.UpdateValue("FPayRecOrgID", new object[] { 2L });
-            Assert.Equal(new object[] { 6L }, view.F7("FInterestObjID").Select(r => r["FID"]).ToArray());
+            Assert.Equal(new[] { made }, view.F7("FInterestObjID").Select(r => r["FID"]).ToArray());
 
             view.Model.SetValue("FStartDate", new DateTime(2026, 3, 1));
             view.Model.SetValue("FEndDate", new DateTime(2026, 2, 1));
