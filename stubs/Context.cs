@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Microsoft.Data.Sqlite;
 
 namespace Kingdee.BOS
@@ -13,7 +14,11 @@ namespace Kingdee.BOS
     {
         public long ID { get; set; }
         public string Name { get; set; }
-        public List<long> FunctionIds { get; set; } = new List<long>();
+        internal Context Context { get; set; }
+
+        /// <summary>The org's functions: FOrgFunctions of its ORG_Organizations row in its context's store.</summary>
+        public List<long> FunctionIds => Kingdee.BOS.ServiceHelper.Store.Read(Context, "SELECT FOrgFunctions FROM ORG_Organizations WHERE FOrgID = " + ID)
+            .SelectMany(r => Convert.ToString(r["FOrgFunctions"]).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)).Select(long.Parse).ToList();
     }
 
     public class Context
@@ -25,11 +30,13 @@ namespace Kingdee.BOS
             Connection = new SqliteConnection("Data Source=ctx" + System.Threading.Interlocked.Increment(ref dbCount) + ";Mode=Memory;Cache=Shared");
             Connection.Open();
             Kingdee.BOS.ServiceHelper.KSql.Register(Connection);
+            CurrentOrganizationInfo = new OrganizationInfo { ID = 1 };
         }
 
         public long UserId { get; set; } = 100001;
         public string UserName { get; set; } = "administrator";
-        public OrganizationInfo CurrentOrganizationInfo { get; set; } = new OrganizationInfo { ID = 1 };
+        private OrganizationInfo currentOrganizationInfo;
+        public OrganizationInfo CurrentOrganizationInfo { get { return currentOrganizationInfo; } set { currentOrganizationInfo = value; value.Context = this; } }
         public bool IsMultiOrg { get; set; } = true;
         public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
         public WebType ServiceType { get; set; } = WebType.Normal;

@@ -23,7 +23,6 @@ namespace Kingdee.K3.FIN.SC.Tests
         private static Context Ctx(bool calcPermission = false)
         {
             var ctx = TestHost.NewContext();
-            ctx.CurrentOrganizationInfo.FunctionIds = new List<long> { 101, 110, 111 };
             ctx.Insert("ORG_Organizations", new { FOrgID = 3, FNumber = "300", FName = "未启用", FOrgFunctions = "110" });
             ctx.Insert("BOS_BillType", new[] { Rec, Pay, Inner }.Select(t => (object)new { FID = t, FBILLTYPEID = t, FNumber = t, FName = t }).ToArray());
             ctx.Insert("BD_SETTLETYPE", new { FID = 4, FNumber = "JS04", FTYPE = "1", FSETTLECATEGORY = 0 }, new { FID = 20599, FNumber = "JS20", FTYPE = "4", FSETTLECATEGORY = 0 });
@@ -240,7 +239,7 @@ namespace Kingdee.K3.FIN.SC.Tests
         public void TR8_BillTypeChangeDropsAFundsOrgLackingTheFunctionAndClearsThePaySide()
         {
             var ctx = Ctx();
-            ctx.CurrentOrganizationInfo = new OrganizationInfo { ID = 2, FunctionIds = new List<long> { 101, 110 } };
+            ctx.CurrentOrganizationInfo = new OrganizationInfo { ID = 2 };
             var view = ctx.OpenBill("SC_FundsTransf");
             Assert.Equal(2L, Id(view, "FFundsOrgID"));
             view.UpdateValue("FPayOrgID", 1L);
