@@ -310,7 +310,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
 
     public class BillTypeField : BaseDataField
     {
-        /// <summary>The bill types of the form (BOS_BillType rows).</summary>
+        /// <summary>The bill types the form's metadata lists ("BillTypes": Id, Number, Name).</summary>
         public List<DynamicObject> BillTypeInfo { get; } = new List<DynamicObject>();
 
         /// <summary>Whether a bill type is audited and not forbidden.</summary>

@@ -279,7 +279,8 @@ namespace Kingdee.BOS.ServiceHelper
                 DynamicObject refObj = value as DynamicObject;
                 if (refObj == null && !Kingdee.BOS.Util.ObjectUtils.IsEmptyPrimaryKey(value))
                 {
-                    refObj = LoadReference(ctx, bd.LookUpFormId(obj), value);
+                    // a bill type is one of those the form's metadata lists
+                    refObj = bd is BillTypeField bt ? bt.BillTypeInfo.FirstOrDefault(b => Convert.ToString(b["Id"]) == Convert.ToString(value)) : LoadReference(ctx, bd.LookUpFormId(obj), value);
                 }
                 obj[field.PropertyName] = refObj;
                 obj[field.PropertyName + "_Id"] = refObj == null ? (bd.LookUpObject?.FormId == "BOS_BillType" ? (object)"" : 0L) : refObj["Id"];

@@ -24,7 +24,6 @@ namespace Kingdee.K3.FIN.SC.Tests
         {
             var ctx = TestHost.NewContext();
             ctx.Insert("ORG_Organizations", new { FOrgID = 3, FNumber = "300", FName = "未启用", FOrgFunctions = "110" });
-            ctx.Insert("BOS_BillType", new[] { Rec, Pay, Inner }.Select(t => (object)new { FID = t, FBILLTYPEID = t, FNumber = t, FName = t }).ToArray());
             ctx.Insert("BD_SETTLETYPE", new { FID = 4, FNumber = "JS04", FTYPE = "1", FSETTLECATEGORY = 0 }, new { FID = 20599, FNumber = "JS20", FTYPE = "4", FSETTLECATEGORY = 0 });
             ctx.Insert("BD_BANK", new { FID = 1, FNumber = "B1", FName = "工行" });
             if (calcPermission) Grant(ctx, "SC_FundsTransf", "55518e8dbba52c");
