@@ -290,13 +290,13 @@ namespace Kingdee.K3.FIN.Business.PlugIn
         public static DynamicObjectCollection GetBasePerpty(Context ctx, string formId, string fieldKey, string filter) =>
             QueryServiceHelper.GetDynamicObjectCollection(ctx, new QueryBuilderParemeter { FormId = formId, SelectItems = SelectorItemInfo.CreateItems(fieldKey), FilterClauseWihtKey = filter });
 
-        /// <summary>Shows the bank receipts (WB_RecBankTradeDetail) of the bill in the view.</summary>
+        /// <summary>Shows the bank receipts (WB_RecBankTradeDetail) of the bill in the view (of a list: the selected bill).</summary>
         public static void ShowReceiptBill(IDynamicFormView view)
         {
             var param = new ListShowParameter { FormId = "WB_RecBankTradeDetail", ParentPageId = view.PageId };
             param.OpenStyle.ShowType = ShowType.MainNewTabPage;
             param.CustomParams["SRCBILLFORMID"] = view.BillBusinessInfo.GetForm().Id;
-            param.CustomParams["SRCBILLID"] = Convert.ToString(view.Model.GetPKValue());
+            param.CustomParams["SRCBILLID"] = Convert.ToString(view.Model.GetPKValue() ?? (view as IListView)?.SelectedRowsInfo.FirstOrDefault()?.PrimaryKeyValue);
             view.ShowForm(param);
         }
     }

@@ -308,6 +308,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(new[] { "CN_BILLPAYABLE", "CN_BLENDDATA", "WB_RecBankTradeDetail" }, list.ShownForms.Select(f => f.Parameter.FormId).ToArray());
             Assert.Equal("71", list.ShownForms[0].Parameter.CustomParams["BillPrimaryKeys"]);
             Assert.Equal("2001", list.ShownForms[1].Parameter.CustomParams["SRCENTRYID"]);
+            Assert.Equal("1001", list.ShownForms[2].Parameter.CustomParams["SRCBILLID"]);
         }
     }
 }

@@ -287,7 +287,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal("当前选中单据没有勾对！", list.LastMessage());
             list.ClickBarItem("tbQueryBill");
             Assert.Equal("当前单据没有使用的票据！", list.LastMessage());
-            Assert.Empty(list.ShownForms);
+            list.ClickBarItem("tbQueryReceiptBill");
+            Assert.Equal("1001", list.ShownForms.Single().Parameter.CustomParams["SRCBILLID"]);
         }
 
         [Fact]
