@@ -326,7 +326,7 @@ namespace Kingdee.K3.FIN.Business.PlugIn.AbstractARAPPlugIn
             if (long.TryParse(Convert.ToString(settleType), out id)) settleTypeId = id;
             var banks = unit.PropertyNames.Where(n => n.IndexOf("BANK", StringComparison.OrdinalIgnoreCase) >= 0).Select(n => unit[n]).OfType<DynamicObjectCollection>().FirstOrDefault(c => c.Count > 0);
             bankInfo = banks?.FirstOrDefault(r => Convert.ToString(r["FISDEFAULT"]) == "1" || Equals(r["FISDEFAULT"], true)) ?? banks?.FirstOrDefault();
-            return settleTypeId > 0 || bankInfo != null;
+            return true;
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             ctx.Insert("CN_CASHACCOUNT", new { FID = 21, FUSEORGID = 1, FDEFCREATORID = 100001 });
             ctx.Insert("WB_BankDetail", new { FID = 41, FProvince = "北京", FCity = "北京市", FDistrict = "海淀区" });
             ctx.Insert("WB_BankType", new { FID = 51 });
-            ctx.Insert("BD_Supplier", new { FSupplierId = 31, FSETTLETYPEID = 5 });
+            ctx.Insert("BD_Supplier", new { FSupplierId = 31, FSETTLETYPEID = 5 }, new { FSupplierId = 32 });
             ctx.Insert("T_BD_SUPPLIERBANK",
                 new { FEntryID = 1, FSupplierId = 31, FSeq = 1, FBankCode = "9001", FISDEFAULT = 0 },
                 new { FEntryID = 2, FSupplierId = 31, FSeq = 2, FBankCode = "9002", FBankHolder = "华东", FOpenBankName = "工行", FSWIFTCODE = "ICBK", FBankTypeRec = 51, FCNAPS = "1021", FBankDetail = 41, FISDEFAULT = 1 });
@@ -99,6 +99,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(Seed.USD, Id(view, "FCURRENCYID"));
             Assert.Equal(7.1m, view.Model.GetValue("FEXCHANGERATE"));
             Assert.Equal(6, ((DecimalFieldAppearance)view.GetControl("FEXCHANGERATE").ControlAppearance).Scale);
+            view.UpdateValue("FRECTUNIT", 32);
+            Assert.Equal("||", Vals(view, "FOPPOSITEBANKACCOUNT", "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME"));
         }
 
         [Fact]
