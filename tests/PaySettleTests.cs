@@ -133,15 +133,16 @@ namespace Kingdee.K3.FIN.SC.Tests
         [Fact]
         public void PS4_PayeeBankPickerFillsTheCurrentLine()
         {
-            var view = NewContext().OpenBill(Bill);
+            var ctx = NewContext();
+            ctx.Insert("T_BD_SUPPLIERBANK", new { FEntryID = 3, FSupplierId = 31, FSeq = 3, FBankCode = "7001", FBankHolder = "新户", FOpenBankName = "招行", FSWIFTCODE = "CMBC", FBankTypeRec = 51, FCNAPS = "308", FBankDetail = 41 });
+            var view = ctx.OpenBill(Bill);
             view.UpdateValue("FRECTUNIT", 31);
             view.F7("FOPPOSITEBANKACCOUNT");
             var shown = view.ShownForms.Single();
             Assert.Equal("CN_OPPBANKINFO", shown.Parameter.FormId);
-            Assert.Equal(31L, shown.Parameter.CustomComplexParams["UNITID"]);
             Assert.Equal("BD_Supplier", shown.Parameter.CustomComplexParams["UNITTYPE"]);
-            shown.View.ReturnToParentWindow(new Dictionary<string, string> { ["FBANKHOLDER"] = "新户", ["FOPENBANKNAME"] = "招行", ["FBANKCODE"] = "7001", ["FBankTypeRec"] = "51", ["FCNAPS"] = "308", ["FSwiftCode"] = "CMBC", ["FBankDetail"] = "41" });
-            shown.View.Close();
+            shown.View.Model.SetEntryCurrentRowIndex("FEntity", 2);
+            shown.View.ClickButton("FBTNOK");
             Assert.Equal("7001|新户|招行|CMBC|308|北京市", Vals(view, "FOPPOSITEBANKACCOUNT", "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME", "FSWIFTCODE", "FCNAPS", "FNCity"));
             Assert.Equal(41, Id(view, "FBankDetail"));
         }

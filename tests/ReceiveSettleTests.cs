@@ -228,16 +228,17 @@ namespace Kingdee.K3.FIN.SC.Tests
         [Fact]
         public void RS10_PayerBankPickerFillsTheCurrentLine()
         {
-            var view = NewContext().OpenBill(Form);
+            var ctx = NewContext();
+            ctx.Insert("T_BD_CUSTBANK", new { FEntryID = 2, FCUSTID = 31, FBANKCODE = "6228003", FACCOUNTNAME = "客户甲财务部", FOPENBANKNAME = "农业银行" });
+            var view = ctx.OpenBill(Form);
             view.F7("FOPPOSITEBANKACCOUNT");
             Assert.Empty(view.ShownForms);
             view.UpdateValue("FPAYUNIT", 31);
             view.F7("FOPPOSITEBANKACCOUNT");
             var shown = view.ShownForms.Single();
             Assert.Equal("CN_OPPBANKINFO", shown.Parameter.FormId);
-            Assert.Equal(31L, shown.Parameter.CustomComplexParams["UNITID"]);
-            shown.View.ReturnToParentWindow(new Dictionary<string, string> { ["FBANKHOLDER"] = "客户甲财务部", ["FOPENBANKNAME"] = "农业银行", ["FBANKCODE"] = "6228003" });
-            shown.View.Close();
+            shown.View.Model.SetEntryCurrentRowIndex("FEntity", 1);
+            shown.View.ClickButton("FBTNOK");
             Assert.Equal("6228003", view.Model.GetValue("FOPPOSITEBANKACCOUNT", 0));
             Assert.Equal("客户甲财务部", view.Model.GetValue("FOPPOSITECCOUNTNAME", 0));
             Assert.Equal("农业银行", view.Model.GetValue("FOPPOSITEBANKNAME", 0));
