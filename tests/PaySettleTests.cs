@@ -26,7 +26,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             ctx.Insert("CN_CASHACCOUNT", new { FID = 21, FUSEORGID = 1, FDEFCREATORID = 100001 });
             ctx.Insert("WB_BankDetail", new { FID = 41, FProvince = "北京", FCity = "北京市", FDistrict = "海淀区" });
             ctx.Insert("WB_BankType", new { FID = 51 });
-            ctx.Insert("BD_Supplier", new { FSupplierId = 31, FSETTLETYPEID = 5 });
+            ctx.Insert("BD_Supplier", new { FSupplierId = 31, FSETTLETYPEID = 5 }, new { FSupplierId = 32 });
             ctx.Insert("T_BD_SUPPLIERBANK",
                 new { FEntryID = 1, FSupplierId = 31, FSeq = 1, FBankCode = "9001", FISDEFAULT = 0 },
                 new { FEntryID = 2, FSupplierId = 31, FSeq = 2, FBankCode = "9002", FBankHolder = "华东", FOpenBankName = "工行", FSWIFTCODE = "ICBK", FBankTypeRec = 51, FCNAPS = "1021", FBankDetail = 41, FISDEFAULT = 1 });
@@ -99,6 +99,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(Seed.USD, Id(view, "FCURRENCYID"));
             Assert.Equal(7.1m, view.Model.GetValue("FEXCHANGERATE"));
             Assert.Equal(6, ((DecimalFieldAppearance)view.GetControl("FEXCHANGERATE").ControlAppearance).Scale);
+            view.UpdateValue("FRECTUNIT", 32);
+            Assert.Equal("||", Vals(view, "FOPPOSITEBANKACCOUNT", "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME"));
         }
 
         [Fact]
@@ -131,15 +133,16 @@ namespace Kingdee.K3.FIN.SC.Tests
         [Fact]
         public void PS4_PayeeBankPickerFillsTheCurrentLine()
         {
-            var view = NewContext().OpenBill(Bill);
+            var ctx = NewContext();
+            ctx.Insert("T_BD_SUPPLIERBANK", new { FEntryID = 3, FSupplierId = 31, FSeq = 3, FBankCode = "7001", FBankHolder = "新户", FOpenBankName = "招行", FSWIFTCODE = "CMBC", FBankTypeRec = 51, FCNAPS = "308", FBankDetail = 41 });
+            var view = ctx.OpenBill(Bill);
             view.UpdateValue("FRECTUNIT", 31);
             view.F7("FOPPOSITEBANKACCOUNT");
             var shown = view.ShownForms.Single();
             Assert.Equal("CN_OPPBANKINFO", shown.Parameter.FormId);
-            Assert.Equal(31L, shown.Parameter.CustomComplexParams["UNITID"]);
             Assert.Equal("BD_Supplier", shown.Parameter.CustomComplexParams["UNITTYPE"]);
-            shown.View.ReturnToParentWindow(new Dictionary<string, string> { ["FBANKHOLDER"] = "新户", ["FOPENBANKNAME"] = "招行", ["FBANKCODE"] = "7001", ["FBankTypeRec"] = "51", ["FCNAPS"] = "308", ["FSwiftCode"] = "CMBC", ["FBankDetail"] = "41" });
-            shown.View.Close();
+            shown.View.Model.SetEntryCurrentRowIndex("FEntity", 2);
+            shown.View.ClickButton("FBTNOK");
             Assert.Equal("7001|新户|招行|CMBC|308|北京市", Vals(view, "FOPPOSITEBANKACCOUNT", "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME", "FSWIFTCODE", "FCNAPS", "FNCity"));
             Assert.Equal(41, Id(view, "FBankDetail"));
         }
@@ -308,6 +311,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(new[] { "CN_BILLPAYABLE", "CN_BLENDDATA", "WB_RecBankTradeDetail" }, list.ShownForms.Select(f => f.Parameter.FormId).ToArray());
             Assert.Equal("71", list.ShownForms[0].Parameter.CustomParams["BillPrimaryKeys"]);
             Assert.Equal("2001", list.ShownForms[1].Parameter.CustomParams["SRCENTRYID"]);
+            Assert.Equal("1001", list.ShownForms[2].Parameter.CustomParams["SRCBILLID"]);
         }
     }
 }
