@@ -238,7 +238,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.F7("FOPPOSITEBANKACCOUNT");
             Assert.Empty(view.ShownForms);
             view.UpdateValue("FPAYUNIT", 31);
-            view.F7("FOPPOSITEBANKACCOUNT");
+            view.InvokeOperation("NewEntry", Detail); // line 2 is current: the look-up of line 1 fills line 1
+            view.F7("FOPPOSITEBANKACCOUNT", 0);
             var shown = view.ShownForms.Single();
             Assert.Equal("CN_OPPBANKINFO", shown.Parameter.FormId);
             shown.View.Model.SetEntryCurrentRowIndex("FEntity", 1);
@@ -246,6 +247,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal("6228003", view.Model.GetValue("FOPPOSITEBANKACCOUNT", 0));
             Assert.Equal("客户甲财务部", view.Model.GetValue("FOPPOSITECCOUNTNAME", 0));
             Assert.Equal("农业银行", view.Model.GetValue("FOPPOSITEBANKNAME", 0));
+            Assert.NotEqual("6228003", view.Model.GetValue("FOPPOSITEBANKACCOUNT", 1));
         }
 
         [Fact]
