@@ -323,7 +323,7 @@ namespace Kingdee.BOS.ServiceHelper
         {
             EnsureForm(ctx, info);
             if (Kingdee.BOS.Util.ObjectUtils.IsEmptyPrimaryKey(obj["Id"])) obj["Id"] = NextId(ctx, info.Entrys[0].TableName, info.Form.PkFieldName);
-            var billNo = info.Entrys[0].Fields.FirstOrDefault(f => string.Equals(f.Key, "FBillNo", StringComparison.OrdinalIgnoreCase));
+            var billNo = info.GetField("FBillNo");
             if (billNo != null && string.IsNullOrWhiteSpace(Convert.ToString(obj[billNo.PropertyName]))) obj[billNo.PropertyName] = info.Form.Id + "-" + obj["Id"];
             SaveEntity(ctx, info, info.Entrys[0], obj, null);
             if (info.Form.WriteBack != null) WriteBack(ctx, info, info.Form.WriteBack, obj["Id"]);
@@ -350,7 +350,7 @@ namespace Kingdee.BOS.ServiceHelper
 
         /// <summary>An entry row whose fields are all empty: the platform does not save it.</summary>
         private static bool IsBlank(Entity entity, DynamicObject row) =>
-            entity.Fields.All(f => { var v = row[f.PropertyName]; return v == null || v is DynamicObjectCollection c && c.Count == 0 || v is bool b && !b || (decimal.TryParse(Convert.ToString(v), out var n) ? n == 0 : string.IsNullOrWhiteSpace(Convert.ToString(v))); });
+            entity.Fields.All(f => { var v = row[f.PropertyName]; return Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(v) || Equals(v, false) || decimal.TryParse(Convert.ToString(v), out var n) && n == 0; });
 
         private static void SaveEntity(Context ctx, BusinessInfo info, Entity entity, DynamicObject obj, IDictionary<string, object> parentKey)
         {
