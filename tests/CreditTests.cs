@@ -193,6 +193,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal((310m, 1m), (Convert.ToDecimal(saved["FPAYTOTALAMOUNTFOR"]), Convert.ToDecimal(saved["FEXCHANGERATE"])));
             Assert.Equal(31, Convert.ToInt32(saved["FInterestDays"]));
             Assert.Equal(3100000m, Convert.ToDecimal(Store.Read(ctx, "SELECT FFACTOR FROM FBORROWINTERESTENTRY").Single()["FFACTOR"]));
+            Assert.Equal("借款利息单", ((Kingdee.BOS.Orm.DataEntity.DynamicObject)ctx.OpenBill("SC_BorrowInterest", saved["FID"], OperationStatus.EDIT).Model.GetValue("FBillTypeID"))["Name"]);
             // written back to the credit: the next accrual starts the day after
             Assert.Equal(saved["FBillNo"], Store.Read(ctx, "SELECT FINTERESTNO FROM FCreditInterestEntry").Single()["FINTERESTNO"]);
             bill.ClickBarItem("tbAccruInter");
@@ -284,7 +285,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             list.SelectRows(1002);
             list.ClickBarItem("tbQueryInterest");
             Assert.Equal("当前单据没有进行过预提利息！", list.LastMessage());
-            var made = ctx.OpenBill("SC_Credit");
+            var made = ctx.OpenBill("SC_Credit", 1001, OperationStatus.ADDNEW, CreateFrom.Copy); // a copy takes no accrual history
             Assert.True(made.InvokeOperation("Save"));
             made.ClickBarItem("tbQueryInterest");
             Assert.Equal("当前单据没有进行过预提利息！", made.LastMessage());

@@ -111,7 +111,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             var ctx = NewContext();
             InsertBill(ctx, 21, "ZJXB021", 5);
             ctx.Insert(Entry,
-                new { FEntryID = 1, FID = 21, FSeq = 1, FOrgId = 2, FOrgAccountID = 13, FOrgInnerActID = 31 },
+                new { FEntryID = 1, FID = 21, FSeq = 1, FOrgId = 2, FOrgAccountID = 13, FOrgInnerActID = 31, FSourceBillType = "SC_FundsApply", FSourceBillNo = "QK810" },
                 new { FEntryID = 2, FID = 21, FSeq = 2, FOrgId = 1, FOrgAccountID = 13, FOrgInnerActID = 31 },
                 new { FEntryID = 3, FID = 21, FSeq = 3, FOrgId = 1, FOrgAccountID = 12, FOrgInnerActID = 31 });
             var view = ctx.OpenBill(Down, 21, OperationStatus.EDIT, CreateFrom.Push);
@@ -119,6 +119,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             // opened as it was saved, the same rows keep their inner accounts
             view = ctx.OpenBill(Down, 21, OperationStatus.EDIT);
             Assert.Equal(31, view.Model.GetBaseDataID("FOrgInnerActID", 1));
+            // a copy is not pushed from the source
+            Assert.Null(ctx.OpenBill(Down, 21, OperationStatus.ADDNEW, CreateFrom.Copy).Model.GetValue("FSourceBillNo", 0));
         }
 
         [Fact]

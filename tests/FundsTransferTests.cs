@@ -129,6 +129,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.EndsWith("利息金额240.00", view.LastMessage());
             Assert.Equal((540m, 540m), (Convert.ToDecimal(Stored(ctx, "FInterestAmount", 1)), Convert.ToDecimal(Stored(ctx, "FOwedInterest", 1))));
             Assert.Equal(new object[] { "2026-01-01 00:00:00", "2026-01-31 00:00:00" }, Store.Read(ctx, "SELECT FStartDate FROM FFUNDSINTERESTFENTRY ORDER BY FSeq").Select(r => r["FStartDate"]));
+            Grant(ctx, "SC_FundsTransf", "fce8b1aca2144beeb3c6655eaf78bc34");
+            var copy = ctx.OpenBill("SC_FundsTransf", 1L, OperationStatus.ADDNEW, CreateFrom.Copy); // a copy starts without the interest
+            Assert.Equal((0m, 0m), (Convert.ToDecimal(copy.Model.GetValue("FInterestAmount")), Convert.ToDecimal(copy.Model.GetValue("FOwedInterest"))));
         }
 
         [Fact]

@@ -257,6 +257,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(new[] { "21", "22" }, Ids(view, "FACCOUNTID", 1));
             Assert.True(view.PickLookUp("FACCOUNTID", 22, 1));
             Assert.Equal(new[] { 5L, 22L }, new[] { view.Model.GetBaseDataID("FBANKID", 1), view.Model.GetBaseDataID("FACCOUNTID", 1) });
+            // an account filled on line 1 while line 2 is current brings line 1 its own bank
+            view.Model.SetValue("FACCOUNTID", 23, 0);
+            Assert.Equal(new[] { 6L, 23L }, new[] { view.Model.GetBaseDataID("FBANKID", 0), view.Model.GetBaseDataID("FACCOUNTID", 0) });
         }
 
         [Fact]

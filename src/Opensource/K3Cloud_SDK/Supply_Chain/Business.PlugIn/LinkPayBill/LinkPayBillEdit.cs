@@ -260,7 +260,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                         {
                             this.setDefaultINNERACCOUNTValue(e.Row);
                             // 指定账户，则设置对应的开户信息
-                            DynamicObject bankAcntData = (this.Model as IDynamicFormModel).GetValue("FACCOUNTID") as DynamicObject;
+                            DynamicObject bankAcntData = (this.Model as IDynamicFormModel).GetValue("FACCOUNTID", e.Row) as DynamicObject;
                             if (bankAcntData == null)
                             {
                                 break;
