@@ -42,8 +42,8 @@ namespace Kingdee.K3.FIN.CN.Business.PlugIn
             var entity = View.BusinessInfo.GetEntity("FEntity");
             var row = Model.GetEntityDataObject(entity, Model.GetEntryCurrentRowIndex("FEntity"));
             if (row == null) return;
-            // empty values are left out: the bills read FBankTypeRec and FBankDetail as numbers
-            View.ReturnToParentWindow(entity.Fields.Where(f => !string.IsNullOrEmpty(Convert.ToString(row[f.PropertyName]))).ToDictionary(f => f.Key, f => Convert.ToString(row[f.PropertyName])));
+            // every field, an empty text as "": the ids FBankTypeRec and FBankDetail are integer fields, empty as 0
+            View.ReturnToParentWindow(entity.Fields.ToDictionary(f => f.Key, f => Convert.ToString(row[f.PropertyName])));
             View.Close();
         }
     }

@@ -349,7 +349,7 @@ namespace Kingdee.BOS.ServiceHelper
         }
 
         /// <summary>An entry row whose fields are all empty: the platform does not save it.</summary>
-        private static bool IsBlank(Entity entity, DynamicObject row) =>
+        internal static bool IsBlank(Entity entity, DynamicObject row) =>
             entity.Fields.All(f => { var v = row[f.PropertyName]; return Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(v) || Equals(v, false) || decimal.TryParse(Convert.ToString(v), out var n) && n == 0; });
 
         private static void SaveEntity(Context ctx, BusinessInfo info, Entity entity, DynamicObject obj, IDictionary<string, object> parentKey)

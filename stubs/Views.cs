@@ -469,6 +469,8 @@ namespace Kingdee.BOS.Core.DynamicForm
                 if (e.Cancel) return null;
                 // a text field with an F7 button has no look-up form: its plug-ins do the picking
                 if (e.DynamicFormShowParameter.FormId == null) return new DynamicObjectCollection();
+                // a bill type: those the form's metadata lists
+                if (field is BillTypeField bt) { var types = new DynamicObjectCollection(); types.AddRange(bt.BillTypeInfo); return types; }
                 return QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = e.DynamicFormShowParameter.FormId, FilterClauseWihtKey = e.ListFilterParameter.Filter });
             });
         }
@@ -489,7 +491,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             var rows = F7(key, row);
             if (rows == null) return false;
             var field = (BaseDataField)BusinessInfo.GetField(key);
-            string pk = Store.PkOf(LookUpFormOf(field, row));
+            string pk = field is BillTypeField ? "Id" : Store.PkOf(LookUpFormOf(field, row));
             if (!rows.Any(r => Convert.ToString(r[pk]) == Convert.ToString(id))) return false;
             return UpdateValue(key, id, row);
         }
@@ -504,6 +506,11 @@ namespace Kingdee.BOS.Core.DynamicForm
                 var e = new BeforeSetItemValueByNumberArgs(field, number, row);
                 foreach (var p in plugIns) p.BeforeSetItemValueByNumber(e);
                 if (e.Cancel) return false;
+                if (field is BillTypeField bt)
+                {
+                    var type = bt.BillTypeInfo.FirstOrDefault(b => Convert.ToString(b["Number"]) == number);
+                    return type != null && UpdateValue(key, type["Id"], row);
+                }
                 string formId = LookUpFormOf(field, row);
                 string filter = StringUtils.JoinFilterString(string.Format("FNumber = '{0}'", number.Replace("'", "''")), e.Filter);
                 var rows = QueryServiceHelper.GetDynamicObjectCollection(Context, new QueryBuilderParemeter { FormId = formId, FilterClauseWihtKey = filter });
@@ -636,7 +643,15 @@ namespace Kingdee.BOS.Core.DynamicForm
             callback?.Invoke(new FormResult(ReturnData));
         }
 
-        public void Refresh() { }
+        /// <summary>A bill with an id is loaded again from the store and bound again, as loading it does.</summary>
+        public void Refresh()
+        {
+            if (IsList || ObjectUtils.IsEmptyPrimaryKey(DataModel.GetPKValue())) return;
+            DataModel.DataObject = BusinessDataServiceHelper.LoadSingle(Context, DataModel.GetPKValue(), BusinessInfo.GetDynamicObjectType());
+            Raise(p => p.AfterLoadData(EventArgs.Empty));
+            Raise(p => p.BeforeBindData(EventArgs.Empty));
+            Raise(p => p.AfterBindData(EventArgs.Empty));
+        }
 
         public void SendDynamicFormAction(IDynamicFormView view) { }
 
@@ -774,6 +789,8 @@ namespace Kingdee.BOS.Core.DynamicForm
             var now = EventValue(field, target[field.PropertyName]);
             if (Equals(Convert.ToString(old), Convert.ToString(now)) && !(field is MulBaseDataField)) return;
             DataChanged = true;
+            // the item-class fields this field types no longer name a record of their type
+            foreach (var typed in field.Entity.Fields.OfType<ItemClassField>().Where(f => StringUtils.EqualsIgnoreCase(f.ControlFieldKey, field.Key))) SetValue(typed.Key, null, row);
             if (initiDepth > 0) return;
             int r = field.Entity is HeadEntity ? 0 : (row < 0 ? GetEntryCurrentRowIndex(field.Entity.Key) : row);
             view.Raise(p => p.DataChanged(new DataChangedEventArgs(field, now, old, r)));
@@ -941,6 +958,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                     rows.Add(row);
                 }
             }
+            UpdateSums();
             EndIniti();
             view.Raise(p => p.AfterCreateNewData(EventArgs.Empty));
         }
@@ -950,6 +968,12 @@ namespace Kingdee.BOS.Core.DynamicForm
         /// <summary>The Save operation: BeforeSave (cancellable), store, AfterSave.</summary>
         public bool SaveWithEvents()
         {
+            // blank rows are not saved: the plug-ins see the rows that will be stored
+            foreach (var entity in BusinessInfo.Entrys.OfType<EntryEntity>().Where(x => GetEntityDataObject(x) != null))
+            {
+                GetEntityDataObject(entity).RemoveAll(r => Store.IsBlank(entity, r));
+                if (GetEntryCurrentRowIndex(entity.Key) >= GetEntryRowCount(entity.Key)) SetEntryCurrentRowIndex(entity.Key, GetEntryRowCount(entity.Key) - 1);
+            }
             var e = new BeforeSaveEventArgs();
             foreach (var p in view.PlugIns.OfType<Kingdee.BOS.Core.Bill.PlugIn.AbstractBillPlugIn>()) p.BeforeSave(e);
             if (e.Cancel) return false;

@@ -180,7 +180,7 @@ namespace Kingdee.K3.FIN.SC.Tests
         {
             var ctx = Ctx(AccruePermission);
             Credit(ctx, 1001, "CR001");
-            var bill = ctx.OpenBill("SC_Credit", 1001, OperationStatus.VIEW);
+            var bill = ctx.OpenBill("SC_Credit", 1001, OperationStatus.EDIT);
             bill.ClickBarItem("tbAccruInter");
             var dialog = Shown(bill);
             dialog.UpdateValue("FEndDate", Jan31);
@@ -196,6 +196,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal("借款利息单", ((Kingdee.BOS.Orm.DataEntity.DynamicObject)ctx.OpenBill("SC_BorrowInterest", saved["FID"], OperationStatus.EDIT).Model.GetValue("FBillTypeID"))["Name"]);
             // written back to the credit: the next accrual starts the day after
             Assert.Equal(saved["FBillNo"], Store.Read(ctx, "SELECT FINTERESTNO FROM FCreditInterestEntry").Single()["FINTERESTNO"]);
+            Assert.Equal(saved["FBillNo"], bill.Model.GetValue("FINTERESTNO", 0)); // the credit was refreshed
             bill.ClickBarItem("tbAccruInter");
             Assert.Equal(new DateTime(2026, 2, 1), Shown(bill).Model.GetValue("FStartDate"));
         }

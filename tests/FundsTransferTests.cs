@@ -69,13 +69,15 @@ namespace Kingdee.K3.FIN.SC.Tests
         [Fact]
         public void TR1_NewBillStartsTodayWithTheTypesSettleTypeAndNoCounterparties()
         {
-            var m = Ctx().OpenBill("SC_FundsTransf").Model;
+            var view = Ctx().OpenBill("SC_FundsTransf");
+            var m = view.Model;
             var today = DateTime.Today;
             Assert.Equal(new object[] { today, today, today.AddDays(-1) }, new[] { "FBEGINDATE", "FENDDATE", "FLastEndDate" }.Select(k => m.GetValue(k)));
             Assert.Equal(4L, m.GetBaseDataID("FSettleTypeID"));
             Assert.Equal(1L, m.GetBaseDataID("FFundsOrgID"));
             Assert.True(m.GetValue("FPayOrgID") == null && m.GetValue("FReceiveOrgId") == null);
             Assert.Equal(0, m.GetEntryRowCount("FFUNDSINTERESTFENTRY"));
+            Assert.Equal(new object[] { Rec, Pay, Inner }, view.F7("FBillTypeID").Select(r => r["Id"])); // the look-up lists the form's types
         }
 
         [Fact]
@@ -245,7 +247,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             var view = ctx.OpenBill("SC_FundsTransf");
             Assert.Equal(2L, Id(view, "FFundsOrgID"));
             view.UpdateValue("FPayOrgID", 1L);
-            view.UpdateValue("FBillTypeID", Pay);
+            Assert.True(view.SetItemValueByNumber("FBillTypeID", "ZJDB02_SYS"));
             Assert.All(new[] { "FFundsOrgID", "FPayOrgID", "FSettleTypeID" }, k => Assert.Null(view.Model.GetValue(k)));
             Assert.Equal(0, view.Model.GetEntryRowCount("FFUNDSTRANSFENTRY"));
         }

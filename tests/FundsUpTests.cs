@@ -186,9 +186,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(3, view.Model.GetValue("FCount"));
             view.InvokeOperation("DeleteEntry", Entry, 2);
             Assert.Equal(2, view.Model.GetValue("FCount"));
-            view.Model.GetEntityDataObject(view.BusinessInfo.GetEntity(Entry)).RemoveAt(1); // a row removed without events
+            view.UpdateValue("FAmount", 100m, 0); // line 2 is left blank
             view.InvokeOperation("Save");
-            Assert.Equal(1L, Store.Read(ctx, "SELECT FCount FROM SC_FundsUp")[0]["FCount"]);
+            Assert.Equal((1L, 1), ((long)Store.Read(ctx, "SELECT FCount FROM SC_FundsUp")[0]["FCount"], Store.Read(ctx, "SELECT * FROM FFUNDSUPENTRY").Count));
         }
 
         [Fact]
@@ -259,6 +259,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             ctx.OpenBill(Form, 501, OperationStatus.EDIT).ClickBarItem("tbBtnCover");
             var sent = ScanRequests(ctx);
             Assert.Equal(new[] { Form, "501", "SJSH501", "SP61", "管理员", "2026-03-05", "1500.5" }, Sent(Assert.Single(sent)));
+            // a copy's total is the sum of its rows
+            ctx.Insert(Entry, new { FEntryID = 1, FID = 501, FSeq = 1, FAmount = 100m }, new { FEntryID = 2, FID = 501, FSeq = 2, FAmount = 50m });
+            Assert.Equal(150m, ctx.OpenBill(Form, 501, OperationStatus.ADDNEW, CreateFrom.Copy).Model.GetValue("FTOTALAMOUNT"));
         }
 
         [Fact]

@@ -224,6 +224,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             view.UpdateValue("FRECTUNITTYPE", "BD_Customer", 1);
             Assert.True(view.SetItemValueByNumber("FRECTUNIT", "C43", 1));
             Assert.Equal(("C-001", "丙公司", "交行"), (view.Model.GetValue("FOPPOSITEBANKACCOUNT", 1), view.Model.GetValue("FOPPOSITECCOUNTNAME", 1), view.Model.GetValue("FOPPOSITEBANKNAME", 1)));
+            view.UpdateValue("FRECTUNITTYPE", "BD_Supplier", 1); // the customer is no supplier
+            Assert.Null(view.Model.GetValue("FRECTUNIT", 1));
         }
 
         [Fact]

@@ -145,6 +145,10 @@ namespace Kingdee.K3.FIN.SC.Tests
             shown.View.ClickButton("FBTNOK");
             Assert.Equal("7001|新户|招行|CMBC|308|北京市", Vals(view, "FOPPOSITEBANKACCOUNT", "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME", "FSWIFTCODE", "FCNAPS", "FNCity"));
             Assert.Equal(41, Id(view, "FBankDetail"));
+            // a row with the account number only leaves nothing of the row picked before
+            view.F7("FOPPOSITEBANKACCOUNT");
+            view.ShownForms.Last().View.ClickButton("FBTNOK");
+            Assert.Equal("9001|||||", Vals(view, "FOPPOSITEBANKACCOUNT", "FOPPOSITECCOUNTNAME", "FOPPOSITEBANKNAME", "FSWIFTCODE", "FCNAPS", "FBankTypeRec"));
         }
 
         [Fact]
