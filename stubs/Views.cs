@@ -300,8 +300,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                 }
                 else if (OpenParameter.PkValue != null && OpenParameter.Status != OperationStatus.ADDNEW)
                 {
-                    DataModel.DataObject = BusinessDataServiceHelper.LoadSingle(Context, OpenParameter.PkValue, BusinessInfo.GetDynamicObjectType());
-                    Raise(p => p.AfterLoadData(EventArgs.Empty));
+                    LoadData(OpenParameter.PkValue);
                 }
                 else
                 {
@@ -309,9 +308,21 @@ namespace Kingdee.BOS.Core.DynamicForm
                 }
             }
             Raise(p => p.OnLoad(EventArgs.Empty));
+            BindData();
+            return this;
+        }
+
+        /// <summary>A saved bill's data from the store; AfterLoadData.</summary>
+        private void LoadData(object pk)
+        {
+            DataModel.DataObject = BusinessDataServiceHelper.LoadSingle(Context, pk, BusinessInfo.GetDynamicObjectType());
+            Raise(p => p.AfterLoadData(EventArgs.Empty));
+        }
+
+        private void BindData()
+        {
             Raise(p => p.BeforeBindData(EventArgs.Empty));
             Raise(p => p.AfterBindData(EventArgs.Empty));
-            return this;
         }
 
         /// <summary>Opens the form as the platform does: PreOpenForm first; a cancelled opening throws with its message.</summary>
@@ -647,10 +658,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         public void Refresh()
         {
             if (IsList || ObjectUtils.IsEmptyPrimaryKey(DataModel.GetPKValue())) return;
-            DataModel.DataObject = BusinessDataServiceHelper.LoadSingle(Context, DataModel.GetPKValue(), BusinessInfo.GetDynamicObjectType());
-            Raise(p => p.AfterLoadData(EventArgs.Empty));
-            Raise(p => p.BeforeBindData(EventArgs.Empty));
-            Raise(p => p.AfterBindData(EventArgs.Empty));
+            LoadData(DataModel.GetPKValue());
+            BindData();
         }
 
         public void SendDynamicFormAction(IDynamicFormView view) { }
@@ -662,8 +671,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             OpenParameter.Status = OperationStatus.ADDNEW;
             OpenParameter.PkValue = null;
             DataModel.CreateNewData();
-            Raise(p => p.BeforeBindData(EventArgs.Empty));
-            Raise(p => p.AfterBindData(EventArgs.Empty));
+            BindData();
         }
 
         public bool TryGetFormOperation(FormOperationEnum operation, ref IFormOperation formOperation)
@@ -969,10 +977,10 @@ namespace Kingdee.BOS.Core.DynamicForm
         public bool SaveWithEvents()
         {
             // blank rows are not saved: the plug-ins see the rows that will be stored
-            foreach (var entity in BusinessInfo.Entrys.OfType<EntryEntity>().Where(x => GetEntityDataObject(x) != null))
+            foreach (var entity in BusinessInfo.Entrys.OfType<EntryEntity>())
             {
-                GetEntityDataObject(entity).RemoveAll(r => Store.IsBlank(entity, r));
-                if (GetEntryCurrentRowIndex(entity.Key) >= GetEntryRowCount(entity.Key)) SetEntryCurrentRowIndex(entity.Key, GetEntryRowCount(entity.Key) - 1);
+                var rows = GetEntityDataObject(entity);
+                for (int i = (rows?.Count ?? 0) - 1; i >= 0; i--) if (Store.IsBlank(entity, rows[i])) DeleteEntryRow(entity.Key, i);
             }
             var e = new BeforeSaveEventArgs();
             foreach (var p in view.PlugIns.OfType<Kingdee.BOS.Core.Bill.PlugIn.AbstractBillPlugIn>()) p.BeforeSave(e);
