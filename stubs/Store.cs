@@ -82,6 +82,8 @@ namespace Kingdee.BOS.ServiceHelper
         public static string Translate(string sql)
         {
             if (string.IsNullOrEmpty(sql)) return sql;
+            // the platform's databases refuse an empty IN list, which SQLite would take
+            if (Regex.IsMatch(sql, @"\bIN\s*\(\s*\)", RegexOptions.IgnoreCase)) throw new SqliteException("near \")\": syntax error", 1);
             sql = Regex.Replace(sql, @"\{ts\s*'([^']*)'\s*\}", m => "'" + NormalizeDate(m.Groups[1].Value) + "'");
             sql = Regex.Replace(sql, @"(?<![\w'])N'", "'");
             return sql;

@@ -138,7 +138,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             var ctx = Ctx();
             ctx.Insert("ORG_OrganizationsForSelect", new { FOrgID = 3, FNumber = "300", FName = "担保公司" });
             var view = ctx.OpenBill("SC_Credit");
-            view.F7("FAssureOrgId");
+            Assert.Null(view.F7("FAssureOrgId")); // the platform's own look-up is cancelled
             var list = Shown(view);
             Assert.Equal("ORG_OrganizationsForSelect", list.OpenParameter.FormId);
             Assert.Single(list.ListRows());
@@ -199,6 +199,14 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(saved["FBillNo"], bill.Model.GetValue("FINTERESTNO", 0)); // the credit was refreshed
             bill.ClickBarItem("tbAccruInter");
             Assert.Equal(new DateTime(2026, 2, 1), Shown(bill).Model.GetValue("FStartDate"));
+
+            // an interest-free amount with cents: 99,999.50 a day is charged to the cent
+            Credit(ctx, 1002, "CR002", free: 0.5m);
+            var cents = ctx.OpenBill("SC_Credit", 1002, OperationStatus.EDIT);
+            cents.ClickBarItem("tbAccruInter");
+            Shown(cents).UpdateValue("FEndDate", Jan31);
+            Ok(Shown(cents));
+            Assert.Equal(3099984.5m, Convert.ToDecimal(Store.Read(ctx, "SELECT FFACTOR FROM FBORROWINTERESTENTRY").Last()["FFACTOR"]));
         }
 
         [Fact]
@@ -345,6 +353,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal("CR003未设置扫描点", noPoint.LastMessage());
 
             var list = ctx.OpenList("SC_Credit");
+            list.ClickBarItem("tbBtnCover"); // nothing selected
+            Assert.Equal("请选择需要扫描的单据！", list.LastMessage());
             list.SelectRows(1001, 1002);
             list.ClickBarItem("tbBtnCover");
             Assert.Equal(3, Rows(ctx, "ASC_ScanRequest"));

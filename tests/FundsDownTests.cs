@@ -238,6 +238,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             InsertBill(ctx, 22, "ZJXB022", 5);
             InsertBill(ctx, 23, "ZJXB023", 5);
             var list = ctx.OpenList(Down);
+            list.ClickBarItem("tbBtnCover"); // nothing selected
+            Assert.Equal("请选择需要扫描的单据！", list.LastMessage());
             list.SelectRows(21, 23);
             list.ClickBarItem("tbBtnCover");
             var sent = Store.Read(ctx, "SELECT * FROM ASC_ScanRequest ORDER BY FBILLNO");

@@ -33,12 +33,12 @@ namespace Kingdee.K3.FIN.SC.Tests
         private static void Grant(Context ctx, string formId, string item) => ctx.Insert("BOS_Permission", new { FUSERID = ctx.UserId, FFORMID = formId, FPERMITEM = item, FORGID = 1 });
 
         /// <summary>A saved bill FT{id}: 100,000.00 CNY, funds org 1, two rows, interest up to 2025-12-31 (+ days).</summary>
-        private static void Bill(Context ctx, long id, string type = Pay, string status = "C", string rateType = "0", decimal rate = 3.6m, int last = 0)
+        private static void Bill(Context ctx, long id, string type = Pay, string status = "C", string rateType = "0", decimal rate = 3.6m, int last = 0, decimal amount = 100000m)
         {
             ctx.Insert("SC_FundsTransf", new
             {
                 FID = id, FBillNo = "FT" + id, FBillTypeID = type, FDocumentStatus = status, FFundsOrgID = 1, FCURRENCYID = 1, FMAINBOOKID = 1,
-                FEXCHANGERATE = 1m, FTotalAmount = 100000m, FRateType = rateType, FYearRate = rate, FRateTable = 1, FLastEndDate = new DateTime(2025, 12, 31).AddDays(last)
+                FEXCHANGERATE = 1m, FTotalAmount = amount, FRateType = rateType, FYearRate = rate, FRateTable = 1, FLastEndDate = new DateTime(2025, 12, 31).AddDays(last)
             });
             ctx.Insert("FFUNDSTRANSFENTRY", new { FEntryID = id * 10, FID = id, FSeq = 1 }, new { FEntryID = id * 10 + 1, FID = id, FSeq = 2 });
         }
@@ -134,6 +134,10 @@ namespace Kingdee.K3.FIN.SC.Tests
             Grant(ctx, "SC_FundsTransf", "fce8b1aca2144beeb3c6655eaf78bc34");
             var copy = ctx.OpenBill("SC_FundsTransf", 1L, OperationStatus.ADDNEW, CreateFrom.Copy); // a copy starts without the interest
             Assert.Equal((0m, 0m), (Convert.ToDecimal(copy.Model.GetValue("FInterestAmount")), Convert.ToDecimal(copy.Model.GetValue("FOwedInterest"))));
+            Bill(ctx, 2, amount: 3000000000m); // a balance above the int range
+            var large = Open(ctx, 2);
+            CalcTo(large, Jan30);
+            Assert.EndsWith("利息金额9,000,000.00", large.LastMessage());
         }
 
         [Fact]

@@ -259,6 +259,9 @@ namespace Kingdee.K3.FIN.SC.Tests
             ctx.OpenBill(Form, 501, OperationStatus.EDIT).ClickBarItem("tbBtnCover");
             var sent = ScanRequests(ctx);
             Assert.Equal(new[] { Form, "501", "SJSH501", "SP61", "管理员", "2026-03-05", "1500.5" }, Sent(Assert.Single(sent)));
+            ctx.Insert(Form, new { FID = 502, FBillNo = "SJSH502", FFundsOrgID = 1, FScanPoint = 61, FDate = "2026-03-05 00:00:00", FTOTALAMOUNT = 1m }); // no creator
+            ctx.OpenBill(Form, 502, OperationStatus.EDIT).ClickBarItem("tbBtnCover");
+            Assert.Equal("", Sent(ScanRequests(ctx)[1])[4]);
             // a copy's total is the sum of its rows
             ctx.Insert(Entry, new { FEntryID = 1, FID = 501, FSeq = 1, FAmount = 100m }, new { FEntryID = 2, FID = 501, FSeq = 2, FAmount = 50m });
             Assert.Equal(150m, ctx.OpenBill(Form, 501, OperationStatus.ADDNEW, CreateFrom.Copy).Model.GetValue("FTOTALAMOUNT"));
@@ -297,6 +300,8 @@ namespace Kingdee.K3.FIN.SC.Tests
             InsertBill(ctx, 502, "SJSH502", 60, 250.75m);
             InsertBill(ctx, 503, "SJSH503", null, 1m);
             var list = ctx.OpenList(Form);
+            list.ClickBarItem("tbBtnCover"); // nothing selected
+            Assert.Equal("请选择需要扫描的单据！", list.LastMessage());
             list.SelectRows(501, 502);
             list.ClickBarItem("tbBtnCover");
             var sent = ScanRequests(ctx);

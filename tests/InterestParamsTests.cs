@@ -56,6 +56,7 @@ namespace Kingdee.K3.FIN.SC.Tests
             ctx.Insert("SC_InnerInterest", new { FID = 9, FBillNo = "NBLX001", FObjectID = 5, FInterestExtent = "2026-01-01至2026-03-31" });
             var view = ctx.OpenBill("SC_InnerInterest", 9L, OperationStatus.EDIT);
             Assert.Equal("计息对象[ 计息对象1 ]在[2026-01-01至2026-03-31]期间的利息", view.Model.GetValue("FDescription"));
+            Assert.Equal("计息对象[  ]在[]期间的利息", ctx.OpenBill("SC_InnerInterest").Model.GetValue("FDescription")); // no object yet
         }
 
         [Fact]

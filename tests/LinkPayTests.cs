@@ -135,6 +135,16 @@ namespace Kingdee.K3.FIN.SC.Tests
         }
 
         [Fact]
+        public void LP2_WithoutBusinessTypeEveryPaymentPurposeIsListed()
+        {
+            var ctx = NewContext();
+            ctx.Insert("CN_RECPAYPURPOSE", new { FID = 50, FBUSINESSTYPE = 0, FRECPAYTYPE = 1 }, new { FID = 51, FBUSINESSTYPE = 1, FRECPAYTYPE = 1 }, new { FID = 60, FBUSINESSTYPE = 0, FRECPAYTYPE = 2 });
+            var view = ctx.OpenBill(Form);
+            view.UpdateValue("FBUSINESSTYPE", "");
+            Assert.Equal(new[] { "50", "51" }, Ids(view, "FPURPOSEID"));
+        }
+
+        [Fact]
         public void LP3_FundsOrgLookUpListsPermittedOrgsWithCashierStart()
         {
             var ctx = NewContext();
@@ -241,12 +251,17 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Equal(5L, view.Model.GetBaseDataID("FBANKID"));
             view.UpdateValue("FBANKID", 6);
             Assert.Null(view.Model.GetValue("FACCOUNTID"));
+            Assert.True(view.SetItemValueByNumber("FACCOUNTID", "6222001")); // an account of another bank brings its bank and stays
+            Assert.Equal(new[] { 5L, 21L }, new[] { view.Model.GetBaseDataID("FBANKID"), view.Model.GetBaseDataID("FACCOUNTID") });
+            view.UpdateValue("FBANKID", 6);
 
             view.UpdateValue("FPARENTBANKID", 6);
             Assert.True(view.PickLookUp("FPARENTACTID", 23));
             Assert.Equal(6L, view.Model.GetBaseDataID("FPARENTBANKID"));
             view.UpdateValue("FPARENTBANKID", 5);
             Assert.Null(view.Model.GetValue("FPARENTACTID"));
+            Assert.True(view.SetItemValueByNumber("FPARENTACTID", "6222003"));
+            Assert.Equal(new[] { 6L, 23L }, new[] { view.Model.GetBaseDataID("FPARENTBANKID"), view.Model.GetBaseDataID("FPARENTACTID") });
 
             view.UpdateValue("FSETTLEORGID", 2);
             view.UpdateValue("FCONTACTUNIT", 41);

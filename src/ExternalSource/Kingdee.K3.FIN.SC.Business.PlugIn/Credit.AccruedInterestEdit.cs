@@ -200,6 +200,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
             var creditObjs = BusinessDataServiceHelper.Load(this.Context, creditFids, MetaDataServiceHelper.GetFormMetaData(this.Context, "SC_Credit").BusinessInfo.GetDynamicObjectType());
             if (creditObjs == null || creditObjs.Length < 1)
             {
+                this.View.Close();
                 return;
             }
             var isByPlan = this.View.Model.GetValue<bool>("FIsByPlan", 0, true);

@@ -458,7 +458,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
                     {
                         this.Model.DataObject["RepayCount"] = Convert.ToInt32(objs[0]["FRepayCount"]);
                         this.View.UpdateView("FRepayCount");
-                        this.Model.DataObject["FRepayAmount"] = Convert.ToDecimal(objs[0]["FRepayAmount"]);
+                        this.Model.DataObject["RepayAmount"] = Convert.ToDecimal(objs[0]["FRepayAmount"]);
                         this.View.UpdateView("FRepayAmount");
                         this.Model.DataObject["OwedAmount"] = Convert.ToDecimal(objs[0]["FOwedAmount"]);
                         this.View.UpdateView("FOwedAmount");

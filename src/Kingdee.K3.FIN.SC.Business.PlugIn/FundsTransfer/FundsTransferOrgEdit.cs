@@ -567,7 +567,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				Dictionary<long, DynamicObject> source = array.ToDictionary((DynamicObject obj) => Convert.ToInt64(obj["Id"]));
 				DynamicObject dynamicObject = null;
 				source.TryGetValue(orgId, out dynamicObject);
-				this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, orgId, forceCover, hasSetOrgFieldRow);
+				this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, (dynamicObject != null) ? orgId : 0L, forceCover, hasSetOrgFieldRow);
 				return dynamicObject != null;
 			}
 			this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, 0L, forceCover, hasSetOrgFieldRow);

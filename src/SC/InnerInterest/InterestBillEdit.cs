@@ -41,7 +41,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Interest
         {
             string sql = this.Model.DataObject.GetValue<string>("FInterestExtent", string.Empty);
             DynamicObject fObject = this.View.Model.GetValue("FObjectID") as DynamicObject;
-            string objectName = fObject["Name"].ToString();
+            string objectName = Convert.ToString(fObject?["Name"]);
 
             string description = string.Format(ResManager.LoadKDString("计息对象[ {0} ]在[{1}]期间的利息", "003851000012413", SubSystemType.SC), objectName, sql);
             this.Model.SetValue("FDescription", description);

@@ -37,7 +37,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                         return;
                     }
                     scanInArgs.DynamicData.Scan = Convert.ToString(departGroup["Number"]);
-                    scanInArgs.DynamicData.User = Convert.ToString((this.Model.DataObject["FCREATORID"] as DynamicObject)["Name"]);
+                    scanInArgs.DynamicData.User = Convert.ToString((this.Model.DataObject["FCREATORID"] as DynamicObject)?["Name"]);
                     scanInArgs.DynamicData.Date = ((DateTime)this.Model.DataObject["FDATE"]).ToString("yyyy-MM-dd");
                     scanInArgs.DynamicData.Amount = Convert.ToString(this.Model.DataObject["FTOTALAMOUNT"]);
                     var e1 = new ASCImageStartScanEventArgs();

@@ -79,6 +79,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                 fids.Append(Convert.ToInt64(selectedRow.PrimaryKeyValue));
                 fids.Append(",");
             }
+            if (fids.Length == 0)
+            {
+                return new DynamicObjectCollection();
+            }
             fids.Remove(fids.Length - 1, 1);
             string filterString = string.Format(" FID in ({0}) ", fids.ToString());
             QueryBuilderParemeter para = new QueryBuilderParemeter()
@@ -107,11 +111,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                 long organizationId = Convert.ToInt64(items["FORGID"]);
                 long innerAccountId = Convert.ToInt64(items["FORGINNERACTID"]);
                 decimal downAmount = Convert.ToDecimal(items["FAMOUNT"]);
-                string key = currencyId.ToString() + organizationId.ToString() + innerAccountId.ToString();
+                string key = string.Join("_", currencyId, organizationId, innerAccountId);
 
                 bool isOverRemind = Convert.ToBoolean(items["FORGINNERACTID_FISOVERREMIND"]);
                 if (!isOverRemind)
-                    break;
+                    continue;
 
                 if(innerAccountDict.ContainsKey(key))
                 {

@@ -41,6 +41,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
             switch (e.BarItemKey.ToUpperInvariant())
             {
                 case "TBBTNCOVER":// 启动扫描
+                    if (entryIds.Count == 0)
+                    {
+                        this.View.ShowWarnningMessage(ResManager.LoadKDString("请选择需要扫描的单据！", "0031140000036491", SubSystemType.CorporateFinance));
+                        return;
+                    }
                     QueryBuilderParemeter para = new QueryBuilderParemeter()
                     {
                         FormId = formId,

@@ -369,7 +369,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                 contactOrgID = Convert.ToInt64(row["FOrgId_Id"]);
                 innerActID = Convert.ToInt64(row["FOrgInnerActID_Id"]);
                 downAmount = Convert.ToDecimal(row["FAmount"]);
-                keyValue = currencyID.ToString() + contactOrgID.ToString() + innerActID.ToString();
+                keyValue = string.Join("_", currencyID, contactOrgID, innerActID);
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(row["FOrgInnerActID"]))
                 {
                     continue;
@@ -377,7 +377,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                 //检查透支预警
                 if (!Convert.ToBoolean((row["FOrgInnerActID"] as DynamicObject)["FIsOverRemind"]))
                 {
-                    break;
+                    continue;
                 }
                 if (dict.ContainsKey(keyValue))
                 {

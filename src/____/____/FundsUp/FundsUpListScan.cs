@@ -38,6 +38,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
             {
                 case "TBBTNCOVER":
                     {
+                        if (ids.Count == 0)
+                        {
+                            this.View.ShowWarnningMessage(Kingdee.BOS.Resource.ResManager.LoadKDString("请选择需要扫描的单据！", "0031140000036491", Kingdee.BOS.Resource.SubSystemType.BOS));
+                            return;
+                        }
                         QueryBuilderParemeter parameter = new QueryBuilderParemeter
                         {
                             FormId = formId,

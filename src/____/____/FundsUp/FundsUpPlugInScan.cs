@@ -38,7 +38,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
                                 return;
                             }
                             arg.DynamicData.Scan = Convert.ToString(dispatcher["Number"]);
-                            arg.DynamicData.User = Convert.ToString((this.Model.DataObject["FCREATORID"] as DynamicObject)["Name"]);
+                            arg.DynamicData.User = Convert.ToString((this.Model.DataObject["FCREATORID"] as DynamicObject)?["Name"]);
                             arg.DynamicData.Date = ((DateTime)this.Model.DataObject["FDATE"]).ToString("yyyy-MM-dd");
                             arg.DynamicData.Amount = Convert.ToString(this.Model.DataObject["FTOTALAMOUNT"]);
                         };

@@ -73,6 +73,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                 //上传影像
                 case "TBBTNCOVER":
                     {
+                        if (selectIds.Count == 0)
+                        {
+                            this.View.ShowWarnningMessage(ResManager.LoadKDString("请选择需要扫描的单据！", "0031140000036491", SubSystemType.FIN));
+                            return;
+                        }
                         QueryBuilderParemeter paramter = new QueryBuilderParemeter();
                         paramter.FormId = formId;
                         paramter.SelectItems = Kingdee.BOS.Core.Metadata.SelectorItemInfo.CreateItems("FID,FBILLNO,FScanPoint.FNumber,FCreatorId.FName,FDATE,FLOANAMOUNT");

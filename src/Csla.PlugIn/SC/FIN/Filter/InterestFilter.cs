@@ -92,7 +92,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Filter
                 case "FFundsOrgID":
                     var currentOrg = BillExtension.GetBaseDataID(this.Model, "FFundsOrgID");
                     if (currentOrg > 0)
-                        e.ListFilterParameter.Filter = ObjectUtils.IsNullOrEmptyOrWhiteSpace(e.ListFilterParameter.Filter) ? OrgsWithPermission() : e.ListFilterParameter.Filter + " AND " + OrgsWithPermission();
+                        e.ListFilterParameter.Filter = StringUtils.JoinFilterString(e.ListFilterParameter.Filter, OrgsWithPermission(), "AND");
                     break;
 
                 default:
@@ -109,7 +109,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Filter
 
             if (e.BaseDataFieldKey.ToUpperInvariant().Equals("FFUNDSORGID"))
             {
-                e.Filter = ObjectUtils.IsNullOrEmptyOrWhiteSpace(e.Filter) ? OrgsWithPermission() : e.Filter + " AND " + OrgsWithPermission();
+                e.Filter = StringUtils.JoinFilterString(e.Filter, OrgsWithPermission(), "AND");
             }
         }
 

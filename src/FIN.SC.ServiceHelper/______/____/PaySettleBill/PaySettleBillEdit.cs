@@ -928,9 +928,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                     this.Model.SetValue("FDistrictCode", Convert.ToString(dyFbankDetail["DistrictCode"]), row);
                     this.View.UpdateView("FBankDetail", row);
                     this.View.UpdateView("FCountry", row);
-                    this.View.UpdateView("FProvince", row);
-                    this.View.UpdateView("FCity", row);
-                    this.View.UpdateView("FDistrict", row);
+                    this.View.UpdateView("FNProvince", row);
+                    this.View.UpdateView("FNCity", row);
+                    this.View.UpdateView("FNDistrict", row);
                     this.View.UpdateView("FDistrictCode", row);
                 }
             }

@@ -240,6 +240,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                 formParam.IsShowApproved = true;
                 formParam.IsShowUsed = true;
                 formParam.ListType = 2;
+                e.Cancel = true;
                 this.View.ShowForm(formParam, result =>
                 {
                     if (result.ReturnData != null)
@@ -333,7 +334,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                 }
                 if (promptStr.Length > 0)
                 {
-                    this.View.ShowErrMessage(ResManager.LoadKDString(promptStr.ToString(), "003851000011895", SubSystemType.FI));                    
+                    this.View.ShowErrMessage(promptStr.ToString());                    
                     e.Cancel = true;
                 }                
             }

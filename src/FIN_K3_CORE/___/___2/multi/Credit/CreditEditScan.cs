@@ -42,7 +42,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                             return;
                         }
                         scanArgs.DynamicData.Scan = Convert.ToString(scanPoint["Number"]);
-                        scanArgs.DynamicData.User = Convert.ToString((Model.DataObject["FCREATORID"] as DynamicObject)["Name"]);
+                        scanArgs.DynamicData.User = Convert.ToString((Model.DataObject["FCREATORID"] as DynamicObject)?["Name"]);
                         scanArgs.DynamicData.Date = ((DateTime)Model.DataObject["FDATE"]).ToString("yyyy-MM-dd");
                         scanArgs.DynamicData.Amount = Convert.ToString(Model.DataObject["FLOANAMOUNT"]);
 

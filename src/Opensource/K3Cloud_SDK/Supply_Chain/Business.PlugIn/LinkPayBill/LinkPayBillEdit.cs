@@ -108,8 +108,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                     break;
             }
             
-            filterClause +=
-                " AND FRECPAYTYPE= '1' ";
+            filterClause = StringUtils.JoinFilterString(filterClause,
+                " FRECPAYTYPE= '1' ", "AND");
             return ObjectUtils.IsNullOrEmptyOrWhiteSpace(sourceFilter) ? filterClause : sourceFilter + " AND " + filterClause;
         }
         #endregion
@@ -175,7 +175,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                 case "FACCOUNTID":
                     {
                         // 增加银行账号的开户过滤（200745）
-                        long bankId = this.View.Model.GetValue<long>("FBANKID");
+                        long bankId = this.View.Model.GetValue<long>("FBANKID", e.Row);
                         e.ListFilterParameter.Filter = bankId.Equals(0) ? "1=1" : $"FBANKID={bankId}";
                         break;
                     }
@@ -265,7 +265,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                             {
                                 break;
                             }
+                            this.Model.BeginIniti();
                             this.Model.SetValue("FBANKID", bankAcntData["BANKID_ID"], e.Row);
+                            this.Model.EndIniti();
                             this.View.UpdateView("FBANKID");
                         }
 
@@ -282,7 +284,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                             {
                                 break;
                             }
+                            this.Model.BeginIniti();
                             this.Model.SetValue("FPARENTBANKID", parentBankAcntData["BANKID_ID"], e.Row);
+                            this.Model.EndIniti();
                             this.View.UpdateView("FPARENTBANKID");
                         }
 

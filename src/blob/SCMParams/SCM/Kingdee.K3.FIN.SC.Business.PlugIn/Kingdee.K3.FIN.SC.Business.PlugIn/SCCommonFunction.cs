@@ -124,7 +124,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                         tpTotalAmount -= dicTransferDataRaw[j];
                     }
 
-                    var dayBalance = (decimal) Math.Max(0, (int) (tpTotalAmount - Convert.ToDecimal(dynamicObject["FFreeAmout"])));
+                    var dayBalance = Math.Max(0m, tpTotalAmount - Convert.ToDecimal(dynamicObject["FFreeAmout"]));
                     segmentTPAmount += dayBalance;
                 }
 
@@ -136,7 +136,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 tpTotalAmount -= dicTransferDataRaw[lsSegmentTime[i]];
             }
 
-            var lastDayBalance = (decimal) Math.Max(0, (int) (tpTotalAmount - Convert.ToDecimal(dynamicObject["FFreeAmout"])));
+            var lastDayBalance = Math.Max(0m, tpTotalAmount - Convert.ToDecimal(dynamicObject["FFreeAmout"]));
             dicSegmentTPAmount.Add(lsSegmentTime[i], lastDayBalance);
             return dicSegmentTPAmount;
         }
@@ -417,7 +417,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                     // 正常情况下偿还金额若大于发放金额，则取0（资金未拆借之前利息为0）
                     if (j.CompareTo(startDate) >= 0)
                     {
-                        curFactor += (decimal) Math.Max(0, (int) (factor - freeAmout));
+                        curFactor += Math.Max(0m, factor - freeAmout);
                     }
                 }
 
@@ -447,7 +447,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                     }
 
                     // 正常情况下偿还金额若大于发放金额，则取0（资金未拆借之前利息为0）
-                    curFactor += (decimal) Math.Max(0, (int) (factor - freeAmout));
+                    curFactor += Math.Max(0m, factor - freeAmout);
                 }
 
                 InterestEntry inEntry = new InterestEntry();
@@ -470,7 +470,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 factor -= dicPclFactor[keys[i]];
             }
 
-            curFactor = (decimal) Math.Max(0, (int) (factor - freeAmout));
+            curFactor = Math.Max(0m, factor - freeAmout);
             // 是否添加新明细数据，若利率均相等则修改原来最后一条，否则添加一条新数据
             if (i >= 1 && values[i - 1] == values[i])
             {
