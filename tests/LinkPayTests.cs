@@ -253,7 +253,6 @@ namespace Kingdee.K3.FIN.SC.Tests
             Assert.Null(view.Model.GetValue("FACCOUNTID"));
             Assert.True(view.SetItemValueByNumber("FACCOUNTID", "6222001")); // an account of another bank brings its bank and stays
             Assert.Equal(new[] { 5L, 21L }, new[] { view.Model.GetBaseDataID("FBANKID"), view.Model.GetBaseDataID("FACCOUNTID") });
-            view.UpdateValue("FBANKID", 6);
 
             view.UpdateValue("FPARENTBANKID", 6);
             Assert.True(view.PickLookUp("FPARENTACTID", 23));
