@@ -82,25 +82,25 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				else
 				{
 					this.preBillTypeId = e.OldValue;
-					long baseDataID = base.View.Model.GetBaseDataID("FFundsOrgID", 0);
-					if (baseDataID > 0L)
+					long fundsOrgId = base.View.Model.GetBaseDataID("FFundsOrgID", 0);
+					if (fundsOrgId > 0L)
 					{
-						List<SelectorItemInfo> list = new List<SelectorItemInfo>();
-						list.Add(new SelectorItemInfo("FOrgFunctions"));
-						OQLFilter param = new OQLFilter();
-						OQLFilterHeadEntityItem item = new OQLFilterHeadEntityItem
+						List<SelectorItemInfo> selectItems = new List<SelectorItemInfo>();
+						selectItems.Add(new SelectorItemInfo("FOrgFunctions"));
+						OQLFilter filter = new OQLFilter();
+						OQLFilterHeadEntityItem filterItem = new OQLFilterHeadEntityItem
 						{
 							FilterString = string.Format(" FOrgID={0}", base.View.Model.GetBaseDataID("FFundsOrgID", 0))
 						};
-						param.Add(item);
-						DynamicObject[] array = BusinessDataServiceHelper.Load(this.View.Context, "ORG_Organizations", list, param);
-						string fundsOrgFuncByBillType = this.GetFundsOrgFuncByBillType(Convert.ToString(e.NewValue));
-						if (array.Count<DynamicObject>() > 0 && !this.CheckContainsOrgFunsinfo(fundsOrgFuncByBillType, array[0].GetValue<string>("OrgFunctions")))
+						filter.Add(filterItem);
+						DynamicObject[] orgs = BusinessDataServiceHelper.Load(this.View.Context, "ORG_Organizations", selectItems, filter);
+						string fundsOrgFunctions = this.GetFundsOrgFuncByBillType(Convert.ToString(e.NewValue));
+						if (orgs.Count<DynamicObject>() > 0 && !this.CheckContainsOrgFunsinfo(fundsOrgFunctions, orgs[0].GetValue<string>("OrgFunctions")))
 						{
-							baseDataID = 0;
+							fundsOrgId = 0;
 						}
 					}
-					base.View.Model.SetValue("FFundsOrgID", baseDataID, 0);
+					base.View.Model.SetValue("FFundsOrgID", fundsOrgId, 0);
 					base.View.Model.SetValue("FBankActID", null);
 					base.View.Model.SetValue("FPayOrgID", null);
 					base.View.Model.SetValue("FBankID", null);
@@ -131,21 +131,21 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 		public override void AfterCreateNewData(EventArgs e)
 		{
 			base.AfterCreateNewData(e);
-			HashSet<string> hashSet = new HashSet<string>();
+			HashSet<string> hasSetOrgFieldRow = new HashSet<string>();
 			this.canUseCancelLot = this.GetLotCancelUseSetting();
 			if (this.mainOrgField != null)
 			{
-				long num = this.curOrgId;
-				DynamicObject dynamicObject = base.View.Model.GetValue(this.mainOrgField.Key) as DynamicObject;
-				if (dynamicObject != null)
+				long orgId = this.curOrgId;
+				DynamicObject mainOrg = base.View.Model.GetValue(this.mainOrgField.Key) as DynamicObject;
+				if (mainOrg != null)
 				{
-					num = Convert.ToInt64(dynamicObject["Id"]);
-					this.SetBizRelOrgValue(this.mainOrgField, num, hashSet, 0, true, false);
+					orgId = Convert.ToInt64(mainOrg["Id"]);
+					this.SetBizRelOrgValue(this.mainOrgField, orgId, hasSetOrgFieldRow, 0, true, false);
 				}
 				else
 				{
-					this.GetMainOrg(ref num);
-					this.SetOrgValue(this.mainOrgField, num, hashSet, 0, true, true);
+					this.GetMainOrg(ref orgId);
+					this.SetOrgValue(this.mainOrgField, orgId, hasSetOrgFieldRow, 0, true, true);
 					base.View.Model.DataChanged = false;
 				}
 			}
@@ -163,8 +163,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			{
 				return;
 			}
-			string billType = this.GetFundsOrgFuncByBillType(Convert.ToString(base.View.Model.DataObject["FBillTypeID_Id"]));
-			if (this.CheckContainsOrgFunsinfo(billType, string.Join<long>(",", base.Context.CurrentOrganizationInfo.FunctionIds)))
+			string fundsOrgFunctions = this.GetFundsOrgFuncByBillType(Convert.ToString(base.View.Model.DataObject["FBillTypeID_Id"]));
+			if (this.CheckContainsOrgFunsinfo(fundsOrgFunctions, string.Join<long>(",", base.Context.CurrentOrganizationInfo.FunctionIds)))
 			{
 				orgId = Convert.ToInt64(base.Context.CurrentOrganizationInfo.ID);
 			}
@@ -224,35 +224,35 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			{
 				return;
 			}
-			long baseDataID = base.View.Model.GetBaseDataID("FReceiveOrgId", 0);
-			long num = 0;
-			if (baseDataID > 0L)
+			long receiveOrgId = base.View.Model.GetBaseDataID("FReceiveOrgId", 0);
+			long oppositeInnerAcctId = 0;
+			if (receiveOrgId > 0L)
 			{
 				base.View.Model.BeginIniti();
-				base.View.Model.SetValue("FReceiveOrgId", baseDataID, e.Row);
-				if (num == 0L)
+				base.View.Model.SetValue("FReceiveOrgId", receiveOrgId, e.Row);
+				if (oppositeInnerAcctId == 0L)
 				{
-					long baseDataID2 = base.View.Model.GetBaseDataID("FFundsOrgID", 0);
-					long baseDataID3 = base.View.Model.GetBaseDataID("FINNERACCOUNTID", 0);
-					QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter
+					long fundsOrgId = base.View.Model.GetBaseDataID("FFundsOrgID", 0);
+					long innerAccountId = base.View.Model.GetBaseDataID("FINNERACCOUNTID", 0);
+					QueryBuilderParemeter innerAccountQuery = new QueryBuilderParemeter
 					{
 						FormId = "CN_INNERACCOUNT",
 						SelectItems = SelectorItemInfo.CreateItems("FID"),
 						FilterClauseWihtKey = string.Format(" FORGSETGROUP={0} and FCreateOrgId={1} and FMAPPINGORGID = {2}  and FUseOrgId = {2} AND FDOCUMENTSTATUS='C' AND FFORBIDSTATUS='A' AND FISDEFAULTINNERACCT='1' AND FID!={3} ", new object[]
 						{
 							2,
-							baseDataID2,
-							baseDataID,
-							baseDataID3
+							fundsOrgId,
+							receiveOrgId,
+							innerAccountId
 						})
 					};
-					DynamicObjectCollection dynamicObjectCollection = QueryServiceHelper.GetDynamicObjectCollection(base.Context, queryBuilderParemeter, null);
-					if (dynamicObjectCollection != null && dynamicObjectCollection.Count > 0)
+					DynamicObjectCollection innerAccounts = QueryServiceHelper.GetDynamicObjectCollection(base.Context, innerAccountQuery, null);
+					if (innerAccounts != null && innerAccounts.Count > 0)
 					{
-						num = Convert.ToInt64(dynamicObjectCollection[0]["FID"]);
+						oppositeInnerAcctId = Convert.ToInt64(innerAccounts[0]["FID"]);
 					}
 				}
-				base.View.Model.SetValue("FOPPOSITEINNERACCTID", num, e.Row);
+				base.View.Model.SetValue("FOPPOSITEINNERACCTID", oppositeInnerAcctId, e.Row);
 				this.View.UpdateView("FOPPOSITEINNERACCTID", e.Row);
 				this.View.UpdateView("FOPPOSITEINNERACCTNAME", e.Row);
 				base.View.Model.EndIniti();
@@ -268,15 +268,15 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			{
 				return;
 			}
-			DynamicObject dynamicObject = billTypeField.GetFieldValue(e.SrcDataObject) as DynamicObject;
-			if (dynamicObject == null)
+			DynamicObject srcBillType = billTypeField.GetFieldValue(e.SrcDataObject) as DynamicObject;
+			if (srcBillType == null)
 			{
 				return;
 			}
-			DynamicObject dynamicObject2 = billTypeField.BillTypeInfo.FirstOrDefault((DynamicObject p) => p["Id"].ToString().Equals(dynamicObject["Id"].ToString()));
-			if (!billTypeField.BillTypeIsNormal(dynamicObject2))
+			DynamicObject billType = billTypeField.BillTypeInfo.FirstOrDefault((DynamicObject p) => p["Id"].ToString().Equals(srcBillType["Id"].ToString()));
+			if (!billTypeField.BillTypeIsNormal(billType))
 			{
-				this.View.ShowWarnningMessage(string.Format(ResManager.LoadKDString("单据类型“{0}”已被反审核或失效!", "0031140000020825", SubSystemType.BOS, new object[0]), dynamicObject2["Name"]), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
+				this.View.ShowWarnningMessage(string.Format(ResManager.LoadKDString("单据类型“{0}”已被反审核或失效!", "0031140000020825", SubSystemType.BOS, new object[0]), billType["Name"]), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
 			}
 		}
 
@@ -284,35 +284,35 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 		{
 			if (base.View.OpenParameter.CreateFrom == CreateFrom.Draw && this.mainOrgField != null)
 			{
-				DynamicObject dynamicObject = base.View.Model.GetValue(this.mainOrgField.Key) as DynamicObject;
-				if (dynamicObject != null)
+				DynamicObject mainOrg = base.View.Model.GetValue(this.mainOrgField.Key) as DynamicObject;
+				if (mainOrg != null)
 				{
-					long orgId = Convert.ToInt64(dynamicObject["Id"]);
+					long orgId = Convert.ToInt64(mainOrg["Id"]);
 					HashSet<string> hasSetOrgFieldRow = new HashSet<string>();
 					this.SetBizRelOrgValue(this.mainOrgField, orgId, hasSetOrgFieldRow, 0, false, false);
 				}
 			}
 			if (base.View.OpenParameter.CreateFrom == CreateFrom.Copy && this.mainOrgField != null)
 			{
-				DynamicObject dynamicObject = base.View.Model.GetValue(this.mainOrgField.Key) as DynamicObject;
-				if (dynamicObject != null)
+				DynamicObject mainOrg = base.View.Model.GetValue(this.mainOrgField.Key) as DynamicObject;
+				if (mainOrg != null)
 				{
-					long num = Convert.ToInt64(dynamicObject["Id"]);
-					DynamicObject[] createOrg = OrganizationServiceHelper.GetCreateOrg(base.Context, this.Model.BillBusinessInfo.GetForm().Id, "fce8b1aca2144beeb3c6655eaf78bc34");
-					if (createOrg.Where((DynamicObject org) => Convert.ToInt64(org["Id"]) == num).Count<DynamicObject>() <= 0)
+					long mainOrgId = Convert.ToInt64(mainOrg["Id"]);
+					DynamicObject[] createOrgs = OrganizationServiceHelper.GetCreateOrg(base.Context, this.Model.BillBusinessInfo.GetForm().Id, "fce8b1aca2144beeb3c6655eaf78bc34");
+					if (createOrgs.Where((DynamicObject org) => Convert.ToInt64(org["Id"]) == mainOrgId).Count<DynamicObject>() <= 0)
 					{
-						string name = (string)this.View.BillBusinessInfo.GetForm().Name;
-						this.ShowCopyErrMessage(dynamicObject, name);
+						string formName = (string)this.View.BillBusinessInfo.GetForm().Name;
+						this.ShowCopyErrMessage(mainOrg, formName);
 					}
 				}
 			}
 			if (!base.Context.IsMultiOrg)
 			{
-				List<BaseDataField> list = (
+				List<BaseDataField> orgFields = (
 				                      		from p in this.Model.BillBusinessInfo.GetFieldList()
 				                      		where p is OrgField || this.IsOrgBaseDataField(p)
 				                      		select p as BaseDataField).ToList<BaseDataField>();
-				foreach (BaseDataField baseDataField in list)
+				foreach (BaseDataField baseDataField in orgFields)
 				{
 					FieldEditor fieldEditor = (FieldEditor)this.View.GetControl(baseDataField.Key);
 					this.SetUseOrgRefValue(baseDataField);
@@ -379,21 +379,21 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 
 		private static long GetBaseId(object value)
 		{
-			DynamicObject dynamicObject = value as DynamicObject;
-			object obj;
-			if (dynamicObject != null)
+			DynamicObject dataObject = value as DynamicObject;
+			object pkValue;
+			if (dataObject != null)
 			{
-				obj = OrmUtils.GetPrimaryKeyValue(dynamicObject, false);
+				pkValue = OrmUtils.GetPrimaryKeyValue(dataObject, false);
 			}
 			else
 			{
-				obj = value;
+				pkValue = value;
 			}
-			if (obj == null)
+			if (pkValue == null)
 			{
 				return 0;
 			}
-			return Convert.ToInt64(obj);
+			return Convert.ToInt64(pkValue);
 		}
 
 		public override void BeforeUpdateValue(BeforeUpdateValueEventArgs e)
@@ -410,20 +410,20 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				{
 					return;
 				}
-				long baseId = FundsTransferOrgEdit.GetBaseId(this.Model.GetValue(e.Key, e.Row));
-				long baseId2 = FundsTransferOrgEdit.GetBaseId(e.Value);
-				if (baseId == baseId2)
+				long oldOrgId = FundsTransferOrgEdit.GetBaseId(this.Model.GetValue(e.Key, e.Row));
+				long newOrgId = FundsTransferOrgEdit.GetBaseId(e.Value);
+				if (oldOrgId == newOrgId)
 				{
 					return;
 				}
 				e.Cancel = true;
-				HashSet<string> hashSet = new HashSet<string>();
-				object customParameter = this.View.OpenParameter.GetCustomParameter("IsImport");
-				if (customParameter != null && customParameter.ToString().EqualsIgnoreCase("TRUE"))
+				HashSet<string> hasSetOrgFieldRow = new HashSet<string>();
+				object importParameter = this.View.OpenParameter.GetCustomParameter("IsImport");
+				if (importParameter != null && importParameter.ToString().EqualsIgnoreCase("TRUE"))
 				{
 					this.bTrigChange = false;
-					this.View.Model.SetValue(orgField.Key, baseId2, e.Row);
-					this.SetBizRelOrgValue(orgField, baseId2, hashSet, e.Row, false, true);
+					this.View.Model.SetValue(orgField.Key, newOrgId, e.Row);
+					this.SetBizRelOrgValue(orgField, newOrgId, hasSetOrgFieldRow, e.Row, false, true);
 					this.bTrigChange = true;
 					return;
 				}
@@ -434,7 +434,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 						if (result == MessageBoxResult.Yes)
 						{
 							this.bTrigChange = false;
-							this.curOrgId = baseId2;
+							this.curOrgId = newOrgId;
 							this.ClearBill();
 							this.View.UpdateView();
 							this.bTrigChange = true;
@@ -451,13 +451,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 									this.View.Model.SetValue("FBillTypeID", this.preBillTypeId);
 									this.View.Model.EndIniti();
 								}
-								DynamicObject dynamicObject = this.Model.DataObject[orgField.PropertyName] as DynamicObject;
-								if (dynamicObject != null)
+								DynamicObject currentOrg = this.Model.DataObject[orgField.PropertyName] as DynamicObject;
+								if (currentOrg != null)
 								{
-									List<string> list = new List<string>();
-									list.Add(dynamicObject["Name"].ToString());
-									list.Add(dynamicObject["Id"].ToString());
-									this.View.GetControl(orgField.Key).SetCustomPropertyValue("Value", list);
+									List<string> controlValue = new List<string>();
+									controlValue.Add(currentOrg["Name"].ToString());
+									controlValue.Add(currentOrg["Id"].ToString());
+									this.View.GetControl(orgField.Key).SetCustomPropertyValue("Value", controlValue);
 									this.View.UpdateView();
 								}
 							}
@@ -470,8 +470,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 					return;
 				}
 				this.bTrigChange = false;
-				this.View.Model.SetValue(orgField.Key, baseId2, e.Row);
-				this.SetBizRelOrgValue(orgField, baseId2, hashSet, e.Row, false, true);
+				this.View.Model.SetValue(orgField.Key, newOrgId, e.Row);
+				this.SetBizRelOrgValue(orgField, newOrgId, hasSetOrgFieldRow, e.Row, false, true);
 				this.bTrigChange = true;
 			}
 		}
@@ -481,12 +481,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			base.BeforeF7Select(e);
 			if (e.BaseDataField is LotField)
 			{
-				string text = " (FLotStatus = '1' AND FBizType = '1' ";
+				string statusFilter = " (FLotStatus = '1' AND FBizType = '1' ";
 				if (!this.canUseCancelLot)
 				{
-					text += " AND FCancelStatus = 'A' ";
+					statusFilter += " AND FCancelStatus = 'A' ";
 				}
-				text += ")";
+				statusFilter += ")";
 				string lotCommonFilter = this.GetLotCommonFilter(e.BaseDataField as LotField, false, e.Row);
 				if (string.IsNullOrWhiteSpace(lotCommonFilter))
 				{
@@ -494,7 +494,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 					e.Cancel = true;
 					return;
 				}
-				lotCommonFilter = StringUtils.JoinFilterString(lotCommonFilter, text, "AND");
+				lotCommonFilter = StringUtils.JoinFilterString(lotCommonFilter, statusFilter, "AND");
 				e.ListFilterParameter.Filter = StringUtils.JoinFilterString(lotCommonFilter, e.ListFilterParameter.Filter, "AND");
 			}
 		}
