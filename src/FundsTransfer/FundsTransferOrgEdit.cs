@@ -511,30 +511,30 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 
 		protected string GetLotCommonFilter(LotField lotField, bool useNStatusLot, int index = -1)
 		{
-			int num = index;
-			if (num == -1)
+			int row = index;
+			if (row == -1)
 			{
-				num = this.View.Model.GetEntryCurrentRowIndex(lotField.EntityKey);
+				row = this.View.Model.GetEntryCurrentRowIndex(lotField.EntityKey);
 			}
-			long num2 = 0;
-			DynamicObject dynamicObject = this.View.Model.GetValue(lotField.OrgFieldKey, num) as DynamicObject;
-			if (dynamicObject != null && Convert.ToInt64(dynamicObject["Id"]) > 0L)
+			long orgId = 0;
+			DynamicObject fieldValue = this.View.Model.GetValue(lotField.OrgFieldKey, row) as DynamicObject;
+			if (fieldValue != null && Convert.ToInt64(fieldValue["Id"]) > 0L)
 			{
-				num2 = Convert.ToInt64(dynamicObject["Id"]);
+				orgId = Convert.ToInt64(fieldValue["Id"]);
 			}
-			long num3 = 0;
-			dynamicObject = (this.View.Model.GetValue(lotField.ControlFieldKey, num) as DynamicObject);
-			if (dynamicObject != null && Convert.ToInt64(dynamicObject["Id"]) > 0L)
+			long materialId = 0;
+			fieldValue = (this.View.Model.GetValue(lotField.ControlFieldKey, row) as DynamicObject);
+			if (fieldValue != null && Convert.ToInt64(fieldValue["Id"]) > 0L)
 			{
-				num3 = Convert.ToInt64(dynamicObject[FormConst.MASTER_ID]);
+				materialId = Convert.ToInt64(fieldValue[FormConst.MASTER_ID]);
 			}
-			if (num2 < 1L || num3 < 1L)
+			if (orgId < 1L || materialId < 1L)
 			{
 				return "";
 			}
-			string text = " ( ";
-			text += string.Format(" FUseOrgId = {0} AND FMaterialId = {1} ", num2, num3);
-			return text + ") ";
+			string filter = " ( ";
+			filter += string.Format(" FUseOrgId = {0} AND FMaterialId = {1} ", orgId, materialId);
+			return filter + ") ";
 		}
 
 		private bool IsIssueBaseData(string pkIDs)
@@ -561,14 +561,14 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				this.SetBizRelOrgValue(orgField, orgId, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
 				return true;
 			}
-			DynamicObject[] array = this.ReadAgreeWithOrgFieldInfo(orgField, row);
-			if (array.LongLength > 0L)
+			DynamicObject[] orgs = this.ReadAgreeWithOrgFieldInfo(orgField, row);
+			if (orgs.LongLength > 0L)
 			{
-				Dictionary<long, DynamicObject> source = array.ToDictionary((DynamicObject obj) => Convert.ToInt64(obj["Id"]));
-				DynamicObject dynamicObject = null;
-				source.TryGetValue(orgId, out dynamicObject);
-				this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, (dynamicObject != null) ? orgId : 0L, forceCover, hasSetOrgFieldRow);
-				return dynamicObject != null;
+				Dictionary<long, DynamicObject> orgsById = orgs.ToDictionary((DynamicObject org) => Convert.ToInt64(org["Id"]));
+				DynamicObject foundOrg = null;
+				orgsById.TryGetValue(orgId, out foundOrg);
+				this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, (foundOrg != null) ? orgId : 0L, forceCover, hasSetOrgFieldRow);
+				return foundOrg != null;
 			}
 			this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, 0L, forceCover, hasSetOrgFieldRow);
 			return true;
@@ -600,36 +600,36 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 
 		private OrgBizRelation[] GetOrgBizRelation(long orgId, string orgBizRelWay)
 		{
-			OrgBizRelation[] array = null;
-			this.dctOrgBizRelation.TryGetValue(string.Format("{0}-{1}", orgId, orgBizRelWay), out array);
-			if (array != null)
+			OrgBizRelation[] relations = null;
+			this.dctOrgBizRelation.TryGetValue(string.Format("{0}-{1}", orgId, orgBizRelWay), out relations);
+			if (relations != null)
 			{
-				return array;
+				return relations;
 			}
 			this.CreateBizRelationMetadata();
-			string text;
+			string sql;
 			if (orgBizRelWay == "2")
 			{
-				text = "select FBIZRELATIONID from t_org_bizrelationEntry where FRelationOrgID=@FOrgID";
+				sql = "select FBIZRELATIONID from t_org_bizrelationEntry where FRelationOrgID=@FOrgID";
 			}
 			else
 			{
-				text = "select FBIZRELATIONID from t_org_bizrelationEntry where FOrgID=@FOrgID";
+				sql = "select FBIZRELATIONID from t_org_bizrelationEntry where FOrgID=@FOrgID";
 			}
-			DynamicObjectCollection dynamicObjectCollection = DBServiceHelper.ExecuteDynamicObject(base.Context, text, null, null, CommandType.Text, new SqlParam[]
+			DynamicObjectCollection rows = DBServiceHelper.ExecuteDynamicObject(base.Context, sql, null, null, CommandType.Text, new SqlParam[]
 			{
 				new SqlParam("@FOrgID", KDDbType.Int64, orgId)
 			});
-			IEnumerable<object> dataSource = from p in dynamicObjectCollection
+			IEnumerable<object> relationIds = from p in rows
 			                                 select p["FBIZRELATIONID"];
-			DynamicObject[] dynamicObjects = BusinessDataServiceHelper.LoadFromCache(((IDynamicFormView)this.View).Context, dataSource.ToArray<object>(), this.bizRelationMetadata);
-			array = new OrgBizRelation[dynamicObjects.Length];
-			for (int i = 0; i < dynamicObjects.Length; i++)
+			DynamicObject[] relationObjects = BusinessDataServiceHelper.LoadFromCache(((IDynamicFormView)this.View).Context, relationIds.ToArray<object>(), this.bizRelationMetadata);
+			relations = new OrgBizRelation[relationObjects.Length];
+			for (int i = 0; i < relationObjects.Length; i++)
 			{
-				array[i] = new OrgBizRelation(dynamicObjects[i]);
+				relations[i] = new OrgBizRelation(relationObjects[i]);
 			}
-			this.dctOrgBizRelation.Add(string.Format("{0}-{1}", orgId, orgBizRelWay), array);
-			return array;
+			this.dctOrgBizRelation.Add(string.Format("{0}-{1}", orgId, orgBizRelWay), relations);
+			return relations;
 		}
 
 		private void CreateBizRelationMetadata()
@@ -648,52 +648,52 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				{
 					if (!StringUtils.IsEmpty(orgField.OrgBizRel))
 					{
-						OrgBizRelation[] orgBizRelation = this.GetOrgBizRelation(orgId, orgField.OrgBizRelWay);
+						OrgBizRelation[] orgBizRelations = this.GetOrgBizRelation(orgId, orgField.OrgBizRelWay);
 						if (this.IsChildOrgField(srcOrgField, orgField))
 						{
 							if (srcOrgField.EntityKey == orgField.EntityKey)
 							{
-								this.SetDestOrgValue(orgField, orgId, orgBizRelation, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
+								this.SetDestOrgValue(orgField, orgId, orgBizRelations, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
 							}
 							else
 							{
 								List<string> entityParentList = this.GetEntityParentList(base.View.BillBusinessInfo, orgField.Entity);
 								if (entityParentList.Count == 0)
 								{
-									this.SetDestOrgValue(orgField, orgId, orgBizRelation, hasSetOrgFieldRow, 0, IgnoreDataChangeEvent, forceCover);
+									this.SetDestOrgValue(orgField, orgId, orgBizRelations, hasSetOrgFieldRow, 0, IgnoreDataChangeEvent, forceCover);
 								}
 								else
 								{
 									string entityKey = srcOrgField.EntityKey;
 									if (entityParentList.FirstOrDefault((string item) => item.EqualsIgnoreCase(entityKey)) != null || srcOrgField.Entity is SubHeadEntity)
 									{
-										List<string> list = new List<string>();
-										string text = srcOrgField.EntityKey;
+										List<string> loopEntityKeys = new List<string>();
+										string startEntityKey = srcOrgField.EntityKey;
 										if (srcOrgField.Entity is SubHeadEntity)
 										{
-											text = entityParentList[0];
+											startEntityKey = entityParentList[0];
 										}
-										bool flag = false;
-										foreach (string text2 in entityParentList)
+										bool isAfterStart = false;
+										foreach (string parentKey in entityParentList)
 										{
-											if (flag)
+											if (isAfterStart)
 											{
-												list.Add(text2);
+												loopEntityKeys.Add(parentKey);
 											}
-											if (text2.EqualsIgnoreCase(text))
+											if (parentKey.EqualsIgnoreCase(startEntityKey))
 											{
-												flag = true;
+												isAfterStart = true;
 											}
 										}
-										list.Add(orgField.EntityKey);
-										List<EntityRowInfo> list2 = new List<EntityRowInfo>();
-										foreach (string text3 in list)
+										loopEntityKeys.Add(orgField.EntityKey);
+										List<EntityRowInfo> savedRowInfos = new List<EntityRowInfo>();
+										foreach (string loopEntityKey in loopEntityKeys)
 										{
-											EntityRowInfo item2 = new EntityRowInfo(text3, this.Model.GetEntryCurrentRowIndex(text3), this.Model.GetEntryRowCount(text3));
-											list2.Add(item2);
+											EntityRowInfo rowInfo = new EntityRowInfo(loopEntityKey, this.Model.GetEntryCurrentRowIndex(loopEntityKey), this.Model.GetEntryRowCount(loopEntityKey));
+											savedRowInfos.Add(rowInfo);
 										}
-										this.LoopSetDestOrgValue(list, 0, orgField, orgId, orgBizRelation, hasSetOrgFieldRow, IgnoreDataChangeEvent, forceCover);
-										foreach (EntityRowInfo entityRowInfo in list2)
+										this.LoopSetDestOrgValue(loopEntityKeys, 0, orgField, orgId, orgBizRelations, hasSetOrgFieldRow, IgnoreDataChangeEvent, forceCover);
+										foreach (EntityRowInfo entityRowInfo in savedRowInfos)
 										{
 											this.Model.SetEntryCurrentRowIndex(entityRowInfo.EntityKey, entityRowInfo.RowIndex);
 										}
@@ -715,19 +715,19 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 
 		private void LoopSetDestOrgValue(List<string> entityKeies, int loopIndex, OrgField destOrgField, long orgId, OrgBizRelation[] orgBizs, HashSet<string> hasSetOrgFieldRow = null, bool IgnoreDataChangeEvent = true, bool forceCover = true)
 		{
-			string text = entityKeies[loopIndex];
-			int entryRowCount = this.Model.GetEntryRowCount(text);
+			string entityKey = entityKeies[loopIndex];
+			int entryRowCount = this.Model.GetEntryRowCount(entityKey);
 			for (int i = 0; i < entryRowCount; i++)
 			{
-				this.Model.SetEntryCurrentRowIndex(text, i);
+				this.Model.SetEntryCurrentRowIndex(entityKey, i);
 				if (loopIndex == entityKeies.Count - 1)
 				{
-					HashSet<string> hashSet = new HashSet<string>();
-					foreach (string item in hasSetOrgFieldRow)
+					HashSet<string> rowHasSetOrgFields = new HashSet<string>();
+					foreach (string orgFieldKey in hasSetOrgFieldRow)
 					{
-						hashSet.Add(item);
+						rowHasSetOrgFields.Add(orgFieldKey);
 					}
-					this.SetDestOrgValue(destOrgField, orgId, orgBizs, hashSet, i, IgnoreDataChangeEvent, forceCover);
+					this.SetDestOrgValue(destOrgField, orgId, orgBizs, rowHasSetOrgFields, i, IgnoreDataChangeEvent, forceCover);
 				}
 				else
 				{
@@ -738,44 +738,44 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 
 		private void SetDestOrgValue(OrgField destOrgField, long orgId, OrgBizRelation[] orgBizs, HashSet<string> hasSetOrgFieldRow, int row = 0, bool IgnoreDataChangeEvent = true, bool forceCover = true)
 		{
-			IEnumerable<OrgBizRelationEntry> enumerable;
+			IEnumerable<OrgBizRelationEntry> defaultEntries;
 			if (destOrgField.OrgBizRelWay == "2")
 			{
-				enumerable = from p in orgBizs
+				defaultEntries = from p in orgBizs
 				             from a in p.OrgBizRelationEntrys
 				             where a.IsDefaultSOrg && p.BRTypeId == destOrgField.OrgBizRel
 				             select a;
 			}
 			else
 			{
-				enumerable = from p in orgBizs
+				defaultEntries = from p in orgBizs
 				             from a in p.OrgBizRelationEntrys
 				             where a.IsDefault && p.BRTypeId == destOrgField.OrgBizRel
 				             select a;
 			}
-			bool flag = false;
-			if (enumerable != null)
+			bool isSet = false;
+			if (defaultEntries != null)
 			{
-				OrgBizRelationEntry[] array = enumerable.ToArray<OrgBizRelationEntry>();
-				if (array.Length > 0)
+				OrgBizRelationEntry[] entries = defaultEntries.ToArray<OrgBizRelationEntry>();
+				if (entries.Length > 0)
 				{
-					long relationOrgId = this.GetRelationOrgId(array, destOrgField.OrgBizRelWay, orgId);
+					long relationOrgId = this.GetRelationOrgId(entries, destOrgField.OrgBizRelWay, orgId);
 					if (relationOrgId != 0L)
 					{
 						this.SetOrgValue(destOrgField, relationOrgId, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
-						DynamicObject value = (DynamicObject)this.Model.GetValue(destOrgField);
-						if (value == null || value["Id"].ToString() == "0")
+						DynamicObject destOrg = (DynamicObject)this.Model.GetValue(destOrgField);
+						if (destOrg == null || destOrg["Id"].ToString() == "0")
 						{
-							flag = false;
+							isSet = false;
 						}
 						else
 						{
-							flag = true;
+							isSet = true;
 						}
 					}
 				}
 			}
-			if (!flag)
+			if (!isSet)
 			{
 				this.SetOrgValue(destOrgField, orgId, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
 			}
@@ -826,33 +826,33 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 		{
 			bool result = false;
 			Organization organization = null;
-			DynamicObject dynamicObject = this.Model.GetValue(orgField.Key, rowid) as DynamicObject;
-			if (dynamicObject != null && Convert.ToInt64(dynamicObject[0]) != 0L)
+			DynamicObject org = this.Model.GetValue(orgField.Key, rowid) as DynamicObject;
+			if (org != null && Convert.ToInt64(org[0]) != 0L)
 			{
 				if (orgField.RefProperties.ExistsKey("FOrgFunctions"))
 				{
-					organization = new Organization(dynamicObject);
+					organization = new Organization(org);
 				}
 				else
 				{
-					organization = this.ReadOrgInfo(Convert.ToInt64(dynamicObject[0]));
+					organization = this.ReadOrgInfo(Convert.ToInt64(org[0]));
 				}
 				string orgFunctions = organization.OrgFunctions;
 				string billType = Convert.ToString(base.View.Model.DataObject["FBillTypeID_Id"]);
-				string text = null;
+				string requiredFunction = null;
 				switch (orgField.Key)
 				{
 					case "FFundsOrgID":
-						text = this.GetFundsOrgFuncByBillType(billType);
+						requiredFunction = this.GetFundsOrgFuncByBillType(billType);
 						break;
 					case "FPayOrgID":
-						text = this.GetPayOrgFuncByBillType(billType);
+						requiredFunction = this.GetPayOrgFuncByBillType(billType);
 						break;
 					case "FReceiveOrgId":
-						text = this.GetReceiveOrgFuncByBillType(billType);
+						requiredFunction = this.GetReceiveOrgFuncByBillType(billType);
 						break;
 				}
-				result = this.CheckContainsOrgFunsinfo(text, orgFunctions);
+				result = this.CheckContainsOrgFunsinfo(requiredFunction, orgFunctions);
 			}
 			return result;
 		}
@@ -865,19 +865,19 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			{
 				return organization;
 			}
-			List<SelectorItemInfo> list = new List<SelectorItemInfo>();
-			list.Add(new SelectorItemInfo("FOrgID"));
-			list.Add(new SelectorItemInfo("FNumber"));
-			list.Add(new SelectorItemInfo("FName"));
-			list.Add(new SelectorItemInfo("FOrgFunctions"));
-			OQLFilter param = new OQLFilter();
-			OQLFilterHeadEntityItem oqlfilterHeadEntityItem = new OQLFilterHeadEntityItem();
-			oqlfilterHeadEntityItem.FilterString = string.Format(" FOrgID={0}", orgId);
-			param.Add(oqlfilterHeadEntityItem);
-			DynamicObject[] array = BusinessDataServiceHelper.Load(((IDynamicFormView)this.View).Context, "ORG_Organizations", list, param);
-			if (array.Count<DynamicObject>() > 0)
+			List<SelectorItemInfo> selectItems = new List<SelectorItemInfo>();
+			selectItems.Add(new SelectorItemInfo("FOrgID"));
+			selectItems.Add(new SelectorItemInfo("FNumber"));
+			selectItems.Add(new SelectorItemInfo("FName"));
+			selectItems.Add(new SelectorItemInfo("FOrgFunctions"));
+			OQLFilter filter = new OQLFilter();
+			OQLFilterHeadEntityItem filterItem = new OQLFilterHeadEntityItem();
+			filterItem.FilterString = string.Format(" FOrgID={0}", orgId);
+			filter.Add(filterItem);
+			DynamicObject[] orgs = BusinessDataServiceHelper.Load(((IDynamicFormView)this.View).Context, "ORG_Organizations", selectItems, filter);
+			if (orgs.Count<DynamicObject>() > 0)
 			{
-				organization = new Organization(array[0]);
+				organization = new Organization(orgs[0]);
 				this.dctOrganization.Add(orgId, organization);
 			}
 			return organization;
@@ -886,82 +886,82 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 		private DynamicObject[] ReadAgreeWithOrgFieldInfo(OrgField orgField, int row = 0)
 		{
 			DynamicObject entityDataObject = this.Model.GetEntityDataObject(orgField.Entity, row);
-			QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter();
-			queryBuilderParemeter.FormId = orgField.LookUpObject.FormId;
-			queryBuilderParemeter.FilterClauseWihtKey = orgField.Controller.BuildCoreFilter(new BuildCoreFilterArgs(this.Model, orgField, entityDataObject));
-			DynamicObject[] array;
-			if (this.dctOrgGroup.TryGetValue(queryBuilderParemeter.FilterClauseWihtKey, out array))
+			QueryBuilderParemeter orgQuery = new QueryBuilderParemeter();
+			orgQuery.FormId = orgField.LookUpObject.FormId;
+			orgQuery.FilterClauseWihtKey = orgField.Controller.BuildCoreFilter(new BuildCoreFilterArgs(this.Model, orgField, entityDataObject));
+			DynamicObject[] cachedOrgs;
+			if (this.dctOrgGroup.TryGetValue(orgQuery.FilterClauseWihtKey, out cachedOrgs))
 			{
-				return array;
+				return cachedOrgs;
 			}
-			DynamicObject[] array2 = BusinessDataServiceHelper.LoadFromCache(base.Context, orgField.RefFormDynamicObjectType, queryBuilderParemeter);
-			this.dctOrgGroup.Add(queryBuilderParemeter.FilterClauseWihtKey, array2);
-			return array2;
+			DynamicObject[] orgs = BusinessDataServiceHelper.LoadFromCache(base.Context, orgField.RefFormDynamicObjectType, orgQuery);
+			this.dctOrgGroup.Add(orgQuery.FilterClauseWihtKey, orgs);
+			return orgs;
 		}
 
 		private List<string> GetEntityParentList(BusinessInfo info, Entity entity)
 		{
-			List<string> list = new List<string>();
+			List<string> parentKeys = new List<string>();
 			HeadEntity headEntity = info.Entrys.Where((Entity p) => p is HeadEntity).Select((Entity p) => p as HeadEntity).FirstOrDefault<HeadEntity>();
 			if (entity is HeadEntity)
 			{
-				return list;
+				return parentKeys;
 			}
 			if (entity is SubHeadEntity || entity is EntryEntity)
 			{
-				list.Add(headEntity.Key);
+				parentKeys.Add(headEntity.Key);
 			}
 			else if (entity is SubEntryEntity)
 			{
-				Entity entity2 = (entity as SubEntryEntity).ParentEntity;
+				Entity parent = (entity as SubEntryEntity).ParentEntity;
 				for (;;)
 				{
-					list.Add(entity2.Key);
-					if (entity2 is SubEntryEntity)
+					parentKeys.Add(parent.Key);
+					if (parent is SubEntryEntity)
 					{
-						entity2 = (entity2 as SubEntryEntity).ParentEntity;
+						parent = (parent as SubEntryEntity).ParentEntity;
 					}
 					else
 					{
-						entity2 = null;
+						parent = null;
 					}
-					if (entity2 == null)
+					if (parent == null)
 					{
 						break;
 					}
 				}
-				list.Add(headEntity.Key);
+				parentKeys.Add(headEntity.Key);
 			}
-			list.Reverse();
-			return list;
+			parentKeys.Reverse();
+			return parentKeys;
 		}
 
 		protected void SetFormTitle(LocaleValue OperationTilte)
 		{
-			LocaleValue name = this.View.BusinessInfo.GetForm().Name;
-			LocaleValue localeValue = new LocaleValue();
-			localeValue.Merger(name, "", true);
-			localeValue.Merger(OperationTilte, " - ", true);
-			this.View.SetFormTitle(localeValue);
+			LocaleValue formName = this.View.BusinessInfo.GetForm().Name;
+			LocaleValue title = new LocaleValue();
+			title.Merger(formName, "", true);
+			title.Merger(OperationTilte, " - ", true);
+			this.View.SetFormTitle(title);
 		}
 
 		private bool GetLotCancelUseSetting()
 		{
-			string key = "BOS_BillUserParameter";
+			string parameterFormId = "BOS_BillUserParameter";
 			if (!string.IsNullOrWhiteSpace(this.View.BusinessInfo.GetForm().ParameterObjectId))
 			{
-				key = this.View.BusinessInfo.GetForm().ParameterObjectId;
+				parameterFormId = this.View.BusinessInfo.GetForm().ParameterObjectId;
 			}
-			FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, key, true) as FormMetadata;
+			FormMetadata formMetadata = MetaDataServiceHelper.Load(base.Context, parameterFormId, true) as FormMetadata;
 			if (formMetadata == null)
 			{
 				return false;
 			}
 			bool result = false;
-			DynamicObject dynamicObject = UserParamterServiceHelper.Load(base.Context, formMetadata.BusinessInfo, base.Context.UserId, this.View.BusinessInfo.GetForm().Id, "UserParameter");
-			if (dynamicObject != null && dynamicObject.DynamicObjectType.Properties.ContainsKey("UseCancelLot") && dynamicObject["UseCancelLot"] != null && !string.IsNullOrWhiteSpace(dynamicObject["UseCancelLot"].ToString()))
+			DynamicObject userParameter = UserParamterServiceHelper.Load(base.Context, formMetadata.BusinessInfo, base.Context.UserId, this.View.BusinessInfo.GetForm().Id, "UserParameter");
+			if (userParameter != null && userParameter.DynamicObjectType.Properties.ContainsKey("UseCancelLot") && userParameter["UseCancelLot"] != null && !string.IsNullOrWhiteSpace(userParameter["UseCancelLot"].ToString()))
 			{
-				result = Convert.ToBoolean(dynamicObject["UseCancelLot"]);
+				result = Convert.ToBoolean(userParameter["UseCancelLot"]);
 			}
 			return result;
 		}
