@@ -52,8 +52,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 		{
 			base.OnInitialize(e);
 			this.mainOrgField = this.View.BusinessInfo.MainOrgField;
-			this.lstOrgFields = (from p in this.View.BillBusinessInfo.GetFieldList().Where((Field p) => p is OrgField)
-			                     select p as OrgField).ToList<OrgField>();
+			this.lstOrgFields = (from p in this.View.BillBusinessInfo.GetFieldList().Where(p => p is OrgField)
+			                     select p as OrgField).ToList();
 			this.canUseCancelLot = this.GetLotCancelUseSetting();
 		}
 
@@ -95,7 +95,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 						filter.Add(filterItem);
 						DynamicObject[] orgs = BusinessDataServiceHelper.Load(this.View.Context, "ORG_Organizations", selectItems, filter);
 						string fundsOrgFunctions = this.GetFundsOrgFuncByBillType(Convert.ToString(e.NewValue));
-						if (orgs.Count<DynamicObject>() > 0 && !this.CheckContainsOrgFunsinfo(fundsOrgFunctions, orgs[0].GetValue<string>("OrgFunctions")))
+						if (orgs.Count() > 0 && !this.CheckContainsOrgFunsinfo(fundsOrgFunctions, orgs[0].GetValue<string>("OrgFunctions")))
 						{
 							fundsOrgId = 0;
 						}
@@ -164,7 +164,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				return;
 			}
 			string fundsOrgFunctions = this.GetFundsOrgFuncByBillType(Convert.ToString(base.View.Model.DataObject["FBillTypeID_Id"]));
-			if (this.CheckContainsOrgFunsinfo(fundsOrgFunctions, string.Join<long>(",", base.Context.CurrentOrganizationInfo.FunctionIds)))
+			if (this.CheckContainsOrgFunsinfo(fundsOrgFunctions, string.Join(",", base.Context.CurrentOrganizationInfo.FunctionIds)))
 			{
 				orgId = Convert.ToInt64(base.Context.CurrentOrganizationInfo.ID);
 			}
@@ -263,7 +263,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 		public override void AfterCopyData(CopyDataEventArgs e)
 		{
 			base.AfterCopyData(e);
-			BillTypeField billTypeField = this.View.BillBusinessInfo.GetFieldList().Where((Field p) => p is BillTypeField).FirstOrDefault<Field>() as BillTypeField;
+			BillTypeField billTypeField = this.View.BillBusinessInfo.GetFieldList().Where(p => p is BillTypeField).FirstOrDefault() as BillTypeField;
 			if (billTypeField == null)
 			{
 				return;
@@ -273,7 +273,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			{
 				return;
 			}
-			DynamicObject billType = billTypeField.BillTypeInfo.FirstOrDefault((DynamicObject p) => p["Id"].ToString().Equals(srcBillType["Id"].ToString()));
+			DynamicObject billType = billTypeField.BillTypeInfo.FirstOrDefault(p => p["Id"].ToString().Equals(srcBillType["Id"].ToString()));
 			if (!billTypeField.BillTypeIsNormal(billType))
 			{
 				this.View.ShowWarnningMessage(string.Format(ResManager.LoadKDString("单据类型“{0}”已被反审核或失效!", "0031140000020825", SubSystemType.BOS, new object[0]), billType["Name"]), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
@@ -299,7 +299,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				{
 					long mainOrgId = Convert.ToInt64(mainOrg["Id"]);
 					DynamicObject[] createOrgs = OrganizationServiceHelper.GetCreateOrg(base.Context, this.Model.BillBusinessInfo.GetForm().Id, "fce8b1aca2144beeb3c6655eaf78bc34");
-					if (createOrgs.Where((DynamicObject org) => Convert.ToInt64(org["Id"]) == mainOrgId).Count<DynamicObject>() <= 0)
+					if (createOrgs.Where(org => Convert.ToInt64(org["Id"]) == mainOrgId).Count() <= 0)
 					{
 						string formName = (string)this.View.BillBusinessInfo.GetForm().Name;
 						this.ShowCopyErrMessage(mainOrg, formName);
@@ -311,7 +311,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				List<BaseDataField> orgFields = (
 				                      		from p in this.Model.BillBusinessInfo.GetFieldList()
 				                      		where p is OrgField || this.IsOrgBaseDataField(p)
-				                      		select p as BaseDataField).ToList<BaseDataField>();
+				                      		select p as BaseDataField).ToList();
 				foreach (BaseDataField baseDataField in orgFields)
 				{
 					FieldEditor fieldEditor = (FieldEditor)this.View.GetControl(baseDataField.Key);
@@ -523,7 +523,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				orgId = Convert.ToInt64(fieldValue["Id"]);
 			}
 			long materialId = 0;
-			fieldValue = (this.View.Model.GetValue(lotField.ControlFieldKey, row) as DynamicObject);
+			fieldValue = this.View.Model.GetValue(lotField.ControlFieldKey, row) as DynamicObject;
 			if (fieldValue != null && Convert.ToInt64(fieldValue["Id"]) > 0L)
 			{
 				materialId = Convert.ToInt64(fieldValue[FormConst.MASTER_ID]);
@@ -564,7 +564,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			DynamicObject[] orgs = this.ReadAgreeWithOrgFieldInfo(orgField, row);
 			if (orgs.LongLength > 0L)
 			{
-				Dictionary<long, DynamicObject> orgsById = orgs.ToDictionary((DynamicObject org) => Convert.ToInt64(org["Id"]));
+				Dictionary<long, DynamicObject> orgsById = orgs.ToDictionary(org => Convert.ToInt64(org["Id"]));
 				DynamicObject foundOrg = null;
 				orgsById.TryGetValue(orgId, out foundOrg);
 				this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, (foundOrg != null) ? orgId : 0L, forceCover, hasSetOrgFieldRow);
@@ -622,7 +622,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			});
 			IEnumerable<object> relationIds = from p in rows
 			                                 select p["FBIZRELATIONID"];
-			DynamicObject[] relationObjects = BusinessDataServiceHelper.LoadFromCache(((IDynamicFormView)this.View).Context, relationIds.ToArray<object>(), this.bizRelationMetadata);
+			DynamicObject[] relationObjects = BusinessDataServiceHelper.LoadFromCache(this.View.Context, relationIds.ToArray(), this.bizRelationMetadata);
 			relations = new OrgBizRelation[relationObjects.Length];
 			for (int i = 0; i < relationObjects.Length; i++)
 			{
@@ -665,7 +665,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 								else
 								{
 									string entityKey = srcOrgField.EntityKey;
-									if (entityParentList.FirstOrDefault((string item) => item.EqualsIgnoreCase(entityKey)) != null || srcOrgField.Entity is SubHeadEntity)
+									if (entityParentList.FirstOrDefault(item => item.EqualsIgnoreCase(entityKey)) != null || srcOrgField.Entity is SubHeadEntity)
 									{
 										List<string> loopEntityKeys = new List<string>();
 										string startEntityKey = srcOrgField.EntityKey;
@@ -756,7 +756,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			bool isSet = false;
 			if (defaultEntries != null)
 			{
-				OrgBizRelationEntry[] entries = defaultEntries.ToArray<OrgBizRelationEntry>();
+				OrgBizRelationEntry[] entries = defaultEntries.ToArray();
 				if (entries.Length > 0)
 				{
 					long relationOrgId = this.GetRelationOrgId(entries, destOrgField.OrgBizRelWay, orgId);
@@ -874,8 +874,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			OQLFilterHeadEntityItem filterItem = new OQLFilterHeadEntityItem();
 			filterItem.FilterString = string.Format(" FOrgID={0}", orgId);
 			filter.Add(filterItem);
-			DynamicObject[] orgs = BusinessDataServiceHelper.Load(((IDynamicFormView)this.View).Context, "ORG_Organizations", selectItems, filter);
-			if (orgs.Count<DynamicObject>() > 0)
+			DynamicObject[] orgs = BusinessDataServiceHelper.Load(this.View.Context, "ORG_Organizations", selectItems, filter);
+			if (orgs.Count() > 0)
 			{
 				organization = new Organization(orgs[0]);
 				this.dctOrganization.Add(orgId, organization);
@@ -902,7 +902,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 		private List<string> GetEntityParentList(BusinessInfo info, Entity entity)
 		{
 			List<string> parentKeys = new List<string>();
-			HeadEntity headEntity = info.Entrys.Where((Entity p) => p is HeadEntity).Select((Entity p) => p as HeadEntity).FirstOrDefault<HeadEntity>();
+			HeadEntity headEntity = info.Entrys.Where(p => p is HeadEntity).Select(p => p as HeadEntity).FirstOrDefault();
 			if (entity is HeadEntity)
 			{
 				return parentKeys;
