@@ -708,9 +708,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 
 		private bool IsChildOrgField(OrgField srcOrgField, OrgField destOrgField)
 		{
-			bool flag = false;
-			flag = (this.mainOrgField != null && srcOrgField.Key == this.mainOrgField.Key && string.IsNullOrWhiteSpace(destOrgField.OrgBizRelField));
-			return flag || srcOrgField.Key == destOrgField.OrgBizRelField;
+			return (this.mainOrgField != null && srcOrgField.Key == this.mainOrgField.Key && string.IsNullOrWhiteSpace(destOrgField.OrgBizRelField)) || srcOrgField.Key == destOrgField.OrgBizRelField;
 		}
 
 		private void LoopSetDestOrgValue(List<string> entityKeies, int loopIndex, OrgField destOrgField, long orgId, OrgBizRelation[] orgBizs, HashSet<string> hasSetOrgFieldRow = null, bool IgnoreDataChangeEvent = true, bool forceCover = true)
