@@ -321,12 +321,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			}
 		}
 
-		private void ShowCopyErrMessage(DynamicObject mainOrgObj, string Name)
+		private void ShowCopyErrMessage(DynamicObject mainOrgObj, string formName)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("您不能复制【{1}】，可能原因如下：", "0031140000020826", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], Name));
-			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("1.　您在【{0}】下无【{1}】的{2}权；", "0031140000020827", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], Name, ResManager.LoadKDString("创建", "0031140000020828", SubSystemType.BOS, new object[0])));
-			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("2.　【{0}】无【{1}】主组织所需的组织职能。", "0031140000020829", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], Name));
+			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("您不能复制【{1}】，可能原因如下：", "0031140000020826", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], formName));
+			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("1.　您在【{0}】下无【{1}】的{2}权；", "0031140000020827", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], formName, ResManager.LoadKDString("创建", "0031140000020828", SubSystemType.BOS, new object[0])));
+			stringBuilder.AppendLine(string.Format(ResManager.LoadKDString("2.　【{0}】无【{1}】主组织所需的组织职能。", "0031140000020829", SubSystemType.BOS, new object[0]), mainOrgObj["Name"], formName));
 			this.View.ShowWarnningMessage(stringBuilder.ToString(), ResManager.LoadKDString("不允许复制", "0031140000020830", SubSystemType.BOS, new object[0]), MessageBoxOptions.OK, delegate(MessageBoxResult msgResult)
 			{
 				this.View.Close();
@@ -545,7 +545,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			});
 		}
 
-		private bool SetOrgValue(OrgField orgField, long orgId, HashSet<string> hasSetOrgFieldRow, int row = 0, bool IgnoreDataChangeEvent = true, bool forceCover = true)
+		private bool SetOrgValue(OrgField orgField, long orgId, HashSet<string> hasSetOrgFieldRow, int row = 0, bool ignoreDataChangeEvent = true, bool forceCover = true)
 		{
 			if (orgField == null || orgField.LookUpObject == null)
 			{
@@ -553,12 +553,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			}
 			if (orgId == 0L)
 			{
-				this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, 0L, forceCover, hasSetOrgFieldRow);
+				this.SetOrg(orgField, orgId, row, ignoreDataChangeEvent, 0L, forceCover, hasSetOrgFieldRow);
 				return true;
 			}
 			if (!forceCover && this.CheckOrgFieldValue(orgField, row))
 			{
-				this.SetBizRelOrgValue(orgField, orgId, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
+				this.SetBizRelOrgValue(orgField, orgId, hasSetOrgFieldRow, row, ignoreDataChangeEvent, forceCover);
 				return true;
 			}
 			DynamicObject[] orgs = this.ReadAgreeWithOrgFieldInfo(orgField, row);
@@ -567,26 +567,26 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				Dictionary<long, DynamicObject> orgsById = orgs.ToDictionary(org => Convert.ToInt64(org["Id"]));
 				DynamicObject foundOrg = null;
 				orgsById.TryGetValue(orgId, out foundOrg);
-				this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, (foundOrg != null) ? orgId : 0L, forceCover, hasSetOrgFieldRow);
+				this.SetOrg(orgField, orgId, row, ignoreDataChangeEvent, (foundOrg != null) ? orgId : 0L, forceCover, hasSetOrgFieldRow);
 				return foundOrg != null;
 			}
-			this.SetOrg(orgField, orgId, row, IgnoreDataChangeEvent, 0L, forceCover, hasSetOrgFieldRow);
+			this.SetOrg(orgField, orgId, row, ignoreDataChangeEvent, 0L, forceCover, hasSetOrgFieldRow);
 			return true;
 		}
 
-		private void SetOrg(OrgField orgField, long orgId, int row, bool IgnoreDataChangeEvent, long ret, bool forceCover, HashSet<string> hasSetOrgFieldRow)
+		private void SetOrg(OrgField orgField, long orgId, int row, bool ignoreDataChangeEvent, long valueOrgId, bool forceCover, HashSet<string> hasSetOrgFieldRow)
 		{
 			if (hasSetOrgFieldRow != null && hasSetOrgFieldRow.Contains(orgField.Key))
 			{
 				Logger.Info("Multi-Org", (string)orgField.Name + "[" + orgField.Key + "] row " + row + " had update,not need to continue update this value!");
 				return;
 			}
-			if (IgnoreDataChangeEvent)
+			if (ignoreDataChangeEvent)
 			{
 				this.Model.BeginIniti();
 			}
-			this.View.Model.SetValue(orgField.Key, ret, row);
-			if (IgnoreDataChangeEvent)
+			this.View.Model.SetValue(orgField.Key, valueOrgId, row);
+			if (ignoreDataChangeEvent)
 			{
 				this.Model.EndIniti();
 			}
@@ -595,7 +595,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 				hasSetOrgFieldRow = new HashSet<string>();
 			}
 			hasSetOrgFieldRow.Add(orgField.Key);
-			this.SetBizRelOrgValue(orgField, orgId, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
+			this.SetBizRelOrgValue(orgField, orgId, hasSetOrgFieldRow, row, ignoreDataChangeEvent, forceCover);
 		}
 
 		private OrgBizRelation[] GetOrgBizRelation(long orgId, string orgBizRelWay)
@@ -640,7 +640,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			}
 		}
 
-		private void SetBizRelOrgValue(OrgField srcOrgField, long orgId, HashSet<string> hasSetOrgFieldRow, int row = 0, bool IgnoreDataChangeEvent = true, bool forceCover = true)
+		private void SetBizRelOrgValue(OrgField srcOrgField, long orgId, HashSet<string> hasSetOrgFieldRow, int row = 0, bool ignoreDataChangeEvent = true, bool forceCover = true)
 		{
 			foreach (OrgField orgField in this.lstOrgFields)
 			{
@@ -653,14 +653,14 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 						{
 							if (srcOrgField.EntityKey == orgField.EntityKey)
 							{
-								this.SetDestOrgValue(orgField, orgId, orgBizRelations, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
+								this.SetDestOrgValue(orgField, orgId, orgBizRelations, hasSetOrgFieldRow, row, ignoreDataChangeEvent, forceCover);
 							}
 							else
 							{
 								List<string> entityParentList = this.GetEntityParentList(base.View.BillBusinessInfo, orgField.Entity);
 								if (entityParentList.Count == 0)
 								{
-									this.SetDestOrgValue(orgField, orgId, orgBizRelations, hasSetOrgFieldRow, 0, IgnoreDataChangeEvent, forceCover);
+									this.SetDestOrgValue(orgField, orgId, orgBizRelations, hasSetOrgFieldRow, 0, ignoreDataChangeEvent, forceCover);
 								}
 								else
 								{
@@ -692,7 +692,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 											EntityRowInfo rowInfo = new EntityRowInfo(loopEntityKey, this.Model.GetEntryCurrentRowIndex(loopEntityKey), this.Model.GetEntryRowCount(loopEntityKey));
 											savedRowInfos.Add(rowInfo);
 										}
-										this.LoopSetDestOrgValue(loopEntityKeys, 0, orgField, orgId, orgBizRelations, hasSetOrgFieldRow, IgnoreDataChangeEvent, forceCover);
+										this.LoopSetDestOrgValue(loopEntityKeys, 0, orgField, orgId, orgBizRelations, hasSetOrgFieldRow, ignoreDataChangeEvent, forceCover);
 										foreach (EntityRowInfo entityRowInfo in savedRowInfos)
 										{
 											this.Model.SetEntryCurrentRowIndex(entityRowInfo.EntityKey, entityRowInfo.RowIndex);
@@ -711,30 +711,30 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			return (this.mainOrgField != null && srcOrgField.Key == this.mainOrgField.Key && string.IsNullOrWhiteSpace(destOrgField.OrgBizRelField)) || srcOrgField.Key == destOrgField.OrgBizRelField;
 		}
 
-		private void LoopSetDestOrgValue(List<string> entityKeies, int loopIndex, OrgField destOrgField, long orgId, OrgBizRelation[] orgBizs, HashSet<string> hasSetOrgFieldRow = null, bool IgnoreDataChangeEvent = true, bool forceCover = true)
+		private void LoopSetDestOrgValue(List<string> entityKeys, int loopIndex, OrgField destOrgField, long orgId, OrgBizRelation[] orgBizs, HashSet<string> hasSetOrgFieldRow = null, bool ignoreDataChangeEvent = true, bool forceCover = true)
 		{
-			string entityKey = entityKeies[loopIndex];
+			string entityKey = entityKeys[loopIndex];
 			int entryRowCount = this.Model.GetEntryRowCount(entityKey);
 			for (int i = 0; i < entryRowCount; i++)
 			{
 				this.Model.SetEntryCurrentRowIndex(entityKey, i);
-				if (loopIndex == entityKeies.Count - 1)
+				if (loopIndex == entityKeys.Count - 1)
 				{
 					HashSet<string> rowHasSetOrgFields = new HashSet<string>();
 					foreach (string orgFieldKey in hasSetOrgFieldRow)
 					{
 						rowHasSetOrgFields.Add(orgFieldKey);
 					}
-					this.SetDestOrgValue(destOrgField, orgId, orgBizs, rowHasSetOrgFields, i, IgnoreDataChangeEvent, forceCover);
+					this.SetDestOrgValue(destOrgField, orgId, orgBizs, rowHasSetOrgFields, i, ignoreDataChangeEvent, forceCover);
 				}
 				else
 				{
-					this.LoopSetDestOrgValue(entityKeies, loopIndex + 1, destOrgField, orgId, orgBizs, hasSetOrgFieldRow, IgnoreDataChangeEvent, forceCover);
+					this.LoopSetDestOrgValue(entityKeys, loopIndex + 1, destOrgField, orgId, orgBizs, hasSetOrgFieldRow, ignoreDataChangeEvent, forceCover);
 				}
 			}
 		}
 
-		private void SetDestOrgValue(OrgField destOrgField, long orgId, OrgBizRelation[] orgBizs, HashSet<string> hasSetOrgFieldRow, int row = 0, bool IgnoreDataChangeEvent = true, bool forceCover = true)
+		private void SetDestOrgValue(OrgField destOrgField, long orgId, OrgBizRelation[] orgBizs, HashSet<string> hasSetOrgFieldRow, int row = 0, bool ignoreDataChangeEvent = true, bool forceCover = true)
 		{
 			IEnumerable<OrgBizRelationEntry> defaultEntries;
 			if (destOrgField.OrgBizRelWay == "2")
@@ -760,7 +760,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 					long relationOrgId = this.GetRelationOrgId(entries, destOrgField.OrgBizRelWay, orgId);
 					if (relationOrgId != 0L)
 					{
-						this.SetOrgValue(destOrgField, relationOrgId, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
+						this.SetOrgValue(destOrgField, relationOrgId, hasSetOrgFieldRow, row, ignoreDataChangeEvent, forceCover);
 						DynamicObject destOrg = (DynamicObject)this.Model.GetValue(destOrgField);
 						if (destOrg == null || destOrg["Id"].ToString() == "0")
 						{
@@ -775,7 +775,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			}
 			if (!isSet)
 			{
-				this.SetOrgValue(destOrgField, orgId, hasSetOrgFieldRow, row, IgnoreDataChangeEvent, forceCover);
+				this.SetOrgValue(destOrgField, orgId, hasSetOrgFieldRow, row, ignoreDataChangeEvent, forceCover);
 			}
 		}
 
@@ -934,12 +934,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
 			return parentKeys;
 		}
 
-		protected void SetFormTitle(LocaleValue OperationTilte)
+		protected void SetFormTitle(LocaleValue operationTitle)
 		{
 			LocaleValue formName = this.View.BusinessInfo.GetForm().Name;
 			LocaleValue title = new LocaleValue();
 			title.Merger(formName, "", true);
-			title.Merger(OperationTilte, " - ", true);
+			title.Merger(operationTitle, " - ", true);
 			this.View.SetFormTitle(title);
 		}
 
