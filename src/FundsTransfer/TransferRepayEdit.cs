@@ -61,7 +61,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
             switch (e.Field.Key)
             {
                 case "FBUSINESSTYPE":
-                    Model.SetValue("FSettleTypeID", (object)null);
+                    Model.SetValue("FSettleTypeID", null);
                     View.UpdateView("FSettleTypeID");
                     break;
                 case "FDate":
