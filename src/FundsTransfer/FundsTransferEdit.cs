@@ -621,10 +621,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
         public virtual string GetFaccountidFilter(string strSourceFilter)
         {
             string strMyFilter = string.Empty;
-            DynamicObject SettleType = this.View.Model.GetValue("FSettleTypeID") as DynamicObject;
-            if (ObjectUtils.IsNullOrEmpty(SettleType))
+            DynamicObject settleType = this.View.Model.GetValue("FSettleTypeID") as DynamicObject;
+            if (ObjectUtils.IsNullOrEmpty(settleType))
                 return strSourceFilter;
-            long category = Convert.ToInt64(SettleType["SETTLECATEGORY"]);
+            long category = Convert.ToInt64(settleType["SETTLECATEGORY"]);
             if (category <= 20 && category >= 19)
             {
                 switch (category - 19)
