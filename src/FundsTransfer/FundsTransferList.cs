@@ -141,15 +141,15 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsTransfer
                             currentRow["OwedInterest"] = interestAmt + Convert.ToDecimal(statisticData[0]["FOwedInterest"]);
                         }
                         currentRow["LastEndDate"] = tmpEndDate;
-                        DynamicObjectCollection objs = currentRow["FUNDSINTERESTFENTRY"] as DynamicObjectCollection;
-                        DynamicObject row = objs.DynamicCollectionItemPropertyType.CreateInstance() as DynamicObject;
-                        row["Seq"] = objs.Count() + 1;
+                        DynamicObjectCollection interestEntries = currentRow["FUNDSINTERESTFENTRY"] as DynamicObjectCollection;
+                        DynamicObject row = interestEntries.DynamicCollectionItemPropertyType.CreateInstance() as DynamicObject;
+                        row["Seq"] = interestEntries.Count() + 1;
                         row["CalcDate"] = curDate.Date;
                         row["StartDate"] = tmpLastEndDate.AddDays(1);
                         row["FinishDate"] = tmpEndDate;
                         row["DetailInterestAmt"] = interestAmt;
                         row["MainDetailInterest"] = interestAmt * Convert.ToDecimal(currentRow["FEXCHANGERATE"]);
-                        objs.Add(row);
+                        interestEntries.Add(row);
                         BusinessDataServiceHelper.Save(this.Context, currentRow);
                     }
                     sb.AppendLine(string.Format(ResManager.LoadKDString("资金调拨单{0}，开始日期{1}，终止日期{2}，利息金额{3:N2}", "0031140000023838", SubSystemType.FI),
