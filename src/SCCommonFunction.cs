@@ -32,8 +32,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
 
         public static DynamicObject[] GetDynamicObjectArr(Context ctx, object[] pkIds, string strFormId)
         {
-            var formIndex = MetaDataServiceHelper.GetFormMetaData(ctx, strFormId);
-            return BusinessDataServiceHelper.Load(ctx, pkIds, formIndex.BusinessInfo.GetDynamicObjectType());
+            var formMetadata = MetaDataServiceHelper.GetFormMetaData(ctx, strFormId);
+            return BusinessDataServiceHelper.Load(ctx, pkIds, formMetadata.BusinessInfo.GetDynamicObjectType());
         }
  
 
@@ -41,23 +41,23 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
         /// 计算资金拆借利息
         /// </summary>
         public static decimal CalculateInterest(Context ctx, DateTime startDate, DateTime endDate,
-            DynamicObject dynamicObject, out string message)
+            DynamicObject transferBill, out string message)
         {
             Dictionary<DateTime, decimal> dicSegmentRate = new Dictionary<DateTime, decimal>();
-            decimal yearRate = Convert.ToDecimal(dynamicObject["FYearRate"]);
-            message = ListSegmentAndRate(ctx, startDate, endDate, yearRate, dicSegmentRate, dynamicObject);
-            Dictionary<DateTime, decimal> segmentTP = GetSegmentTP(ctx, dicSegmentRate, endDate, dynamicObject);
+            decimal yearRate = Convert.ToDecimal(transferBill["FYearRate"]);
+            message = ListSegmentAndRate(ctx, startDate, endDate, yearRate, dicSegmentRate, transferBill);
+            Dictionary<DateTime, decimal> segmentTP = GetSegmentTP(ctx, dicSegmentRate, endDate, transferBill);
             decimal totalInterest = new decimal(0);
-            long convertDays = Convert.ToInt64(dynamicObject["FConvertDay"]);
+            long convertDays = Convert.ToInt64(transferBill["FConvertDay"]);
             convertDays = convertDays > 0 ? convertDays : 360L;
-            decimal valInterest;
+            decimal segmentRate;
             foreach (var kvp in segmentTP)
             {
-                valInterest = dicSegmentRate[kvp.Key];
-                totalInterest += (kvp.Value * valInterest / 100 / convertDays);
+                segmentRate = dicSegmentRate[kvp.Key];
+                totalInterest += (kvp.Value * segmentRate / 100 / convertDays);
             }
             BOSEnums.Enu_RoundType roundType = BOSEnums.Enu_RoundType.Round;
-            var currencyData = CommonServiceHelper.GetCurrencyData(ctx, Convert.ToInt64(dynamicObject["FCURRENCYID_ID"]));
+            var currencyData = CommonServiceHelper.GetCurrencyData(ctx, Convert.ToInt64(transferBill["FCURRENCYID_ID"]));
             int decimalDigits = 2;
             if (currencyData != null && currencyData.Count > 0)
             {
@@ -73,7 +73,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
         /// </summary>
         /// <returns></returns>
         public static Dictionary<DateTime, decimal> GetSegmentTP(Context ctx, Dictionary<DateTime, decimal> dicSegmentRate,
-            DateTime endDate, DynamicObject dynamicObject)
+            DateTime endDate, DynamicObject transferBill)
         {
             Dictionary<DateTime, decimal> dicSegmentTPAmount = new Dictionary<DateTime, decimal>();
             List<DateTime> lsSegmentTime = dicSegmentRate.Keys.ToList();
@@ -88,31 +88,31 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 SelectItems = SelectorItemInfo.CreateItems(" FDate,FCURRENCYID,FRepayAmount "),
                 FilterClauseWihtKey = string.Format(
                     " FID in (select distinct FID from T_SC_TRANSFERREPAY_LK where FSBILLID={0}) and FDate<={1} and FDocumentStatus='C' ",
-                    Convert.ToInt64(dynamicObject["ID"]),
+                    Convert.ToInt64(transferBill["ID"]),
                     DateTimeFormatUtils.ToKSQlFormat(endDate)), // 查询日期不超过结束日期的数据
                 OrderByClauseWihtKey = "FDate"
             };
-            var transferList = QueryServiceHelper.GetDynamicObjectCollection(ctx, select);
+            var repayRows = QueryServiceHelper.GetDynamicObjectCollection(ctx, select);
             Dictionary<DateTime, decimal> dicTransferDataRaw = new Dictionary<DateTime, decimal>();
             dicTransferDataRaw.Add(lsSegmentTime[0], new decimal(0));
-            foreach (DynamicObject dynamicObj in transferList)
+            foreach (DynamicObject repayRow in repayRows)
             {
-                var transferDate = dynamicObj.GetValue<DateTime>("FDate");
+                var transferDate = repayRow.GetValue<DateTime>("FDate");
                 if (transferDate <= lsSegmentTime[0]) // 小于开始计算日期记在开始计算日期那天
                 {
-                    dicTransferDataRaw[lsSegmentTime[0]] += dynamicObj.GetValue<decimal>("FRepayAmount");
+                    dicTransferDataRaw[lsSegmentTime[0]] += repayRow.GetValue<decimal>("FRepayAmount");
                 }
                 else if (dicTransferDataRaw.ContainsKey(transferDate)) // 已包含该key则累加
                 {
-                    dicTransferDataRaw[transferDate] += dynamicObj.GetValue<decimal>("FRepayAmount");
+                    dicTransferDataRaw[transferDate] += repayRow.GetValue<decimal>("FRepayAmount");
                 }
                 else // 添加字典
                 {
-                    dicTransferDataRaw.Add(transferDate, dynamicObj.GetValue<decimal>("FRepayAmount"));
+                    dicTransferDataRaw.Add(transferDate, repayRow.GetValue<decimal>("FRepayAmount"));
                 }
             }
 
-            decimal tpTotalAmount = Convert.ToDecimal(dynamicObject["FTotalAmount"]);
+            decimal tpTotalAmount = Convert.ToDecimal(transferBill["FTotalAmount"]);
             int i = 0;
             for (; i < lsSegmentTime.Count - 1; i++)
             {
@@ -124,7 +124,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                         tpTotalAmount -= dicTransferDataRaw[j];
                     }
 
-                    var dayBalance = Math.Max(0m, tpTotalAmount - Convert.ToDecimal(dynamicObject["FFreeAmout"]));
+                    var dayBalance = Math.Max(0m, tpTotalAmount - Convert.ToDecimal(transferBill["FFreeAmout"]));
                     segmentTPAmount += dayBalance;
                 }
 
@@ -136,7 +136,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 tpTotalAmount -= dicTransferDataRaw[lsSegmentTime[i]];
             }
 
-            var lastDayBalance = Math.Max(0m, tpTotalAmount - Convert.ToDecimal(dynamicObject["FFreeAmout"]));
+            var lastDayBalance = Math.Max(0m, tpTotalAmount - Convert.ToDecimal(transferBill["FFreeAmout"]));
             dicSegmentTPAmount.Add(lsSegmentTime[i], lastDayBalance);
             return dicSegmentTPAmount;
         }
@@ -144,12 +144,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
         /// <summary>
         /// 列分段日期对应利率
         /// </summary>
-        public static string ListSegmentAndRate(Context ctx, DateTime startDate, DateTime endDate, decimal yearRate, Dictionary<DateTime, decimal> dicSegmentRate, DynamicObject dynamicObject)
+        public static string ListSegmentAndRate(Context ctx, DateTime startDate, DateTime endDate, decimal yearRate, Dictionary<DateTime, decimal> dicSegmentRate, DynamicObject bill)
         {
             string message = string.Empty;
             // 获取利率计算方式
-            object ratetype = dynamicObject["RateType"];
-            int rateType = Convert.ToInt32(ObjectUtils.IsNullOrEmptyOrWhiteSpace(ratetype) ? 0 : ratetype);
+            object rateTypeValue = bill["RateType"];
+            int rateType = Convert.ToInt32(ObjectUtils.IsNullOrEmptyOrWhiteSpace(rateTypeValue) ? 0 : rateTypeValue);
             // 如果为协议利率
             if (rateType == 0)
             {
@@ -166,9 +166,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 return message;
             }
             //提取利率表
-            var rateTable = Convert.ToInt64(dynamicObject["RateTable_id"]);
+            var rateTable = Convert.ToInt64(bill["RateTable_id"]);
             //计息货币
-            var currencyId = Convert.ToInt64(dynamicObject["FCURRENCYID_ID"]);
+            var currencyId = Convert.ToInt64(bill["FCURRENCYID_ID"]);
 
             QueryBuilderParemeter selectBaseRate = new QueryBuilderParemeter()
             {
@@ -179,12 +179,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             };
             var baseRateData = QueryServiceHelper.GetDynamicObjectCollection(ctx, selectBaseRate);
             // 获取到的基准利率条数
-            int distDataCount = baseRateData != null ? baseRateData.Count() : 0;
+            int baseRateCount = baseRateData != null ? baseRateData.Count() : 0;
 
-            if (distDataCount > 0)
+            if (baseRateCount > 0)
             {
                 // 依据基准利率对应开始日期和结束日期遍历数据 并对不同区间利率分组
-                for (int i = 0; i < distDataCount - 1; i++)
+                for (int i = 0; i < baseRateCount - 1; i++)
                 {
                     DateTime currBusinessTime = baseRateData[i].GetValue<DateTime>("FBeginDate");
                     DateTime currDate = currBusinessTime.Date; // 当前遍历日期
@@ -202,7 +202,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                     if (currDate < startDate && nextDate < startDate)
                     {
                         dicSegmentRate[startDate] = baseRateData[i + 1].GetValue<decimal>("FRate");
-                        if (i == distDataCount - 2) // 将结束日期添加至字典
+                        if (i == baseRateCount - 2) // 将结束日期添加至字典
                         {
                             dicSegmentRate[endDate] = baseRateData[i + 1].GetValue<decimal>("FRate");
                         }
@@ -234,7 +234,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                         }
                         // 结束日期大于下个区间开始日期->新增一个区间,结束区间为下一个区间开始日期，利率取下一区间利率
                         dicSegmentRate[nextDate] = baseRateData[i + 1].GetValue<decimal>("FRate");
-                        if (i == distDataCount - 2) // 将结束日期添加至字典
+                        if (i == baseRateCount - 2) // 将结束日期添加至字典
                         {
                             dicSegmentRate[endDate] = baseRateData[i + 1].GetValue<decimal>("FRate");
                             break;
@@ -243,7 +243,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 }
 
                 // 只有一条基准利率时特殊处理字典中添加当前一条数据
-                if (distDataCount == 1 && baseRateData[0].GetValue<DateTime>("FBeginDate").Date <= endDate)
+                if (baseRateCount == 1 && baseRateData[0].GetValue<DateTime>("FBeginDate").Date <= endDate)
                 {
                     dicSegmentRate[baseRateData[0].GetValue<DateTime>("FBeginDate").Date > startDate ? baseRateData[0].GetValue<DateTime>("FBeginDate").Date : startDate] =
                         baseRateData[0].GetValue<decimal>("FRate");
@@ -255,7 +255,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 message = string.Format(
                     ResManager.LoadKDString("资金调拨单{0}未设置基准利率！", "0031140000023855",
                         SubSystemType.FIN),
-                    Convert.ToString(dynamicObject["BillNo"]));
+                    Convert.ToString(bill["BillNo"]));
             }
 
             return message;
