@@ -269,7 +269,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
         /// 获取截至结束日期的偿还金额
         /// </summary>
         /// <returns></returns>
-        public static Dictionary<DateTime, decimal> GetPclFactor(Context ctx, bool isPlan, DynamicObject obj,
+        public static Dictionary<DateTime, decimal> GetPclFactor(Context ctx, bool isPlan, DynamicObject creditBill,
             List<DateTime> lsSeqRate, DateTime lastEndDate, DateTime endDate)
         {
 
@@ -280,8 +280,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             {
                 dateName = "FPlanRepayDate";
                 amountName = "FPlanPclAmount";
-                DynamicObjectCollection doc = obj["CreditRepayEntry"] as DynamicObjectCollection;
-                var repayPlanCol = doc.Where(w => Convert.ToDateTime(w[dateName]).CompareTo(endDate) <= 0)
+                DynamicObjectCollection repayPlanEntries = creditBill["CreditRepayEntry"] as DynamicObjectCollection;
+                var repayPlanCol = repayPlanEntries.Where(w => Convert.ToDateTime(w[dateName]).CompareTo(endDate) <= 0)
                     .OrderBy(o => Convert.ToDateTime(o[dateName]));
                 calCol = repayPlanCol == null ? null : repayPlanCol.ToArray();
             }
@@ -303,7 +303,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                                 INNER JOIN T_CN_PAYAPPLYENTRY_LK C ON B.FENTRYID=C.FENTRYID 
                                 WHERE C.FSTABLENAME='T_SC_CreditRepayEntry' AND C.FSBILLID={0}
                         ) AND FDATE<={1}",
-                    Convert.ToInt64(obj["ID"]),
+                    Convert.ToInt64(creditBill["ID"]),
                     DateTimeFormatUtils.ToKSQlFormat(endDate)); // 查询日期不超过结束日期的数据
                 sqlBuider.OrderByClauseWihtKey = "FDATE";
                 var col = QueryServiceHelper.GetDynamicObjectCollection(ctx, sqlBuider);
@@ -318,7 +318,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
         /// 返回已发放金额信息
         /// </summary>
         /// <returns></returns>
-        public static Dictionary<DateTime, decimal> GetGrantFactor(Context ctx, bool isPlan, DynamicObject obj,
+        public static Dictionary<DateTime, decimal> GetGrantFactor(Context ctx, bool isPlan, DynamicObject creditBill,
             List<DateTime> lsSeqRate, DateTime lastEndDate, DateTime endDate)
         {
             // 字典(计算需要遍历的每一天  = key，计算需要遍历的累计发放金额  = value)
@@ -329,8 +329,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             {
                 dateName = "FPlanGrantDate";
                 amountName = "FPlanGrantAmount";
-                DynamicObjectCollection doc = obj["CreditGrantEntry"] as DynamicObjectCollection;
-                var planCol = doc.Where(w => Convert.ToDateTime(w[dateName]).CompareTo(endDate) <= 0)
+                DynamicObjectCollection grantPlanEntries = creditBill["CreditGrantEntry"] as DynamicObjectCollection;
+                var planCol = grantPlanEntries.Where(w => Convert.ToDateTime(w[dateName]).CompareTo(endDate) <= 0)
                     .OrderBy(o => Convert.ToDateTime(o[dateName]));
                 calCol = planCol == null ? null : planCol.ToArray();
             }
@@ -345,7 +345,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                             INNER JOIN T_AR_RECEIVEBILLSRCENTRY_LK LK
                             ON SRCRECE.FENTRYID=LK.FENTRYID 
                             WHERE LK.FSTABLENAME='T_SC_CreditGrantEntry' AND LK.FSBILLID={0}) AND FDATE<={1}",
-                    Convert.ToInt64(obj["ID"]),
+                    Convert.ToInt64(creditBill["ID"]),
                     DateTimeFormatUtils.ToKSQlFormat(endDate)); // 查询日期不超过结束日期的数据
                 sqlBuider.OrderByClauseWihtKey = "FDATE";
                 var col = QueryServiceHelper.GetDynamicObjectCollection(ctx, sqlBuider);
@@ -365,10 +365,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             }
 
             dicFactor.Add(startCalDate, new decimal(0));
-            foreach (DynamicObject dynamicObject in calCol)
+            foreach (DynamicObject row in calCol)
             {
-                DateTime businessTime = Convert.ToDateTime(dynamicObject[dateName]);
-                var amount = Convert.ToDecimal(dynamicObject[amountName]);
+                DateTime businessTime = Convert.ToDateTime(row[dateName]);
+                var amount = Convert.ToDecimal(row[amountName]);
                 // 若偿还日期在计算开始日期前，则将所有偿还金额全部加在开始计算日期那天
                 if (businessTime.CompareTo(startCalDate) <= 0)
                 {
@@ -532,7 +532,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
 
 
         public static string AccruedInterest(Context ctx, BorrowInterestParameter parameter,
-            DynamicObject[] dynamicObjs, bool isPlan)
+            DynamicObject[] creditBills, bool isPlan)
         {
             DateTime lastEnd = parameter.StartDate;
             DateTime startCalDate = parameter.StartDate;
@@ -548,31 +548,31 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             var formMetadata = MetaDataServiceHelper.GetFormMetaData(ctx, "SC_BorrowInterest");
             // 计算进度总数
             int progressCnt = 0;
-            int progressMax = dynamicObjs.Length * 2;
-            int ratetype = 0, rateforType = 2; // 判断查询基本利率的起始日期还是终止日期
-            foreach (DynamicObject dynamicObj in dynamicObjs)
+            int progressMax = creditBills.Length * 2;
+            int rateType = 0, rateforType = 2; // 判断查询基本利率的起始日期还是终止日期
+            foreach (DynamicObject creditBill in creditBills)
             {
                 progressCnt += 1;
                 // 已审核
-                if (!StringUtils.EqualsIgnoreCase(Convert.ToString(dynamicObj["DocumentStatus"]),
+                if (!StringUtils.EqualsIgnoreCase(Convert.ToString(creditBill["DocumentStatus"]),
                     DocumentStatus.C.ToString()))
                 {
                     failStr.AppendLine(string.Format(
                         ResManager.LoadKDString("信贷单{0}未审核，不能进行预提利息！", "0031140000023856",
-                            SubSystemType.FIN), dynamicObj["BillNo"]));
+                            SubSystemType.FIN), creditBill["BillNo"]));
                     continue;
                 }
 
                 // 取每笔信贷单自己的 最后一笔利息明细的 截止日期
-                DateTime startDateByCal = Convert.ToDateTime(dynamicObj["FStartDate"]);
+                DateTime startDateByCal = Convert.ToDateTime(creditBill["FStartDate"]);
                 DateTime iEndDate = startDateByCal.AddDays(-1);
 
-                DynamicObjectCollection dycBCol = dynamicObj["CreditInterestEntry"] as DynamicObjectCollection;
+                DynamicObjectCollection interestEntries = creditBill["CreditInterestEntry"] as DynamicObjectCollection;
 
                 // 利息期间跳过单据中已经有分录期间存在的
                 if (lastEnd == DateTime.MinValue)
                 {
-                    var lastInteEntry = dycBCol.Where(o=>!Convert.ToString(o["FINTERESTNO"]).IsNullOrEmptyOrWhiteSpace()).OrderByDescending(a => Convert.ToDateTime(a["FENDDATE"]))
+                    var lastInteEntry = interestEntries.Where(o=>!Convert.ToString(o["FINTERESTNO"]).IsNullOrEmptyOrWhiteSpace()).OrderByDescending(a => Convert.ToDateTime(a["FENDDATE"]))
                         .FirstOrDefault();
                     if (lastInteEntry != null)
                     {
@@ -594,7 +594,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 }
 
                 string billNos = string.Empty;
-                foreach (DynamicObject dynamicDetail in dycBCol.Where(o=>!Convert.ToString(o["FINTERESTNO"]).IsNullOrEmptyOrWhiteSpace()))
+                foreach (DynamicObject dynamicDetail in interestEntries.Where(o=>!Convert.ToString(o["FINTERESTNO"]).IsNullOrEmptyOrWhiteSpace()))
                 {
                     var begin = Convert.ToDateTime(dynamicDetail["FBEGINDATE"]);
                     var end = Convert.ToDateTime(dynamicDetail["FENDDATE"]);
@@ -614,7 +614,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
 
                 if (!billNos.IsNullOrEmpty())
                 {
-                    failStr.AppendLine(string.Format("信贷单{0}预提期间与借款利息单{1}期间存在交叉，请检查！", dynamicObj["BillNo"], billNos));
+                    failStr.AppendLine(string.Format("信贷单{0}预提期间与借款利息单{1}期间存在交叉，请检查！", creditBill["BillNo"], billNos));
 
                     continue;
                 }
@@ -623,7 +623,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 {
                     failStr.AppendLine(string.Format(
                         ResManager.LoadKDString("信贷单{0}计算起始日期大于终止日期，不能进行预提利息！", "0031140000023858",
-                            SubSystemType.FIN), dynamicObj["BillNo"]));
+                            SubSystemType.FIN), creditBill["BillNo"]));
                     continue;
                 }
 
@@ -631,43 +631,43 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 var dicTimeRate = new Dictionary<DateTime, decimal>();
 
                 // 如果为利率表，需要根据日期对应获取相应利率
-                decimal yearRate = Convert.ToDecimal(dynamicObj["FRate"]);
+                decimal yearRate = Convert.ToDecimal(creditBill["FRate"]);
                 // 取利率计算方式，0.协议利率，1.利率表
-                ratetype = Convert.ToInt32(dynamicObj["RateType"]);
-                if (yearRate == new decimal(0) && ratetype == 0)
+                rateType = Convert.ToInt32(creditBill["RateType"]);
+                if (yearRate == new decimal(0) && rateType == 0)
                 {
                     failStr.AppendLine(string.Format(
                         ResManager.LoadKDString("信贷单{0}利率类型为协议利率，利率为0，不能进行预提利息！", "0031140000023850",
-                            SubSystemType.FIN), dynamicObj["BillNo"]));
+                            SubSystemType.FIN), creditBill["BillNo"]));
                     continue;
                 }
 
-                rateforType = Convert.ToInt32(dynamicObj["FRATEFORTYPE"]); // 0.起始日期 1.截至日期
+                rateforType = Convert.ToInt32(creditBill["FRATEFORTYPE"]); // 0.起始日期 1.截至日期
                 if (rateforType == 0 ||
                     rateforType == 1)
                 {
-                    if (ratetype == 1)
+                    if (rateType == 1)
                     {
                         // 获取信贷单 起始日期 到 截至日期 的利率信息
                         GetRateList(ctx, startCalDate, endDate, rateforType,
-                            Convert.ToInt64(dynamicObj["RateTable_id"]),
-                            Convert.ToInt64(dynamicObj["FCURRENCYID_ID"]), dicTimeRate);
+                            Convert.ToInt64(creditBill["RateTable_id"]),
+                            Convert.ToInt64(creditBill["FCURRENCYID_ID"]), dicTimeRate);
                     }
                     else
                     {
-                        ListSegmentAndRate(ctx, startCalDate, endDate, yearRate, dicTimeRate, dynamicObj);
+                        ListSegmentAndRate(ctx, startCalDate, endDate, yearRate, dicTimeRate, creditBill);
                     }
                 }
                 else
                 {
-                    ListSegmentAndRate(ctx, startCalDate, endDate, yearRate, dicTimeRate, dynamicObj);
+                    ListSegmentAndRate(ctx, startCalDate, endDate, yearRate, dicTimeRate, creditBill);
                 }
 
                 if (dicTimeRate.Count < 1)
                 {
                     string str = string.Format(
                         ResManager.LoadKDString("信贷单{0}该段区间未设置基准利率！", "0031140000023851",
-                            SubSystemType.FIN), dynamicObj["BillNo"]);
+                            SubSystemType.FIN), creditBill["BillNo"]);
                     failStr.AppendLine(str);
                     continue;
                 }
@@ -677,7 +677,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 {
                     failStr.AppendLine(string.Format(
                         ResManager.LoadKDString("信贷单{0}该段区间未设置基准利率！", "0031140000023851",
-                            SubSystemType.FIN), dynamicObj["BillNo"]));
+                            SubSystemType.FIN), creditBill["BillNo"]));
                     continue;
                 }
 
@@ -689,33 +689,33 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 // 不得早于开始计算日期，不得晚于本次计息结束日期->分段区间 
                 // 获取本区间的初始金额(截止至计算开始日期)
                 Dictionary<DateTime, decimal> dicGrantFactor =
-                    GetGrantFactor(ctx, isPlan, dynamicObj, timeKeys, iEndDate, endDate);
+                    GetGrantFactor(ctx, isPlan, creditBill, timeKeys, iEndDate, endDate);
                 if (dicGrantFactor.Count < 1)
                 {
                     failStr.AppendLine(string.Format(
                         ResManager.LoadKDString("信贷单{0}发放金额为0，不参与计算！", "0031140000023852",
-                            SubSystemType.FIN), dynamicObj["BillNo"]));
+                            SubSystemType.FIN), creditBill["BillNo"]));
                     continue;
                 }
 
                 // 获取偿还日期和金额的对应实体(关键——偿还日期和金额)
                 Dictionary<DateTime, decimal> dicPclFactor =
-                    GetPclFactor(ctx, isPlan, dynamicObj, timeKeys, iEndDate, endDate);
+                    GetPclFactor(ctx, isPlan, creditBill, timeKeys, iEndDate, endDate);
                 // 信贷单基础本金
-                decimal fLoanAmount = Convert.ToDecimal(dynamicObj["FFreeAmout"]);
+                decimal freeAmount = Convert.ToDecimal(creditBill["FFreeAmout"]);
                 // 信贷单加点(百分比相除) 
-                decimal fTickPoint = Convert.ToDecimal(dynamicObj["FTICKPOINT"]) / 100;
+                decimal tickPoint = Convert.ToDecimal(creditBill["FTICKPOINT"]) / 100;
                 // 用于存放每段计算出来的本金(会随着偿还而变化)
                 decimal factor = 0;
 
                 // 记录利息分录的信息（日期，日期，天数，年利率， 计算本金）
                 List<InterestEntry> inEntryLs = GetInterestEntryLs(timeKeys, rates, dicGrantFactor, dicPclFactor,
-                    fLoanAmount, fTickPoint, startCalDate, endDate, ref factor);
+                    freeAmount, tickPoint, startCalDate, endDate, ref factor);
                 if (inEntryLs.Count < 1 || inEntryLs.All(w => w.Factor <= new decimal(0)))
                 {
                     failStr.AppendLine(string.Format(
                         ResManager.LoadKDString("信贷单{0}计息本金为0，不参与计算！", "0031140000023853",
-                            SubSystemType.FIN), dynamicObj["BillNo"]));
+                            SubSystemType.FIN), creditBill["BillNo"]));
                     continue;
                 }
 
@@ -723,13 +723,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
 
                 // 生成明细--------------------------------------------开始
                 /*  生成集团结息单内容 */
-                DynamicObject borrowInterest = GenerateBorrowInterest(ctx, dynamicObj, inEntryLs, formMetadata,
+                DynamicObject borrowInterest = GenerateBorrowInterest(ctx, creditBill, inEntryLs, formMetadata,
                     interestExtent, description, interestDays, stopDays, factor);
                 borrowInterestCol.Add(borrowInterest);
 
                 sucessStr.AppendLine(string.Format(
                     ResManager.LoadKDString("信贷单{0}，开始日期{1}，终止日期{2}，利息金额{3:N2}。", "0031140000023854",
-                        SubSystemType.FIN), dynamicObj["BillNo"], startCalDate.ToShortDateString(),
+                        SubSystemType.FIN), creditBill["BillNo"], startCalDate.ToShortDateString(),
                     endDate.ToShortDateString(), borrowInterest["FPAYTOTALAMOUNTFOR"]));
                 // 生成明细--------------------------------------------完成
 
@@ -741,9 +741,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             // 保存集团结息单
             if (borrowInterestCol.Count > 0)
             {
-                DynamicObject[] dynObj = borrowInterestCol.ToArray();
+                DynamicObject[] borrowInterests = borrowInterestCol.ToArray();
                 OperateOption saveOption = OperateOption.Create();
-                var result = BusinessDataServiceHelper.Save(ctx, formMetadata.BusinessInfo, dynObj, saveOption, "Save");
+                var result = BusinessDataServiceHelper.Save(ctx, formMetadata.BusinessInfo, borrowInterests, saveOption, "Save");
                 if (result.IsSuccess)
                 {
                     failStr.Append(sucessStr);
@@ -769,7 +769,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
         /// <summary>
         /// 生成信贷预提详情
         /// </summary>
-        public static DynamicObject GenerateBorrowInterest(Context ctx, DynamicObject obj,
+        public static DynamicObject GenerateBorrowInterest(Context ctx, DynamicObject creditBill,
             List<InterestEntry> inEntryLs, FormMetadata formMetadata,
             string interestExtent, string description, int interestDays, int stopInterestDays, decimal factor)
         {
@@ -777,18 +777,18 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             borrowInterest["FBillTypeID_Id"] = "582aba4fbbedf7"; // 单据
             DateTime date = Convert.ToDateTime(CommonServiceHelper.GetSystemTime(ctx).ToShortDateString());
             borrowInterest["FDate"] = date; // 日期
-            borrowInterest["FBankID_Id"] = obj["FBankID_Id"]; // 银行
-            borrowInterest["FBankActID_Id"] = obj["FBankActID_Id"]; // 银行账户
-            borrowInterest["FCURRENCYID_Id"] = obj["FCURRENCYID_Id"]; //货币
+            borrowInterest["FBankID_Id"] = creditBill["FBankID_Id"]; // 银行
+            borrowInterest["FBankActID_Id"] = creditBill["FBankActID_Id"]; // 银行账户
+            borrowInterest["FCURRENCYID_Id"] = creditBill["FCURRENCYID_Id"]; //货币
             var curAndTypeId =
                 CommonServiceHelper.GetDefCurrencyAndExchangeTypeByBizOrgID(ctx,
-                    Convert.ToInt64(obj["FFundsOrgID_Id"]), 0L); //新范式内部获取币别、汇率类型、账簿id
+                    Convert.ToInt64(creditBill["FFundsOrgID_Id"]), 0L); //新范式内部获取币别、汇率类型、账簿id
             borrowInterest["FMAINBOOKID_Id"] = curAndTypeId["FCyForID"]; // 记账本位币
-            borrowInterest["FCREDITBILLNO"] = obj["BillNo"]; // 信贷单
+            borrowInterest["FCREDITBILLNO"] = creditBill["BillNo"]; // 信贷单
             borrowInterest["FInterestExtent"] = interestExtent; // 利息期间
             borrowInterest["FInterestDays"] = interestDays; // 计息天数
             borrowInterest["FStopDays"] = stopInterestDays; // 不计息天数
-            borrowInterest["FRateShow"] = obj["FRateShow"]; // 年利率
+            borrowInterest["FRateShow"] = creditBill["FRateShow"]; // 年利率
             // 获取业务实体的默认汇率类型
             borrowInterest["FEXCHANGETYPE_Id"] = curAndTypeId["FRateType"];
             long curId = Convert.ToInt64(borrowInterest["FCURRENCYID_Id"]);
@@ -796,19 +796,19 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             decimal excRate = CommonServiceHelper.GetExchangeBusRate(ctx, curId,
                 bookId, Convert.ToInt64(borrowInterest["FEXCHANGETYPE_Id"]), date); // 汇率
             borrowInterest["FEXCHANGERATE"] = excRate;
-            borrowInterest["FFreeAmout"] = obj["FFreeAmout"]; // 基础本金
-            borrowInterest["FBORROWAMOUNT"] = obj["FLoanAmount"]; // 借入本金
-            borrowInterest["FFundsOrgID_Id"] = obj["FFundsOrgID_Id"]; // 资金组织
-            borrowInterest["FAssureOrgId"] = obj["FAssureOrgId"]; // 业务组织
+            borrowInterest["FFreeAmout"] = creditBill["FFreeAmout"]; // 基础本金
+            borrowInterest["FBORROWAMOUNT"] = creditBill["FLoanAmount"]; // 借入本金
+            borrowInterest["FFundsOrgID_Id"] = creditBill["FFundsOrgID_Id"]; // 资金组织
+            borrowInterest["FAssureOrgId"] = creditBill["FAssureOrgId"]; // 业务组织
             borrowInterest["FDESCRIPTION"] = description; // 备注
             borrowInterest["FCreatorId_Id"] = ctx.UserId; // 制单人
             borrowInterest["FCreateDate"] = date;
             borrowInterest["DocumentStatus"] = DocumentStatus.Z.ToString(); // 单据状态
             // 本币
-            DynamicObjectCollection BICol =
+            DynamicObjectCollection interestRows =
                 borrowInterest["BORROWINTERESTENTRY"] as DynamicObjectCollection; // 利息分录
             int seq = 1;
-            int convertDays = Convert.ToInt32(obj["FCONVERTDAY"]); // 利息计算天数
+            int convertDays = Convert.ToInt32(creditBill["FCONVERTDAY"]); // 利息计算天数
             if (convertDays <= 0)
             {
                 convertDays = 360;
@@ -853,25 +853,25 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
                 }
 
                 // 利息分录
-                DynamicObject BIEntry = BICol.DynamicCollectionItemPropertyType.CreateInstance() as DynamicObject;
-                BIEntry["Seq"] = seq;
-                BIEntry["FINTERESTTYPE"] = 0; // 利息类型
-                BIEntry["FBEGINDATE"] = item.StartDate;
-                BIEntry["FENDDATE"] = item.EndDate;
-                BIEntry["FDAYS"] = GetCountDays(item.StartDate, item.EndDate);
-                BIEntry["FYEARRATE"] = item.YearRate;
-                BIEntry["FFACTOR"] = item.Factor; //资金
+                DynamicObject interestRow = interestRows.DynamicCollectionItemPropertyType.CreateInstance() as DynamicObject;
+                interestRow["Seq"] = seq;
+                interestRow["FINTERESTTYPE"] = 0; // 利息类型
+                interestRow["FBEGINDATE"] = item.StartDate;
+                interestRow["FENDDATE"] = item.EndDate;
+                interestRow["FDAYS"] = GetCountDays(item.StartDate, item.EndDate);
+                interestRow["FYEARRATE"] = item.YearRate;
+                interestRow["FFACTOR"] = item.Factor; //资金
                 sumFactor += item.Factor;
                 amountFor = FieldFormatterUtil.MathRound(item.Factor * item.YearRate / 100 / convertDays, roundType,
                     decimalDigits);
-                BIEntry["FPAYAMOUNTFOR"] = amountFor; //信贷金额
+                interestRow["FPAYAMOUNTFOR"] = amountFor; //信贷金额
                 sumAmountFor += amountFor;
                 amount = FieldFormatterUtil.MathRound(amountFor * excRate, roundTypeB,
                     decimalDigitsB);
-                BIEntry["FPAYAMOUNT"] = amount; //信贷金额(本位币)
+                interestRow["FPAYAMOUNT"] = amount; //信贷金额(本位币)
                 sumAmount += amount;
                 seq++;
-                BICol.Add(BIEntry);
+                interestRows.Add(interestRow);
             }
 
             borrowInterest["FTOTALFACTOR"] = sumFactor;
