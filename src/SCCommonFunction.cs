@@ -665,10 +665,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
 
                 if (dicTimeRate.Count < 1)
                 {
-                    string str = string.Format(
+                    failStr.AppendLine(string.Format(
                         ResManager.LoadKDString("信贷单{0}该段区间未设置基准利率！", "0031140000023851",
-                            SubSystemType.FIN), creditBill["BillNo"]);
-                    failStr.AppendLine(str);
+                            SubSystemType.FIN), creditBill["BillNo"]));
                     continue;
                 }
 
