@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Core;
+using Kingdee.BOS.Core.DependencyRules;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
@@ -18,7 +19,6 @@ using Kingdee.BOS.Util;
 using Kingdee.K3.FIN.Business.PlugIn;
 using Kingdee.K3.FIN.Core;
 using Kingdee.K3.FIN.ServiceHelper;
-using Dce = Kingdee.BOS.Core.DependencyRules.BOSActionExecuteContext;
 
 namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
 {
@@ -794,10 +794,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                 return;
             }
             var linkPaybillEntity = this.View.BusinessInfo.GetEntity("FLINKPAYBILLENTRY");
-            this.View.RuleContainer.RaiseDataChanged("FPAYTOTALAMOUNTFOR", this.Model.DataObject, new Dce(this.View));
+            this.View.RuleContainer.RaiseDataChanged("FPAYTOTALAMOUNTFOR", this.Model.DataObject, new BOSActionExecuteContext(this.View));
             for (int i = 0; i < this.Model.GetEntryRowCount("FLINKPAYBILLENTRY"); i++)
             {
-                this.View.RuleContainer.RaiseDataChanged("FAMOUNTFOR", this.Model.GetEntityDataObject(linkPaybillEntity, i), new Dce(this.View));
+                this.View.RuleContainer.RaiseDataChanged("FAMOUNTFOR", this.Model.GetEntityDataObject(linkPaybillEntity, i), new BOSActionExecuteContext(this.View));
             }
         }
         #endregion
