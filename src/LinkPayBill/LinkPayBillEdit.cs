@@ -260,7 +260,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                         {
                             this.setDefaultINNERACCOUNTValue(e.Row);
                             // 指定账户，则设置对应的开户信息
-                            DynamicObject bankAcntData = (this.Model as IDynamicFormModel).GetValue("FACCOUNTID", e.Row) as DynamicObject;
+                            DynamicObject bankAcntData = this.Model.GetValue("FACCOUNTID", e.Row) as DynamicObject;
                             if (bankAcntData == null)
                             {
                                 break;
@@ -279,7 +279,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                         if (Convert.ToInt64(e.OldValue) != Convert.ToInt64(e.NewValue))
                         {
                             // 指定总账户，则设置对应的开户信息
-                            DynamicObject parentBankAcntData = (this.Model as IDynamicFormModel).GetValue("FPARENTACTID") as DynamicObject;
+                            DynamicObject parentBankAcntData = this.Model.GetValue("FPARENTACTID") as DynamicObject;
                             if (parentBankAcntData == null)
                             {
                                 break;
