@@ -469,8 +469,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
         protected void ActionAfterCreateNewData()
         {
             long orgId = this.Model.GetBaseDataID("FFUNDSORGID");
-            string StartDate = CommonServiceHelper.GetParamterByCtgOrgAcct(this.Context, "CN", 0L, orgId, "CNStartDate");
-            if(StartDate.Length<=0)
+            string startDate = CommonServiceHelper.GetParamterByCtgOrgAcct(this.Context, "CN", 0L, orgId, "CNStartDate");
+            if(startDate.Length<=0)
             {
                 this.Model.SetValue("FFUNDSORGID", null);
             }
