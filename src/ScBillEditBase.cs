@@ -207,7 +207,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
         {
             var editRate = SystemParameterServiceHelper.GetParamter(this.Context, orgId, accountBookId,
                 "CN_SystemParameter", SystemParaKeyConst.CN_EDITEXCHANGEBYMANUALLY, 0L);
-            return (editRate != null && Convert.ToBoolean(editRate)) ? true : false;
+            return editRate != null && Convert.ToBoolean(editRate);
         }
 
         protected void SetExchangeRate()
