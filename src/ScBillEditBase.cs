@@ -287,23 +287,23 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn
             return StringUtils.JoinFilterString(strSourceFilter, strFilter);
         }
 
-        public virtual void SetCashAccount(long fpayorgid, int row, string filekey)
+        public virtual void SetCashAccount(long fpayorgid, int row, string fieldKey)
         {
             if (fpayorgid > 0)
             {
-                QueryBuilderParemeter paremeter = new QueryBuilderParemeter();
-                paremeter.FormId = "CN_CASHACCOUNT";
-                paremeter.SelectItems = SelectorItemInfo.CreateItems("FID");
-                paremeter.FilterClauseWihtKey = string.Format(" FUSEORGID={0} and FDEFCREATORID= {1} ", fpayorgid, this.Context.UserId);
-                DynamicObjectCollection collection = QueryServiceHelper.GetDynamicObjectCollection(this.Context, paremeter);
-                if (collection != null && collection.Count() > 0 && Convert.ToInt64(collection[0]["FID"]) > 0)
+                QueryBuilderParemeter queryParam = new QueryBuilderParemeter();
+                queryParam.FormId = "CN_CASHACCOUNT";
+                queryParam.SelectItems = SelectorItemInfo.CreateItems("FID");
+                queryParam.FilterClauseWihtKey = string.Format(" FUSEORGID={0} and FDEFCREATORID= {1} ", fpayorgid, this.Context.UserId);
+                DynamicObjectCollection cashAccounts = QueryServiceHelper.GetDynamicObjectCollection(this.Context, queryParam);
+                if (cashAccounts != null && cashAccounts.Count() > 0 && Convert.ToInt64(cashAccounts[0]["FID"]) > 0)
                 {
-                    this.View.Model.SetValue(filekey, collection[0]["FID"], row);
+                    this.View.Model.SetValue(fieldKey, cashAccounts[0]["FID"], row);
                 }
             }
             else
             {
-                this.View.Model.SetValue(filekey, null, row);
+                this.View.Model.SetValue(fieldKey, null, row);
             }
         }
 
