@@ -271,10 +271,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
         /// <param name="autoFundsUpIds"></param>
         private void ShowFundsUpList(List<Int64> autoFundsUpIds)
         {
-            DateTime startDate = TimeServiceHelper.GetSystemDateTime(this.Context);
-            DateTime endDate = startDate.AddYears(-1);
-            string startTime = "{ts'" + endDate.ToString("yyyy-MM-dd") + "'}";
-            string endTime = "{ts'" + startDate.ToString("yyyy-MM-dd") + "'}";
+            DateTime endDate = TimeServiceHelper.GetSystemDateTime(this.Context);
+            DateTime startDate = endDate.AddYears(-1);
+            string startTime = "{ts'" + startDate.ToString("yyyy-MM-dd") + "'}";
+            string endTime = "{ts'" + endDate.ToString("yyyy-MM-dd") + "'}";
             string filterStr = string.Format(" FAUTOFUNDSUPID  in ({0}) AND  FDATE BETWEEN {1} AND {2}",
                 string.Join(",", autoFundsUpIds), startTime, endTime);
             ListShowParameter listShowParameter = new ListShowParameter();
