@@ -34,7 +34,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
 
 
         private long orgId;
-        private Object[] objs;
+        private Object[] relatedOrgIds;
 
         public AutoFundsUpEdit()
             : base()
@@ -63,10 +63,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
                 Int64 createUserId = Context.UserId;
                 Model.SetValue("FUPCREATORID", createUserId);
                 orgId = Model.GetBaseDataID(orgFieldKey);
-                objs = OrganizationServiceHelper.GetOrgByBizRelationship(Context, orgId, 111L, false, true);
-                if (objs.Count() > 0)
+                relatedOrgIds = OrganizationServiceHelper.GetOrgByBizRelationship(Context, orgId, 111L, false, true);
+                if (relatedOrgIds.Count() > 0)
                 {
-                    Model.SetValue("FORGID", objs[0]);
+                    Model.SetValue("FORGID", relatedOrgIds[0]);
                 }
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(Model.GetValue("FNEXTCYCLEDATE")))
                 {
@@ -236,9 +236,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
         public override void AfterCreateNewEntryRow(CreateNewEntryEventArgs e)
         {
             base.AfterCreateNewEntryRow(e);
-            if (objs != null && objs.Count() > 0)
+            if (relatedOrgIds != null && relatedOrgIds.Count() > 0)
             {
-                Model.SetValue("FORGID", objs[0], e.Row);
+                Model.SetValue("FORGID", relatedOrgIds[0], e.Row);
             }
         }
 
