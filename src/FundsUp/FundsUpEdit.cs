@@ -69,30 +69,30 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
             #region 结算方式变更清掉之前的界面设置的值
             if (StringUtils.EqualsIgnoreCase(e.Field.Key, "FSettleTypeID") && e.OldValue != e.NewValue)
             { 
-                List<object> settleTypes = new List<object>();
+                List<object> settleTypeIds = new List<object>();
                 //0:NeedNothing, 1:NewValue, 2:OldValue, 3:NewOldValue
                 int type = 0;
                 #region 获取结算方式类型
                 if (e.OldValue == null || ObjectUtils.IsEmptyPrimaryKey(e.OldValue))
                 {
                     type = 1;
-                    settleTypes.Add(e.NewValue);
+                    settleTypeIds.Add(e.NewValue);
                 }
                 else if (e.NewValue == null || ObjectUtils.IsEmptyPrimaryKey(e.NewValue))
                 {
                     type = 2;
-                    settleTypes.Add(e.OldValue);
+                    settleTypeIds.Add(e.OldValue);
                 }
                 else
                 {
                     type = 3;
-                    settleTypes.Add(e.OldValue);
-                    settleTypes.Add(e.NewValue);
+                    settleTypeIds.Add(e.OldValue);
+                    settleTypeIds.Add(e.NewValue);
                 }
                 #endregion
                 
-                DynamicObject[] payApplyBills = SCCommonFunction.GetDynamicObjectArr(this.Context, settleTypes.ToArray(), "BD_SETTLETYPE");
-                if (payApplyBills == null || payApplyBills.Length == 0)
+                DynamicObject[] settleTypeData = SCCommonFunction.GetDynamicObjectArr(this.Context, settleTypeIds.ToArray(), "BD_SETTLETYPE");
+                if (settleTypeData == null || settleTypeData.Length == 0)
                 {
                     return;
                 }
@@ -103,13 +103,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
                     case 1:
                     case 2:
                         #region 根据结算方式清除值
-                        var settletype = Convert.ToInt32(payApplyBills[0]["TYPE"]);
+                        var settletype = Convert.ToInt32(settleTypeData[0]["TYPE"]);
                         ClearByType(settletype);
                         #endregion
                         return;
                     case 3:
                         #region 根据结算方式清除值
-                        var settlecurrent = Convert.ToInt32(payApplyBills.Where(w => Convert.ToInt64(w["Id"])==Convert.ToInt64(e.NewValue)).First()["TYPE"]);
+                        var settlecurrent = Convert.ToInt32(settleTypeData.Where(w => Convert.ToInt64(w["Id"])==Convert.ToInt64(e.NewValue)).First()["TYPE"]);
                         ClearByType(settlecurrent);
                         #endregion
                         return;
