@@ -207,15 +207,15 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
 
             if (baseFundsOrgId > 0 && baseOrgId > 0 && innerActID <= 0)
             {
-                string part = " FDOCUMENTSTATUS='C' AND FFORBIDSTATUS='A' AND FISDEFAULTINNERACCT='1' ";
-                part = string.Format("{0} AND FORGSETGROUP = '2' AND FCREATEORGID={1} AND FUseOrgId={2} AND FMAPPINGORGID={3}", part, baseFundsOrgId, baseOrgId, baseOrgId);
-                QueryBuilderParemeter para = new QueryBuilderParemeter()
+                string filter = " FDOCUMENTSTATUS='C' AND FFORBIDSTATUS='A' AND FISDEFAULTINNERACCT='1' ";
+                filter = string.Format("{0} AND FORGSETGROUP = '2' AND FCREATEORGID={1} AND FUseOrgId={2} AND FMAPPINGORGID={3}", filter, baseFundsOrgId, baseOrgId, baseOrgId);
+                QueryBuilderParemeter queryParam = new QueryBuilderParemeter()
                 {
                     FormId = "CN_INNERACCOUNT",
                     SelectItems = SelectorItemInfo.CreateItems("FID,FNumber,FCreateOrgId,FMAPPINGORGID,FUseOrgId,FOrgSetGroup,FISDEFAULTINNERACCT"),
-                    FilterClauseWihtKey = part
+                    FilterClauseWihtKey = filter
                 };
-                var allInnerAcctDos = QueryServiceHelper.GetDynamicObjectCollection(this.Context, para);
+                var allInnerAcctDos = QueryServiceHelper.GetDynamicObjectCollection(this.Context, queryParam);
                 if (allInnerAcctDos.Count == 0)
                 {
                     this.View.Model.SetValue("FOrgInnerActID", null, row);
@@ -271,8 +271,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
         /// </summary>
         private void HideScanControl()
         {
-            var useBill = SystemParameterServiceHelper.GetParamter(this.Context, 0, 0, "ASC_SysParameter", "FUseImageSystem");
-            if (useBill == null || StringUtils.EqualsIgnoreCase(useBill.ToString(), bool.FalseString))
+            var useImageSystem = SystemParameterServiceHelper.GetParamter(this.Context, 0, 0, "ASC_SysParameter", "FUseImageSystem");
+            if (useImageSystem == null || StringUtils.EqualsIgnoreCase(useImageSystem.ToString(), bool.FalseString))
             {
                 this.View.GetMainBarItem("tbViewImage").Visible = false;
                 this.View.GetMainBarItem("tbBtnCover").Visible = false;
@@ -333,8 +333,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
                     e.ListFilterParameter.Filter = StringUtils.JoinFilterString(e.ListFilterParameter.Filter, string.Format(" FBANKID={0} ", bankID), "AND");
                 }
                 //账号类型为账户
-                string strWhere1 = " FACCOUNTTYPE='0'   ";
-                e.ListFilterParameter.Filter += e.ListFilterParameter.Filter.IsNullOrEmptyOrWhiteSpace() ? strWhere1 : " AND " + strWhere1;
+                string accountTypeWhere = " FACCOUNTTYPE='0'   ";
+                e.ListFilterParameter.Filter += e.ListFilterParameter.Filter.IsNullOrEmptyOrWhiteSpace() ? accountTypeWhere : " AND " + accountTypeWhere;
 
             }
             else if (StringUtils.EqualsIgnoreCase(e.FieldKey, "FFundsOrgID"))
@@ -350,8 +350,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
             else if (e.FieldKey.ToUpperInvariant().Equals("FBANKACTID"))
             {
                 //账号类型为账户
-                string strWhere1 = " FACCOUNTTYPE='0'   ";
-                e.ListFilterParameter.Filter += e.ListFilterParameter.Filter.IsNullOrEmptyOrWhiteSpace() ? strWhere1 : " AND " + strWhere1;
+                string accountTypeWhere = " FACCOUNTTYPE='0'   ";
+                e.ListFilterParameter.Filter += e.ListFilterParameter.Filter.IsNullOrEmptyOrWhiteSpace() ? accountTypeWhere : " AND " + accountTypeWhere;
             }
             else if (e.FieldKey.ToUpperInvariant().Equals("FSETTLETYPEID"))
             {
