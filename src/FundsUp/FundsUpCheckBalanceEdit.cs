@@ -80,13 +80,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
             var entryOrgActNo = Convert.ToString(entryOrgAct["Number"]);
             if (Convert.ToBoolean(entryOrgAct["FIsSupBank"])&&GetSCSystemParameter())//是否有银企账户
             {
-                var paremeter = new QueryBuilderParemeter()
+                var queryParam = new QueryBuilderParemeter()
                 {
                     FormId = "BD_Currency",
                     SelectItems = SelectorItemInfo.CreateItems("FCode"),
                     FilterClauseWihtKey = String.Format("FCURRENCYID={0}", currencyId)
                 };
-                var currencys = QueryServiceHelper.GetDynamicObjectCollection(this.Context, paremeter);
+                var currencys = QueryServiceHelper.GetDynamicObjectCollection(this.Context, queryParam);
                 var currencyNoWithBankAccounts = new Dictionary<string, List<string>>();
                 currencyNoWithBankAccounts.Add(Convert.ToString(currencys[0]["FCode"]),new List<string>(){entryOrgActNo});
                 
