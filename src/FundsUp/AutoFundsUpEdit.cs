@@ -34,7 +34,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
 
 
         private long orgId;
-        private Object[] objs;
+        private Object[] relatedOrgIds;
 
         public AutoFundsUpEdit()
             : base()
@@ -63,10 +63,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
                 Int64 createUserId = Context.UserId;
                 Model.SetValue("FUPCREATORID", createUserId);
                 orgId = Model.GetBaseDataID(orgFieldKey);
-                objs = OrganizationServiceHelper.GetOrgByBizRelationship(Context, orgId, 111L, false, true);
-                if (objs.Count() > 0)
+                relatedOrgIds = OrganizationServiceHelper.GetOrgByBizRelationship(Context, orgId, 111L, false, true);
+                if (relatedOrgIds.Count() > 0)
                 {
-                    Model.SetValue("FORGID", objs[0]);
+                    Model.SetValue("FORGID", relatedOrgIds[0]);
                 }
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(Model.GetValue("FNEXTCYCLEDATE")))
                 {
@@ -236,9 +236,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
         public override void AfterCreateNewEntryRow(CreateNewEntryEventArgs e)
         {
             base.AfterCreateNewEntryRow(e);
-            if (objs != null && objs.Count() > 0)
+            if (relatedOrgIds != null && relatedOrgIds.Count() > 0)
             {
-                Model.SetValue("FORGID", objs[0], e.Row);
+                Model.SetValue("FORGID", relatedOrgIds[0], e.Row);
             }
         }
 
@@ -271,10 +271,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
         /// <param name="autoFundsUpIds"></param>
         private void ShowFundsUpList(List<Int64> autoFundsUpIds)
         {
-            DateTime startDate = TimeServiceHelper.GetSystemDateTime(this.Context);
-            DateTime endDate = startDate.AddYears(-1);
-            string startTime = "{ts'" + endDate.ToString("yyyy-MM-dd") + "'}";
-            string endTime = "{ts'" + startDate.ToString("yyyy-MM-dd") + "'}";
+            DateTime endDate = TimeServiceHelper.GetSystemDateTime(this.Context);
+            DateTime startDate = endDate.AddYears(-1);
+            string startTime = "{ts'" + startDate.ToString("yyyy-MM-dd") + "'}";
+            string endTime = "{ts'" + endDate.ToString("yyyy-MM-dd") + "'}";
             string filterStr = string.Format(" FAUTOFUNDSUPID  in ({0}) AND  FDATE BETWEEN {1} AND {2}",
                 string.Join(",", autoFundsUpIds), startTime, endTime);
             ListShowParameter listShowParameter = new ListShowParameter();

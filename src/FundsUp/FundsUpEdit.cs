@@ -69,30 +69,30 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
             #region 结算方式变更清掉之前的界面设置的值
             if (StringUtils.EqualsIgnoreCase(e.Field.Key, "FSettleTypeID") && e.OldValue != e.NewValue)
             { 
-                List<object> settleTypes = new List<object>();
+                List<object> settleTypeIds = new List<object>();
                 //0:NeedNothing, 1:NewValue, 2:OldValue, 3:NewOldValue
                 int type = 0;
                 #region 获取结算方式类型
                 if (e.OldValue == null || ObjectUtils.IsEmptyPrimaryKey(e.OldValue))
                 {
                     type = 1;
-                    settleTypes.Add(e.NewValue);
+                    settleTypeIds.Add(e.NewValue);
                 }
                 else if (e.NewValue == null || ObjectUtils.IsEmptyPrimaryKey(e.NewValue))
                 {
                     type = 2;
-                    settleTypes.Add(e.OldValue);
+                    settleTypeIds.Add(e.OldValue);
                 }
                 else
                 {
                     type = 3;
-                    settleTypes.Add(e.OldValue);
-                    settleTypes.Add(e.NewValue);
+                    settleTypeIds.Add(e.OldValue);
+                    settleTypeIds.Add(e.NewValue);
                 }
                 #endregion
                 
-                DynamicObject[] payApplyBills = SCCommonFunction.GetDynamicObjectArr(this.Context, settleTypes.ToArray(), "BD_SETTLETYPE");
-                if (payApplyBills == null || payApplyBills.Length == 0)
+                DynamicObject[] settleTypeData = SCCommonFunction.GetDynamicObjectArr(this.Context, settleTypeIds.ToArray(), "BD_SETTLETYPE");
+                if (settleTypeData == null || settleTypeData.Length == 0)
                 {
                     return;
                 }
@@ -103,13 +103,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
                     case 1:
                     case 2:
                         #region 根据结算方式清除值
-                        var settletype = Convert.ToInt32(payApplyBills[0]["TYPE"]);
+                        var settletype = Convert.ToInt32(settleTypeData[0]["TYPE"]);
                         ClearByType(settletype);
                         #endregion
                         return;
                     case 3:
                         #region 根据结算方式清除值
-                        var settlecurrent = Convert.ToInt32(payApplyBills.Where(w => Convert.ToInt64(w["Id"])==Convert.ToInt64(e.NewValue)).First()["TYPE"]);
+                        var settlecurrent = Convert.ToInt32(settleTypeData.Where(w => Convert.ToInt64(w["Id"])==Convert.ToInt64(e.NewValue)).First()["TYPE"]);
                         ClearByType(settlecurrent);
                         #endregion
                         return;
@@ -207,15 +207,15 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
 
             if (baseFundsOrgId > 0 && baseOrgId > 0 && innerActID <= 0)
             {
-                string part = " FDOCUMENTSTATUS='C' AND FFORBIDSTATUS='A' AND FISDEFAULTINNERACCT='1' ";
-                part = string.Format("{0} AND FORGSETGROUP = '2' AND FCREATEORGID={1} AND FUseOrgId={2} AND FMAPPINGORGID={3}", part, baseFundsOrgId, baseOrgId, baseOrgId);
-                QueryBuilderParemeter para = new QueryBuilderParemeter()
+                string filter = " FDOCUMENTSTATUS='C' AND FFORBIDSTATUS='A' AND FISDEFAULTINNERACCT='1' ";
+                filter = string.Format("{0} AND FORGSETGROUP = '2' AND FCREATEORGID={1} AND FUseOrgId={2} AND FMAPPINGORGID={3}", filter, baseFundsOrgId, baseOrgId, baseOrgId);
+                QueryBuilderParemeter queryParam = new QueryBuilderParemeter()
                 {
                     FormId = "CN_INNERACCOUNT",
                     SelectItems = SelectorItemInfo.CreateItems("FID,FNumber,FCreateOrgId,FMAPPINGORGID,FUseOrgId,FOrgSetGroup,FISDEFAULTINNERACCT"),
-                    FilterClauseWihtKey = part
+                    FilterClauseWihtKey = filter
                 };
-                var allInnerAcctDos = QueryServiceHelper.GetDynamicObjectCollection(this.Context, para);
+                var allInnerAcctDos = QueryServiceHelper.GetDynamicObjectCollection(this.Context, queryParam);
                 if (allInnerAcctDos.Count == 0)
                 {
                     this.View.Model.SetValue("FOrgInnerActID", null, row);
@@ -271,8 +271,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
         /// </summary>
         private void HideScanControl()
         {
-            var useBill = SystemParameterServiceHelper.GetParamter(this.Context, 0, 0, "ASC_SysParameter", "FUseImageSystem");
-            if (useBill == null || StringUtils.EqualsIgnoreCase(useBill.ToString(), bool.FalseString))
+            var useImageSystem = SystemParameterServiceHelper.GetParamter(this.Context, 0, 0, "ASC_SysParameter", "FUseImageSystem");
+            if (useImageSystem == null || StringUtils.EqualsIgnoreCase(useImageSystem.ToString(), bool.FalseString))
             {
                 this.View.GetMainBarItem("tbViewImage").Visible = false;
                 this.View.GetMainBarItem("tbBtnCover").Visible = false;
@@ -333,8 +333,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
                     e.ListFilterParameter.Filter = StringUtils.JoinFilterString(e.ListFilterParameter.Filter, string.Format(" FBANKID={0} ", bankID), "AND");
                 }
                 //账号类型为账户
-                string strWhere1 = " FACCOUNTTYPE='0'   ";
-                e.ListFilterParameter.Filter += e.ListFilterParameter.Filter.IsNullOrEmptyOrWhiteSpace() ? strWhere1 : " AND " + strWhere1;
+                string accountTypeWhere = " FACCOUNTTYPE='0'   ";
+                e.ListFilterParameter.Filter += e.ListFilterParameter.Filter.IsNullOrEmptyOrWhiteSpace() ? accountTypeWhere : " AND " + accountTypeWhere;
 
             }
             else if (StringUtils.EqualsIgnoreCase(e.FieldKey, "FFundsOrgID"))
@@ -350,8 +350,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
             else if (e.FieldKey.ToUpperInvariant().Equals("FBANKACTID"))
             {
                 //账号类型为账户
-                string strWhere1 = " FACCOUNTTYPE='0'   ";
-                e.ListFilterParameter.Filter += e.ListFilterParameter.Filter.IsNullOrEmptyOrWhiteSpace() ? strWhere1 : " AND " + strWhere1;
+                string accountTypeWhere = " FACCOUNTTYPE='0'   ";
+                e.ListFilterParameter.Filter += e.ListFilterParameter.Filter.IsNullOrEmptyOrWhiteSpace() ? accountTypeWhere : " AND " + accountTypeWhere;
             }
             else if (e.FieldKey.ToUpperInvariant().Equals("FSETTLETYPEID"))
             {

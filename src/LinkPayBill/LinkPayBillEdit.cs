@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Core;
+using Kingdee.BOS.Core.DependencyRules;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
@@ -18,7 +19,6 @@ using Kingdee.BOS.Util;
 using Kingdee.K3.FIN.Business.PlugIn;
 using Kingdee.K3.FIN.Core;
 using Kingdee.K3.FIN.ServiceHelper;
-using Dce = Kingdee.BOS.Core.DependencyRules.BOSActionExecuteContext;
 
 namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
 {
@@ -260,7 +260,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                         {
                             this.setDefaultINNERACCOUNTValue(e.Row);
                             // 指定账户，则设置对应的开户信息
-                            DynamicObject bankAcntData = (this.Model as IDynamicFormModel).GetValue("FACCOUNTID", e.Row) as DynamicObject;
+                            DynamicObject bankAcntData = this.Model.GetValue("FACCOUNTID", e.Row) as DynamicObject;
                             if (bankAcntData == null)
                             {
                                 break;
@@ -279,7 +279,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                         if (Convert.ToInt64(e.OldValue) != Convert.ToInt64(e.NewValue))
                         {
                             // 指定总账户，则设置对应的开户信息
-                            DynamicObject parentBankAcntData = (this.Model as IDynamicFormModel).GetValue("FPARENTACTID") as DynamicObject;
+                            DynamicObject parentBankAcntData = this.Model.GetValue("FPARENTACTID") as DynamicObject;
                             if (parentBankAcntData == null)
                             {
                                 break;
@@ -469,8 +469,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
         protected void ActionAfterCreateNewData()
         {
             long orgId = this.Model.GetBaseDataID("FFUNDSORGID");
-            string StartDate = CommonServiceHelper.GetParamterByCtgOrgAcct(this.Context, "CN", 0L, orgId, "CNStartDate");
-            if(StartDate.Length<=0)
+            string startDate = CommonServiceHelper.GetParamterByCtgOrgAcct(this.Context, "CN", 0L, orgId, "CNStartDate");
+            if(startDate.Length<=0)
             {
                 this.Model.SetValue("FFUNDSORGID", null);
             }
@@ -794,10 +794,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                 return;
             }
             var linkPaybillEntity = this.View.BusinessInfo.GetEntity("FLINKPAYBILLENTRY");
-            this.View.RuleContainer.RaiseDataChanged("FPAYTOTALAMOUNTFOR", this.Model.DataObject, new Dce(this.View));
+            this.View.RuleContainer.RaiseDataChanged("FPAYTOTALAMOUNTFOR", this.Model.DataObject, new BOSActionExecuteContext(this.View));
             for (int i = 0; i < this.Model.GetEntryRowCount("FLINKPAYBILLENTRY"); i++)
             {
-                this.View.RuleContainer.RaiseDataChanged("FAMOUNTFOR", this.Model.GetEntityDataObject(linkPaybillEntity, i), new Dce(this.View));
+                this.View.RuleContainer.RaiseDataChanged("FAMOUNTFOR", this.Model.GetEntityDataObject(linkPaybillEntity, i), new BOSActionExecuteContext(this.View));
             }
         }
         #endregion
