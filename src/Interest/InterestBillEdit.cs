@@ -39,11 +39,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Interest
         /// </summary>
         private void SetDescriptionValue()
         {
-            string sql = this.Model.DataObject.GetValue<string>("FInterestExtent", string.Empty);
-            DynamicObject fObject = this.View.Model.GetValue("FObjectID") as DynamicObject;
-            string objectName = Convert.ToString(fObject?["Name"]);
+            string interestExtent = this.Model.DataObject.GetValue<string>("FInterestExtent", string.Empty);
+            DynamicObject interestObject = this.View.Model.GetValue("FObjectID") as DynamicObject;
+            string objectName = Convert.ToString(interestObject?["Name"]);
 
-            string description = string.Format(ResManager.LoadKDString("计息对象[ {0} ]在[{1}]期间的利息", "003851000012413", SubSystemType.SC), objectName, sql);
+            string description = string.Format(ResManager.LoadKDString("计息对象[ {0} ]在[{1}]期间的利息", "003851000012413", SubSystemType.SC), objectName, interestExtent);
             this.Model.SetValue("FDescription", description);
             this.View.UpdateView("FDescription");
         }
