@@ -59,8 +59,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.BorrowInterest
         /// </summary>
         private void SetDescriptionValue()
         {
-            string intStr = this.View.Model.DataObject.GetValue<string>(BorrowInterestCommonFun.FInterestExtent_Key);
-            string description = string.Format(ResManager.LoadKDString("[{0}]期间的利息", "0031140000023830", SubSystemType.FIN), intStr);
+            string interestExtent = this.View.Model.DataObject.GetValue<string>(BorrowInterestCommonFun.FInterestExtent_Key);
+            string description = string.Format(ResManager.LoadKDString("[{0}]期间的利息", "0031140000023830", SubSystemType.FIN), interestExtent);
             this.View.Model.SetValue(BorrowInterestCommonFun.FRemarks_Key, description);
             this.View.UpdateView(BorrowInterestCommonFun.FRemarks_Key);
         }
@@ -184,22 +184,22 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.BorrowInterest
         /// </summary>
         /// <param name="ctx">当前上下文</param>
         /// <param name="View">当前单据视图</param>
-        /// <param name="dynamicObject">当前单据的动态对象</param>
-        public static void OpenCreditBill(Context ctx, IDynamicFormView View, DynamicObject dynamicObject)
+        /// <param name="interestBill">当前单据的动态对象</param>
+        public static void OpenCreditBill(Context ctx, IDynamicFormView View, DynamicObject interestBill)
         {
-            if (ctx == null || View == null || dynamicObject == null)
+            if (ctx == null || View == null || interestBill == null)
             {
                 return;
             }
 
-            var fundOrgID = Convert.ToInt64(dynamicObject[FundOrgID_ID]);
+            var fundOrgID = Convert.ToInt64(interestBill[FundOrgID_ID]);
             if (!AccessServiceHelper.PermissionAuthExView(ctx, View.OpenParameter.SubSystemId, "SC_Credit", fundOrgID))
             {
                 View.ShowWarnningMessage(ResManager.LoadKDString("没有查看单据的权限！", "003193000004516", SubSystemType.FIN));
                 return;
             }
 
-            var creditNo = Convert.ToString(dynamicObject[FCreditBillNo_Proper]);
+            var creditNo = Convert.ToString(interestBill[FCreditBillNo_Proper]);
             if (string.IsNullOrWhiteSpace(creditNo))
             {
                 View.ShowWarnningMessage(ResManager.LoadKDString("没有来源的信贷单！", "0031140000023831", SubSystemType.FIN));
