@@ -81,12 +81,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Filter
             switch (e.FieldKey)
             {
                 case "FInterestObjID":
-                    DynamicObjectCollection childSet = this.Model.GetValue("FPayRecOrgID") as DynamicObjectCollection;
-                    if (childSet == null || childSet.Count <= 0)
+                    DynamicObjectCollection payRecOrgs = this.Model.GetValue("FPayRecOrgID") as DynamicObjectCollection;
+                    if (payRecOrgs == null || payRecOrgs.Count <= 0)
                     {
                         break;
                     }
-                    e.ListFilterParameter.Filter = string.Format(" FPAYORGID in ({0}) ", string.Join(",", childSet.Select(dy => dy["FPayRecOrgID_Id"])));
+                    e.ListFilterParameter.Filter = string.Format(" FPAYORGID in ({0}) ", string.Join(",", payRecOrgs.Select(dy => dy["FPayRecOrgID_Id"])));
                     break;
 
                 case "FFundsOrgID":
@@ -175,7 +175,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Filter
         {
             List<long> permOrgIds = CommonServiceHelper.GetPermissionOrgIdList(
                 Context,
-                ((AbstractElement)(View.BusinessInfo.GetForm())).Id,
+                View.BusinessInfo.GetForm().Id,
                 "6e44119a58cb4a8e86f6c385e14a17ad");
             string filter = string.Empty;
             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(permOrgIds) ||
