@@ -117,23 +117,23 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.InnerAcctInit
 
         protected void SetExchangeRate(int row, long sourceCurrencyId)
         {
-            long mailBookID = this.View.Model.GetBaseDataID(FMAINBOOKID);
+            long mainBookID = this.View.Model.GetBaseDataID(FMAINBOOKID);
             long exchangeTypeID = this.View.Model.GetBaseDataID(FEXCHANGETYPE);
-            if (mailBookID <= 0 || sourceCurrencyId <= 0)
+            if (mainBookID <= 0 || sourceCurrencyId <= 0)
             {
                 return;
             }
-            if (mailBookID == sourceCurrencyId)
+            if (mainBookID == sourceCurrencyId)
             {
                 this.View.Model.SetValue(FEXCHANGERATE, 1, row);
                 return;
             }
-            var strDate = this.View.Model.GetValue(FDate) as DateTime?;
-            if (strDate.HasValue)
+            var date = this.View.Model.GetValue(FDate) as DateTime?;
+            if (date.HasValue)
             {
-                if (strDate.HasValue)
+                if (date.HasValue)
                 {
-                    decimal rate = CommonServiceHelper.GetExchangeBusRate(this.Context, sourceCurrencyId, mailBookID, exchangeTypeID, strDate.Value);
+                    decimal rate = CommonServiceHelper.GetExchangeBusRate(this.Context, sourceCurrencyId, mainBookID, exchangeTypeID, date.Value);
                     this.View.Model.SetValue(FEXCHANGERATE, rate, row);
                 }
             }
