@@ -18,23 +18,23 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
         /// <summary>
         /// 查看预提单
         /// </summary>
-        /// <param name="dynamicObj"></param>
+        /// <param name="creditBill"></param>
         /// <param name="view"></param>
         /// <param name="ctx"></param>
-        public static void QueryInterestBill(DynamicObject dynamicObj, IDynamicFormView view, Context ctx)
+        public static void QueryInterestBill(DynamicObject creditBill, IDynamicFormView view, Context ctx)
         {
-            if (dynamicObj == null || view == null || ctx == null)
+            if (creditBill == null || view == null || ctx == null)
             {
                 return;
             }
-            DynamicObjectCollection interestColl = dynamicObj["CreditInterestEntry"] as DynamicObjectCollection;
+            DynamicObjectCollection interestColl = creditBill["CreditInterestEntry"] as DynamicObjectCollection;
             if (interestColl == null || interestColl.Count < 1)
             {
                 // 当前单据没有进行过预提利息！
                 view.ShowWarnningMessage(ResManager.LoadKDString("当前单据没有进行过预提利息！", "0031140000023833", SubSystemType.FIN, new object[0]));
                 return;
             }
-            long forgID = Convert.ToInt64(dynamicObj["FFundsOrgID_Id"]);
+            long fundsOrgId = Convert.ToInt64(creditBill["FFundsOrgID_Id"]);
             string permissionName = ResManager.LoadKDString("没有查看借款利息单的权限", "0031140000023834", SubSystemType.FIN, new object[0]);
             var billNos = interestColl.Select(s => "'" + Convert.ToString(s["FINTERESTNO"]) + "'").ToArray();
             if (billNos == null || billNos.Length < 1)
@@ -42,12 +42,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                 view.ShowWarnningMessage(ResManager.LoadKDString("当前单据没有进行过预提利息！", "0031140000023833", SubSystemType.FIN, new object[0]));
                 return;
             }
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            dictionary.Add("CreditBillNo", string.Format("'{0}'", dynamicObj["BillNo"]));
+            Dictionary<string, string> customParams = new Dictionary<string, string>();
+            customParams.Add("CreditBillNo", string.Format("'{0}'", creditBill["BillNo"]));
             BaseFunction.OpenBillList(new List<long>
             {
-                forgID
-            }, permissionName, "SC_BorrowInterest", dictionary, ctx, view, false);
+                fundsOrgId
+            }, permissionName, "SC_BorrowInterest", customParams, ctx, view, false);
         }
     }
 }
