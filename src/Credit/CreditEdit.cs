@@ -189,10 +189,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                         this.View.Model.GetPKValue(),this.View.BusinessInfo.GetDynamicObjectType());
             }
             var parameter = new Dictionary<string, string>();
-            var interestBillEntities = (billObj["CreditInterestEntry"] as DynamicObjectCollection);
+            var interestBillEntities = billObj["CreditInterestEntry"] as DynamicObjectCollection;
             if (interestBillEntities != null && interestBillEntities.Count() > 0)
             {
-                var interestBill = (interestBillEntities).Where(o => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(o["FINTERESTNO"]))).OrderByDescending(a => Convert.ToDateTime(a["FENDDATE"])).FirstOrDefault();
+                var interestBill = interestBillEntities.Where(o => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(Convert.ToString(o["FINTERESTNO"]))).OrderByDescending(a => Convert.ToDateTime(a["FENDDATE"])).FirstOrDefault();
                 if (interestBill != null)
                 {
                     parameter.Add("FLastEndDate", Convert.ToString(interestBill["FENDDATE"]));
@@ -202,7 +202,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                     var creditDate = billObj["FStartDate"];
                     if (creditDate != null)
                     {
-                        parameter.Add("FLastEndDate", (Convert.ToDateTime(creditDate)).AddDays(-1).ToString());
+                        parameter.Add("FLastEndDate", Convert.ToDateTime(creditDate).AddDays(-1).ToString());
                     }
                 }
             }
@@ -211,7 +211,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                 var creditDate = billObj["FStartDate"];
                 if (creditDate != null)
                 {
-                    parameter.Add("FLastEndDate", (Convert.ToDateTime(creditDate)).AddDays(-1).ToString());
+                    parameter.Add("FLastEndDate", Convert.ToDateTime(creditDate).AddDays(-1).ToString());
                 }
             }
             parameter.Add("CreditFID", Convert.ToString(this.View.Model.GetPKValue()));
