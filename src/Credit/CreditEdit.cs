@@ -159,8 +159,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
         {
             if (this.View.OpenParameter.Status == OperationStatus.ADDNEW)
                 return;
-            var formObj = this.View.Model.GetPKValue();  
-            var dataObj = BusinessDataServiceHelper.LoadSingle(this.Context, formObj,this.View.BusinessInfo.GetDynamicObjectType());
+            var billId = this.View.Model.GetPKValue();  
+            var dataObj = BusinessDataServiceHelper.LoadSingle(this.Context, billId,this.View.BusinessInfo.GetDynamicObjectType());
             CreditCommonFun.QueryInterestBill(dataObj, this.View, this.Context);
         }
 
