@@ -83,29 +83,29 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
                         paramter.SelectItems = Kingdee.BOS.Core.Metadata.SelectorItemInfo.CreateItems("FID,FBILLNO,FScanPoint.FNumber,FCreatorId.FName,FDATE,FLOANAMOUNT");
                         paramter.FilterClauseWihtKey = string.Format("FID in ({0})", string.Join(",", selectIds));
 
-                        DynamicObjectCollection ids = QueryServiceHelper.GetDynamicObjectCollection(this.Context, paramter);
+                        DynamicObjectCollection bills = QueryServiceHelper.GetDynamicObjectCollection(this.Context, paramter);
                         var args = new ASCImageStartScanEventArgs();
-                        foreach (var keyValuePair in ids)
+                        foreach (var bill in bills)
                         {
-                            var idict = new ASCImageStartScanInArgs();
-                            idict.InContext.ObjectTypeId = formId;
-                            idict.InContext.ObjectKeyValue = Convert.ToString(keyValuePair["FId"]);
-                            string cid = Convert.ToString(keyValuePair["FBILLNO"]);
+                            var scanArgs = new ASCImageStartScanInArgs();
+                            scanArgs.InContext.ObjectTypeId = formId;
+                            scanArgs.InContext.ObjectKeyValue = Convert.ToString(bill["FId"]);
+                            string billNo = Convert.ToString(bill["FBILLNO"]);
 
-                            idict.DynamicData.ObjectBillNo = cid;
-                            string sanpoint = Convert.ToString(keyValuePair["FScanPoint_FNumber"]);
+                            scanArgs.DynamicData.ObjectBillNo = billNo;
+                            string scanPoint = Convert.ToString(bill["FScanPoint_FNumber"]);
 
-                            if (string.IsNullOrEmpty(sanpoint))
+                            if (string.IsNullOrEmpty(scanPoint))
                             {
-                                this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}未设置扫描点", "0031140000036490", SubSystemType.FIN), cid));
+                                this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}未设置扫描点", "0031140000036490", SubSystemType.FIN), billNo));
                                 e.Cancel = true;
                                 return;
                             }
-                            idict.DynamicData.Scan = sanpoint;
-                            idict.DynamicData.User = Convert.ToString(keyValuePair["FCreatorId_FName"]);
-                            idict.DynamicData.Date = ((DateTime)keyValuePair["FDATE"]).ToString("yyyy-MM-dd");
-                            idict.DynamicData.Amount = Convert.ToString(keyValuePair["FLOANAMOUNT"]);
-                            args.InList.Add(idict);
+                            scanArgs.DynamicData.Scan = scanPoint;
+                            scanArgs.DynamicData.User = Convert.ToString(bill["FCreatorId_FName"]);
+                            scanArgs.DynamicData.Date = ((DateTime)bill["FDATE"]).ToString("yyyy-MM-dd");
+                            scanArgs.DynamicData.Amount = Convert.ToString(bill["FLOANAMOUNT"]);
+                            args.InList.Add(scanArgs);
                         }
                         ShareCenterServiceHelper.InvokeStartScan(this.Context, args);
                     }
