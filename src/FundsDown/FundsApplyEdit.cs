@@ -35,8 +35,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
         {
             base.ActionAfterCreateNewData();
             long payOrgId = BillExtension.GetBaseDataID(this.Model, "FPAYORGID");
-            string str = CommonServiceHelper.GetParamterByCtgOrgAcct(this.Context, "CN", 0, payOrgId, "CNStartDate");
-            if (str.Length<=0)
+            string cnStartDate = CommonServiceHelper.GetParamterByCtgOrgAcct(this.Context, "CN", 0, payOrgId, "CNStartDate");
+            if (cnStartDate.Length<=0)
             {
                 this.Model.SetValue("FPAYORGID", null);
                 this.Model.SetValue("FFundsOrgID", null);
