@@ -29,20 +29,20 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                     var billNo = Convert.ToString(this.Model.DataObject["BILLNO"]);
                     scanInArgs.DynamicData.ObjectBillNo = billNo;
                     // 获取扫描点，格式
-                    var departGroup = this.Model.DataObject["FScanPoint"] as DynamicObject;
-                    if (departGroup == null || string.IsNullOrEmpty(Convert.ToString(departGroup["Number"])))
+                    var scanPoint = this.Model.DataObject["FScanPoint"] as DynamicObject;
+                    if (scanPoint == null || string.IsNullOrEmpty(Convert.ToString(scanPoint["Number"])))
                     {
                         this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}未设置扫描点", "0031140000036490", SubSystemType.CorporateFinance), billNo));
                         e.Cancel = true;
                         return;
                     }
-                    scanInArgs.DynamicData.Scan = Convert.ToString(departGroup["Number"]);
+                    scanInArgs.DynamicData.Scan = Convert.ToString(scanPoint["Number"]);
                     scanInArgs.DynamicData.User = Convert.ToString((this.Model.DataObject["FCREATORID"] as DynamicObject)?["Name"]);
                     scanInArgs.DynamicData.Date = ((DateTime)this.Model.DataObject["FDATE"]).ToString("yyyy-MM-dd");
                     scanInArgs.DynamicData.Amount = Convert.ToString(this.Model.DataObject["FTOTALAMOUNT"]);
-                    var e1 = new ASCImageStartScanEventArgs();
-                    e1.InList.Add(scanInArgs);
-                    ShareCenterServiceHelper.InvokeStartScan(this.Context, e1);
+                    var startScanArgs = new ASCImageStartScanEventArgs();
+                    startScanArgs.InList.Add(scanInArgs);
+                    ShareCenterServiceHelper.InvokeStartScan(this.Context, startScanArgs);
                     break;
             }
         }
