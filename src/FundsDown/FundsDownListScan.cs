@@ -26,22 +26,22 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
         public override void BarItemClick(BarItemClickEventArgs e)
         {
             base.BarItemClick(e);
-            List<long> entryIds = new List<long>();// 保存选中的id
+            List<long> billIds = new List<long>();// 保存选中的id
             ListSelectedRowCollection selectedRows = ((IListView)this.View).SelectedRowsInfo;
-            entryIds.Clear();
+            billIds.Clear();
             long orgId = this.Context.CurrentOrganizationInfo.ID;
             string formId = this.View.Model.OpenParameter.FormId;
             if (selectedRows != null && selectedRows.Count() > 0)
             {
                 foreach (var selectedRow in selectedRows)
                 {
-                    entryIds.Add(Convert.ToInt64(selectedRow.PrimaryKeyValue));
+                    billIds.Add(Convert.ToInt64(selectedRow.PrimaryKeyValue));
                 }
             }
             switch (e.BarItemKey.ToUpperInvariant())
             {
                 case "TBBTNCOVER":// 启动扫描
-                    if (entryIds.Count == 0)
+                    if (billIds.Count == 0)
                     {
                         this.View.ShowWarnningMessage(ResManager.LoadKDString("请选择需要扫描的单据！", "0031140000036491", SubSystemType.CorporateFinance));
                         return;
@@ -50,21 +50,21 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                     {
                         FormId = formId,
                         SelectItems = SelectorItemInfo.CreateItems("FID,FBILLNO,FScanPoint.FNumber,FCreatorId.FName,FDATE,FTOTALAMOUNT"),
-                        FilterClauseWihtKey = string.Format("FID in ({0})", string.Join(",", entryIds))
+                        FilterClauseWihtKey = string.Format("FID in ({0})", string.Join(",", billIds))
                     };
                     // 取数据
                     DynamicObjectCollection billData = QueryServiceHelper.GetDynamicObjectCollection(this.Context, para);
 
-                    var e1 = new ASCImageStartScanEventArgs();
-                    foreach (var b in billData)
+                    var startScanArgs = new ASCImageStartScanEventArgs();
+                    foreach (var bill in billData)
                     {
                         var scanInArgs = new ASCImageStartScanInArgs();
                         scanInArgs.InContext.ObjectTypeId = formId;
-                        scanInArgs.InContext.ObjectKeyValue = Convert.ToString(b["FId"]);
-                        var billNo = Convert.ToString(b["FBILLNO"]);
+                        scanInArgs.InContext.ObjectKeyValue = Convert.ToString(bill["FId"]);
+                        var billNo = Convert.ToString(bill["FBILLNO"]);
                         scanInArgs.DynamicData.ObjectBillNo = billNo;
                         // 获取扫描点，格式
-                        string scanPoint = Convert.ToString(b["FScanPoint_FNumber"]);
+                        string scanPoint = Convert.ToString(bill["FScanPoint_FNumber"]);
                         if (string.IsNullOrEmpty(scanPoint))
                         {
                             this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}未设置扫描点", "0031140000036490", SubSystemType.CorporateFinance), billNo));
@@ -72,13 +72,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                             return;
                         }
                         scanInArgs.DynamicData.Scan = scanPoint;
-                        scanInArgs.DynamicData.User = Convert.ToString(b["FCreatorId_FName"]);
-                        scanInArgs.DynamicData.Date = ((DateTime)b["FDATE"]).ToString("yyyy-MM-dd");
-                        scanInArgs.DynamicData.Amount = Convert.ToString(b["FTOTALAMOUNT"]);
-                        e1.InList.Add(scanInArgs);
+                        scanInArgs.DynamicData.User = Convert.ToString(bill["FCreatorId_FName"]);
+                        scanInArgs.DynamicData.Date = ((DateTime)bill["FDATE"]).ToString("yyyy-MM-dd");
+                        scanInArgs.DynamicData.Amount = Convert.ToString(bill["FTOTALAMOUNT"]);
+                        startScanArgs.InList.Add(scanInArgs);
                     }
                     // 调用启动扫描方法
-                    ShareCenterServiceHelper.InvokeStartScan(this.Context, e1);
+                    ShareCenterServiceHelper.InvokeStartScan(this.Context, startScanArgs);
                     break;
             }
         }
