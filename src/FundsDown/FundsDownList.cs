@@ -105,15 +105,15 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
         private Dictionary<string, InnerAccountData> CreateInnerAccountDictData(DynamicObjectCollection fundsDownEntry)
         {
             Dictionary<string, InnerAccountData> innerAccountDict = new Dictionary<string, InnerAccountData>();
-            foreach(var items in fundsDownEntry)
+            foreach(var row in fundsDownEntry)
             {
-                long currencyId = Convert.ToInt64(items["FCURRENCYID"]);
-                long organizationId = Convert.ToInt64(items["FORGID"]);
-                long innerAccountId = Convert.ToInt64(items["FORGINNERACTID"]);
-                decimal downAmount = Convert.ToDecimal(items["FAMOUNT"]);
+                long currencyId = Convert.ToInt64(row["FCURRENCYID"]);
+                long organizationId = Convert.ToInt64(row["FORGID"]);
+                long innerAccountId = Convert.ToInt64(row["FORGINNERACTID"]);
+                decimal downAmount = Convert.ToDecimal(row["FAMOUNT"]);
                 string key = string.Join("_", currencyId, organizationId, innerAccountId);
 
-                bool isOverRemind = Convert.ToBoolean(items["FORGINNERACTID_FISOVERREMIND"]);
+                bool isOverRemind = Convert.ToBoolean(row["FORGINNERACTID_FISOVERREMIND"]);
                 if (!isOverRemind)
                     continue;
 
@@ -123,8 +123,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
                 }
                 else
                 {
-                    InnerAccountData accountData = new InnerAccountData(currencyId, organizationId, Convert.ToString(items["FORGID_FNAME"]), innerAccountId, Convert.ToString(items["FORGINNERACTID_FNUMBER"]), Convert.ToInt32(items["FORGINNERACTID_FOVERDRAFTTYPE"]));
-                    accountData.InitAmount(downAmount, Convert.ToDecimal(items["FORGINNERACTID_FOVERLIMITAMT"]), Convert.ToDecimal(items["FORGINNERACTID_FLOWBALANCE"]));
+                    InnerAccountData accountData = new InnerAccountData(currencyId, organizationId, Convert.ToString(row["FORGID_FNAME"]), innerAccountId, Convert.ToString(row["FORGINNERACTID_FNUMBER"]), Convert.ToInt32(row["FORGINNERACTID_FOVERDRAFTTYPE"]));
+                    accountData.InitAmount(downAmount, Convert.ToDecimal(row["FORGINNERACTID_FOVERLIMITAMT"]), Convert.ToDecimal(row["FORGINNERACTID_FLOWBALANCE"]));
                     innerAccountDict.Add(key, accountData);
                 }
             }
