@@ -135,13 +135,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
         public override void DataChanged(DataChangedEventArgs e)
         {
             base.DataChanged(e);
-            if (StringUtils.EqualsIgnoreCase((e.Field).Key, "FOrgId") && e.OldValue != e.NewValue)
+            if (StringUtils.EqualsIgnoreCase(e.Field.Key, "FOrgId") && e.OldValue != e.NewValue)
             {
                 ClearAboutValue(e.Row);
                 ////获取当前往来组织默认内部账户值
                 SetDefaultInnerAccountValue(e.Row);
             }
-            else if (StringUtils.EqualsIgnoreCase((e.Field).Key, "FHSettleTypeID")
+            else if (StringUtils.EqualsIgnoreCase(e.Field.Key, "FHSettleTypeID")
                  && Convert.ToString(e.OldValue) != Convert.ToString(e.NewValue))
             {
                 int rowCount = this.View.Model.GetEntryRowCount(this.entryKey);
@@ -318,7 +318,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
         public override void BeforeDoOperation(BeforeDoOperationEventArgs e)
         {
             base.BeforeDoOperation(e);
-            if ((e.Operation.FormOperation.Operation == "CopyEntryRow"))
+            if (e.Operation.FormOperation.Operation == "CopyEntryRow")
             {//复制分录
                 isCopyEntryRow = true;
             }
