@@ -228,13 +228,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
             selectorItems.Add(new SelectorItemInfo("FORGSETGROUP"));
             selectorItems.Add(new SelectorItemInfo("FUSEORGID"));
             selectorItems.Add(new SelectorItemInfo("FMAPPINGORGID"));
-            var txtClause = new QueryBuilderParemeter
+            var queryParameter = new QueryBuilderParemeter
             {
                 FormId = "CN_INNERACCOUNT",
                 FilterClauseWihtKey = string.Format(" FID={0} ", innerId),
                 SelectItems = selectorItems
             };
-            var data = QueryServiceHelper.GetDynamicObjectCollection(this.Context, txtClause);
+            var data = QueryServiceHelper.GetDynamicObjectCollection(this.Context, queryParameter);
             return data[0];
         }
         /// <summary>
@@ -297,12 +297,12 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
             {
                 var entity = View.BusinessInfo.GetEntity("FFundsDownEntry");
                 //获得单据体数据
-                DynamicObjectCollection FEntity = this.Model.GetEntityDataObject(entity);
-                if (FEntity == null || FEntity.Count <= 0)
+                DynamicObjectCollection entryRows = this.Model.GetEntityDataObject(entity);
+                if (entryRows == null || entryRows.Count <= 0)
                 {
                     return;
                 }
-                for (int i = 0; i < FEntity.Count; i++)
+                for (int i = 0; i < entryRows.Count; i++)
                 {
                     //获取当前往来组织默认内部账户值
                     SetDefaultInnerAccountValue(i);
@@ -439,10 +439,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
             {
                 throw new KDException(string.Empty, ResManager.LoadKDString("请先录入资金组织的内容！", "0031140000036491", SubSystemType.FIN));
             }
-            var BillIDs = this.GetBillIDs("RECBILLID_ID");
-            if (BillIDs != null && BillIDs.Count() > 0)
+            var billIDs = this.GetBillIDs("RECBILLID_ID");
+            if (billIDs != null && billIDs.Count() > 0)
             {
-                txtFilter.Append(string.Format(" AND FBILLID NOT IN ({0}) ", string.Join(",", BillIDs)));
+                txtFilter.Append(string.Format(" AND FBILLID NOT IN ({0}) ", string.Join(",", billIDs)));
             }
             return ObjectUtils.IsNullOrEmptyOrWhiteSpace(filter) ? txtFilter.ToString()
                 : filter + " AND " + txtFilter.ToString();
