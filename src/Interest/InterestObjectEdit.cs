@@ -19,8 +19,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Interest
 
             if (this.View.OpenParameter.Status == Kingdee.BOS.Core.Metadata.OperationStatus.ADDNEW)
             {
-                System.DateTime FDate = System.Convert.ToDateTime(this.Model.GetValue("FDate"));
-                this.Model.SetValue("FLastEndDate", FDate.AddDays(-1));
+                System.DateTime date = System.Convert.ToDateTime(this.Model.GetValue("FDate"));
+                this.Model.SetValue("FLastEndDate", date.AddDays(-1));
             }
             SetEnableField();
         }
@@ -41,8 +41,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Interest
                         break;
                     }
                 case "FInitFactor":
-                    decimal FStartPoint = System.Convert.ToDecimal(this.Model.DataObject["FStartPoint"]);
-                    e.Value = System.Math.Floor(System.Convert.ToDecimal(e.Value) / FStartPoint) * FStartPoint;
+                    decimal startPoint = System.Convert.ToDecimal(this.Model.DataObject["FStartPoint"]);
+                    e.Value = System.Math.Floor(System.Convert.ToDecimal(e.Value) / startPoint) * startPoint;
                     break;
             }
         }
@@ -54,10 +54,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Interest
             {
                 
                 case "FStartPoint":
-                    decimal FInitFactor = System.Convert.ToDecimal(this.Model.DataObject["FInitFactor"]);
-                    decimal FStartPoint = System.Convert.ToDecimal( e.NewValue);
+                    decimal initFactor = System.Convert.ToDecimal(this.Model.DataObject["FInitFactor"]);
+                    decimal startPoint = System.Convert.ToDecimal( e.NewValue);
                     this.Model.BeginIniti();
-                    this.Model.SetValue("FInitFactor", System.Math.Floor(FInitFactor / FStartPoint) * FStartPoint);
+                    this.Model.SetValue("FInitFactor", System.Math.Floor(initFactor / startPoint) * startPoint);
                     this.Model.EndIniti();
                     this.View.UpdateView("FInitFactor");
                     break;
