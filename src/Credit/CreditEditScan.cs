@@ -23,7 +23,6 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
         public override void BarItemClick(BarItemClickEventArgs e)
         {
             base.BarItemClick(e);
-            var userOrgId = Context.CurrentOrganizationInfo.ID;
             string formNumber = this.View.BusinessInfo.GetForm().Id;
             switch (e.BarItemKey.ToUpperInvariant())
             {

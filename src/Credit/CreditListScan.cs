@@ -57,8 +57,6 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
 
             List<long> selectIds = new List<long>();
             ListSelectedRowCollection selectRows = ((IListView)this.View).SelectedRowsInfo;//获取选择的行
-            selectIds.Clear();
-            var currentOrg = this.Context.CurrentOrganizationInfo.ID;
 
             var formId = this.View.Model.OpenParameter.FormId;
             if (selectRows != null && selectRows.Count() > 0)

@@ -170,7 +170,6 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
             {
                 return;
             }
-            var id = Convert.ToInt64(Model.DataObject["FFundsOrgID_Id"]);
             var entrys = Model.DataObject["FundsDownEntry"] as DynamicObjectCollection;
             for (int i = 0; i < entrys.Count; i++)
             {

@@ -18,7 +18,6 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
         public override void BarItemClick(BarItemClickEventArgs e)
         {
             base.BarItemClick(e);
-            long orgId = this.Context.CurrentOrganizationInfo.ID;
             string formId = this.View.BusinessInfo.GetForm().Id;
             switch (e.BarItemKey.ToUpperInvariant())
             {

@@ -28,8 +28,6 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsDown
             base.BarItemClick(e);
             List<long> billIds = new List<long>();// 保存选中的id
             ListSelectedRowCollection selectedRows = ((IListView)this.View).SelectedRowsInfo;
-            billIds.Clear();
-            long orgId = this.Context.CurrentOrganizationInfo.ID;
             string formId = this.View.Model.OpenParameter.FormId;
             if (selectedRows != null && selectedRows.Count() > 0)
             {

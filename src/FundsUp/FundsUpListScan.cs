@@ -24,8 +24,6 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.FundsUp
             base.BarItemClick(e);
             List<long> ids = new List<long>();
             var selectedRows = this.View.SelectedRowsInfo;
-            ids.Clear();
-            var orgId = this.Context.CurrentOrganizationInfo.ID;
             var formId = this.View.Model.OpenParameter.FormId;
             if (selectedRows != null && selectedRows.Count() > 0)
             {
