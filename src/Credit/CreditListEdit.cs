@@ -91,11 +91,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.Credit
             {
                 return;
             }
-            string[] _fIds = this.ListView.SelectedRowsInfo.Select(s => s.PrimaryKeyValue).ToArray();
+            string[] creditIds = this.ListView.SelectedRowsInfo.Select(s => s.PrimaryKeyValue).ToArray();
 
-            BusinessDataServiceHelper.Load(this.Context, _fIds, this.View.BillBusinessInfo.GetDynamicObjectType());
+            BusinessDataServiceHelper.Load(this.Context, creditIds, this.View.BillBusinessInfo.GetDynamicObjectType());
             var param = new Dictionary<string, string>() {
-                { "CreditFID", string.Join(",", _fIds) } };
+                { "CreditFID", string.Join(",", creditIds) } };
             BaseFunction.OpenDynamicForm(
                 this.Context,
                 this.View,
