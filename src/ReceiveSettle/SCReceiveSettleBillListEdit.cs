@@ -62,8 +62,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 return;
             }
 
-            DynamicObject dynamicObject = BusinessDataServiceHelper.LoadSingle(this.Context, this.ListView.SelectedRowsInfo[0].PrimaryKeyValue, this.View.BillBusinessInfo.GetDynamicObjectType());
-            if (ObjectUtils.IsNullOrEmpty(dynamicObject))
+            DynamicObject bill = BusinessDataServiceHelper.LoadSingle(this.Context, this.ListView.SelectedRowsInfo[0].PrimaryKeyValue, this.View.BillBusinessInfo.GetDynamicObjectType());
+            if (ObjectUtils.IsNullOrEmpty(bill))
             {
                 return;
             }
@@ -73,11 +73,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
             {
                 // 已勾对查询
                 case 1:
-                    SCReceiveSettleCommonFun.OpenBlendRecord(this.Context, dynamicObject, this.View);
+                    SCReceiveSettleCommonFun.OpenBlendRecord(this.Context, bill, this.View);
                     break;
                 // 查看票据
                 case 2:
-                    SCReceiveSettleCommonFun.OpenUseBillList(this.Context, dynamicObject, this.View);
+                    SCReceiveSettleCommonFun.OpenUseBillList(this.Context, bill, this.View);
                     break;
                 default:
                     break;
