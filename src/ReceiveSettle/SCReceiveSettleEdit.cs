@@ -117,11 +117,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 return;
             }
             //得到当前单据体信息
-            DynamicObject thisobj = this.View.Model.DataObject;
+            DynamicObject bill = this.View.Model.DataObject;
             if (this.View.OpenParameter.Status == OperationStatus.VIEW)
             {
                 //如果为浏览状态，则重新获取数据包，因为预收款核销预览可能导费修改了单据的IsSplit字段
-                thisobj = BusinessDataServiceHelper.LoadSingle(Context, this.View.Model.GetPKValue(),
+                bill = BusinessDataServiceHelper.LoadSingle(Context, this.View.Model.GetPKValue(),
                     this.View.BusinessInfo.GetDynamicObjectType());
             }
 
@@ -129,11 +129,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
             {
                 //预收款核销记录查询
                 case 1:
-                    SCReceiveSettleCommonFun.OpenBlendRecord(this.Context, thisobj, this.View);
+                    SCReceiveSettleCommonFun.OpenBlendRecord(this.Context, bill, this.View);
                     break;
                 //使用单据明细查询
                 case 2:
-                    SCReceiveSettleCommonFun.OpenUseBillList(this.Context, thisobj, this.View);
+                    SCReceiveSettleCommonFun.OpenUseBillList(this.Context, bill, this.View);
                     break;
             }
         }
@@ -143,14 +143,14 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
         /// </summary>
         private void LockSettleEntry()
         {
-            bool blocked = false;
-            this.View.GetControl("FSETTLEORGID").Enabled = blocked;
-            this.View.GetControl("FCONTACTUNITTYPE").Enabled = blocked;
-            this.View.GetControl("FCONTACTUNIT").Enabled = blocked;
-            this.View.GetControl("FSETTLETYPEID_S").Enabled = blocked;
-            this.View.GetControl("FSETTLEAMOUNTFOR").Enabled = blocked;
-            this.View.GetControl("FCOMMENT_S").Enabled = blocked;
-            this.View.GetControl("FRECAMOUNTFOR_H").Enabled = blocked;
+            bool enabled = false;
+            this.View.GetControl("FSETTLEORGID").Enabled = enabled;
+            this.View.GetControl("FCONTACTUNITTYPE").Enabled = enabled;
+            this.View.GetControl("FCONTACTUNIT").Enabled = enabled;
+            this.View.GetControl("FSETTLETYPEID_S").Enabled = enabled;
+            this.View.GetControl("FSETTLEAMOUNTFOR").Enabled = enabled;
+            this.View.GetControl("FCOMMENT_S").Enabled = enabled;
+            this.View.GetControl("FRECAMOUNTFOR_H").Enabled = enabled;
                       
         }
 
@@ -398,15 +398,15 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
         /// <summary>
         /// 付款往来单位信息界面关闭
         /// </summary>
-        /// <param name="obj"></param>
-        private void ChildFromClosed(FormResult obj)
+        /// <param name="result"></param>
+        private void ChildFromClosed(FormResult result)
         {
-            if (obj.ReturnData == null)
+            if (result.ReturnData == null)
             {
                 return;
             }
 
-            Dictionary<string, string> retDics = (Dictionary<string, string>)obj.ReturnData;
+            Dictionary<string, string> retDics = (Dictionary<string, string>)result.ReturnData;
             int bankRow = this.View.Model.GetEntryCurrentRowIndex("FRECEIVESETTLEBILLENTRY");
             if (retDics.ContainsKey("FBANKHOLDER"))
             {
@@ -504,19 +504,19 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
         private void UpdatedBySettleTypeChanged(int row)
         {
             long settleTypeId = 0;
-            DynamicObject fbankinfoList;          
-            this.GetSettleTypeAndAccountByBizType(out settleTypeId, out fbankinfoList);
-            this.UpdateBankInfo(row, fbankinfoList);
+            DynamicObject bankInfo;          
+            this.GetSettleTypeAndAccountByBizType(out settleTypeId, out bankInfo);
+            this.UpdateBankInfo(row, bankInfo);
         }
 
         /// <summary>
         /// 更新往来银行账户信息
         /// </summary>
         /// <param name="row"></param>
-        /// <param name="fbankinfoList"></param>
-        private void UpdateBankInfo(int row, DynamicObject fbankinfoList)
+        /// <param name="bankInfo"></param>
+        private void UpdateBankInfo(int row, DynamicObject bankInfo)
         {
-            if (ObjectUtils.IsNullOrEmpty(fbankinfoList))
+            if (ObjectUtils.IsNullOrEmpty(bankInfo))
             {
                 this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", null, row);
                 this.View.Model.SetValue("FOPPOSITECCOUNTNAME", null, row);
@@ -530,21 +530,21 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 string payUnitType = this.View.Model.GetValue("FPAYUNITTYPE").ToString();
                 if (StringUtils.EqualsIgnoreCase(payUnitType, "BD_Supplier"))
                 {
-                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(fbankinfoList["BankCode"]), row);
-                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(fbankinfoList["BankHolder"]), row);
-                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(fbankinfoList["OpenBankName"]), row);
+                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(bankInfo["BankCode"]), row);
+                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(bankInfo["BankHolder"]), row);
+                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(bankInfo["OpenBankName"]), row);
                 }
                 else if (StringUtils.EqualsIgnoreCase(payUnitType, "BD_Customer"))
                 {
-                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(fbankinfoList["BANKCODE"]), row);
-                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(fbankinfoList["ACCOUNTNAME"]), row);
-                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(fbankinfoList["OPENBANKNAME"]), row);
+                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(bankInfo["BANKCODE"]), row);
+                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(bankInfo["ACCOUNTNAME"]), row);
+                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(bankInfo["OPENBANKNAME"]), row);
                 }
                 else if (StringUtils.EqualsIgnoreCase(payUnitType, "BD_Empinfo"))
                 {
-                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(fbankinfoList["BankCode"]), row);
-                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(fbankinfoList["BankHolder"]), row);
-                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(fbankinfoList["OpenBankName"]), row);
+                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(bankInfo["BankCode"]), row);
+                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(bankInfo["BankHolder"]), row);
+                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(bankInfo["OpenBankName"]), row);
                 }
 
                 this.View.UpdateView("FOPPOSITEBANKACCOUNT", row);
@@ -564,8 +564,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 return;
             }
             long settleTypeId = 0;          
-            DynamicObject fbankinfoList = null;
-            var getSuccess = this.GetSettleTypeAndAccountByBizType(out settleTypeId, out fbankinfoList);
+            DynamicObject bankInfo = null;
+            var getSuccess = this.GetSettleTypeAndAccountByBizType(out settleTypeId, out bankInfo);
             
             for (int i = 0; i < this.DetailEntryRows; i++)
             {
@@ -580,7 +580,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 
                 if (getSuccess)
                 {
-                    this.UpdateBankInfo(i, fbankinfoList);
+                    this.UpdateBankInfo(i, bankInfo);
                 }
             }
         }
@@ -870,9 +870,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
         /// <param name="rowIndex"></param>
         protected void SetAccountByBizType(int rowIndex)
         {
-            DynamicObject fbankinfoList;
+            DynamicObject bankInfo;
             long settleTypeId = 0;
-            bool getSuccess = this.GetSettleTypeAndAccountByBizType(out settleTypeId, out fbankinfoList);
+            bool getSuccess = this.GetSettleTypeAndAccountByBizType(out settleTypeId, out bankInfo);
          
             //预授权时，设置付款用途不清空
             var settleType = this.View.Model.GetValue("FSETTLETYPEID", rowIndex) as DynamicObject;
@@ -886,13 +886,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 
             if (getSuccess)
             {
-                this.UpdateAccountByBizType(fbankinfoList, rowIndex); 
+                this.UpdateAccountByBizType(bankInfo, rowIndex); 
             }              
         }
 
-        public virtual void UpdateAccountByBizType(DynamicObject fbankinfoList, int i)
+        public virtual void UpdateAccountByBizType(DynamicObject bankInfo, int i)
         {
-            if (ObjectUtils.IsNullOrEmpty(fbankinfoList))
+            if (ObjectUtils.IsNullOrEmpty(bankInfo))
             {            
                 this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", null, i);
                 this.View.Model.SetValue("FOPPOSITECCOUNTNAME", null, i);
@@ -906,21 +906,21 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 string payUnitType = this.View.Model.GetValue("FPAYUNITTYPE").ToString();
                 if (StringUtils.EqualsIgnoreCase(payUnitType, "BD_Supplier"))
                 {
-                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(fbankinfoList["BankCode"]), i);
-                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(fbankinfoList["BankHolder"]), i);
-                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(fbankinfoList["OpenBankName"]), i);
+                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(bankInfo["BankCode"]), i);
+                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(bankInfo["BankHolder"]), i);
+                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(bankInfo["OpenBankName"]), i);
                 }
                 else if (StringUtils.EqualsIgnoreCase(payUnitType, "BD_Customer"))
                 {
-                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(fbankinfoList["BANKCODE"]), i);
-                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(fbankinfoList["ACCOUNTNAME"]), i);
-                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(fbankinfoList["OPENBANKNAME"]), i);
+                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(bankInfo["BANKCODE"]), i);
+                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(bankInfo["ACCOUNTNAME"]), i);
+                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(bankInfo["OPENBANKNAME"]), i);
                 }
                 else if (StringUtils.EqualsIgnoreCase(payUnitType, "BD_Empinfo"))
                 {
-                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(fbankinfoList["BankCode"]), i);
-                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(fbankinfoList["BankHolder"]), i);
-                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(fbankinfoList["OpenBankName"]), i);
+                    this.View.Model.SetValue("FOPPOSITEBANKACCOUNT", Convert.ToString(bankInfo["BankCode"]), i);
+                    this.View.Model.SetValue("FOPPOSITECCOUNTNAME", Convert.ToString(bankInfo["BankHolder"]), i);
+                    this.View.Model.SetValue("FOPPOSITEBANKNAME", Convert.ToString(bankInfo["OpenBankName"]), i);
                 }
 
                 View.UpdateView("FOPPOSITEBANKACCOUNT");
@@ -934,13 +934,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
         /// 根据付款往来单位取缺省的结算方式和银行账户
         /// </summary>
         /// <param name="settleTypeId"></param>
-        /// <param name="fbankinfoList"></param>
+        /// <param name="bankInfo"></param>
         /// <returns></returns>
-        private bool GetSettleTypeAndAccountByBizType(out long settleTypeId, out DynamicObject fbankinfoList)
+        private bool GetSettleTypeAndAccountByBizType(out long settleTypeId, out DynamicObject bankInfo)
         {
             bool getSuccess = false;
             settleTypeId = 0;
-            fbankinfoList = null;
+            bankInfo = null;
 
             string payUnitType = this.View.Model.GetValue("FPAYUNITTYPE").ToString();
             long payUnitId = Model.GetBaseDataID("FPAYUNIT");
@@ -956,14 +956,14 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 return getSuccess;
             }
 
-            FormMetadata importFormMetaData = MetaDataServiceHelper.GetFormMetaData(Context, payUnitType);
-            DynamicObject contactUnitObject = BusinessDataServiceHelper.LoadSingle(Context, payUnitId, importFormMetaData.BusinessInfo.GetDynamicObjectType());
+            FormMetadata payUnitMetaData = MetaDataServiceHelper.GetFormMetaData(Context, payUnitType);
+            DynamicObject contactUnitObject = BusinessDataServiceHelper.LoadSingle(Context, payUnitId, payUnitMetaData.BusinessInfo.GetDynamicObjectType());
             if (ObjectUtils.IsNullOrEmpty(contactUnitObject))
             {
                 return getSuccess;
             }
             var settleTypeAndAccount = new SettleTypeAndAccount(payUnitType, contactUnitObject);
-            return settleTypeAndAccount.GetSettleTypeAndAccountByBizType(ref settleTypeId, ref fbankinfoList);                      
+            return settleTypeAndAccount.GetSettleTypeAndAccountByBizType(ref settleTypeId, ref bankInfo);                      
         }
 
         /// <summary>
@@ -1002,15 +1002,15 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 DynamicObject bankaccount
                     = this.View.Model.GetValue<DynamicObject>("FACCOUNTID", rowIndex);
                 // 结算类别对应的账户类型：现金=1、银行=2
-                long fsettlecateid = Convert.ToInt64(settleTypeDyObj["SETTLECATEGORY"])
+                long accountType = Convert.ToInt64(settleTypeDyObj["SETTLECATEGORY"])
                                     == 19 ? 1
                                     : Convert.ToInt64(settleTypeDyObj["SETTLECATEGORY"])
                                     == 20 ? 2 : 0;
-                bool isMatch = bankaccountID == 0
-                               || !SCCommonFunction.CheckAcntMatchsettleCatgory(bankaccount, fsettlecateid);
-                if (isMatch)
+                bool isReInitBank = bankaccountID == 0
+                                    || !SCCommonFunction.CheckAcntMatchsettleCatgory(bankaccount, accountType);
+                if (isReInitBank)
                 {
-                    this.SetDefaultAccountId(rowIndex, fsettlecateid);
+                    this.SetDefaultAccountId(rowIndex, accountType);
                 }
             }
 
@@ -1088,7 +1088,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
         /// <returns></returns>
         private List<long> GetBillRecFIDByBillSettle()
         {
-            List<long> Fids = new List<long>();
+            List<long> billRecIds = new List<long>();
 
             #region 构造退款单过滤条件
 
@@ -1144,10 +1144,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 var refundEntryList = item["BillRefundPayEntry"] as DynamicObjectCollection;
                 foreach (var e in refundEntryList)
                 {
-                    Fids.Add(Convert.ToInt64(e["BillRecId_Id"]));
+                    billRecIds.Add(Convert.ToInt64(e["BillRecId_Id"]));
                 }
             }
-            return Fids;
+            return billRecIds;
         }
         #region 转换
         /// <summary>
@@ -1199,13 +1199,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 return ;
             }
 
-            JSONObject obj = CommonServiceHelper.GetDefCurrencyAndExchangeTypeByBizOrgID(View.Context, setOrg);
+            JSONObject mainCurrencyAndExRate = CommonServiceHelper.GetDefCurrencyAndExchangeTypeByBizOrgID(View.Context, setOrg);
             object mainBookId = null;
             object exchangeType = null;
-            if (!ObjectUtils.IsNullOrEmpty(obj))
+            if (!ObjectUtils.IsNullOrEmpty(mainCurrencyAndExRate))
             {
-                mainBookId = obj["FCyForID"];
-                exchangeType = obj["FRateType"];
+                mainBookId = mainCurrencyAndExRate["FCyForID"];
+                exchangeType = mainCurrencyAndExRate["FRateType"];
             }
             this.Model.SetValue("FSETTLEMAINBOOKID",mainBookId,row);
             this.Model.SetValue("FSETTLEEXCHANGETYPE" , exchangeType , row);
