@@ -467,7 +467,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
             //获取对应汇率类型的精度
             int decimalMaxNumber = CommonServiceHelper.GetExchangeRateTypeDecimal(Context, exchageRateType);
             //把该精度加入精度缓存
-            DecimalFieldAppearance appearance = (this.View.GetFieldEditor<Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel.FieldEditor>("FEXCHANGERATE", 0) as Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel.Control).ControlAppearance as DecimalFieldAppearance;
+            DecimalFieldAppearance appearance = this.View.GetFieldEditor<FieldEditor>("FEXCHANGERATE", 0).ControlAppearance as DecimalFieldAppearance;
             this.View.StyleManager.SetScale(appearance, (short)decimalMaxNumber);
             this.View.UpdateView("FBillHead");
         }
@@ -1136,8 +1136,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
             }
 
             //将单据分录中的退款单id添加入集合
-            List<object> refundList = new List<object>();
-            refundList = objs.Select(p => p["FRELATEDBILLID"]).ToList();
+            List<object> refundList = objs.Select(p => p["FRELATEDBILLID"]).ToList();
             DynamicObject[] refundObjArr = SCCommonFunction.GetDynamicObjectArr(Context, refundList.ToArray(), "AR_REFUNDBILL");
             foreach (var item in refundObjArr)
             {
@@ -1266,7 +1265,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.ReceiveSettle
                 //获取对应汇率类型的精度
                 int decimalMaxNumber = CommonServiceHelper.GetExchangeRateTypeDecimal(Context, exchageRateType);
                 //把该精度加入精度缓存
-                DecimalFieldAppearance appearance = (this.View.GetFieldEditor<Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel.FieldEditor>("FSETTLERATE", row) as Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel.Control).ControlAppearance as DecimalFieldAppearance;
+                DecimalFieldAppearance appearance = this.View.GetFieldEditor<FieldEditor>("FSETTLERATE", row).ControlAppearance as DecimalFieldAppearance;
                 this.View.StyleManager.SetScale(appearance, (short)decimalMaxNumber);
                 this.View.UpdateView("FSETTLERATE", row);
             }
