@@ -96,22 +96,22 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             string[] pksValue = this.ListView.SelectedRowsInfo.GetPrimaryKeyValues();
             long id = Convert.ToInt64(pksValue[0]);
             string strFilter = string.Format("Fid = {0}", id);
-            DynamicObject basePoerty = BaseFunction.GetBasePerpty(this.Context, this.ListView.BillBusinessInfo.GetForm().Id, "FFUNDSORGID", strFilter).FirstOrDefault();
-            long lSetOrgId = Convert.ToInt64(basePoerty["FFUNDSORGID"]);
+            DynamicObject fundsOrgRow = BaseFunction.GetBasePerpty(this.Context, this.ListView.BillBusinessInfo.GetForm().Id, "FFUNDSORGID", strFilter).FirstOrDefault();
+            long fundsOrgId = Convert.ToInt64(fundsOrgRow["FFUNDSORGID"]);
 
-            if (!AccessServiceHelper.PermissionAuthExView(this.Context, this.View.OpenParameter.SubSystemId, "CN_BILLPAYABLE", lSetOrgId))
+            if (!AccessServiceHelper.PermissionAuthExView(this.Context, this.View.OpenParameter.SubSystemId, "CN_BILLPAYABLE", fundsOrgId))
             {
                 this.View.ShowWarnningMessage(ResManager.LoadKDString("没有查看票据的权限！", "0031140000023841", SubSystemType.FIN), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
                 return;
             }
 
-            DynamicObject dataObjects = BusinessDataServiceHelper.LoadSingle(this.Context, this.ListView.SelectedRowsInfo[0].PrimaryKeyValue, this.View.BillBusinessInfo.GetDynamicObjectType());
-            if (ObjectUtils.IsNullOrEmpty(dataObjects))
+            DynamicObject bill = BusinessDataServiceHelper.LoadSingle(this.Context, this.ListView.SelectedRowsInfo[0].PrimaryKeyValue, this.View.BillBusinessInfo.GetDynamicObjectType());
+            if (ObjectUtils.IsNullOrEmpty(bill))
             {
                 return;
             }
 
-            DynamicObjectCollection rowDataEntry = dataObjects["PAYSETTLEBILLENTRY"] as DynamicObjectCollection;
+            DynamicObjectCollection rowDataEntry = bill["PAYSETTLEBILLENTRY"] as DynamicObjectCollection;
             if (rowDataEntry == null || rowDataEntry.Count <= 0)
             {
                 this.View.ShowWarnningMessage(ResManager.LoadKDString("当前单据没有使用的票据！", "0031140000023842", SubSystemType.FIN), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
@@ -119,10 +119,10 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             }
 
             string strBillIds = string.Empty;
-            var billId = rowDataEntry.Where(dy => dy != null && dy["FBILLID"] != null).Select(dy => Convert.ToInt64((dy["FBILLID"] as DynamicObject)["Id"]));
-            if (billId != null && billId.Count() > 0)
+            var billIds = rowDataEntry.Where(dy => dy != null && dy["FBILLID"] != null).Select(dy => Convert.ToInt64((dy["FBILLID"] as DynamicObject)["Id"]));
+            if (billIds != null && billIds.Count() > 0)
             {
-                strBillIds = string.Join(",", billId);
+                strBillIds = string.Join(",", billIds);
             }
 
             ListShowParameter payable = new ListShowParameter();
@@ -146,20 +146,20 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                 return;
             }
 
-            DynamicObject dataObjects = BusinessDataServiceHelper.LoadSingle(this.Context, this.ListView.SelectedRowsInfo[0].PrimaryKeyValue, this.View.BillBusinessInfo.GetDynamicObjectType());
-            if (ObjectUtils.IsNullOrEmpty(dataObjects))
+            DynamicObject bill = BusinessDataServiceHelper.LoadSingle(this.Context, this.ListView.SelectedRowsInfo[0].PrimaryKeyValue, this.View.BillBusinessInfo.GetDynamicObjectType());
+            if (ObjectUtils.IsNullOrEmpty(bill))
             {
                 return;
             }
 
-            long setOrgId = Convert.ToInt64(dataObjects["FFUNDSORGID_id"]);
-            if (!AccessServiceHelper.PermissionAuthExView(this.Context, this.View.OpenParameter.SubSystemId, "CN_BLENDDATA", setOrgId))
+            long fundsOrgId = Convert.ToInt64(bill["FFUNDSORGID_id"]);
+            if (!AccessServiceHelper.PermissionAuthExView(this.Context, this.View.OpenParameter.SubSystemId, "CN_BLENDDATA", fundsOrgId))
             {
                 this.View.ShowWarnningMessage(ResManager.LoadKDString("没有查看勾兑记录的权限！", "0031140000023839", SubSystemType.FIN), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
                 return;
             }
 
-            DynamicObjectCollection rowDataEntry = dataObjects["PAYSETTLEBILLENTRY"] as DynamicObjectCollection;
+            DynamicObjectCollection rowDataEntry = bill["PAYSETTLEBILLENTRY"] as DynamicObjectCollection;
             if (ObjectUtils.IsNullOrEmpty(rowDataEntry) || rowDataEntry.Count <= 0)
             {
                 return;
