@@ -101,9 +101,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             }
 
             //出纳业务：校验现金相关的OrgId
-            bool IsExist = CommonServiceHelper.IsExistOrgHadBeenStartedDate(e.Context, "CN", 0, "CNStartDate");
+            bool exists = CommonServiceHelper.IsExistOrgHadBeenStartedDate(e.Context, "CN", 0, "CNStartDate");
 
-            if (!IsExist && e.OpenParameter.Status.Equals(OperationStatus.ADDNEW))
+            if (!exists && e.OpenParameter.Status.Equals(OperationStatus.ADDNEW))
             {
                 string tips = ResManager.LoadKDString("出纳管理系统中没有组织设置启用，不能进行业务操作，请在出纳管理启用日期中启用！", "003851000011896",Kingdee.BOS.Resource.SubSystemType.FIN);
                 e.CancelMessage = tips;
@@ -457,7 +457,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             }
             DynamicObject dyCurrency = this.Model.GetValue("FCURRENCYID") as DynamicObject;
             string acctNumber = Convert.ToString(fentrybankactid["Number"]);
-            decimal blance = 0;
+            decimal balance = 0;
 
             // 如果是银企直连银行账户
             if (Convert.ToBoolean(fentrybankactid["FIsSupBank"]))
@@ -480,7 +480,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                 {
                     if (queryResult.Any(o => o.AccNo == acctNumber))
                     {
-                        blance = Convert.ToDecimal(queryResult.Where(o => o.AccNo == acctNumber).FirstOrDefault().CurrentBalance);
+                        balance = Convert.ToDecimal(queryResult.Where(o => o.AccNo == acctNumber).FirstOrDefault().CurrentBalance);
                     }
                 }
             }
@@ -493,13 +493,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                 {
                     if (queryData.Any(o => Convert.ToInt64(o["FCURRENCYID"]) == currencyId))
                     {
-                        blance = queryData.FirstOrDefault(o => Convert.ToInt64(o["FCURRENCYID"]) == currencyId).GetValue<decimal>("FAmount");
+                        balance = queryData.FirstOrDefault(o => Convert.ToInt64(o["FCURRENCYID"]) == currencyId).GetValue<decimal>("FAmount");
                     }
                 }
             }
 
             this.View.ShowMessage(
-                string.Format(ResManager.LoadKDString("账户余额： {0}, {1}  ", "0031140000023846", Kingdee.BOS.Resource.SubSystemType.FIN), dyCurrency["Sysmbol"], blance));
+                string.Format(ResManager.LoadKDString("账户余额： {0}, {1}  ", "0031140000023846", Kingdee.BOS.Resource.SubSystemType.FIN), dyCurrency["Sysmbol"], balance));
         }
         #endregion
 
@@ -684,8 +684,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                 return;
             }
             long settleTypeId = 0;
-            DynamicObject fbankinfoList;
-            bool flag = GetSettleTypeAndAccountByBizType(out settleTypeId, out fbankinfoList);
+            DynamicObject bankInfo;
+            bool getSuccess = GetSettleTypeAndAccountByBizType(out settleTypeId, out bankInfo);
             // 设置银行账号信息
             for (int i = 0; i < this.BillMainDetailEntryRow; i++)
             {
@@ -697,9 +697,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                         this.Model.SetValue("FSETTLETYPEID", settleTypeId, i);
                     }
                 }
-                if (flag)
+                if (getSuccess)
                 {
-                    UpdateAccountByBizType(fbankinfoList, i);
+                    UpdateAccountByBizType(bankInfo, i);
                 }
             }
         }
@@ -707,8 +707,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
         /// <summary>
         /// 根据业务类型更新账户
         /// </summary>
-        /// <param name="fbankinfoList"></param>
-        public virtual void UpdateAccountByBizType(DynamicObject fbankinfoList, int i)
+        /// <param name="bankInfo"></param>
+        public virtual void UpdateAccountByBizType(DynamicObject bankInfo, int i)
         {
             // 银行账号
             string oppAccount = "FOPPOSITEBANKACCOUNT";
@@ -717,7 +717,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             // 开户行
             string bankName = "FOPPOSITEBANKNAME";
             //清空银行账号数据
-            if (ObjectUtils.IsNullOrEmpty(fbankinfoList))
+            if (ObjectUtils.IsNullOrEmpty(bankInfo))
             {
                 this.Model.SetValue(oppAccount, null, i);
                 this.Model.SetValue(accountNme, null, i);
@@ -755,35 +755,35 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             // 当往来单位带出已维护的银行账号信息
             if (rectUnitType.EqualsIgnoreCase("BD_Supplier"))
             {
-                this.Model.SetValue(oppAccount, Convert.ToString(fbankinfoList["BankCode"]), i);
-                this.Model.SetValue(accountNme, Convert.ToString(fbankinfoList["BankHolder"]), i);
-                this.Model.SetValue(bankName, Convert.ToString(fbankinfoList["OpenBankName"]), i);
-                this.Model.SetValue("FSWIFTCODE", Convert.ToString(fbankinfoList["SWIFTCODE"]), i);
+                this.Model.SetValue(oppAccount, Convert.ToString(bankInfo["BankCode"]), i);
+                this.Model.SetValue(accountNme, Convert.ToString(bankInfo["BankHolder"]), i);
+                this.Model.SetValue(bankName, Convert.ToString(bankInfo["OpenBankName"]), i);
+                this.Model.SetValue("FSWIFTCODE", Convert.ToString(bankInfo["SWIFTCODE"]), i);
             }
             else if (rectUnitType.EqualsIgnoreCase("BD_Customer"))
             {
-                this.Model.SetValue(oppAccount, Convert.ToString(fbankinfoList["BANKCODE"]), i);
-                this.Model.SetValue(accountNme, Convert.ToString(fbankinfoList["ACCOUNTNAME"]), i);
-                this.Model.SetValue(bankName, Convert.ToString(fbankinfoList["OPENBANKNAME"]), i);
+                this.Model.SetValue(oppAccount, Convert.ToString(bankInfo["BANKCODE"]), i);
+                this.Model.SetValue(accountNme, Convert.ToString(bankInfo["ACCOUNTNAME"]), i);
+                this.Model.SetValue(bankName, Convert.ToString(bankInfo["OPENBANKNAME"]), i);
             }
             else if (rectUnitType.EqualsIgnoreCase("BD_Empinfo"))
             {
-                this.Model.SetValue(oppAccount, Convert.ToString(fbankinfoList["BankCode"]), i);
-                this.Model.SetValue(accountNme, Convert.ToString(fbankinfoList["BankHolder"]), i);
-                this.Model.SetValue(bankName, Convert.ToString(fbankinfoList["OpenBankName"]), i);
+                this.Model.SetValue(oppAccount, Convert.ToString(bankInfo["BankCode"]), i);
+                this.Model.SetValue(accountNme, Convert.ToString(bankInfo["BankHolder"]), i);
+                this.Model.SetValue(bankName, Convert.ToString(bankInfo["OpenBankName"]), i);
             }
             //设置银行账户附加信息
-            this.Model.SetValue("FBankTypeRec", Convert.ToInt64(fbankinfoList["BankTypeRec_id"]), i);
-            this.Model.SetValue("FOpenAddressRec", Convert.ToString(fbankinfoList["OpenAddressRec"]), i);
-            this.Model.SetValue("FCNAPS", Convert.ToString(fbankinfoList["CnAps"]), i);
-            if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(fbankinfoList["BankDetail"]))
+            this.Model.SetValue("FBankTypeRec", Convert.ToInt64(bankInfo["BankTypeRec_id"]), i);
+            this.Model.SetValue("FOpenAddressRec", Convert.ToString(bankInfo["OpenAddressRec"]), i);
+            this.Model.SetValue("FCNAPS", Convert.ToString(bankInfo["CnAps"]), i);
+            if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(bankInfo["BankDetail"]))
             {
-                this.Model.SetValue("FNProvince", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["Province"]), i);
-                this.Model.SetValue("FNCity", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["City"]), i);
-                this.Model.SetValue("FNDistrict", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["District"]), i);
-                this.Model.SetValue("FCountry", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["Country"]), i);
-                this.Model.SetValue("FBankDetail", Convert.ToString(fbankinfoList["BankDetail" + "_id"]), i);
-                this.Model.SetValue("FDistrictCode", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["DistrictCode"]), i);
+                this.Model.SetValue("FNProvince", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["Province"]), i);
+                this.Model.SetValue("FNCity", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["City"]), i);
+                this.Model.SetValue("FNDistrict", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["District"]), i);
+                this.Model.SetValue("FCountry", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["Country"]), i);
+                this.Model.SetValue("FBankDetail", Convert.ToString(bankInfo["BankDetail" + "_id"]), i);
+                this.Model.SetValue("FDistrictCode", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["DistrictCode"]), i);
             }
             else
             {
@@ -814,13 +814,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
         /// 获取单据上的结算方式与对方账户
         /// </summary>
         /// <param name="settleTypeId"></param>
-        /// <param name="fbankinfoList"></param>
+        /// <param name="bankInfo"></param>
         /// <returns></returns>
-        bool GetSettleTypeAndAccountByBizType(out long settleTypeId, out DynamicObject fbankinfoList)
+        bool GetSettleTypeAndAccountByBizType(out long settleTypeId, out DynamicObject bankInfo)
         {
             bool res = false;
             settleTypeId = 0;
-            fbankinfoList = null;
+            bankInfo = null;
             // 获取往来单位类型和往来单位
             string rectUnitType = this.Model.GetValue("FRECTUNITTYPE").ToString();
             long rectUnitId = this.Model.GetBaseDataID("FRECTUNIT", 0);
@@ -843,7 +843,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             }
             K3.FIN.Business.PlugIn.AbstractARAPPlugIn.SettleTypeAndAccount accountInfo = new K3.FIN.Business.PlugIn.AbstractARAPPlugIn.SettleTypeAndAccount(rectUnitType, dyRectUnit);
             #endregion
-            return accountInfo.GetSettleTypeAndAccountByBizType(ref settleTypeId, ref fbankinfoList);
+            return accountInfo.GetSettleTypeAndAccountByBizType(ref settleTypeId, ref bankInfo);
         }
 
         /// <summary>
@@ -870,14 +870,14 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
         /// <summary>
         /// 子窗体关闭
         /// </summary>
-        /// <param name="obj"></param>
-        protected void ChildFromClosed(FormResult obj)
+        /// <param name="result"></param>
+        protected void ChildFromClosed(FormResult result)
         {
-            if (obj.ReturnData == null)
+            if (result.ReturnData == null)
             {
                 return;
             }
-            Dictionary<string, string> returnData = (Dictionary<string, string>)obj.ReturnData;
+            Dictionary<string, string> returnData = (Dictionary<string, string>)result.ReturnData;
             int row = this.Model.GetEntryCurrentRowIndex("FPAYSETTLEBILLENTRY");
             if (returnData.ContainsKey("FBANKHOLDER"))
             {
@@ -975,8 +975,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
         {
             // 设置银行账号信息
             long settleTypeId = 0;
-            DynamicObject fbankinfoList;
-            bool flag = GetSettleTypeAndAccountByBizType(out settleTypeId, out fbankinfoList);
+            DynamicObject bankInfo;
+            bool getSuccess = GetSettleTypeAndAccountByBizType(out settleTypeId, out bankInfo);
 
             DynamicObject dyFsettleType = this.Model.GetValue("FSETTLETYPEID", row) as DynamicObject;
 
@@ -987,11 +987,11 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                     this.Model.SetValue("FSETTLETYPEID", settleTypeId, row);
                 }
             }
-            if (!flag)
+            if (!getSuccess)
             {
                 return;
             }
-            UpdateAccountByBizType(fbankinfoList, row);
+            UpdateAccountByBizType(bankInfo, row);
         }
 
         /// <summary>
@@ -1097,25 +1097,25 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                 return;
             }
             string pKIDs = string.Empty;
-            DynamicObject currgeBill = this.Model.DataObject;
+            DynamicObject currentBill = this.Model.DataObject;
             //获取修改时的数据，因为未保存时这个billUsedId为0，无法查询修改记录的使用票据
             object pkid = this.View.Model.GetPKValue();
             if (this.View.OpenParameter.Status == OperationStatus.EDIT)
             {
-                currgeBill = BusinessDataServiceHelper.LoadSingle(this.Context, pkid, this.View.BillBusinessInfo.GetDynamicObjectType());
+                currentBill = BusinessDataServiceHelper.LoadSingle(this.Context, pkid, this.View.BillBusinessInfo.GetDynamicObjectType());
             }
             //取出分录
-            DynamicObjectCollection dys = currgeBill["PAYSETTLEBILLENTRY"] as DynamicObjectCollection;
-            if (dys == null || dys.Count <= 0 || Convert.ToInt64(dys[0]["FBILLID_id"]) == 0)
+            DynamicObjectCollection entries = currentBill["PAYSETTLEBILLENTRY"] as DynamicObjectCollection;
+            if (entries == null || entries.Count <= 0 || Convert.ToInt64(entries[0]["FBILLID_id"]) == 0)
             {
                 this.View.ShowWarnningMessage(ResManager.LoadKDString("当前单据没有使用的票据！", "0031140000023842", Kingdee.BOS.Resource.SubSystemType.FIN));
                 return;
             }
-            IEnumerable<long> dyArray1 = dys.Where(dy => dy != null && dy["FBILLID"] != null)
+            IEnumerable<long> billIds = entries.Where(dy => dy != null && dy["FBILLID"] != null)
                                                        .Select(dy => Convert.ToInt64((dy["FBILLID"] as DynamicObject)["Id"]));
-            if (dyArray1 != null && dyArray1.Count() > 0)
+            if (billIds != null && billIds.Count() > 0)
             {
-                pKIDs = string.Join(",", dyArray1);
+                pKIDs = string.Join(",", billIds);
             }
             ListShowParameter param = new ListShowParameter();
             param.PageId = Guid.NewGuid().ToString();
@@ -1167,8 +1167,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             }
             this.Model.SetValue("FPAYABLEMAINBOOKID", mainBookId, row);
             this.Model.SetValue("FPAYABLEEXCHANGETYPE", exchangeType, row);
-            Object appCurrencyId = this.Model.GetValue("FPAYABLECUR", row) as DynamicObject;
-            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(appCurrencyId))
+            Object payableCurrency = this.Model.GetValue("FPAYABLECUR", row) as DynamicObject;
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(payableCurrency))
             {
                 this.Model.SetValue("FPAYABLECUR", mainBookId, row);
             }
