@@ -639,7 +639,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             {
                 fStrBuilder.AppendFormat(" AND FPAYORGID  = {0}  ", fOrgId); // 应收 付款方OrgId = 付款结算单单据 资金使用OrgId
             }
-            return ObjectUtils.IsNullOrEmptyOrWhiteSpace(srcFilter) ? fStrBuilder.ToString() : srcFilter + " AND " + fStrBuilder.ToString(); ;
+            return ObjectUtils.IsNullOrEmptyOrWhiteSpace(srcFilter) ? fStrBuilder.ToString() : srcFilter + " AND " + fStrBuilder.ToString();
         }
 
         /// <summary>
@@ -671,7 +671,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             {
                 fStrBuilder.AppendFormat(" AND FPAYORGID  = {0} AND FSETTLEORGID={0} ", fOrgId); // 应收 付款方OrgId = 付款结算单单据 资金使用OrgId
             }
-            return string.IsNullOrEmpty(srcFilter) ? fStrBuilder.ToString() : srcFilter + " AND " + fStrBuilder.ToString(); ;
+            return string.IsNullOrEmpty(srcFilter) ? fStrBuilder.ToString() : srcFilter + " AND " + fStrBuilder.ToString();
         }
 
         /// <summary>
@@ -1156,7 +1156,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             {
                 return;
             }
-            Dictionary<String, Object> mainCurrencyAndExRate = CommonServiceHelper.GetDefCurrencyAndExchangeTypeByBizOrgID(((View.Context)), orgId, 0);
+            Dictionary<String, Object> mainCurrencyAndExRate = CommonServiceHelper.GetDefCurrencyAndExchangeTypeByBizOrgID(View.Context, orgId, 0);
 
             Object mainBookId = null;
             Object exchangeType = null;
@@ -1194,7 +1194,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
             }
             DateTime? desDate = this.Model.GetValue(FDate) as DateTime?;
 
-            if (desDate != null && desDate != null)
+            if (desDate != null)
             {
                 decimal exchangeRate = CommonServiceHelper.GetExchangeBusRate(this.Context, exCurrencyId, mainCurrencyId, exchangeTypeId, desDate.Value);
                 this.Model.SetValue("FPAYABLERATE", exchangeRate, row);
