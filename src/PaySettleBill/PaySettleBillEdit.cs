@@ -628,7 +628,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
         protected virtual string GetFilterBillRec(string srcFilter)
         {
             StringBuilder fStrBuilder = new StringBuilder();
-            fStrBuilder.Append(string.Format(" FSETTLESTATUS in ('{0}','{1}') AND FDOCUMENTSTATUS='C' AND FISTRUST='0' AND FISPLEDGE='0'  ", 0, 4));
+            fStrBuilder.Append(string.Format(" FSETTLESTATUS in ('{0}','{1}') AND FDOCUMENTSTATUS='C' AND FISTRUST='0' AND FISPLEDGE='0'  ", (int)SettleStatus.Settled, (int)SettleStatus.PartSettled));
             long currencyId = this.Model.GetBaseDataID("FCURRENCYID", 0);
             if (currencyId > 0)
             {
