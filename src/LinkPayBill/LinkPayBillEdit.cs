@@ -242,7 +242,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                 case "FRECTUNIT":
                     if (Convert.ToInt64(e.OldValue) != Convert.ToInt64(e.NewValue))
                     {
-                        this.SSetSettleTypeAndAccountByBizType();
+                        this.SetSettleTypeAndAccountByBizType();
                     }
 
                     break;
@@ -581,7 +581,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
         /// <summary>
         /// 根据业务类型。重算结算方式。银行账号
         /// </summary>
-        protected void SSetSettleTypeAndAccountByBizType()
+        protected void SetSettleTypeAndAccountByBizType()
         {
             long settleTypeId = 0;
 

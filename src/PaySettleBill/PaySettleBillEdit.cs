@@ -311,7 +311,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
                 case "FRECTUNIT":
                     {
                         // 带出银行账号、结算方式值
-                        SSetSettleTypeAndAccountByBizType();
+                        SetSettleTypeAndAccountByBizType();
                         // 往来单位变化时，币别是否带出往来单位币别
                         SetCurrencyByContactUnit();
                         //付款金额的精度带出往来单位
@@ -677,7 +677,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.PaySettleBill
         /// <summary>
         /// 从收付落账单带出的数据按业务类型带出结算方式与对方账户
         /// </summary>
-        protected void SSetSettleTypeAndAccountByBizType()
+        protected void SetSettleTypeAndAccountByBizType()
         {
             if (this.Model.GetValue<bool>("FISFROMTRADEBANK", 0, false))
             {
