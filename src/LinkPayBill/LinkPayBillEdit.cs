@@ -589,8 +589,8 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
 
             for (int i = 0; i < rowCount; i++)
             {
-                DynamicObject fbankinfoList;
-                bool ret = this.GetSettleTypeAndAccountByBizType(i, out settleTypeId, out fbankinfoList);
+                DynamicObject bankInfo;
+                bool ret = this.GetSettleTypeAndAccountByBizType(i, out settleTypeId, out bankInfo);
 
                 // 自动带出结算方式为空时，按照业务类型的结算方式重新带出结算方式
                 DynamicObject currentSettleDy = this.Model.GetValue("FSETTLETYPEID", i) as DynamicObject;
@@ -607,7 +607,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                     continue;
                 }
 
-                this.UpdateAccountByBizType(fbankinfoList, i);
+                this.UpdateAccountByBizType(bankInfo, i);
             }
         }
 
@@ -619,9 +619,9 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
         {
             long settleTypeId = 0;
 
-            DynamicObject fbankinfoList;
+            DynamicObject bankInfo;
 
-            bool ret = this.GetSettleTypeAndAccountByBizType(row, out settleTypeId, out fbankinfoList);
+            bool ret = this.GetSettleTypeAndAccountByBizType(row, out settleTypeId, out bankInfo);
 
             // 自动带出结算方式为空时，按照业务类型的结算方式重新带出结算方式
             DynamicObject currentSettleDy = this.Model.GetValue("FSETTLETYPEID", row) as DynamicObject;
@@ -638,7 +638,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
                 return;
             }
 
-            this.UpdateAccountByBizType(fbankinfoList, row);
+            this.UpdateAccountByBizType(bankInfo, row);
         }
 
         /// <summary>
@@ -646,13 +646,13 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
         /// </summary>
         /// <param name="i"></param>
         /// <param name="settleTypeId"></param>
-        /// <param name="fbankinfoList"></param>
+        /// <param name="bankInfo"></param>
         /// <returns></returns>
-        private bool GetSettleTypeAndAccountByBizType(int i, out long settleTypeId, out DynamicObject fbankinfoList)
+        private bool GetSettleTypeAndAccountByBizType(int i, out long settleTypeId, out DynamicObject bankInfo)
         {
             bool ret = false;
             settleTypeId = 0;
-            fbankinfoList = null;
+            bankInfo = null;
             var rectUnitType = Convert.ToString(this.Model.GetValue("FRECTUNITTYPE", i));
             long rectUnitID = this.Model.GetBaseDataID("FRECTUNIT", i);
             if (!StringUtils.EqualsIgnoreCase(rectUnitType, "BD_Supplier") &&
@@ -679,7 +679,7 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
             }
 
             K3.FIN.Business.PlugIn.AbstractARAPPlugIn.SettleTypeAndAccount recUnit = new K3.FIN.Business.PlugIn.AbstractARAPPlugIn.SettleTypeAndAccount(rectUnitType, recUnitData);
-            ret = recUnit.GetSettleTypeAndAccountByBizType(ref settleTypeId, ref fbankinfoList);
+            ret = recUnit.GetSettleTypeAndAccountByBizType(ref settleTypeId, ref bankInfo);
 
             return ret;
         }
@@ -687,15 +687,15 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
         /// <summary>
         /// 根据业务类型更新银行账号
         /// </summary>
-        /// <param name="fbankinfoList"></param>
+        /// <param name="bankInfo"></param>
         /// <param name="i"></param>
-        public virtual void UpdateAccountByBizType(DynamicObject fbankinfoList, int i)
+        public virtual void UpdateAccountByBizType(DynamicObject bankInfo, int i)
         {
             string bankAccountKey = "FOPPOSITEBANKACCOUNT";
             string accountNameKey = "FOPPOSITECCOUNTNAME";
             string bankNameKey = "FOPPOSITEBANKNAME";
 
-            if (ObjectUtils.IsNullOrEmpty(fbankinfoList))
+            if (ObjectUtils.IsNullOrEmpty(bankInfo))
             {
                 this.Model.SetValue(bankAccountKey, null, i);
                 this.Model.SetValue(accountNameKey, null, i);
@@ -729,37 +729,37 @@ namespace Kingdee.K3.FIN.SC.Business.PlugIn.LinkPayBill
             string rectUnitType = Convert.ToString(this.Model.GetValue("FRECTUNITTYPE", i));
             if (StringUtils.EqualsIgnoreCase(rectUnitType, "BD_Supplier"))
             {
-                this.Model.SetValue(bankAccountKey, Convert.ToString(fbankinfoList["BankCode"]), i);
-                this.Model.SetValue(accountNameKey, Convert.ToString(fbankinfoList["BankHolder"]), i);
-                this.Model.SetValue(bankNameKey, Convert.ToString(fbankinfoList["OpenBankName"]), i);
-                this.Model.SetValue("FSWIFTCODE", Convert.ToString(fbankinfoList["SWIFTCODE"]), i);
+                this.Model.SetValue(bankAccountKey, Convert.ToString(bankInfo["BankCode"]), i);
+                this.Model.SetValue(accountNameKey, Convert.ToString(bankInfo["BankHolder"]), i);
+                this.Model.SetValue(bankNameKey, Convert.ToString(bankInfo["OpenBankName"]), i);
+                this.Model.SetValue("FSWIFTCODE", Convert.ToString(bankInfo["SWIFTCODE"]), i);
             }
             else if (StringUtils.EqualsIgnoreCase(rectUnitType, "BD_Customer"))
             {
-                this.Model.SetValue(bankAccountKey, Convert.ToString(fbankinfoList["BANKCODE"]), i);
-                this.Model.SetValue(accountNameKey, Convert.ToString(fbankinfoList["ACCOUNTNAME"]), i);
-                this.Model.SetValue(bankNameKey, Convert.ToString(fbankinfoList["OPENBANKNAME"]), i);
+                this.Model.SetValue(bankAccountKey, Convert.ToString(bankInfo["BANKCODE"]), i);
+                this.Model.SetValue(accountNameKey, Convert.ToString(bankInfo["ACCOUNTNAME"]), i);
+                this.Model.SetValue(bankNameKey, Convert.ToString(bankInfo["OPENBANKNAME"]), i);
             }
             else if (StringUtils.EqualsIgnoreCase(rectUnitType, "BD_Empinfo"))
             {
-                this.Model.SetValue(bankAccountKey, Convert.ToString(fbankinfoList["BankCode"]), i);
-                this.Model.SetValue(accountNameKey, Convert.ToString(fbankinfoList["BankHolder"]), i);
-                this.Model.SetValue(bankNameKey, Convert.ToString(fbankinfoList["OpenBankName"]), i);
+                this.Model.SetValue(bankAccountKey, Convert.ToString(bankInfo["BankCode"]), i);
+                this.Model.SetValue(accountNameKey, Convert.ToString(bankInfo["BankHolder"]), i);
+                this.Model.SetValue(bankNameKey, Convert.ToString(bankInfo["OpenBankName"]), i);
             }
 
             //SCP银行账户，收款类型	
-            this.Model.SetValue("FBankTypeRec", Convert.ToInt64(fbankinfoList["BankTypeRec_id"]), i);
-            this.Model.SetValue("FOpenAddressRec", Convert.ToString(fbankinfoList["OpenAddressRec"]), i);
-            this.Model.SetValue("FCNAPS", Convert.ToString(fbankinfoList["CnAps"]), i);
+            this.Model.SetValue("FBankTypeRec", Convert.ToInt64(bankInfo["BankTypeRec_id"]), i);
+            this.Model.SetValue("FOpenAddressRec", Convert.ToString(bankInfo["OpenAddressRec"]), i);
+            this.Model.SetValue("FCNAPS", Convert.ToString(bankInfo["CnAps"]), i);
 
-            if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(fbankinfoList["BankDetail"]))
+            if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(bankInfo["BankDetail"]))
             {
-                this.Model.SetValue("FNProvince", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["Province"]), i);
-                this.Model.SetValue("FNCity", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["City"]), i);
-                this.Model.SetValue("FNDistrict", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["District"]), i);
-                this.Model.SetValue("FCountry", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["Country"]), i);
-                this.Model.SetValue("FBankDetail", Convert.ToString(fbankinfoList["BankDetail_id"]), i);
-                this.Model.SetValue("FDistrictCode", Convert.ToString((fbankinfoList["BankDetail"] as DynamicObject)["DistrictCode"]), i);
+                this.Model.SetValue("FNProvince", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["Province"]), i);
+                this.Model.SetValue("FNCity", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["City"]), i);
+                this.Model.SetValue("FNDistrict", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["District"]), i);
+                this.Model.SetValue("FCountry", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["Country"]), i);
+                this.Model.SetValue("FBankDetail", Convert.ToString(bankInfo["BankDetail_id"]), i);
+                this.Model.SetValue("FDistrictCode", Convert.ToString((bankInfo["BankDetail"] as DynamicObject)["DistrictCode"]), i);
             }
             else
             {
